@@ -1,0 +1,3 @@
+using GameLauncher.Core;
+namespace GameLauncher.Ui;
+public sealed record VotesApparus(IReadOnlyList<VoteListing> Votes, bool PremiereLecture);
