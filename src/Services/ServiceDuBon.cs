@@ -82,15 +82,6 @@ public sealed record DemandeDeRetrait(Uri Callback, string K1, long MinimumMsat,
     public bool Encaissable => Sats > 0 && Sats * 1000 >= MinimumMsat;
 }
 
-/// <summary>Ce que le portefeuille dit de la lecture du bon, sans se prononcer sur le montant.</summary>
-public enum IssueLectureBon
-{
-    Injoignable,
-    Refuse,
-    PasUnBon,
-    Ok,
-}
-
 /// <summary>
 /// Ce que le portefeuille a tiré de l’adresse, dit clairement : un bon refusé n’est pas une reprise.
 /// </summary>
