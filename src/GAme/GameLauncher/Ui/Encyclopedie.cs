@@ -185,6 +185,7 @@ public sealed class MembreVue : INotifyPropertyChanged
         {
             if (_arme == value) return;
             _arme = value;
+            PropertyChanged?.Invoke(this, new(nameof(Arme)));
             PropertyChanged?.Invoke(this, new(nameof(VisibiliteCroix)));
             PropertyChanged?.Invoke(this, new(nameof(VisibiliteConfirmer)));
         }
