@@ -129,7 +129,10 @@ public partial class PortailsPanel : UserControl
         if (etat is null || !etat.Disponible || etat.Portails is not { Count: > 0 } reçus)
         {
             if (!_dejaAffiche && ++_echecs >= EchecsAvantDeLeDire)
+            {
+                Indisponible.Text = Loc.T("portails.indisponible");
                 Indisponible.Visibility = Visibility.Visible;
+            }
             return;
         }
 

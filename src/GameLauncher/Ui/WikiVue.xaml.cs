@@ -34,6 +34,13 @@ public partial class WikiVue : UserControl
     public WikiVue()
     {
         InitializeComponent();
+        PoserLesTextes();
+    }
+
+    private void PoserLesTextes()
+    {
+        InviteRecherche.Text = Loc.T("wiki.chercher");
+        AucunePage.Text = Loc.T("wiki.aucun");
     }
 
     /// <param name="iconesDuCache">Rend l'image si elle est déjà en mémoire, null sinon.</param>
@@ -125,6 +132,7 @@ public partial class WikiVue : UserControl
     // ouverte (la cle de l'entrée sélectionnée, partagée d'une langue à l'autre).
     public void Retraduire()
     {
+        PoserLesTextes();
         if (_document is not null)
         {
             _ = AfficherAsync();
