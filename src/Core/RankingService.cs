@@ -346,7 +346,7 @@ public sealed class ReglageurEcran
             : await service.AfficherAsync(
                 ecran,
                 ecran == "bientot" ? r.MinutesBientot : null,
-                expireA: heure);
+                fin: heure);
         if (souci is null)
         {
             Etat.Affiche = ecran;

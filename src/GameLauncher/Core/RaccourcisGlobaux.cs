@@ -27,7 +27,7 @@ public sealed class RaccourcisGlobaux : IDisposable
     private static extern bool UnregisterHotKey(nint fenetre, int identifiant);
 
     /// <summary>Ctrl+Alt+F9 à Ctrl+Alt+F12.</summary>
-    public static readonly IReadOnlyList<(string Action, Key Touche)> ParDefaut =
+    public static readonly IReadOnlyList<(string Ecran, Key Raccourci)> ParDefaut =
     [
         ("bientot", Key.F9),
         ("jeu", Key.F10),

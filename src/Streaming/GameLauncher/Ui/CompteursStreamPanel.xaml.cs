@@ -449,7 +449,7 @@ public partial class CompteursStreamPanel : UserControl
     {
         if (_service == null || _maquette) return;
         UniqueAjouter.IsEnabled = false;
-        await ApresUneActionAsync(await _service.AjouterAsync(_genre));
+        await ApresUneActionAsync(await _service.AjouterAsync(_genre, 0));
         PoserLeBoutonUnique();
     }
 
@@ -579,6 +579,13 @@ public partial class CompteursStreamPanel : UserControl
     }
 
     private void ManuelNom_TextChanged(object sender, TextChangedEventArgs e) => PoserLeBoutonCreer();
+
+    /// <summary>Le compteur manuel se crée une fois nommé et illustré.</summary>
+    private void PoserLeBoutonCreer()
+    {
+        ManuelCreer.Content = Loc.T("compteurs.manuel.creer");
+        ManuelCreer.IsEnabled = ManuelNom.Text.Trim().Length > 0 && _icone is not null;
+    }
 
     private async void ManuelCreer_Click(object sender, RoutedEventArgs e)
     {
