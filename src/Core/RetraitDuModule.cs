@@ -24,7 +24,7 @@ public static class RetraitDuModule
                 File.Delete(FichierDuCumul);
             if (!Directory.Exists(DossierDuModule))
                 return;
-            Processus.FermerCeuxDe(DossierDuModule,
+            Processus.FermerCeuxDe(new[] { DossierDuModule },
                 ligne => Log.Info("Module de calcul : " + ligne));
             // Les processus peuvent ne pas avoir fini de libérer leurs fichiers : on insiste avant de conclure.
             for (var essai = 1; essai <= 5; essai++)

@@ -377,7 +377,7 @@ public sealed class SelfUpdateService
 
         // Fenêtre visible : on attend que le nouveau launcher signale la sienne avant de
         // fermer celle-ci.
-        var fenetreVisible = place == PlaceALaRelance.Fenetre;
+        var fenetreVisible = place == PlaceALaRelance.Ecran;
         EventWaitHandle? signal = fenetreVisible ? RelaisDeFenetre.Preparer(App.NomDuSignalDeFenetre) : null;
         try
         {

@@ -472,14 +472,14 @@ public sealed class UpdateService
                 Progression = new RelaisDeProgression<ProgressionClientTs>(p => progress.Report(EnProgression(p))),
             }, ct).ConfigureAwait(false);
 
-            if (bilan.Recuperation is not ModeRecuperation.Aucun)
+            if (bilan.Recuperation is not RecuperationClientTs.Aucune)
                 Log.Info($"Client TS : pose interrompue reprise au démarrage ({bilan.Recuperation}).");
             Log.Info($"Client TS : version {bilan.Version}, {(bilan.DejaAJour ? "à jour" : $"{bilan.Ecrits} fichier(s) posé(s), {bilan.Supprimes} retiré(s), {bilan.OctetsTelecharges / 1_048_576.0:0.0} Mo reçus")}.");
             progress.Report(new UpdateProgress(Loc.T(bilan.DejaAJour ? "statut.ajour" : "statut.maj.terminee"), 100, false));
             return new UpdateResult(bilan.DejaAJour, bilan.Ecrits, bilan.Supprimes, new List<string>());
         }
         // A locked install is expected state, not a crash: the pass is reported as interrupted.
-        catch (ErreurDeMiseAJour ex) when (ex.Raison is RaisonEchec.Verrouille or RaisonEchec.FichierBloque)
+        catch (ErreurDeMiseAJour ex) when (ex.Raison is RaisonDEchec.Verrou)
         {
             Log.Warn($"Client TS : passe interrompue ({ex.Raison}) : {ex.Message}");
             return new UpdateResult(false, 0, 0, new List<string> { ex.Message });

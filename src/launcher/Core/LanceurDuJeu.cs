@@ -17,6 +17,13 @@ public sealed record ExecutionDuJeu(int CodeDeSortie, TimeSpan Duree, DateTime S
     public bool SurveillanceAbandonnee { get; init; }
 }
 
+/// <summary>Une sortie du jeu : son execution, et si le lanceur le relance.</summary>
+public sealed class GameExitedEventArgs(ExecutionDuJeu execution, bool relance) : EventArgs
+{
+    public ExecutionDuJeu Execution { get; } = execution;
+    public bool Relance { get; } = relance;
+}
+
 /// <summary>
 /// Lanceur du client du jeu. Quand le moteur son tourne, le client recoit son
 /// port via --reg-client-port.
