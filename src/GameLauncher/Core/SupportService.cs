@@ -74,7 +74,7 @@ public sealed class SupportService
         EnvoyerAsync("/tickets/" + Uri.EscapeDataString(reference) + "/fermer", null, ct);
 
     /// <summary>Ce qui part avec chaque demande : version, système, langue, puis la fin du journal.</summary>
-    public static string Contexte()
+    private static string Contexte()
     {
         var lignes = new List<string>
         {
