@@ -8,14 +8,6 @@ using GameLauncher.Ui;
 
 namespace GameLauncher.Core;
 
-/// <summary>Ce que le site ouvre au nouveau client avec la session : ses jetons, et s'il est en bêta pour ce compte.</summary>
-public sealed class AccesClientTs
-{
-    [JsonPropertyName("jeton")] public string? Jeton { get; set; }
-    [JsonPropertyName("quic")] public string? Quic { get; set; }
-    [JsonPropertyName("beta")] public bool Beta { get; set; }
-}
-
 /// <summary>La session ouverte, telle que le site la décrit.</summary>
 public sealed class SessionLauncher
 {

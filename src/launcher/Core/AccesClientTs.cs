@@ -1,12 +1,18 @@
+using System.Text.Json.Serialization;
+
 namespace GameLauncher.Core;
 
 /// <summary>
-/// Les jetons que la session donne au client TS : celui de sa mise à jour (joint aux requêtes par
-/// <see cref="MiseAJourClientTs.JoindreLAcces"/>) et celui de sa connexion QUIC, passé au jeu dans son
-/// environnement.
+/// Ce que le site ouvre au nouveau client avec la session : le jeton de sa mise à jour (joint aux requêtes par
+/// <see cref="MiseAJourClientTs.JoindreLAcces"/>), celui de sa connexion QUIC, passé au jeu dans son
+/// environnement, et s'il est en bêta pour ce compte.
 /// </summary>
-public static class AccesClientTs
+public sealed class AccesClientTs
 {
+    [JsonPropertyName("jeton")] public string? Jeton { get; set; }
+    [JsonPropertyName("quic")] public string? Quic { get; set; }
+    [JsonPropertyName("beta")] public bool Beta { get; set; }
+
     /// <summary>Au-delà, ce n'est plus un jeton mais un contenu qui n'a rien à faire dans l'environnement du jeu.</summary>
     private const int LongueurMax = 4096;
 
