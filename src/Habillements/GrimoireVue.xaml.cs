@@ -74,6 +74,15 @@ namespace GameLauncher.Ui
             VisibilitePartage = b.Partage ? Visibility.Visible : Visibility.Collapsed,
         };
 
+        private Task? _premierChargement;
+
+        /// <summary>
+        /// Montre le grimoire : le premier affichage charge les classes, puis ouvre le build retenu. Un affichage
+        /// pendant ce chargement l'attend ; après un échec, le suivant réessaie.
+        /// </summary>
+        public Task AfficherAsync() =>
+            _premierChargement is { IsCompleted: false } ? _premierChargement : _premierChargement = PremierChargementAsync();
+
         private async Task PremierChargementAsync()
         {
             if (_chargementFait || (_service == null && !App.IsPreview))
@@ -117,14 +126,14 @@ namespace GameLauncher.Ui
                 _nom = "";
                 _modifie = false;
                 PoserLEntete();
-                await RecalculerAsync();
+                await MontrerLeCalculAsync();
 
                 if (builds?.Builds is { Count: 0 })
                     OuvrirLIdentite(true);
             }
 
             if (App.IsPreview)
-                Dispatcher.BeginInvoke(new Action(MontrerLEcranDeMaquette), DispatcherPriority.ApplicationIdle);
+                Dispatcher.BeginInvoke(new Action(OuvrirLEcranDApercu), DispatcherPriority.ApplicationIdle);
         }
     }
 }

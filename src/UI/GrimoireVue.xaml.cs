@@ -4,6 +4,7 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using System.Windows.Media;
+using System.Windows.Threading;
 using GameLauncher.Core;
 using QRCoder;
 
@@ -72,7 +73,7 @@ public partial class GrimoireVue : UserControl
                 _essaiVoulu = ListeChoix.ItemsSource is IEnumerable<CandidatVue> choix
                     ? choix.Skip(2).FirstOrDefault()?.Id
                     : null;
-                await EssayerAsync(_essaiVoulu);
+                await MontrerEssaiAsync(_essaiVoulu);
                 break;
             case "arme":
                 await OuvrirLeChoixAsync(Numero("arme"));
@@ -128,6 +129,11 @@ public partial class GrimoireVue : UserControl
         PopupJets.PlacementTarget = ancre;
         PopupJets.HorizontalOffset = -250d;
         PopupJets.IsOpen = true;
+
+        // Le popup se place au chargement : sans ce coup d'œil, il reste tassé dans un coin
+        // tant qu'il n'a pas été rouvert.
+        await Dispatcher.InvokeAsync(() => PopupJets.HorizontalOffset += 0, DispatcherPriority.Loaded);
+        await Dispatcher.InvokeAsync(() => PopupJets.HorizontalOffset += 0, DispatcherPriority.ContextIdle);
     }
 
     /// <summary>Pose les cases, les panoplies et l'illustration de la classe d'une feuille.</summary>
@@ -201,6 +207,6 @@ public partial class GrimoireVue : UserControl
         if (_mode == "sorts")
             await ChargerLesSortsAsync();
         if (_choix.HasValue)
-            await ChargerLeChoixAsync();
+            await ChargerLesChoixAsync();
     }
 }

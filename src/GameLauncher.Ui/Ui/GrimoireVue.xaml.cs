@@ -1,3 +1,4 @@
+using System.IO;
 using System.Text.Json;
 using System.Windows;
 using System.Windows.Controls;
@@ -111,7 +112,7 @@ public partial class GrimoireVue
         FermerLeChoix();
         Changer();
         _minuteurCalcul.Stop();
-        await RecalculerAsync();
+        await MontrerLeCalculAsync();
 
         Annoncer(Loc.F("grimoire.code.ouvert", _apercu.Nom));
     }

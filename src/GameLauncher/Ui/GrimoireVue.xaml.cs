@@ -45,7 +45,7 @@ public partial class GrimoireVue : UserControl
         Changer();
 
         _minuteurCalcul.Stop();
-        await RecalculerAsync();
+        await MontrerLeCalculAsync();
         Annoncer(Loc.F("grimoire.equipe", candidat.Nom));
     }
 
@@ -57,22 +57,6 @@ public partial class GrimoireVue : UserControl
             await OuvrirLesJetsAsync(emplacement, ancre);
     }
 
-
-    /// <summary>On ouvre le réglage des jets d'une pièce, près de son carré.</summary>
-    private async Task OuvrirLesJetsAsync(int emplacement, UIElement ancre)
-    {
-        _jetsEmplacement = emplacement;
-        ChoixExo.SelectedItem = null;
-        await ChargerLesJetsAsync();
-
-        PopupJets.PlacementTarget = ancre;
-        PopupJets.IsOpen = true;
-
-        // Le popup se place au chargement : sans ce coup d'œil, il reste tassé dans un coin
-        // tant qu'il n'a pas été rouvert.
-        await Dispatcher.InvokeAsync(() => PopupJets.HorizontalOffset += 0, DispatcherPriority.Loaded);
-        await Dispatcher.InvokeAsync(() => PopupJets.HorizontalOffset += 0, DispatcherPriority.ContextIdle);
-    }
 
     /// <summary>On demande les jets de la pièce, avec ceux déjà réglés.</summary>
     private async Task ChargerLesJetsAsync()
@@ -170,63 +154,6 @@ public partial class GrimoireVue : UserControl
         if (_mode == "sorts") await ChargerLesSortsAsync();
     }
 
-    /// <summary>
-    /// On demande au serveur les sorts de la classe choisie, au grade retenu dans le build.
-    /// </summary>
-    private async Task ChargerLesSortsAsync()
-    {
-        var niveau = _build.Grades.GetValueOrDefault(BuildGrimoire.Cle(_build.Classe)) + 1;
-
-        var grimoire = App.IsPreview ? Maquette<Grimoire>("sorts") : await _service.SortsAsync(_build.Classe, niveau);
-
-        if (grimoire is null)
-        {
-            NoteCentre.Text = Loc.T("grimoire.sorts.echec");
-            return;
-        }
-
-        TitreNiveau.Text = Loc.F("grimoire.niveau", grimoire.Niveau);
-        ContenuDesSorts.IsEnabled = grimoire.Grades.Count > 0;
-        NoteCentre.Text = "";
-
-        var lignes = grimoire.Grades.Select(ligne =>
-        {
-            var sort = grimoire.New(ligne.SortId);
-            return new GradeVue
-            {
-                SortId  = ligne.SortId,
-                Niveau  = ligne.GradeNiveau,
-                Grade   = sort.Grade,
-                Image   = Icones.Sort(sort.Icone),
-                Nom     = sort.Nom,
-                Grades  = sort.Grades
-                              .Select(g => new GradeValeurVue { Grade = g.Grade, Texte = $"{g.Grade} · {g.Niveau}" })
-                              .ToArray(),
-                Defaut  = sort.Defaut,
-                Portee  = Portee(ligne.MinPO, ligne.MaxPO),
-                Sous    = (sort.CoupCritique > 0 ? Loc.F("grimoire.sorts.critique", sort.CoupCritique) : "📦 " + sort.Categorie)
-                          + (string.IsNullOrWhiteSpace(sort.Description) || _nom.Length == 0 ? ""
-                             : " · " + sort.Description.Replace(_nom, Loc.T("atelier.sorts.toi"), StringComparison.OrdinalIgnoreCase)),
-                PAbrege = Nombre(ligne.PA),
-                PWabrege = Nombre(ligne.PW),
-                PA  = Loc.F("atelier.cout.pa", Nombre(ligne.PA)),
-                PW  = Loc.F("atelier.cout.pw", Nombre(ligne.PW)),
-                TE  = TexteDeLimite(ligne.TE),
-                TC  = TexteDeLimite(ligne.TC),
-                LdV = ligne.LdV switch
-                {
-                    "sans"       => Loc.T("atelier.porteeEntete.sansLdv"),
-                    "inverstete" => Loc.T("atelier.porteeEntete.inverstete"),
-                    "jetsoiffe"  => Loc.T("atelier.porteeEntete.jetsoiffe"),
-                    _            => null,
-                },
-                Degats  = ligne.Degats.Select(Degats).ToArray(),
-            };
-        });
-
-        ListeSorts.ItemsSource = lignes.ToList();
-    }
-
     /// <summary>Un nombre écrit avec les séparateurs de la langue du lanceur.</summary>
     private static string Nombre(int n) => n.ToString("N0", Formats.Culture);
 
@@ -294,14 +221,7 @@ public partial class GrimoireVue : UserControl
     /// <summary>On remplit la liste — à l'ouverture et juste après une suppression.</summary>
     private void PoserLesBuilds(MesBuilds builds)
     {
-        ListeBuilds.ItemsSource = builds.Builds.Select(b => new BuildLigneVue
-        {
-            Id          = b.Id,
-            Nom         = b.Nom,
-            Description = b.Description,
-            Courant     = b.Courant,
-            Tete        = Icones.Tete(b.Classe, b.Feminin),
-        }).ToList();
+        ListeBuilds.ItemsSource = builds.Builds.Select(LigneDeBuild).ToList();
         BuildsVide.Visibility = builds.Builds.Count == 0 ? Visibility.Visible : Visibility.Collapsed;
     }
 
@@ -637,7 +557,7 @@ public partial class GrimoireVue : UserControl
 
         // On recalcule tout de suite, sans attendre le minuteur.
         _minuteurCalcul.Stop();
-        await RecalculerAsync();
+        await MontrerLeCalculAsync();
         if (_identiteNouvelle) Annoncer(Loc.F("grimoire.identite.cree", NomAffiche()));
     }
 }

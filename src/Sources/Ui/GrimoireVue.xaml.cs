@@ -35,6 +35,53 @@ public partial class GrimoireVue : UserControl
             .Select(i => i < portees ? MorceauPlein : MorceauVide)
             .ToList();
 
+    /// <summary>
+    /// La case d'un emplacement de la poupée : la pièce que le calcul y a posée, avec sa bulle ; la monture dans la
+    /// case du familier quand aucun familier n'y est ; sinon la case vide, qui invite à choisir.
+    /// </summary>
+    private CaseVue CaseDuBuild(string cle, FeuilleGrimoire feuille, Dictionary<int, PieceDuBuild> pieces, HashSet<int> refusees)
+    {
+        var emplacement = Numero(cle);
+        var libelle = Libelle(emplacement);
+        if (pieces.TryGetValue(emplacement, out var piece))
+        {
+            var refusee = refusees.Contains(emplacement);
+            return new CaseVue
+            {
+                Emplacement = emplacement,
+                ObjetId = piece.Id,
+                Libelle = libelle,
+                Nom = piece.Nom,
+                Fabricable = piece.Fabricable,
+                Refusee = refusee,
+                Reglee = _build.Jets.ContainsKey(BuildGrimoire.Cle(emplacement)),
+                Choisie = _choix == emplacement,
+                CheminIcone = CheminDeMaquette(piece.Icone),
+                Bulle = () => BulleDePiece(piece.Nom, Loc.F("grimoire.niveau", piece.Niveau),
+                    piece.Effets.Select(LigneEffet.Depuis), piece.Panoplie ?? "", piece.PanoplieId,
+                    refusee ? RaisonDuRefus(feuille, emplacement) : null, clic: true),
+            };
+        }
+        if (emplacement == Numero("familier") && feuille.Monture is { } monture)
+            return new CaseVue
+            {
+                Emplacement = emplacement,
+                ObjetId = monture.Id,
+                Libelle = libelle,
+                Nom = monture.Nom,
+                Choisie = _choix == emplacement,
+                Icone = Icones.Dragodinde,
+                Bulle = () => BulleDeMonture(monture),
+            };
+        return new CaseVue
+        {
+            Emplacement = emplacement,
+            Libelle = libelle,
+            Choisie = _choix == emplacement,
+            Bulle = () => Bulle(Loc.F("grimoire.case.vide", libelle)),
+        };
+    }
+
     private string RaisonDuRefus(FeuilleGrimoire feuille, int emplacement)
     {
         var probleme = feuille.Problemes.FirstOrDefault(p => p.Bloquant && p.Emplacement == emplacement);
@@ -392,7 +439,7 @@ public partial class GrimoireVue : UserControl
         FermerLeChoix();
         Changer();
         _minuteurCalcul.Stop();
-        await RecalculerAsync();
+        await MontrerLeCalculAsync();
         Annoncer(Loc.F("grimoire.panoplie.equipee", panoplie.Nom));
     }
 
@@ -426,7 +473,7 @@ public partial class GrimoireVue : UserControl
         PageChoix.Visibility = Visibility.Visible;
         if (_feuille is not null)
             await PoserLaPoupeeAsync(_feuille);
-        await ChargerLeChoixAsync();
+        await ChargerLesChoixAsync();
         ChampChoix.Focus();
     }
 
@@ -522,7 +569,7 @@ public partial class GrimoireVue : UserControl
         TriTour.IsChecked = _tri == "tour";
         TriCoup.IsChecked = _tri == "coup";
         TriPa.IsChecked = _tri == "pa";
-        await ChargerLeChoixAsync();
+        await ChargerLesChoixAsync();
     }
 
     private async void Montures_Click(object sender, RoutedEventArgs e)
@@ -530,11 +577,11 @@ public partial class GrimoireVue : UserControl
         _montures = ReferenceEquals(sender, ChoixMontures);
         ChoixFamiliers.IsChecked = !_montures;
         ChoixMontures.IsChecked = _montures;
-        await ChargerLeChoixAsync();
+        await ChargerLesChoixAsync();
     }
 
     private async void Portable_Click(object sender, RoutedEventArgs e)
-        => await ChargerLeChoixAsync();
+        => await ChargerLesChoixAsync();
 
     private CandidatVue? CandidatSous(MouseEventArgs e)
     {
@@ -553,7 +600,7 @@ public partial class GrimoireVue : UserControl
         _essaiVoulu = piece;
         _minuteurEssai.Stop();
         if (piece is null)
-            EssayerAsync(null);
+            MontrerEssaiAsync(null);
         else
             _minuteurEssai.Start();
     }
@@ -562,6 +609,6 @@ public partial class GrimoireVue : UserControl
     {
         _essaiVoulu = null;
         _minuteurEssai.Stop();
-        EssayerAsync(null);
+        MontrerEssaiAsync(null);
     }
 }

@@ -29,7 +29,7 @@ public partial class GrimoireVue : UserControl
     private int? _buildId;
     private string _nom = "";
     private bool _partage;
-    private string _code = "";
+    private string? _code;
     private bool _modifie;
 
     private FeuilleGrimoire? _feuille;
@@ -37,7 +37,7 @@ public partial class GrimoireVue : UserControl
 
     private int? _choix;
     private bool _montures;
-    private string _codeLu = "";
+    private string? _codeLu;
     private ApercuBuild? _apercu;
     private int? _jetsEmplacement;
 
@@ -77,11 +77,11 @@ public partial class GrimoireVue : UserControl
         ListeChoix.AddHandler(ScrollViewer.ScrollChangedEvent, new ScrollChangedEventHandler((_, e) => { if (e.VerticalChange != 0) _bulle.Fermer(); }));
 
         _minuteurCalcul = new DispatcherTimer { Interval = Amortissement };
-        _minuteurCalcul.Tick += (_, _) => { _minuteurCalcul.Stop(); _ = RecalculerAsync(); };
+        _minuteurCalcul.Tick += (_, _) => { _minuteurCalcul.Stop(); _ = MontrerLeCalculAsync(); };
         _minuteurEssai = new DispatcherTimer { Interval = AttenteEssai };
-        _minuteurEssai.Tick += (_, _) => { _minuteurEssai.Stop(); _ = EssayerAsync(_essaiVoulu); };
+        _minuteurEssai.Tick += (_, _) => { _minuteurEssai.Stop(); _ = MontrerEssaiAsync(_essaiVoulu); };
         _minuteurChoix = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(260) };
-        _minuteurChoix.Tick += (_, _) => { _minuteurChoix.Stop(); _ = ChargerLeChoixAsync(); };
+        _minuteurChoix.Tick += (_, _) => { _minuteurChoix.Stop(); _ = ChargerLesChoixAsync(); };
         _minuteurAnnonce.Tick += (_, _) => { _minuteurAnnonce.Stop(); Annonce.Visibility = Visibility.Collapsed; };
 
         ModeEquipement.IsChecked = true;
@@ -130,7 +130,7 @@ public partial class GrimoireVue : UserControl
         }
         FermerLeChoix();
         PoserLEntete();
-        await RecalculerAsync();
+        await MontrerLeCalculAsync();
         return true;
     }
 
