@@ -221,7 +221,7 @@ public partial class MarcheVue
         int etendue = Math.Max(1, _fin.DayNumber - _ouverture.DayNumber);
         
         var points = serie
-            .Select(x => (jour: DateOnly.TryParseExact(x.Date, "yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.None, out DateOnly d) ? (DateOnly?)d : null, x.Moy))
+            .Select(x => (jour: DateOnly.TryParseExact(x.Jour, "yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.None, out DateOnly d) ? (DateOnly?)d : null, Moy: x.PrixUnitaireMedian))
             .Where(t => t.jour is not null && t.Moy > 0)
             .Select(t => ((double)(t.jour!.Value.DayNumber - _ouverture.DayNumber) / etendue, t.Moy))
             .ToList();

@@ -195,7 +195,7 @@ public sealed class GraphiqueMarche : FrameworkElement
         }
         else switch (s.Forme)
         {
-            case FormeDeCourbe.Barres:
+            case FormeDeCourbe.Colonnes:
                 {
                     var larg = Math.Min(24, Math.Max(4, pas * 0.6));
                     for (var i = 0; i < jours; i++)

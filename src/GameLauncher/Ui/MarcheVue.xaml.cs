@@ -1,13 +1,16 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
+using System.Windows.Documents;
 using System.Windows.Input;
 using System.Windows.Media;
+using System.Windows.Media.Imaging;
 using GameLauncher.Core;
 
 namespace GameLauncher.Ui;
@@ -34,9 +37,9 @@ public partial class MarcheVue : UserControl
     /// chaque descente.
     private bool _enSourdine;
 
-    private readonly MarcheService _service;
-    private readonly Func<string /* id du produit */, CancellationToken, Task<ImageSource?>> _icones;
-    private readonly Func<string, ImageSource?> _iconesDuCache;
+    private MarcheService? _service;
+    private Func<string /* id du produit */, CancellationToken, Task<ImageSource?>>? _icones;
+    private Func<string, ImageSource?>? _iconesDuCache;
 
     /// Les données vivement affichées (le cache, ou les chargées par celui-ci). <c>null</c> tant qu'on
     /// n'en a aucune : on montre alors un message au lieu d'un tableau vide.
@@ -80,44 +83,496 @@ public partial class MarcheVue : UserControl
     /// source (MarcheVue.xaml.cs:2239), car là vous demandez par produit ouverts, donc on le recherche.
     private int? _choisi;
 
-    internal ScrollViewer Corps;
-    internal StackPanel Tableau;
-    internal Grid Chiffres;
-    internal Grid Principal;
-    internal Grid TeteGraphe;
-    internal RangeeSerree Releve;
-    internal Grid BarreGraphe;
-    internal Grid Trace;
-    internal GraphiqueMarche Graphique;
-    internal Grid CarteEtat;
-    internal ScrollViewer DefilCarteEtat;
-    internal StackPanel ContenuCarteEtat;
-    internal StackPanel PiedGraphe;
-    internal Canvas CalqueBulle;
-    internal Border Bulle;
-    internal StackPanel ContenuBulle;
-    internal RangeeSouple Onglets;
-    internal ToggleButton OngletVend;
-    internal ToggleButton OngletTend;
-    internal ToggleButton OngletFamilles;
-    internal ToggleButton OngletRuptures;
-    internal ToggleButton OngletOpp;
-    internal TextBlock InviteRecherche;
-    internal TextBox ChampRecherche;
-    internal ComboBox ChoixFamille;
-    internal ComboBox ChoixNiveau;
-    internal Grid Intro;
-    internal Grid TeteListe;
-    internal ScrollViewer DefilListe;
-    internal StackPanel Liste;
-    internal Border CarteNiveaux;
-    internal Border CarteTrous;
-    internal Border CarteIssue;
-    internal Border CarteNouveaux;
-    internal Border CarteEnVente;
-    internal StackPanel EtatVue;
-    internal TextBlock EtatTexte;
-    internal Button BoutonReessayer;
+    /// Ce que montrent les listes et le graphique : l'onglet, la recherche, les filtres (vides : tout),
+    /// les fenêtres et les vues des commutateurs.
+    private string _onglet = "vend";
+    private string _texte = "";
+    private string _famille = "";
+    private string _tranche = "";
+    private string _vendFenetre = "7";
+    private string _tendVue = "semaine";
+    private string _oppVue = "tout";
+    private string _enVenteVue = "lots";
+    private string _metrique = "ventes";
+
+    /// La dernière liste rendue : la même liste rendue à nouveau garde son défilement.
+    private string? _derniereVue;
+
+    /// La fenêtre du graphique, en jours, et la taille de lot montrée sur la fiche d'un objet.
+    private int _periode = 30;
+    private int _lot = 1;
+    private static readonly int[] Periodes = [7, 30, 90];
+
+    /// Les lignes d'objets posées (objet, bouton, zone) : on y marque l'objet choisi.
+    private readonly List<(int, Button, string)> _lignes = [];
+
+    /// Les objets, les variations de la semaine et les opportunités de <see cref="_d"/>, par identifiant.
+    private Dictionary<int, ObjetMarche> _objets = [];
+    private Dictionary<int, VariationObjet> _tendances = [];
+    private Dictionary<int, Opportunite> _opportunites = [];
+
+    /// Les commutateurs prennent le style des segments du launcher.
+    private Style? StyleCommutateur => TryFindResource("Segment") as Style;
+
+    public MarcheVue()
+    {
+        InitializeComponent();
+        Graphique.SurvolChange += PoserLaBulle;
+        Briques.EnchainerLaMolette(DefilListe);
+        Briques.EnchainerLaMolette(DefilCarteEtat);
+        BoutonReessayer.Click += (_, _) => _ = AfficherAsync();
+    }
+
+    /// <summary>« Voir la fiche » d'un objet : l'encyclopédie l'ouvre.</summary>
+    public event Action<int>? VoirLaFiche;
+
+    /// <summary>Les données ont changé : <see cref="Fraicheur"/> dit de quand elles datent.</summary>
+    public event Action? FraicheurChangee;
+
+    /// <summary>La semaine que montrent les chiffres ; vide sans données.</summary>
+    public string Fraicheur => _d is null ? ""
+        : Loc.F("marche.fraicheur", Loc.F("marche.du.au", Briques.Dc(Iso(_fin.AddDays(-6))), Briques.Dc(Iso(_fin))));
+
+    /// <summary>Pose la source des données et des icônes. Sans service, la vue ne charge rien (hors aperçu).</summary>
+    public void Configurer(MarcheService? service, Func<string, CancellationToken, Task<ImageSource?>>? icones,
+        Func<string, ImageSource?>? iconesDuCache)
+    {
+        _service = service;
+        _icones = icones;
+        _iconesDuCache = iconesDuCache;
+    }
+
+    /// <summary>
+    /// Montre le marché : le dernier tableau gardé sur le disque tout de suite, puis celui du site. Un chargement
+    /// en cours est partagé ; des données de plus de 30 minutes, ou d'une autre langue, se relisent.
+    /// </summary>
+    public Task AfficherAsync()
+    {
+        if (_chargement is { IsCompleted: false }) return _chargement;
+        if (_d is not null && _langueDesDonnees == Loc.Code && DateTime.Now - _luLe < Fraicheur30Minutes)
+            return Task.CompletedTask;
+        return _chargement = ChargerAsync();
+    }
+
+    /// <summary>Ouvre la fiche d'un objet dès que des données sont là.</summary>
+    public async Task ChoisirAsync(int id)
+    {
+        var chargement = AfficherAsync();
+        if (_d is null) await chargement;
+        if (_d is null) return;
+        Choisir(id, null);
+        Remonter();
+    }
+
+    private async Task ChargerAsync()
+    {
+        if (App.IsPreview)
+        {
+            if (App.PreviewMarcheDonnees is { } chemin && MarcheService.Lire(chemin) is { } maquette)
+            {
+                Demarrer(maquette, DateTime.Now);
+                AppliquerLEcranDeMaquette();
+            }
+            else MontrerLEtat(Loc.T("marche.injoignable"), false);
+            return;
+        }
+        if (_service is null) { MontrerLEtat(Loc.T("marche.injoignable"), false); return; }
+        if ((_d is null || _langueDesDonnees != Loc.Code) && _service.DernierConnu() is { } connu)
+            Demarrer(connu.Tableau, connu.RecuLe);
+        if (_d is null) MontrerLEtat(Loc.T("marche.chargement"), false);
+        var frais = await _service.RafraichirAsync();
+        if (frais is not null) Demarrer(frais, DateTime.Now);
+        else if (_d is null) MontrerLEtat(Loc.T("marche.injoignable"), true);
+    }
+
+    /// <summary>Pose des données : les index, la fenêtre de temps et les filtres, puis tout le rendu.</summary>
+    private void Demarrer(TableauMarche d, DateTime luLe)
+    {
+        _d = d;
+        _luLe = luLe;
+        _langueDesDonnees = Loc.Code;
+        _objets = [];
+        foreach (var (cle, objet) in d.Objets)
+            if (int.TryParse(cle, NumberStyles.Integer, CultureInfo.InvariantCulture, out var id))
+            {
+                objet.Id = id;
+                _objets[id] = objet;
+            }
+        _tendances = [];
+        foreach (var v in d.CeQuiSeVend.Hausses.Concat(d.CeQuiSeVend.Baisses).Concat(d.CeQuiSeVend.Stables))
+            _tendances.TryAdd(v.Id, v);
+        _opportunites = [];
+        foreach (var o in d.CeQuiManque.Opportunites.Liste)
+            _opportunites.TryAdd(o.Id, o);
+
+        // « Aujourd'hui », c'est le dernier jour du journal ; l'ouverture, le premier qu'il connaît.
+        var jours = d.VueEnsemble.Jours;
+        _fin = (jours.Count > 0 ? Briques.Jour(jours[^1].Jour) : null) ?? Briques.Jour(d.Meta.DernierJourPublie ?? "")
+            ?? DateOnly.FromDateTime(DateTime.Today);
+        var ouverture = Briques.Jour(d.VueEnsemble.Maintenant.OuvertureDuJournal ?? "")
+            ?? (jours.Count > 0 ? Briques.Jour(jours[0].Jour) : null) ?? _fin;
+        _ouverture = ouverture > _fin ? _fin : ouverture;
+        if (_choisi is { } choisi && !_objets.ContainsKey(choisi)) { _choisi = null; _modeObjet = false; }
+
+        RemplirLesFiltres();
+        RendreTout();
+        FraicheurChangee?.Invoke();
+    }
+
+    private void RendreTout()
+    {
+        if (_d is null) return;
+        EtatVue.Visibility = Visibility.Collapsed;
+        Corps.Visibility = Visibility.Visible;
+        RendreLeGraphe();
+        RendreLesCartes();
+        RendreLeSuivi();
+    }
+
+    /// <summary>Sans données : le chargement, ou le marché qui ne répond pas.</summary>
+    private void MontrerLEtat(string texte, bool reessayer)
+    {
+        Corps.Visibility = Visibility.Collapsed;
+        EtatVue.Visibility = Visibility.Visible;
+        EtatTexte.Text = texte;
+        BoutonReessayer.Visibility = reessayer ? Visibility.Visible : Visibility.Collapsed;
+    }
+
+    // — Le graphique ————————————————————————————————————————————————————————
+
+    /// <summary>Le graphique : la fiche de l'objet choisi, sinon tout le marché jour par jour.</summary>
+    private void RendreLeGraphe()
+    {
+        if (_d is null) return;
+        TeteGraphe.Children.Clear();
+        Releve.Children.Clear();
+        BarreGraphe.Children.Clear();
+        PiedGraphe.Children.Clear();
+        ContenuCarteEtat.Children.Clear();
+        CacherLaBulle();
+        if (_modeObjet && _choisi is { } id && _objets.ContainsKey(id))
+        {
+            GrapheObjet(id);
+            return;
+        }
+
+        var mesure = MesureDe(_metrique);
+        var maintenant = _d.VueEnsemble.Maintenant;
+        PoserLaTete(CaseMoyenne(BoutonHdv, 36, 36, out _), Loc.T("marche.tout"),
+            Briques.Texte(Loc.T("marche.tout.sous"), 12.5, null, Briques.Muted), null);
+        var ceSoir = Loc.T("marche.encemoment");
+        AuReleve(Briques.ChiffreL(maintenant.LotsEnVente, Loc.T("marche.m.lotsEnVente.un"), Loc.T("marche.m.lotsEnVente.plus"), ceSoir));
+        AuReleve(Briques.ChiffreL(maintenant.ObjetsEnVente, Loc.T("marche.m.objetsEnVente.un"), Loc.T("marche.m.objetsEnVente.plus"), ceSoir));
+        AuReleve(Briques.Chiffre(Briques.Nb(maintenant.ValeurEnVente), Loc.T("marche.kamas.demandes"), ceSoir,
+            bulle: Loc.T("marche.kamas.demandes.titre")));
+        AuReleve(Briques.ChiffreL(maintenant.ComptesVendeurs, Loc.T("marche.comptes.un"), Loc.T("marche.comptes.plus"), ceSoir));
+
+        var metriques = Briques.Commutateur(Mesures.Select(m => (m.Cle, m.Legende())), mesure.Cle,
+            cle => { _metrique = cle; RendreLeGraphe(); }, null, StyleCommutateur);
+        PoserLaBarre(mesure.Titre(), Point + NoteDeFenetre(), metriques, CommutateurPeriode());
+
+        var parJour = new Dictionary<string, JourMarche>();
+        foreach (var j in _d.VueEnsemble.Jours) parJour.TryAdd(j.Jour, j);
+        var jours = JoursDeLaFenetre();
+        var releves = jours.Select(j => parJour.GetValueOrDefault(Iso(j))).ToArray();
+        var valeurs = releves.Select(j => j is null ? null : mesure.Valeur(j)).ToArray();
+        var masques = releves.Select(j => mesure.Cle == "kamas" && j?.KamasMasque == true).ToArray();
+        MontrerLeTrace(new SerieDuGraphique
+        {
+            Forme = mesure.Forme,
+            Entier = mesure.Entier,
+            Dates = jours.Select(j => Briques.Dc(Iso(j))).ToArray(),
+            Valeurs = valeurs,
+            Masques = masques,
+            Max = valeurs.Max() ?? 0,
+            TexteVide = Loc.T("marche.vide.marche"),
+            Nombre = Briques.Nb,
+        }, i => BulleDuMarche(releves[i], Briques.Dc(Iso(jours[i]))));
+        var legende = Legende();
+        legende.Children.Add(Cle(mesure.Forme == FormeDeCourbe.Aire ? "aire" : "col", mesure.Legende()));
+        if (masques.Contains(true)) legende.Children.Add(Cle("masque", Loc.T("marche.leg.masque")));
+        PiedGraphe.Children.Add(legende);
+        if (releves.Any(j => j is { Publie: false })) PiedGraphe.Children.Add(Note(Loc.T("marche.note.demain")));
+    }
+
+    private static Mesure MesureDe(string cle) => Mesures.FirstOrDefault(m => m.Cle == cle) ?? Mesures[0];
+
+    /// <summary>La tête du graphique : la case de l'image, le titre et sa sous-ligne, les actions à droite.</summary>
+    private void PoserLaTete(FrameworkElement bulle, string titre, FrameworkElement sous, FrameworkElement? actions)
+    {
+        var grille = Briques.Colonnes(12, double.PositiveInfinity, double.NaN, double.PositiveInfinity);
+        bulle.VerticalAlignment = VerticalAlignment.Center;
+        Briques.Dans(grille, bulle, 0);
+        var bloc = new StackPanel { VerticalAlignment = VerticalAlignment.Center };
+        var t = Briques.Texte(titre, 20, FontWeights.Bold, Briques.Strong);
+        t.FontFamily = Briques.PoliceTitres;
+        t.ToolTip = titre;
+        bloc.Children.Add(t);
+        sous.Margin = new Thickness(0, 2, 0, 0);
+        bloc.Children.Add(sous);
+        Briques.Dans(grille, bloc, 1);
+        if (actions is not null)
+        {
+            actions.VerticalAlignment = VerticalAlignment.Center;
+            Briques.Dans(grille, actions, 2);
+        }
+        TeteGraphe.Children.Add(grille);
+    }
+
+    /// <summary>Un chiffre de plus au relevé, sous la tête.</summary>
+    private void AuReleve(FrameworkElement chiffre) => Releve.Children.Add(chiffre);
+
+    /// <summary>La barre au-dessus du tracé : ce qu'il montre et sur quelle fenêtre, les commutateurs à droite.</summary>
+    private void PoserLaBarre(string titre, string note, params FrameworkElement[] commutateurs)
+    {
+        var texte = Briques.Texte("", 12.5, null, Briques.Muted);
+        texte.Inlines.Add(Briques.Morceau(titre, 13, FontWeights.SemiBold, Briques.Strong));
+        texte.Inlines.Add(new Run(note));
+        texte.ToolTip = titre + note;
+        texte.VerticalAlignment = VerticalAlignment.Center;
+        var grille = Briques.Colonnes(12, double.NaN, double.PositiveInfinity);
+        Briques.Dans(grille, texte, 0);
+        var droite = new StackPanel { Orientation = Orientation.Horizontal };
+        foreach (var commutateur in commutateurs)
+        {
+            commutateur.Margin = new Thickness(8, 0, 0, 0);
+            droite.Children.Add(commutateur);
+        }
+        Briques.Dans(grille, droite, 1);
+        BarreGraphe.Children.Add(grille);
+    }
+
+    private Border CommutateurPeriode() => Briques.Commutateur(Periodes.Select(p => (p, Loc.F("marche.jours.court", p))),
+        _periode, p => { _periode = p; RendreLeGraphe(); }, null, StyleCommutateur);
+
+    /// <summary>Une case d'image moyenne, sur le fond des cases HD ; l'image est rendue pour y poser la source.</summary>
+    private static Border CaseMoyenne(ImageSource? source, double largeur, double hauteur, out Image image)
+    {
+        image = new Image { Source = source, Width = largeur, Height = hauteur, Stretch = Stretch.Uniform };
+        RenderOptions.SetBitmapScalingMode(image, BitmapScalingMode.Fant);
+        return new Border
+        {
+            Width = largeur + 12, Height = hauteur + 12, CornerRadius = new CornerRadius(10),
+            Background = Briques.FondCaseHd, BorderBrush = Briques.BordCase, BorderThickness = new Thickness(1), Child = image,
+        };
+    }
+
+    /// <summary>L'icône d'un objet : celle du cache tout de suite, sinon téléchargée puis posée.</summary>
+    private async void PoserLIcone(Image image, int id, bool hd)
+    {
+        var o = _objets.GetValueOrDefault(id);
+        if ((hd ? o?.IconeHd ?? o?.Icone : o?.Icone) is not { Length: > 0 } chemin) return;
+        image.Source = _iconesDuCache?.Invoke(chemin);
+        if (image.Source is null && _icones is not null) image.Source = await _icones(chemin, CancellationToken.None);
+    }
+
+    /// <summary>Une image livrée avec le launcher, par son chemin de ressource.</summary>
+    private static ImageSource ImageDuLauncher(string chemin)
+    {
+        var image = new BitmapImage();
+        image.BeginInit();
+        image.UriSource = new Uri("pack://application:,,,/" + chemin, UriKind.Absolute);
+        image.CacheOption = BitmapCacheOption.OnLoad;
+        image.EndInit();
+        image.Freeze();
+        return image;
+    }
+
+    // — La fenêtre de temps ———————————————————————————————————————————————————
+
+    private static string Iso(DateOnly jour) => jour.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture);
+
+    /// <summary>Le premier jour de la fenêtre : la période choisie, jamais avant l'ouverture.</summary>
+    private DateOnly DebutDeFenetre()
+    {
+        var debut = _fin.AddDays(1 - _periode);
+        return debut < _ouverture ? _ouverture : debut;
+    }
+
+    private List<DateOnly> JoursDeLaFenetre()
+    {
+        var jours = new List<DateOnly>();
+        for (var jour = DebutDeFenetre(); jour <= _fin; jour = jour.AddDays(1)) jours.Add(jour);
+        return jours;
+    }
+
+    /// <summary>« du 12 juil. au 10 août », ou « depuis l'ouverture » quand la période remonte plus loin.</summary>
+    private string NoteDeFenetre() => _fin.AddDays(1 - _periode) < _ouverture
+        ? Loc.F("marche.fenetre.ouverture", Briques.Dc(Iso(_ouverture)))
+        : Loc.F("marche.du.au", Briques.Dc(Iso(DebutDeFenetre())), Briques.Dc(Iso(_fin)));
+
+    /// <summary>Une tranche de niveau en clair : « 51 à 100 ».</summary>
+    private string TrancheTxt(string cle) =>
+        _d?.Tranches.FirstOrDefault(t => t.Cle == cle) is { } t ? Loc.F("marche.a", t.De, t.A) : cle;
+
+    // — Les objets ——————————————————————————————————————————————————————————
+
+    /// <summary>Le filtre de famille et de niveau des listes.</summary>
+    private bool Passe(int id)
+    {
+        var o = _objets.GetValueOrDefault(id);
+        return (_famille.Length == 0 || o?.Famille == _famille) && (_tranche.Length == 0 || o?.Tranche == _tranche);
+    }
+
+    /// <summary>La fiche qui va à l'objet : le détail par lot s'il en a un, la médiane s'il se vend assez, l'offre
+    /// s'il est passé au marché, sinon « jamais proposé ».</summary>
+    private Statut StatutDe(int id)
+    {
+        var o = _objets[id];
+        return DetailDe(id) is not null ? Statut.Vedette
+            : o.DetailVisible && o.Marche?.Ventes is not null ? Statut.Detail
+            : o.Marche is not null ? Statut.Seuil
+            : Statut.Jamais;
+    }
+
+    private DetailObjetMarche? DetailDe(int id) => _d?.Vedettes?.FirstOrDefault(v => v.Id == id);
+
+    /// <summary>Où se procurer l'objet : sa rupture, sinon son opportunité.</summary>
+    private SourceObjet? SourceDe(int id) =>
+        _d?.CeQuiManque.Ruptures.Liste.FirstOrDefault(r => r.Id == id)?.Source ?? _opportunites.GetValueOrDefault(id)?.Source;
+
+    /// <summary>Montre la fiche d'un objet au lot donné, sinon au lot déjà demandé s'il en a, sinon à son lot principal.</summary>
+    private void Choisir(int id, int? lot)
+    {
+        if (!_objets.TryGetValue(id, out var o)) return;
+        var detail = DetailDe(id);
+        var lots = detail?.Lots ?? [];
+        _lot = lot ?? (_lotDemande is { } voulu && lots.Contains(voulu) ? voulu
+            : detail?.Resume?.LotPrincipal ?? o.Marche?.Ventes?.LotPrincipal ?? lots.FirstOrDefault(1));
+        VersLeMarche(id);
+    }
+
+    /// <summary>La fiche d'un objet, ou tout le marché (<c>null</c>) ; la ligne choisie est marquée.</summary>
+    private void VersLeMarche(int? id)
+    {
+        _choisi = id;
+        _modeObjet = id is not null;
+        MarquerLeChoisi();
+        RendreLeGraphe();
+    }
+
+    /// <summary>Remonte en haut de la page, au graphique.</summary>
+    private void Remonter() => Corps.ScrollToTop();
+
+    private void Prevenir(int id) => VoirLaFiche?.Invoke(id);
+
+    // — Les cartes ——————————————————————————————————————————————————————————
+
+    /// <summary>Ce que deviennent les mises en vente des 30 jours : la barre des issues, puis le délai de vente.</summary>
+    private FrameworkElement CarteDeLIssue()
+    {
+        var issue = _d!.VueEnsemble.IssueDesMisesEnVente30j;
+        var delai = _d.VueEnsemble.DelaiDeVente30j;
+        var parts = new (int N, Brush Teinte, string Libelle)[]
+        {
+            (issue.Vendues, Briques.Accent, Loc.T("marche.issue.vendues")),
+            (issue.Retirees, Briques.Retire, Loc.T("marche.issue.retirees")),
+            (issue.ToujoursEnVente, Briques.Reste, Loc.T("marche.issue.reste")),
+            (issue.FinInconnue, Briques.Inconnu, Loc.T("marche.issue.inconnue")),
+        };
+        double total = Math.Max(1, parts.Sum(p => p.N));
+        var barre = new Grid { Height = 10 };
+        var lignes = new StackPanel();
+        foreach (var (n, teinte, libelle) in parts)
+        {
+            if (n > 0)
+            {
+                barre.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(n, GridUnitType.Star) });
+                var morceau = new Border { Background = teinte, ToolTip = libelle };
+                Grid.SetColumn(morceau, barre.ColumnDefinitions.Count - 1);
+                barre.Children.Add(morceau);
+            }
+            var ligne = Briques.Colonnes(8, 10, double.NaN, double.PositiveInfinity, 48);
+            Briques.Dans(ligne, new Border { Width = 10, Height = 10, CornerRadius = new CornerRadius(3), Background = teinte }, 0);
+            Briques.Dans(ligne, Briques.Texte(libelle, 12, null, Briques.Main), 1);
+            Briques.Dans(ligne, Num(Briques.Nb(n)), 2);
+            Briques.Dans(ligne, Num(Briques.Pct(Math.Round(100 * n / total)), true), 3);
+            ligne.Margin = new Thickness(0, 6, 0, 0);
+            lignes.Children.Add(ligne);
+        }
+        var delais = new StackPanel();
+        double ventes = Math.Max(1, delai.Ventes);
+        foreach (var (libelle, valeur) in new[]
+        {
+            (Loc.T("marche.delai.median"), Briques.Pl(delai.MedianeJours, Loc.T("marche.jour.un"), Loc.T("marche.jour.plus"))),
+            (Loc.T("marche.delai.jour"), Briques.Pct(Math.Round(100 * delai.MemeJour / ventes))),
+            (Loc.T("marche.delai.semaine"), Briques.Pct(Math.Round(100 * delai.MoinsDUneSemaine / ventes))),
+        })
+        {
+            var ligne = Briques.Colonnes(8, double.NaN, double.PositiveInfinity);
+            Briques.Dans(ligne, Briques.Texte(libelle, 12, null, Briques.Muted), 0);
+            Briques.Dans(ligne, Num(valeur), 1);
+            ligne.Margin = new Thickness(0, 6, 0, 0);
+            delais.Children.Add(ligne);
+        }
+        var sous = Loc.F("marche.issue.sous", Briques.Pl(issue.MisesEnVente, Loc.T("marche.m.misesEnVente.un"),
+            Loc.T("marche.m.misesEnVente.plus")), Briques.Dc(issue.AuSoirDu));
+        return Carte(TeteDeCarte(Loc.T("marche.issue.titre"), sous), new FrameworkElement[] { barre, lignes, delais });
+    }
+
+    /// <summary>Les objets proposés pour la première fois cette semaine, face à la semaine d'avant.</summary>
+    private FrameworkElement CarteDesNouveaux()
+    {
+        var nouveaux = _d!.CeQuiSeVend.NouveauxSurLeMarche7j;
+        _lignes.RemoveAll(l => l.Item3 == "nouveaux");
+        var chiffres = Briques.Colonnes(16, double.NaN, double.NaN);
+        Briques.Dans(chiffres, Briques.ChiffreL(nouveaux.Objets, Loc.T("marche.objet.un"), Loc.T("marche.objet.plus"),
+            Loc.T("marche.cette.semaine")), 0);
+        Briques.Dans(chiffres, Briques.ChiffreL(nouveaux.SemainePrecedente, Loc.T("marche.objet.un"), Loc.T("marche.objet.plus"),
+            Loc.T("marche.semaine.avant")), 1);
+        var lignes = new StackPanel();
+        foreach (var n in nouveaux.Liste.Where(n => _objets.ContainsKey(n.Id)).Take(5))
+            lignes.Children.Add(Ligne(n.Id, FormeSimple, "nouveaux", droite:
+                [Val(Briques.Dc(n.PremiereMiseEnVente), Briques.Pl(n.LotsEnVente, Loc.T("marche.lot.un"), Loc.T("marche.lot.plus")))]));
+        return Carte(TeteDeCarte(Loc.T("marche.nouv.titre"), Loc.T("marche.nouv.sous")), new FrameworkElement[] { chiffres, lignes });
+    }
+
+    /// <summary>Ce qui est en vente maintenant : les objets aux plus de lots, ou aux plus gros montants demandés.</summary>
+    private void RendreLaCarteEnVente()
+    {
+        if (_d is null) return;
+        _lignes.RemoveAll(l => l.Item3 == "envente");
+        var parValeur = _enVenteVue == "valeur";
+        var commutateur = Briques.Commutateur([("lots", Loc.T("marche.ev.c.lots")), ("valeur", Loc.T("marche.ev.c.valeur"))],
+            _enVenteVue, v => { _enVenteVue = v; RendreLaCarteEnVente(); }, null, StyleCommutateur);
+        var lignes = new StackPanel();
+        var liste = parValeur ? _d.CeQuiSeVend.EnVente.PlusGrosseValeur : _d.CeQuiSeVend.EnVente.PlusDeLots;
+        foreach (var x in liste.Where(x => _objets.ContainsKey(x.Id)).Take(5))
+            lignes.Children.Add(Ligne(x.Id, FormeSimple, "envente", droite: [parValeur
+                ? Val(Briques.Kamas(x.Valeur), Loc.T("marche.en.tout"))
+                : Val(Briques.Pl(x.Lots, Loc.T("marche.lot.un"), Loc.T("marche.lot.plus")), Loc.F("marche.des", Briques.Kamas(x.PrixUnitaireMin)))]));
+        var sous = Loc.F("marche.ev.sous", Loc.T(parValeur ? "marche.ev.valeur" : "marche.ev.lots"));
+        CarteEnVente.Child = Carte(TeteDeCarte(Loc.T("marche.ev.titre"), sous, commutateur), new FrameworkElement[] { lignes });
+    }
+
+    /// <summary>Une famille : sa part des kamas échangés sur 30 jours, ses ventes, ses lots et ses ruptures ; un clic
+    /// montre ce qui s'en vend.</summary>
+    private FrameworkElement Famille(FamilleChiffres f)
+    {
+        var part = f.J30.PartDesKamasPct ?? 0;
+        var g = Briques.Colonnes(9, 150, double.NaN, 52, 110, 80, 96);
+        var nom = Briques.Texte(LibelleFamille(f.Famille, f.Libelle), 13, FontWeights.SemiBold, Briques.Strong);
+        nom.VerticalAlignment = VerticalAlignment.Center;
+        Briques.Dans(g, nom, 0);
+        Briques.Dans(g, new JaugeMarche
+        {
+            Height = 6, Part = part / 100, Fond = Briques.FondSubtil, Remplissage = Briques.Accent,
+            VerticalAlignment = VerticalAlignment.Center,
+        }, 1);
+        Briques.Dans(g, Num(Briques.Pct(Math.Round(part, 1))), 2);
+        Briques.Dans(g, Val(Briques.Pl(f.J30.Ventes ?? 0, Loc.T("marche.m.ventes.un"), Loc.T("marche.m.ventes.plus")),
+            f.J30.Kamas is { } kamas ? Briques.Kamas(kamas) : null), 3);
+        Briques.Dans(g, ADroite(Briques.PuceVar(f.J7.VariationVentesPct, Loc.T("marche.fam.puce"))), 4);
+        Briques.Dans(g, Val(Briques.Pl(f.LotsEnVente, Loc.T("marche.lot.un"), Loc.T("marche.lot.plus")), f.ObjetsEnRupture > 0
+            ? Briques.Pl(f.ObjetsEnRupture, Loc.T("marche.ruptures.un"), Loc.T("marche.ruptures.plus")) : null, true), 5);
+        var bouton = new Button
+        {
+            Style = (Style)FindResource("LigneObjet"), Content = g, ToolTip = Loc.T("marche.fam.titre"),
+            Margin = new Thickness(0, 0, 0, 1),
+        };
+        bouton.Click += (_, _) => { _famille = f.Famille; _onglet = "vend"; RendreLeSuivi(); };
+        return bouton;
+    }
 
     private void RendreLesCartes()
     {
@@ -192,8 +647,8 @@ public partial class MarcheVue : UserControl
     /// </summary>
     private void OuvrirLesOpportunites(string? tranche, string? famille)
     {
-        _tranche = tranche;
-        _famille = famille;
+        _tranche = tranche ?? "";
+        _famille = famille ?? "";
         _onglet = "opp";
         _oppVue = "tout";
         _enSourdine = true;
@@ -267,7 +722,7 @@ public partial class MarcheVue : UserControl
             ligne.Click += (_, _) => OuvrirLesOpportunites(cle, null);
             lignes.Children.Add(ligne);
         }
-        return Carte(TeteDeCarte(Loc.T("marche.niv.titre"), Loc.T("marche.niv.sous")), new[] { tete, lignes }, Loc.T("marche.niv.pied"));
+        return Carte(TeteDeCarte(Loc.T("marche.niv.titre"), Loc.T("marche.niv.sous")), new FrameworkElement[] { tete, lignes }, Loc.T("marche.niv.pied"));
     }
 
     private FrameworkElement CarteDesTrous()
@@ -372,4 +827,13 @@ public partial class MarcheVue : UserControl
             : Loc.F("marche.trous.pied", trous);
         return Carte(TeteDeCarte(Loc.T("marche.trous.titre"), Loc.T("marche.trous.sous")), new FrameworkElement[] { grille, ligneQuantite }, pied);
     }
+}
+
+/// <summary>
+/// Le crochet de l'aperçu du marché (<c>--preview --marche</c>), appelé une fois l'écran de maquette posé : le
+/// dernier jour du graphique se montre avec sa bulle, comme sous le pointeur. Son nom est celui de l'appel.
+/// </summary>
+internal static class eb
+{
+    public static void f496(MarcheVue vue) => vue.Graphique.MontrerLeJour(int.MaxValue);
 }

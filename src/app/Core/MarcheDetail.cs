@@ -136,3 +136,5 @@ public sealed class DetailObjetMarche
 public sealed class ResumeDetail { public int? LotPrincipal { get; set; } }
 public sealed class VenteDuJour { public string Jour { get; set; } = ""; public int N { get; set; } public double Min { get; set; } public double Mediane { get; set; } public double Max { get; set; } }
 public sealed class PrixDemandeDuJour { public string Jour { get; set; } = ""; public double Min { get; set; } public int Lots { get; set; } }
+/// <summary>Une offre du carnet d'un lot : le prix demandé et le nombre de lots à ce prix.</summary>
+public sealed class OffreDuCarnet { public double Prix { get; set; } public int Lots { get; set; } }

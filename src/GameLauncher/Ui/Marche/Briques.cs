@@ -57,6 +57,9 @@ internal static class Briques
         return nu.ToString().Normalize(NormalizationForm.FormC).ToLowerInvariant();
     }
 
+    /// <summary>La clé de tri d'un type d'objet : sans accents ni casse.</summary>
+    public static string CleType(string type) => Plat(type);
+
     public static Brush Geler(string teinte)
     {
         var pinceau = new SolidColorBrush((Color)ColorConverter.ConvertFromString(teinte));
@@ -247,7 +250,7 @@ internal static class Briques
             : Pastille($"+{Pct(ecart)}", Teintes.Baisse, Teintes.BaisseFond, null, Loc.T("marche.plus.cher"));
     }
 
-    static FrameworkElement Pastille(string texte, Brush encre, Brush fond, bool? fleche, string? bulle)
+    static FrameworkElement Pastille(string texte, Brush encre, Brush fond, bool? fleche, string? bulle = null)
     {
         var contenu = new StackPanel { Orientation = Orientation.Horizontal, VerticalAlignment = VerticalAlignment.Center };
         if (fleche is { } haut)

@@ -182,18 +182,18 @@ public partial class MarcheVue : UserControl
         {
             var marchands = pnj.Marchands >= 2 ? Loc.F("marche.chez.marchands", Briques.Nb(pnj.Marchands)) : Loc.T("marche.chez.marchand");
             var devises = !pnj.Jeton ? "" : pnj.PrixKamas is null ? Loc.T("marche.jetons") : Loc.T("marche.kamas.ou.jetons");
-            liste.Add(Grp("pnj", Loc.T("marche.src.pnj"), [S(char.ToUpperInvariant(marchands[0]) + marchands[1..], devises)]));
+            liste.Add(ayx("pnj", Loc.T("marche.src.pnj"), [ayy(char.ToUpperInvariant(marchands[0]) + marchands[1..], devises)]));
         }
 
         if (src.Fabrication is { Count: > 0 } fab)
         {
-            liste.Add(Grp("fab", Loc.T("marche.src.fab"),
-                fab.Select(f => (FrameworkElement)S(f.Metier, Loc.F("marche.niveau", f.Niveau)))));
+            liste.Add(ayx("fab", Loc.T("marche.src.fab"),
+                fab.Select(f => (FrameworkElement)ayy(f.Metier, Loc.F("marche.niveau", f.Niveau)))));
         }
         if (src.Recolte is { Count: > 0 } recolte)
         {
-            liste.Add(Grp("recolte", Loc.T("marche.src.recolte"),
-                recolte.Select(r => (FrameworkElement)S(r.MetierId == 1 ? Loc.T("marche.metier.base") : r.Metier, Loc.F("marche.niveau", r.Niveau)))));
+            liste.Add(ayx("recolte", Loc.T("marche.src.recolte"),
+                recolte.Select(r => (FrameworkElement)ayy(r.MetierId == 1 ? Loc.T("marche.metier.base") : r.Metier, Loc.F("marche.niveau", r.Niveau)))));
         }
         if (src.Butin is { } butin)
         {
@@ -205,15 +205,15 @@ public partial class MarcheVue : UserControl
                     var rang = monstre.Rang switch { "boss" => Loc.T("marche.rang.boss"), "archimonstre" => Loc.T("marche.rang.archi"), _ => null };
                     var niv = monstre.NiveauMin == monstre.NiveauMax ? Loc.F("marche.niveau", monstre.NiveauMin) : Loc.F("marche.niveau.a", monstre.NiveauMin, monstre.NiveauMax);
                     var ou = string.Join(", ", (monstre.Donjons.Count > 0 ? monstre.Donjons : monstre.Zones).Take(2));
-                    m.Add(S(monstre.Nom, niv + (ou.Length > 0 ? Point + ou : ""), rang is null ? null : TagDeRang(rang)));
+                    m.Add(ayy(monstre.Nom, niv + (ou.Length > 0 ? Point + ou : ""), rang is null ? null : TagDeRang(rang)));
                 }
             }
             if (butin.AutresPorteurs > 0) m.Add(Briques.Texte(Loc.F("marche.et", Briques.Pl(butin.AutresPorteurs, Loc.T("marche.monstre.autre.un"), Loc.T("marche.monstre.autre.plus"))), 12, null, Briques.Muted));
-            liste.Add(Grp("butin", Loc.T("marche.src.butin"), m));
+            liste.Add(ayx("butin", Loc.T("marche.src.butin"), m));
         }
         
-        if (src.Boutique) liste.Add(Grp("boutique", Loc.T("marche.src.boutique"), [S(Loc.T("marche.src.boutique.b"), Loc.T("marche.src.boutique.txt"))]));
-        if (liste.Count == 0) liste.Add(Grp(null, Loc.T("marche.src.source"), [S(Loc.T("marche.src.inconnue.b"), Loc.T("marche.src.inconnue.txt"))]));
+        if (src.Boutique) liste.Add(ayx("boutique", Loc.T("marche.src.boutique"), [ayy(Loc.T("marche.src.boutique.b"), Loc.T("marche.src.boutique.txt"))]));
+        if (liste.Count == 0) liste.Add(ayx(null, Loc.T("marche.src.source"), [ayy(Loc.T("marche.src.inconnue.b"), Loc.T("marche.src.inconnue.txt"))]));
 
         var width = Math.Min(3, liste.Count);
         var host = new Grid();
@@ -275,35 +275,35 @@ public partial class MarcheVue : UserControl
         {
             case "aire":
                 var aire = new Path { Data = Geometry.Parse("M0,10 V4.5 L6,2.5 L12,5 L18,3 V10 Z"), Fill = EncresGraphique.Aire };
-                ChevronnerDans(aire, 0, 0);
+                PoserSurLaToile(aire, toile, 0, 0);
                 var bord = new Path { Data = Geometry.Parse("M0,4.5 L6,2.5 L12,5 L18,3"), Stroke = Briques.Accent, StrokeThickness = 2, StrokeLineJoin = PenLineJoin.Round };
-                ChevronnerDans(bord, 0, 0);
+                PoserSurLaToile(bord, toile, 0, 0);
                 break;
             case "col":
                 var barre = new Rectangle { Width = 8, Height = 10, RadiusX = 2, RadiusY = 2, Fill = Briques.Accent };
-                ChevronnerDans(barre, 5, 0);
+                PoserSurLaToile(barre, toile, 5, 0);
                 break;
             case "vol":
                 var volume = new Rectangle { Width = 8, Height = 9, RadiusX = 2, RadiusY = 2, Fill = Briques.Volume };
-                ChevronnerDans(volume, 5, 1);
+                PoserSurLaToile(volume, toile, 5, 1);
                 break;
             case "masque":
                 var masque = new Rectangle { Width = 10, Height = 12, RadiusX = 2, RadiusY = 2, Fill = Briques.Masque, Stroke = Briques.BordFort, StrokeThickness = 1 };
-                ChevronnerDans(masque, 4, -1);
+                PoserSurLaToile(masque, toile, 4, -1);
                 break;
             case "mediane":
                 var ligne = new Path { Data = Geometry.Parse("M1,5 H17"), Stroke = Briques.Accent, StrokeThickness = 2, StrokeStartLineCap = PenLineCap.Round, StrokeEndLineCap = PenLineCap.Round };
-                ChevronnerDans(ligne, 0, 0);
+                PoserSurLaToile(ligne, toile, 0, 0);
                 var point = new Ellipse { Width = 7, Height = 7, Fill = Briques.Accent, Stroke = Briques.FondPanneau, StrokeThickness = 2 };
-                ChevronnerDans(point, 5.5, 1.5);
+                PoserSurLaToile(point, toile, 5.5, 1.5);
                 break;
             case "bande":
                 var zone = new Rectangle { Width = 8, Height = 12, RadiusX = 2, RadiusY = 2, Fill = EncresGraphique.Bande };
-                ChevronnerDans(zone, 5, -1);
+                PoserSurLaToile(zone, toile, 5, -1);
                 break;
             case "demande":
                 var trace = new Path { Data = Geometry.Parse("M0,5 H18"), Stroke = Briques.Muted, StrokeThickness = 1.5, StrokeDashArray = [8.0 / 3.0, 2] };
-                ChevronnerDans(trace, 0, 0);
+                PoserSurLaToile(trace, toile, 0, 0);
                 break;
         }
         var entree = new StackPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(0, 0, 20, 4), Children = { toile } };
