@@ -93,6 +93,15 @@ public partial class BoutiquePanel : UserControl
 	{
 		_service = service;
 	}
+
+	public BoutiquePanel()
+	{
+		InitializeComponent();
+		_minute = new DispatcherTimer { Interval = TimeSpan.FromMinutes(1) };
+		_minute.Tick += Minute_Tick;
+		PreparerLesEffetsVeillee();
+		_infobulle.Ouverte += Article_Survole;
+	}
 	private DispatcherTimer? _seconde;
 
 	private DispatcherTimer? _rotationDiapos;
@@ -131,60 +140,6 @@ public partial class BoutiquePanel : UserControl
 	private const string TraceRotation = "M19.5,9.5 A8,8 0 0 0 4.6,8.2 M4.2,4.4 L4.2,8.6 L8.4,8.6 M4.5,14.5 A8,8 0 0 0 19.4,15.8 M19.8,19.6 L19.8,15.4 L15.6,15.4";
 	private const string TraceAccueil = "M3.8,10.8 L12,4 L20.2,10.8 L20.2,20 L14.6,20 L14.6,14.4 L9.4,14.4 L9.4,20 L3.8,20 Z";
 	private const string TraceChevron = "M9,5 L16,12 L9,19";
-	internal Grid BandeauVeillee = null!;
-	internal ToggleButton SousOngletOgrines = null!;
-	internal ToggleButton SousOngletJeu = null!;
-	internal Border PastilleFidelite = null!;
-	internal Path FideliteChevron = null!;
-	internal TextBlock FideliteTitre = null!;
-	internal Popup PopupFidelite = null!;
-	internal StackPanel FideliteEchelle = null!;
-	internal TextBlock FideliteProgres = null!;
-
-	internal Grid VueOgrines = null!;
-	internal StackPanel TitrePacks = null!;
-	internal Image PieceDuTitre = null!;
-	internal Border BandeauCampagne = null!;
-	internal TextBlock CampagnePourcent = null!;
-	internal Border RefletTuile = null!;
-	internal TextBlock CampagneSurtitre = null!;
-	internal TextBlock CampagneTitre = null!;
-	internal TextBlock CampagneTexte = null!;
-	internal StackPanel CampagneDecompte = null!;
-	internal TextBlock DecompteJours = null!;
-	internal TextBlock DecompteHeures = null!;
-	internal TextBlock DecompteMinutes = null!;
-	internal TextBlock CampagneFin = null!;
-
-	internal Border BarreMoyens = null!;
-	internal UniformGrid OngletsMoyens = null!;
-	internal Border VoieCarte = null!;
-	internal ToggleButton VoieBon = null!;
-	internal ToggleButton VoieAppli = null!;
-
-	internal Grid Packs = null!;
-	internal StackPanel AvisOgrines = null!;
-	internal TextBlock MessageOgrines = null!;
-
-	internal TextBlock MentionPaiement = null!;
-	internal Grid VueJeu = null!;
-
-	internal StackPanel Categories = null!;
-	internal Grid AccueilJeu = null!;
-	internal RowDefinition RangeeHero = null!;
-	internal Grid HautAccueil = null!;
-	internal ColumnDefinition ColonnePortes = null!;
-
-	internal Border Hero = null!;
-	internal Grid Portes = null!;
-	internal TextBlock TitreCases = null!;
-	internal UniformGrid Cases = null!;
-	internal Grid RubriqueJeu = null!;
-	internal StackPanel RubriqueEntete = null!;
-	internal ScrollViewer DefilementArticles = null!;
-
-	internal UniformGrid Articles = null!;
-	internal TextBlock MessageJeu = null!;
 
 	/// <summary>Le montant en euros, sans décimales s'il est rond.</summary>
 	private static string Euros(long cents)

@@ -3,7 +3,6 @@ using System.Windows.Controls;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using GameLauncher.Core;
-using GameLauncher.Core.Monnaie;
 
 namespace GameLauncher.Ui;
 

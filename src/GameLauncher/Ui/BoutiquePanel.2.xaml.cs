@@ -211,7 +211,7 @@ public partial class BoutiquePanel
 
     /// <summary>Une image dont la source arrive du service en arrière-plan ; {@code repli} est masqué
     /// quand elle est posée.</summary>
-    private Image ImageDistante(string relatif, double? taille, UIElement repli)
+    private Image ImageDistante(string relatif, double? taille = null, UIElement? repli = null)
     {
         var image = new Image
         {
@@ -234,7 +234,7 @@ public partial class BoutiquePanel
         return image;
     }
 
-    private async Task ChargerImageAsync(Image image, string relatif, UIElement repli, int generation)
+    private async Task ChargerImageAsync(Image image, string relatif, UIElement? repli, int generation)
     {
         var source = await _service!.VignetteAsync(relatif);
         // Un chargement lancé avant la dernière reconstruction des articles n'a plus où se poser.

@@ -79,6 +79,14 @@ public partial class BoutiquePanel : UserControl
         return survolable;
     }
 
+    /// <summary>Un palier de bon choisi : Lightning si l'offre est celle du bon Lightning.</summary>
+    private void AcheterBon(OffreBon offre, LigneBaremeBon ligne) =>
+        BonDemande?.Invoke(this, new BonChoisi(offre, ligne, Lightning: ReferenceEquals(offre, _etat?.BonAchat?.Lightning)));
+
+    /// <summary>Le barème on-chain : le montant se lit sur le bon, le premier palier sert de repère.</summary>
+    private void AcheterBonDeBareme(OffreBon offre) =>
+        BonDemande?.Invoke(this, new BonChoisi(offre, offre.Bareme.OrderBy(l => l.Euros).First(), Lightning: false));
+
     private FrameworkElement PanneauBons(OffreBon offre, int cote)
     {
         var lignes = offre.Bareme.OrderBy(l => l.Euros).ToList();

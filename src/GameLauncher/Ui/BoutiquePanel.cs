@@ -221,6 +221,27 @@ public partial class BoutiquePanel : UserControl
         return survolable;
     }
 
+    /// <summary>Une valeur de transformation glisse vers sa cible, d'où qu'elle parte.</summary>
+    static void AnimerPouce(TranslateTransform cible, DependencyProperty propriete, double vers, Duration duree, IEasingFunction douceur)
+    {
+        if (!Anime) { cible.BeginAnimation(propriete, null); cible.SetValue(propriete, vers); return; }
+        cible.BeginAnimation(propriete, new DoubleAnimation(vers, duree) { EasingFunction = douceur });
+    }
+
+    /// <summary>La teinte d'un pinceau glisse vers <paramref name="vers"/>.</summary>
+    static void AnimerCouleur(SolidColorBrush pinceau, Color vers, Duration duree)
+    {
+        if (!Anime) { pinceau.BeginAnimation(SolidColorBrush.ColorProperty, null); pinceau.Color = vers; return; }
+        pinceau.BeginAnimation(SolidColorBrush.ColorProperty, new ColorAnimation(vers, duree));
+    }
+
+    static void AnimerOpacite(UIElement element, double vers, Duration duree) =>
+        element.BeginAnimation(UIElement.OpacityProperty, new DoubleAnimation(vers, duree));
+
+    /// <summary>Montre la carte comme sous le curseur (aperçu <c>--survol</c>) : son entrée de survol est jouée.</summary>
+    static void SurvolPeutChanger(Grid carte) =>
+        carte.RaiseEvent(new MouseEventArgs(Mouse.PrimaryDevice, Environment.TickCount) { RoutedEvent = Mouse.MouseEnterEvent });
+
     /// <summary>Affiche un avis au-dessus des packs.</summary>
     public void Avertir(string texte) => AvisPacks(texte);
 

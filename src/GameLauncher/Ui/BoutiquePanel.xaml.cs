@@ -9,6 +9,7 @@ using System.Windows.Media.Animation;
 using System.Windows.Shapes;
 using System.Windows.Threading;
 using GameLauncher.Core;
+using Path = System.Windows.Shapes.Path;
 
 namespace GameLauncher.Ui;
 

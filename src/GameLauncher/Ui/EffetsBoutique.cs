@@ -73,6 +73,34 @@ namespace GameLauncher.Ui
             }
         }
 
+        /// <summary>La teinte du reflet qui invite à cliquer « Choisir ».</summary>
+        public static readonly Color CouleurReflet = Color.FromRgb(0x6F, 0xD8, 0xFF);
+
+        /// <summary>
+        /// Un reflet passe une fois sur le bouton : une lueur de la teinte donnée qui monte puis s'éteint.
+        /// </summary>
+        public static void Reflet(Button bouton, Color teinte, double rayon)
+        {
+            if (!Animer.Autorise) return;
+            var lueur = new System.Windows.Media.Effects.DropShadowEffect { Color = teinte, BlurRadius = rayon, ShadowDepth = 0, Opacity = 0 };
+            bouton.Effect = lueur;
+            var eclat = new DoubleAnimationUsingKeyFrames { Duration = TimeSpan.FromMilliseconds(900) };
+            eclat.KeyFrames.Add(new EasingDoubleKeyFrame(0.95, KeyTime.FromPercent(0.3), new SineEase()));
+            eclat.KeyFrames.Add(new EasingDoubleKeyFrame(0, KeyTime.FromPercent(1), new SineEase()));
+            eclat.Completed += (_, _) => { if (bouton.Effect == lueur) bouton.Effect = null; };
+            lueur.BeginAnimation(System.Windows.Media.Effects.DropShadowEffect.OpacityProperty, eclat);
+        }
+
+        /// <summary>Coupe le reflet en cours sur le bouton.</summary>
+        public static void ArrètReflet(Button bouton)
+        {
+            if (bouton.Effect is System.Windows.Media.Effects.DropShadowEffect lueur)
+            {
+                lueur.BeginAnimation(System.Windows.Media.Effects.DropShadowEffect.OpacityProperty, null);
+                bouton.Effect = null;
+            }
+        }
+
         /// <summary>
         /// La tape sur le compteur quand les pièces changent de main : un balancement amorti.
         /// </summary>

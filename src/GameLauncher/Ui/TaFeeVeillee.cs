@@ -101,6 +101,29 @@ internal static class Animer
             EasingFunction = new System.Windows.Media.Animation.SineEase
                 { EasingMode = System.Windows.Media.Animation.EasingMode.EaseInOut }
         });
+
+    /// <summary>Un aller-retour de <paramref name="de"/> à <paramref name="a"/> sur la propriété, en
+    /// <paramref name="millisecondes"/> ; une seule fois, ou sans fin.</summary>
+    public static void VaEtVient(System.Windows.Media.Animation.Animatable cible, DependencyProperty propriete,
+        double de, double a, double millisecondes, bool sansFin)
+    {
+        if (!Autorise) return;
+        cible.BeginAnimation(propriete, new System.Windows.Media.Animation.DoubleAnimation(de, a, TimeSpan.FromMilliseconds(millisecondes / 2))
+        {
+            AutoReverse = true,
+            RepeatBehavior = sansFin ? System.Windows.Media.Animation.RepeatBehavior.Forever : new System.Windows.Media.Animation.RepeatBehavior(1),
+            EasingFunction = new System.Windows.Media.Animation.SineEase
+                { EasingMode = System.Windows.Media.Animation.EasingMode.EaseInOut }
+        });
+    }
+
+    /// <summary>Un voile translucide, figé.</summary>
+    public static Brush Verre(byte alpha, byte rouge, byte vert, byte bleu)
+    {
+        var verre = new SolidColorBrush(Color.FromArgb(alpha, rouge, vert, bleu));
+        verre.Freeze();
+        return verre;
+    }
 }
 
 /// <summary>

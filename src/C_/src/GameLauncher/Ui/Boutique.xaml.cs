@@ -427,12 +427,12 @@ public partial class BoutiquePanel : UserControl
             IsHitTestVisible = false,
             ClipToBounds = false,
         };
-        choisir.Click += (_, _) => Ankama.PreparerAchat(
-            pack.Id,
-            ModePaiement.Carte,
-            desBons: false,
-            calque: calqueMagique,
-            clic: choisir);
+        choisir.Click += (_, _) =>
+        {
+            Mesures?.PackChoisi(pack.Id);
+            EffetsBoutique.Jaillir(calqueMagique, choisir.TranslatePoint(new Point(choisir.ActualWidth / 2, choisir.ActualHeight / 2), calqueMagique));
+            PackChoisi?.Invoke(this, pack);
+        };
 
         // Lueur de survol : bleue pour l'offre vedette et la meilleure valeur,
         // blanche discrète pour les autres.
