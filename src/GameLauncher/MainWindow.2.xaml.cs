@@ -128,6 +128,7 @@ public partial class MainWindow : Window
         _discordUrl = _config.DiscordUrl;
         _websiteUrl = _config.WebsiteUrl;
         PoserLeLienDiscord();
+        Actualites.OuvrirLien = OpenUrl;
         _votePanel.Configurer(_config, _earnService);
         _votePanel.CloseRequested += (_, _) => ActiverOnglet(Onglet.Accueil);
         _votePanel.VoteActionnableChange += (_, _) => RefreshEarnNudge();
@@ -250,7 +251,7 @@ public partial class MainWindow : Window
             // aperçu va photographier est celle du déverrouillage, jamais l'état intermédiaire du démarrage normal.
             _demarrageSequenceFaite = true;
             ShowPreview();
-            Deverrouiller(surveiller: false, lerSession: false);
+            Deverrouiller(lancerLaSequence: false, garderLaPorte: false);
             MontrerLaBoutiqueEnMaquette();
             MontrerLePiedEnMaquette();
             if (App.PreviewRelance) MontrerLaRelance("1.0.116");
@@ -289,7 +290,7 @@ public partial class MainWindow : Window
                     App.PreviewAlertes  ? EspaceStreamerOnglets.SousOnglet.Alertes :
                     App.PreviewCompteurs ? EspaceStreamerOnglets.SousOnglet.Compteurs :
                     App.PreviewEcrans   ? EspaceStreamerOnglets.SousOnglet.Ecrans :
-                    EspaceStreamerOnglets.SousOnglet.ChatOverlay);
+                    EspaceStreamerOnglets.SousOnglet.Ecran);
             }
             if (App.PreviewEncyclopedie)
             {
@@ -333,7 +334,7 @@ public partial class MainWindow : Window
         AnnoncerLesReglagesDeSession();
         // Le lancement avec Windows repose sur le même fichier qu'updater ; s'il a été caché ou
         // supprimé depuis, on refait foi pour que le réglage garde ce qu'on lit dessus.
-        StartupShortcut.Appliquer(_config.StartWithWindows, montrer: false);
+        StartupShortcut.Appliquer(_config.StartWithWindows, demandeExplicite: false);
         _tray?.DefinirInfobulle(Marque.Actuelle.Nom);
         // La bulle du compte se règle tout de suite, avant le déverrouillage : l'horloge
         // locale sert de repère tant que l'heure du serveur n'est pas revenue de TeleServer.
@@ -342,7 +343,7 @@ public partial class MainWindow : Window
         // Un appareil déjà enregistré sur ce poste entre avec sa session gardée ; le banc de jeu
         // déverrouille directement ; sinon la porte de connexion s'affiche.
         if (LauncherSession.AppareilEnregistre) EntrerAvecLaSessionGardee();
-        else if (App.BancJouer) Deverrouiller(surveiller: true, lerSession: false);
+        else if (App.BancJouer) Deverrouiller(lancerLaSequence: true, garderLaPorte: false);
         else Verrouiller(null);
 
         if (_config.BackgroundCheckMinutes > 0)

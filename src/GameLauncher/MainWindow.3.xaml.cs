@@ -47,25 +47,25 @@ public partial class MainWindow : Window
             },
         });
         Almanax.PoserAsync(new AlmanaxDuJour(
-            Actif: true,
-            Mois: 8,
+            Disponible: true,
+            CalendarId: 8,
             Jour: new AlmanaxJour(
-                Jour: 23,
-                Saint: "Septangel",
-                Classe: "Eniripsa"),
-            Monstre: "Foluk",
-            Panoplie: "Butin",
+                Numero: 23,
+                Mois: "Fraouctor",
+                Protecteur: "Septangel"),
+            Meryde: "Foluk",
+            BonusTitre: "Butin",
             Bonus: "Les chances d'obtenir du butin sont augmentées de 75 % sur les monstres des Plaines Herbeuses.",
             Offrande: new AlmanaxOffrande(
-                Id: 8756,
+                ObjetId: 8756,
                 Nom: "Duvet du Kilibriss",
                 Quantite: 2,
-                IconeUrl: App.PreviewIcone)));
+                Icone: App.PreviewIcone ?? "")));
         _streamsPanel.Poser(new StreamsPublics(2, new[]
         {
-            new StreamPartenaire(Nom: "Marlowin", Url: "https://kick.com/marlowin", EnDirect: true, Langues: new[] { "fr" }),
-            new StreamPartenaire(Nom: "Exemple Live", Url: "https://kick.com/exemple", EnDirect: true, Langues: new[] { "es" }),
-            new StreamPartenaire(Nom: "Autre Streamer", Url: "https://kick.com/autre", EnDirect: false, Langues: new[] { "en" }),
+            new StreamPartenaire(Nom: "Marlowin", Adresse: "https://kick.com/marlowin", EnDirect: true, Image: "", Langues: new[] { "fr" }),
+            new StreamPartenaire(Nom: "Exemple Live", Adresse: "https://kick.com/exemple", EnDirect: true, Image: "", Langues: new[] { "es" }),
+            new StreamPartenaire(Nom: "Autre Streamer", Adresse: "https://kick.com/autre", EnDirect: false, Image: "", Langues: new[] { "en" }),
         }));
         PortailsAccueil.Poser(new EtatDesPortails(true, 200,
         [

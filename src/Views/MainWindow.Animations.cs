@@ -1,5 +1,4 @@
 using System.Net.Http;
-using GameLauncher.Services;
 using GameLauncher.Ui;
 using System.Windows;
 using System.Windows.Controls;

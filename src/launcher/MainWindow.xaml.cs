@@ -15,11 +15,8 @@ using System.Windows.Threading;
 using GameLauncher.Core;
 using GameLauncher.Ui;
 using Microsoft.Web.WebView2.Core;
-using static GameLauncher.Core.NativeMethods;
 using Formats = GameLauncher.Ui.Formats;
 using Loc = GameLauncher.Ui.Loc;
-using static GameLauncher.Ui.EffetsDInterface;
-using static GameLauncher.Ui.ConstructionLauncher;
 
 namespace GameLauncher;
 
@@ -71,7 +68,7 @@ public partial class MainWindow : Window
             : Loc.F("boutique.cadeaux.achete",
                 HeureServeur.VersZone(achat.AcheteLe).ToString("dd/MM", Formats.Culture));
         var sousTitre = TexteDeCadeau(
-            mention, achat.Nouveau ? "Ogrine" : "TextMuted", 11.5, fontFamilyKey: "FontBody");
+            mention, achat.Nouveau ? "Ogrine" : "TextMuted", 11.5, police: "FontBody");
         sousTitre.TextWrapping = TextWrapping.NoWrap;
         colonneStack.Children.Add(sousTitre);
 
@@ -82,7 +79,7 @@ public partial class MainWindow : Window
         {
             pile.Children.Add(TexteDeCadeau(
                 Groupes.Insecables(Loc.T("boutique.cadeaux.aucunserveur")), "TextMuted", 12,
-                fontFamilyKey: "FontBody"));
+                police: "FontBody"));
             return carte;
         }
 
@@ -92,7 +89,7 @@ public partial class MainWindow : Window
         {
             var ligneServeur = TexteDeCadeau(
                 Loc.T("cadeaux.serveur") + " ", "TextMuted", 12, null, new Thickness(0, 0, 0, 8),
-                fontFamilyKey: "FontBody");
+                police: "FontBody");
             ligneServeur.TextWrapping = TextWrapping.NoWrap;
             ligneServeur.TextTrimming = TextTrimming.CharacterEllipsis;
             ligneServeur.Inlines.Add(new Run(serveur.Nom)
@@ -107,7 +104,7 @@ public partial class MainWindow : Window
             // Les valeurs sont les serveurs eux-mêmes : l'envoi demande leur Id.
             pile.Children.Add(TexteDeCadeau(
                 Loc.T("cadeaux.serveur"), "TextMuted", 11, null, new Thickness(0, 0, 0, 6),
-                fontFamilyKey: "FontBody"));
+                police: "FontBody"));
             selecteurServeur = Selecteur(
                 serveurs.Select(s => (s.Nom, (object)s)).ToList(),
                 serveur.Nom, choisi => serveur = (ServeurCadeau)choisi);
@@ -123,7 +120,7 @@ public partial class MainWindow : Window
             FontSize = 13,
             HorizontalAlignment = HorizontalAlignment.Stretch
         };
-        var erreur = TexteDeCadeau("", "Danger", 11.5, null, new Thickness(0, 6, 0, 0), fontFamilyKey: "FontBody");
+        var erreur = TexteDeCadeau("", "Danger", 11.5, null, new Thickness(0, 6, 0, 0), police: "FontBody");
         erreur.Visibility = Visibility.Collapsed;
 
         pile.Children.Add(envoyer);
@@ -174,7 +171,7 @@ public partial class MainWindow : Window
                     FontSize = 12, Foreground = (Brush)FindResource("Success"),
                     Margin = new Thickness(0, 2, 8, 0), VerticalAlignment = VerticalAlignment.Top
                 });
-                var message = TexteDeCadeau(texte, "TextMain", 12, fontFamilyKey: "FontBody");
+                var message = TexteDeCadeau(texte, "TextMain", 12, police: "FontBody");
                 message.MaxWidth = 250;
                 confirmation.Children.Add(message);
                 pile.Children.Add(confirmation);

@@ -28,12 +28,12 @@ public partial class MainWindow : Window
     bool _amisEnSession;
     readonly HttpClient _http;
     readonly LanceurDuJeu _game;
-    readonly SelfUpdateService _selfUpdate = new();
+    readonly SelfUpdateService _selfUpdate;
     readonly LauncherSession _session;
-    readonly EarnService _earnService = new();
-    CadeauxState _cadeaux = CadeauxState.Vide;
+    readonly EarnService _earnService;
+    CadeauxState? _cadeaux;
     bool _cadeauxInjoignables;
-    DiscordState _discord = DiscordState.Inconnu;
+    DiscordState? _discord;
     bool _envoiEnCours;
     VoteToast? _voteToast;
     VoteToast? _majToast;
@@ -306,11 +306,11 @@ public partial class MainWindow : Window
                 if (cadeaux is null && _cadeauxInjoignables)
                 {
                     // Le serveur ne répond pas : « rien » ou « injoignable », ça ne se dit pas pareil.
-                    CadeauxListe.Children.Add(TexteDeCadeau(Loc.T("cadeaux.injoignable"), "TextMuted", 12, fontKey: "FontBody"));
+                    CadeauxListe.Children.Add(TexteDeCadeau(Loc.T("cadeaux.injoignable"), "TextMuted", 12, police: "FontBody"));
                     return;
                 }
-                CadeauxListe.Children.Add(TexteDeCadeau(Loc.T("cadeaux.vide"), "TextStrong", 13, FontWeights.SemiBold, fontKey: "FontBody"));
-                CadeauxListe.Children.Add(TexteDeCadeau(Loc.T("cadeaux.vide.aide"), "TextMuted", 12, margeTop: new Thickness(0, 4, 0, 0), fontKey: "FontBody"));
+                CadeauxListe.Children.Add(TexteDeCadeau(Loc.T("cadeaux.vide"), "TextStrong", 13, FontWeights.SemiBold, police: "FontBody"));
+                CadeauxListe.Children.Add(TexteDeCadeau(Loc.T("cadeaux.vide.aide"), "TextMuted", 12, marge: new Thickness(0, 4, 0, 0), police: "FontBody"));
                 if (_discord is { Lie: false })
                 {
                     // Compte Discord pas encore lié : on propose la liaison.
@@ -362,8 +362,8 @@ public partial class MainWindow : Window
             Margin = new Thickness(0, 12, 0, 8),
             Child = contenu
         };
-        contenu.Children.Add(TexteDeCadeau(Loc.T("discord.titre").ToUpperInvariant(), "TextMuted", 10, FontWeights.SemiBold, fontKey: "FontBody"));
-        contenu.Children.Add(TexteDeCadeau(Loc.T("discord.lier.aide"), "TextMain", 12, margeTop: new Thickness(0, 4, 0, 4), fontKey: "FontBody"));
+        contenu.Children.Add(TexteDeCadeau(Loc.T("discord.titre").ToUpperInvariant(), "TextMuted", 10, FontWeights.SemiBold, police: "FontBody"));
+        contenu.Children.Add(TexteDeCadeau(Loc.T("discord.lier.aide"), "TextMain", 12, marge: new Thickness(0, 4, 0, 4), police: "FontBody"));
         var ouvrir = new Button
         {
             Content = Loc.T("cadeaux.discord.ouvrir"),
@@ -393,12 +393,12 @@ public partial class MainWindow : Window
             Child = pile
         };
         var genre = Loc.T(cadeau.Genre == "ornement" ? "cadeaux.genre.ornement" : "cadeaux.genre.titre");
-        pile.Children.Add(TexteDeCadeau(genre.ToUpperInvariant(), "TextMuted", 10, FontWeights.SemiBold, fontKey: "FontBody"));
-        pile.Children.Add(TexteDeCadeau(NomDuCadeau(cadeau), "TextStrong", 15, FontWeights.SemiBold, margeTop: new Thickness(0, 2, 0, 10), fontKey: "FontDisplay"));
+        pile.Children.Add(TexteDeCadeau(genre.ToUpperInvariant(), "TextMuted", 10, FontWeights.SemiBold, police: "FontBody"));
+        pile.Children.Add(TexteDeCadeau(NomDuCadeau(cadeau), "TextStrong", 15, FontWeights.SemiBold, marge: new Thickness(0, 2, 0, 10), police: "FontDisplay"));
 
         if (serveurs.Count == 0)
         {
-            pile.Children.Add(TexteDeCadeau(Loc.T("cadeaux.aucunserveur"), "TextMuted", 12, fontKey: "FontBody"));
+            pile.Children.Add(TexteDeCadeau(Loc.T("cadeaux.aucunserveur"), "TextMuted", 12, police: "FontBody"));
             return ligne;
         }
 
@@ -407,13 +407,13 @@ public partial class MainWindow : Window
         var rangee = new WrapPanel();
         if (serveurs.Count == 1)
         {
-            var unique = TexteDeCadeau(Loc.T("cadeaux.serveur") + " ", "TextMuted", 12, margeTop: new Thickness(0, 0, 0, 8), fontKey: "FontBody");
+            var unique = TexteDeCadeau(Loc.T("cadeaux.serveur") + " ", "TextMuted", 12, marge: new Thickness(0, 0, 0, 8), police: "FontBody");
             unique.Inlines.Add(new System.Windows.Documents.Run(choisi.Nom) { Foreground = (System.Windows.Media.Brush)FindResource("TextStrong"), FontWeight = FontWeights.SemiBold });
             pile.Children.Add(unique);
         }
         else
         {
-            pile.Children.Add(TexteDeCadeau(Loc.T("cadeaux.serveur"), "TextMuted", 11, margeTop: new Thickness(0, 0, 0, 6), fontKey: "FontBody"));
+            pile.Children.Add(TexteDeCadeau(Loc.T("cadeaux.serveur"), "TextMuted", 11, marge: new Thickness(0, 0, 0, 6), police: "FontBody"));
             pile.Children.Add(rangee);
         }
         foreach (var serveur in serveurs)
@@ -450,7 +450,7 @@ public partial class MainWindow : Window
         choisir(choisi);
 
         var envoyer = new Button { Content = Loc.T("cadeaux.envoyer"), Style = (System.Windows.Style)FindResource("PlayButton"), Height = 32, MinWidth = 104, FontSize = 13 };
-        var erreur = TexteDeCadeau("", "Danger", 11, margeTop: new Thickness(0, 0, 10, 0), fontKey: "FontBody");
+        var erreur = TexteDeCadeau("", "Danger", 11, marge: new Thickness(0, 0, 10, 0), police: "FontBody");
         erreur.VerticalAlignment = VerticalAlignment.Center;
         var pied = new DockPanel { Margin = new Thickness(0, 4, 0, 0), LastChildFill = true };
         DockPanel.SetDock(envoyer, Dock.Right);

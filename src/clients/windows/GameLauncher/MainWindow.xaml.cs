@@ -128,7 +128,7 @@ public partial class MainWindow : Window
             {
                 EnvoiCadeau? envoi = App.IsPreview
                     ? await SimulerLEnvoiAsync(choisi)
-                    : await _earnService.EnvoyerGainAsync(gain.Serie, choisi.Id);
+                    : await _earnService.EnvoyerGainAsync(gain.Id, choisi.Id);
                 message = envoi?.Resultat == OrigineDuCadeau.Refuse.Envoi()
                     ? envoi.Message ?? Loc.T("cadeaux.tirage.refuse")
                     : OrigineDuCadeau.Remis.MessageDApres();
@@ -258,7 +258,7 @@ public partial class MainWindow : Window
 
         // Si Windows refuse l'ecriture du raccourci, l'aide dit pourquoi rien ne change
         // et le journal garde la cause technique.
-        bool fait = StartupShortcut.Appliquer(voulu, logIfFails: true);
+        bool fait = StartupShortcut.Appliquer(voulu, demandeExplicite: true);
         StartupHint.Text = TexteDemarrageAutomatique();
         if (voulu && !fait)
         {
