@@ -473,28 +473,30 @@ public partial class MainWindow
             return;
 
         _tray = new TrayIcon();
-        _tray.AfficherDemande += (_, _) => Dispatcher.BeginInvoke(AfficherFenetre);
-        _tray.QuitterDemande += (_, _) => Dispatcher.BeginInvoke(Quitter);
-        _tray.PageDemandee += (_, demande) => Dispatcher.BeginInvoke(() =>
+        _tray.Reveil += (_, demande) =>
         {
             AfficherFenetre();
             OuvrirLaPageDemandee(demande.Page, demande.Code);
-        });
+        };
+        _tray.QuitterDemande += (_, _) => Quitter();
     }
 
     /// <summary>
-    /// Une seule fois par installation : la ligne d'état dit ce que font le démarrage avec Windows et la
-    /// croix, qui sont actifs d'office.
+    /// Une seule fois par installation : une notification dit ce que font le démarrage avec Windows et la
+    /// croix, actifs d'office ; un clic ramène la fenêtre.
     /// </summary>
     private void AnnoncerLesReglagesDeSession()
     {
         if (App.IsPreview || _config.SessionSettingsAnnounced)
             return;
 
-        SetStatus(Loc.T(_config.StartWithWindows ? "statut.demarrage.active" : "statut.demarrage.desactive"),
+        var toast = new VoteToast(Loc.T(_config.StartWithWindows ? "statut.demarrage.active" : "statut.demarrage.desactive"),
             Loc.T(_config.CloseToTray ? "statut.tray.reduire" : "statut.tray.fermer"));
+        toast.OuvertureDemandee += (_, _) => AfficherFenetre();
+        toast.Show();
         _config.SessionSettingsAnnounced = true;
         _config.Save();
+        Log.Info("Reglages de session annonces au joueur.");
     }
 
     // ─────────────────────────────── population ───────────────────────────────
@@ -508,7 +510,7 @@ public partial class MainWindow
         if (App.IsPreview || !IsVisible || WindowState == WindowState.Minimized)
             return;
 
-        var population = await _population.GetAsync();
+        var population = await _population.LireAsync();
         if (population is not null)
         {
             _populationConnue = population;

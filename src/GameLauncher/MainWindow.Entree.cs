@@ -135,19 +135,10 @@ public partial class MainWindow
             Retenir(_f.BarreDeTitre, Border.BorderBrushProperty);
             _f.BarreDeTitre.BorderBrush = _filet;
 
-            // La porte glisse et s'efface pendant le vol ; son encadré se replie pendant le salut.
+            // La porte glisse et s'efface pendant le vol.
             Retenir(_f.SignInHost, UIElement.OpacityProperty);
             Retenir(_f.SignInHost, UIElement.RenderTransformProperty);
             _f.SignInHost.RenderTransform = _glisseFondu;
-            if (_porte is not null)
-            {
-                Retenir(_porte, UIElement.OpacityProperty);
-                Retenir(_porte, UIElement.RenderTransformProperty);
-                Retenir(_porte, UIElement.RenderTransformOriginProperty);
-                Retenir(_porte, UIElement.EffectProperty);
-                _porte.RenderTransformOrigin = new Point(0.5, 0.5);
-                _porte.RenderTransform = new TransformGroup { Children = { _echellePanneau, _glissePanneau } };
-            }
         }
 
         private static Border Mot(string texte, Transform glisse)
@@ -273,7 +264,16 @@ public partial class MainWindow
             if (_panneau && !_porteRepliee && _porte is not null && _dessous is not null)
             {
                 // L'encadré de connexion se replie et laisse voir le ciel.
-                _repli = true;
+                if (!_repli)
+                {
+                    _repli = true;
+                    Retenir(_porte, UIElement.OpacityProperty);
+                    Retenir(_porte, UIElement.RenderTransformProperty);
+                    Retenir(_porte, UIElement.RenderTransformOriginProperty);
+                    Retenir(_porte, UIElement.EffectProperty);
+                    _porte.RenderTransformOrigin = new Point(0.5, 0.5);
+                    _porte.RenderTransform = new TransformGroup { Children = { _echellePanneau, _glissePanneau } };
+                }
                 var d = EntreeEtSortie(P(t, 0, 650));
                 _porte.Opacity = 1 - d;
                 _echellePanneau.ScaleX = _echellePanneau.ScaleY = Lerp(1, 0.94, d);

@@ -52,8 +52,9 @@ public partial class MainWindow
         {
             if (!App.IsPreview && LauncherSession.AppareilEnregistre && !_session.IsSignedIn)
             {
-                var reprise = await _session.ReprendreApresPerteAsync(CancellationToken.None);
-                Log.Info(reprise ? "Session reprise." : "Session non reprise : le launcher reste hors ligne.");
+                var reprise = await _session.ReprendreAsync();
+                if (reprise != SessionResult.Ok)
+                    Log.Info($"Session non reprise ({reprise}) : le launcher reste hors ligne.");
             }
         }
         catch (Exception ex)
@@ -148,7 +149,7 @@ public partial class MainWindow
             SetStatus(() => (Loc.T("statut.decoimpossible"), Loc.T("statut.decoimpossible.sous")));
             return;
         }
-        await _session.DeconnecterAsync();
+        await _session.SignOutAsync();
         Verrouiller(Loc.T("verrou.deconnecte"));
     }
 
@@ -199,8 +200,8 @@ public partial class MainWindow
             case Onglet.Streams:
                 _ = RelireLesDirectsAsync();
                 break;
-            case Onglet.Aide:
-                _ = _supportPanel?.RafraichirDiscretementAsync();
+            case Onglet.Moisson:
+                _ = _moissonPanel.AfficherAsync();
                 break;
             case Onglet.Boutique:
                 _ = RafraichirLaBoutiqueAsync();
