@@ -1,3 +1,4 @@
+using System.IO;
 using System.Text.Json;
 using System.Text.Json.Serialization;
 
@@ -49,6 +50,9 @@ public sealed class ObjetDeTirage
 /// <summary>Liaison du compte avec Discord, ses gains et ses serveurs.</summary>
 public sealed class DiscordState
 {
+    /// <summary>Rien encore lu du site : un état neuf, sans liaison ni gain connus.</summary>
+    public static DiscordState Inconnu => new();
+
     [JsonPropertyName("lie")]
     public bool Lie { get; set; }
 

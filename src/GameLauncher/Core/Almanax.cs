@@ -172,7 +172,7 @@ public sealed class PresenceAmi
     public EtatAmi Pastille =>
         Enum.TryParse(Etat, true, out EtatAmi e) ? e : EtatAmi.HorsLigne;
 
-    public bool EstLa => Pastille is EtatAmi.EnLigne or EtatAmi.EnCombat or EtatAmi.EnDebat;
+    public bool EstLa => Pastille is EtatAmi.Launcher or EtatAmi.EnJeu;
 }
 
 /// <summary>Un ami : son compte, son pseudo et sa présence.</summary>

@@ -454,6 +454,8 @@ internal static class TextesPt
         ["cadeaux.aide"] = "Um presente só se envia uma vez, para um único servidor. O pergaminho pode ser trocado: também o podes oferecer.",
         ["cadeaux.aucunserveur"] = "Nenhum servidor aberto de momento: o teu presente espera por ti aqui.",
         ["cadeaux.erreur"] = "O envio não foi concluído. Tenta novamente daqui a pouco.",
+        ["cadeaux.horsjeu"] = "Não tens nenhuma personagem neste servidor: cria uma e tenta novamente.",
+        ["cadeaux.indisponible"] = "Os envios estão indisponíveis de momento. Tenta novamente mais tarde.",
         ["cadeaux.injoignable"] = "Não foi possível carregar os teus presentes. Tenta novamente daqui a alguns minutos.",
 
         // Discord du joueur
@@ -592,6 +594,8 @@ internal static class TextesPt
         ["cadeaux.tirage.autres"] = "+ {0} outros objetos",
         ["cadeaux.tirage.expire"] = "O prazo terminou: esta recompensa já não pode ser recolhida.",
         ["cadeaux.tirage.liaison"] = "Associa a tua conta de Discord em «A minha conta» para o receberes.",
+        ["cadeaux.tirage.refuse"] = "Este servidor não o pode receber de momento. Tenta novamente mais tarde.",
+        ["cadeaux.tirage.erreur"] = "O envio não foi concluído. Tenta novamente daqui a pouco.",
 
         // Paliers de parrain
         ["paliers.filleuls.titre"] = "Recompensas de padrinho",

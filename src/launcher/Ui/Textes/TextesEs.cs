@@ -423,6 +423,8 @@ internal static class TextesEs
         ["cadeaux.aide"] = "Un regalo solo se envía una vez, a un único servidor. El pergamino se puede intercambiar: también puedes regalarlo.",
         ["cadeaux.aucunserveur"] = "No hay ningún servidor abierto por ahora: tu regalo te espera aquí.",
         ["cadeaux.erreur"] = "El envío no se ha completado. Vuelve a intentarlo en un momento.",
+        ["cadeaux.horsjeu"] = "No tienes ningún personaje en este servidor: crea uno y vuelve a intentarlo.",
+        ["cadeaux.indisponible"] = "Los envíos no están disponibles en este momento. Vuelve a intentarlo más tarde.",
         ["cadeaux.injoignable"] = "No se han podido cargar tus regalos. Vuelve a intentarlo en unos minutos.",
 
         // ===== Discord, Mi cuenta y Escudo =====
@@ -538,6 +540,8 @@ internal static class TextesEs
         ["cadeaux.tirage.autres"] = "+ {0} objetos más",
         ["cadeaux.tirage.expire"] = "El plazo ha terminado: esta recompensa ya no se puede recoger.",
         ["cadeaux.tirage.liaison"] = "Vincula tu cuenta de Discord en «Mi cuenta» para recibirlo.",
+        ["cadeaux.tirage.refuse"] = "Este servidor no puede recibirlo en este momento. Vuelve a intentarlo más tarde.",
+        ["cadeaux.tirage.erreur"] = "El envío no se ha completado. Vuelve a intentarlo en un momento.",
 
         // ===== Niveles =====
         ["paliers.filleuls.titre"] = "Recompensas de padrino",
