@@ -121,7 +121,7 @@ public static class PresenceDiscord
         }
     }
 
-    private static async Task EcrireAsync<T>(Stream tube, int code, T contenu, CancellationToken ct)
+    internal static async Task EcrireAsync<T>(Stream tube, int code, T contenu, CancellationToken ct)
     {
         var json = JsonSerializer.SerializeToUtf8Bytes(contenu);
         var trame = new byte[8 + json.Length];
@@ -132,7 +132,7 @@ public static class PresenceDiscord
         await tube.FlushAsync(ct);
     }
 
-    private static async Task<(int Code, JsonElement Contenu)> LireAsync(Stream tube, CancellationToken ct)
+    internal static async Task<(int Code, JsonElement Contenu)> LireAsync(Stream tube, CancellationToken ct)
     {
         var entete = new byte[8];
         await tube.ReadExactlyAsync(entete, ct);
