@@ -176,7 +176,7 @@ public partial class MainWindow : Window
         Almanax.Configurer((chemin, ct) => App.IsPreview ? Task.FromResult<ImageSource?>(ImageDeMaquette(chemin)) : _boutique!.VignetteAsync(chemin, ct),
             chemin => App.IsPreview ? ImageDeMaquette(chemin) : _boutique!.VignetteDuCache(chemin));
         ConfigurerLaBoutique();
-        _session.Changed += (_, _) => Dispatcher.Invoke(() => { RefreshAccountBar(); PoserLaFlecheDuNouveauClient(); });
+        _session.Changed += (_, _) => Dispatcher.Invoke(() => { RefreshAccountBar(); PoserLaFlecheDuNouveauClient(); SuivreLaSession(); });
         _session.SessionRefusee += (_, _) => Dispatcher.InvokeAsync(FermerLaPorteApresRefus);
         _signInPanel.CloseRequested += (_, _) => EntrerDepuisLaPorte();
         _signInPanel.SiteDemande += (_, _) => OpenUrl(_websiteUrl.TrimEnd('/') + "/compte/creer");

@@ -70,37 +70,31 @@ public partial class MainWindow : Window
         PortailsAccueil.Poser(new EtatDesPortails(true, 200,
         [
             new Portail(
-                Id: 1,
+                Dimension: 1,
                 Nom: "Enutrosor",
-                Actif: true,
+                Ouvert: true,
                 Zone: "Plaines de Cania",
                 X: 4,
                 Y: -19,
-                MapId: 148,
-                SousZone: 150,
-                ArriveeA: DateTime.UtcNow.AddHours(5).AddMinutes(40),
+                FermeLe: DateTime.UtcNow.AddHours(5).AddMinutes(40),
                 Sprite: SpriteDeMaquette(2720)),
             new Portail(
-                Id: 2,
+                Dimension: 2,
                 Nom: "Xélorium",
-                Actif: false,
+                Ouvert: false,
                 Zone: null,
                 X: null,
                 Y: null,
-                MapId: null,
-                SousZone: null,
-                ArriveeA: null,
+                FermeLe: null,
                 Sprite: SpriteDeMaquette(3031)),
             new Portail(
-                Id: 3,
+                Dimension: 3,
                 Nom: "Srambad",
-                Actif: true,
+                Ouvert: true,
                 Zone: "Forêt des Abraknydes",
                 X: -22,
                 Y: 8,
-                MapId: 3,
-                SousZone: 150,
-                ArriveeA: DateTime.UtcNow.AddMinutes(12),
+                FermeLe: DateTime.UtcNow.AddMinutes(12),
                 Sprite: SpriteDeMaquette(2893)),
         ]));
         _moissonPanel.Poser(Ui.MoissonPanel.Maquette(App.PreviewMoissonFinie, App.PreviewPortraits, App.PreviewDofus));
@@ -376,6 +370,43 @@ public partial class MainWindow : Window
         notificationMaquette.Start();
     }
 
+    /// <summary>Le sprite d'un portail de la maquette : « id.png » dans le dossier --sprites, s'il est donné.</summary>
+    private static string? SpriteDeMaquette(int sprite) =>
+        App.PreviewSprites is { } dossier ? SysPath.Combine(dossier, sprite + ".png") : null;
+
+    /// <summary>
+    /// Une image de la maquette, sans réseau : un fichier local tel quel ; sinon, d'après le nom de son fichier,
+    /// une icône de compteur dans le dossier --icones-compteurs, toute autre image du site dans le dossier
+    /// --vignettes. Sans fichier, la place reste vide.
+    /// </summary>
+    private static System.Windows.Media.ImageSource? ImageDeMaquette(string chemin)
+    {
+        var nom = SysPath.GetFileName(chemin.Split('?')[0]);
+        var fichier = File.Exists(chemin) ? chemin
+            : chemin.Contains("/compteurs/icone/") ? Dans(App.PreviewIconesCompteurs, nom + ".png")
+            : Dans(App.PreviewVignettes, nom);
+        if (fichier is null)
+            return null;
+        try
+        {
+            var image = new System.Windows.Media.Imaging.BitmapImage();
+            image.BeginInit();
+            image.CacheOption = System.Windows.Media.Imaging.BitmapCacheOption.OnLoad;
+            image.UriSource = new Uri(SysPath.GetFullPath(fichier));
+            image.EndInit();
+            image.Freeze();
+            return image;
+        }
+        catch (Exception ex)
+        {
+            Log.Warn("Maquette : image " + fichier + " illisible (" + ex.Message + ").");
+            return null;
+        }
+
+        static string? Dans(string? dossier, string nom) =>
+            dossier is not null && nom.Length > 0 && File.Exists(SysPath.Combine(dossier, nom)) ? SysPath.Combine(dossier, nom) : null;
+    }
+
     // ══════════════════════════════ lien de porte ══════════════════════════════
 
     /// La porte se ferme : la barre de titre rend la main au glisseur, l'encadré
@@ -435,7 +466,7 @@ public partial class MainWindow : Window
         ActiverOnglet(_onglet);
         DecouvrirLEspaceStreamerAsync();
         RafraichirLesCadeauxAsync(forcer: true);
-        RafraichirLaBoutiqueAsync(forcer: true);
+        RafraichirLaBoutiqueAsync(rafraichir: true);
         RafraichirLAlmanaxAsync();
         if (!lancerLaSequence || _sequenceLancee)
         {

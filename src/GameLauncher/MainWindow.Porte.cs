@@ -41,6 +41,7 @@ public partial class MainWindow
     private string? _avisPaiement;
     private (bool Montrer, Rankings? Classements) _classementsEnAttente;
     private Rankings? _previewRankings;
+    private EtatDesServeurs _etatDesServeurs = EtatDesServeurs.Connus;
     private ControlTemplate? _gabaritSelecteur;
 
     // ─────────────────────────────── session et porte ───────────────────────────────
@@ -191,7 +192,10 @@ public partial class MainWindow
                 _votesLe = DateTime.UtcNow;
                 _ = _votePanel.ShowAsync();
                 break;
-            case Onglet.Parrainage:
+            case Onglet.Classements:
+                _ = ChargerLesClassementsAsync();
+                break;
+            case Onglet.Parrainage when DateTime.UtcNow - _parrainageLe > FraicheurDesPanneaux:
                 _ = ChargerLeParrainageAsync();
                 break;
             case Onglet.Encyclopedie:
@@ -204,6 +208,7 @@ public partial class MainWindow
                 _ = _moissonPanel.AfficherAsync();
                 break;
             case Onglet.Boutique:
+                _mesuresBoutique?.Onglet();
                 _ = RafraichirLaBoutiqueAsync();
                 break;
         }
@@ -228,6 +233,158 @@ public partial class MainWindow
     {
         _votesLe = DateTime.MinValue;
         _ = RafraichirVoteBadgeAsync();
+    }
+
+    /// <summary>
+    /// La session s'ouvre ou se ferme : le volet des amis suit. Ouverte derrière une porte déjà ouverte (session
+    /// gardée), le bouclier s'arme et ce qui demandait la session se relit.
+    /// </summary>
+    private void SuivreLaSession()
+    {
+        if (App.IsPreview || _session.IsSignedIn == _amisEnSession)
+            return;
+        _amisEnSession = _session.IsSignedIn;
+        _voletAmis!.Brancher(_amisEnSession ? _amis : null);
+        if (!_amisEnSession)
+            return;
+        _ = _bouclierService.ArmerAsync();
+        if (!_deverrouille)
+            return;
+        RelancerLOngletOuvert();
+        RegarderLesVotesTouteDeSuite();
+        _ = RafraichirLesCadeauxAsync(forcer: true);
+        _ = RafraichirLaBoutiqueAsync(rafraichir: true);
+    }
+
+    // ─────────────────────────────── votes, parrainage, classements, directs ───────────────────────────────
+
+    /// <summary>Les votes se relisent (au plus toutes les FraicheurDesPanneaux) : l'onglet, ses pastilles et l'annonce des votes apparus suivent.</summary>
+    private async Task RafraichirVoteBadgeAsync()
+    {
+        if (App.IsPreview || !_session.IsSignedIn || DateTime.UtcNow - _votesLe < FraicheurDesPanneaux)
+            return;
+        _votesLe = DateTime.UtcNow;
+        await _votePanel.ShowAsync();
+    }
+
+    /// <summary>Le coup de pouce de l'onglet Voter : combien de votes sont prêts, et l'opération en cours.</summary>
+    private void RefreshEarnNudge()
+    {
+        var prets = _votePanel.VotesPrets;
+        OngletVoteBadge.Visibility = prets > 0 ? Visibility.Visible : Visibility.Collapsed;
+        OngletVoteBadgeTexte.Text = prets > 9 ? "9+" : prets.ToString();
+        var texte = prets > 0 ? Loc.F(prets == 1 ? "vote.onglet.prets.un" : "vote.onglet.prets", prets) : null;
+        var bulle = Joindre(texte, _votePanel.TexteOperation);
+        OngletVote.ToolTip = bulle.Length > 0 ? bulle : null;
+    }
+
+    /// <summary>Des votes viennent de s'ouvrir : une notification, si le joueur la veut. Au premier relevé, la fenêtre au premier plan les montre déjà.</summary>
+    private void NotifierVotesDisponibles(VotesApparus votes)
+    {
+        if (!_config.VoteNotification || (votes.PremiereLecture && LauncherAuPremierPlan()))
+            return;
+        MontrerNotificationVote(votes.Votes);
+    }
+
+    /// <summary>Le solde du compte, relu sur le site, passe à la session (la carte du compte suit).</summary>
+    private async Task RafraichirSoldeAsync()
+    {
+        if (App.IsPreview)
+        {
+            RefreshAccountBar();
+            return;
+        }
+        if (_session.IsSignedIn && await _earnService.GetCompteAsync() is { Solde: { } solde })
+            _session.MettreAJourSolde(solde);
+    }
+
+    /// <summary>
+    /// L'onglet Parrainage : l'espace streamer quand il s'affiche à sa place (jamais relu pour le compte
+    /// d'essai, qui montre une maquette), sinon le parrainage.
+    /// </summary>
+    private async Task ChargerLeParrainageAsync()
+    {
+        if (App.IsPreview || !_deverrouille)
+            return;
+        _parrainageLe = DateTime.UtcNow;
+        if (!EspaceStreamerAffiche)
+        {
+            await _parrainagePanel.ShowAsync();
+            return;
+        }
+        if (_ecranEssai)
+            return;
+        if (await _earnService.GetEspaceStreamerAsync() is { Streamer: { } espace })
+        {
+            _espaceStreamer = espace;
+            _streamerPanel.Poser(espace);
+        }
+    }
+
+    /// <summary>Les classements de l'onglet : la liste des serveurs, puis ceux du serveur actif (à défaut, celui par défaut du site).</summary>
+    private async Task ChargerLesClassementsAsync()
+    {
+        var serveurs = await _rankings.GetServeursAsync();
+        _etatDesServeurs = serveurs is null ? EtatDesServeurs.SiteInjoignable
+            : serveurs.Count == 0 ? EtatDesServeurs.AucunOuvert
+            : EtatDesServeurs.Connus;
+        if (serveurs is { Count: > 0 })
+        {
+            _serveurs = serveurs;
+            if (serveurs.All(s => s.Id != _serveurActif))
+                _serveurActif = (serveurs.FirstOrDefault(s => s.ParDefaut) ?? serveurs[0]).Id;
+        }
+        if (_etatDesServeurs == EtatDesServeurs.AucunOuvert)
+        {
+            _rankingsPanel.PoserLesServeurs(serveurs!, 0);
+            MontrerLesClassements(null);
+            return;
+        }
+        await ChangerDeServeurAsync(_serveurActif);
+    }
+
+    /// <summary>Un autre serveur : ses classements, et les portails de l'accueil qui le suivent.</summary>
+    private async Task ChangerDeServeurAsync(ushort serveur)
+    {
+        _serveurActif = serveur;
+        _rankingsPanel.PoserLesServeurs(_serveurs, serveur);
+        MontrerLesClassements(await _rankings.GetAsync(serveur));
+        if (_onglet == Onglet.Accueil)
+            _ = PortailsAccueil.AfficherAsync();
+    }
+
+    /// <summary>
+    /// Le panneau ne se peuple que fenêtre visible : avant, les classements attendent (IsVisibleChanged les
+    /// rejoue). Sans classements, le panneau dit qu'aucun serveur n'est ouvert, ou qu'ils sont indisponibles.
+    /// </summary>
+    private void MontrerLesClassements(Rankings? classements)
+    {
+        if (!IsVisible)
+        {
+            _classementsEnAttente = (true, classements);
+            return;
+        }
+        _classementsEnAttente = (false, null);
+        if (classements is null && _etatDesServeurs == EtatDesServeurs.AucunOuvert)
+            _rankingsPanel.MontrerAucunServeurOuvert();
+        else
+            _rankingsPanel.Show(classements!);
+    }
+
+    /// <summary>Les directs se relisent (toutes les 90 s, et au retour de la fenêtre) ; la page et sa pastille suivent.</summary>
+    private async Task RelireLesDirectsAsync()
+    {
+        if (App.IsPreview || !IsVisible)
+            return;
+        if (await _streams.GetAsync() is { } lus)
+            _streamsPanel.Poser(lus);
+    }
+
+    /// <summary>Le nombre de streamers en direct, sur le bouton des streams de l'accueil.</summary>
+    private void PoserLesDirects(int enDirect)
+    {
+        StreamsPastille.Visibility = enDirect > 0 ? Visibility.Visible : Visibility.Collapsed;
+        StreamsPastilleTexte.Text = enDirect > 9 ? "9+" : enDirect.ToString();
     }
 
     private void Streams_Click(object sender, RoutedEventArgs e) => ActiverOnglet(Onglet.Streams);

@@ -120,6 +120,64 @@ public partial class MainWindow : Window
             Dispatcher.BeginInvoke(new Action(() => OuvrirLaBoutiqueEnMaquette(partie)), DispatcherPriority.ApplicationIdle);
     }
 
+    /// <summary>
+    /// La boutique de la maquette s'ouvre sur sa partie, puis sur l'écran que l'aperçu demande : la confirmation
+    /// d'un article (--article N), le paiement dans l'état voulu (--paiement X), la confirmation d'un pack
+    /// (--confirmation) ou la célébration (--celebration).
+    /// </summary>
+    private async void OuvrirLaBoutiqueEnMaquette(SousOngletBoutique partie)
+    {
+        ActiverOnglet(Onglet.Boutique);
+        _boutiquePanel.ChoisirSousOnglet(partie);
+        var etat = _boutiquePanel.Etat!;
+        var pack = etat.Packs.FirstOrDefault(p => p.Id == etat.PlusChoisi) ?? etat.Packs[0];
+
+        if (App.PreviewArticle is int id && _boutiquePanel.Catalogue?.Articles.FirstOrDefault(a => a.Id == id) is { } article)
+            OuvrirLaConfirmation(article);
+        else if (App.PreviewPaiement is { } paiement)
+        {
+            await OuvrirLePaiementAsync(pack, App.PreviewMoyen ?? "monero");
+            if (PaiementMaquette.Pour(paiement, pack.Id, pack.Id, App.PreviewMoyen ?? "monero").Item2 is > 0 and var etape)
+                _ecranPaiement!.OuvrirLeTuto(etape);
+        }
+        else if (App.PreviewConfirmation)
+            OuvrirLaConfirmationDuPack(pack);
+        else if (App.PreviewCelebration)
+            CelebrerLePaiement(pack, pack.OgrinesTotal, _soldeMaquette, _soldeMaquette + pack.OgrinesTotal);
+    }
+
+    /// <summary>
+    /// Un pack de la maquette, compté comme le serveur le compte : la base et le bonus du pack, la remise du
+    /// premier achat et de la campagne sur le tout, puis 7 % de fidélité sur ce total.
+    /// </summary>
+    private static PackOgrines PackDeMaquette(int id, string nom, decimal prix, long monnaie, long bonus, string? etiquette, string? badge)
+    {
+        var premierAchat = App.PreviewPremierAchat ? 30 : 0;
+        var campagne = App.PreviewArrivee ? 50 : App.PreviewCampagne ? 20 : 0;
+        var socle = monnaie + bonus;
+        var promo = socle * (premierAchat + campagne) / 100;
+        var fidelite = (socle + promo) * 7 / 100;
+        return new PackOgrines
+        {
+            Id = id,
+            Nom = nom,
+            PrixEuros = prix,
+            PrixMontant = prix,
+            Devise = "EUR",
+            Ogrines = socle,
+            OgrinesBase = monnaie,
+            BonusPackOgrines = bonus,
+            BonusPourcent = premierAchat + campagne,
+            BonusOgrines = promo,
+            FideliteOgrines = fidelite,
+            OgrinesTotal = socle + promo + fidelite,
+            PourcentPremierAchat = premierAchat,
+            PourcentCampagne = campagne,
+            Etiquette = etiquette,
+            Badge = badge,
+        };
+    }
+
     // La session gardée : on salue sans redemander la connexion, sauf si la fenêtre n'est pas là pour le montrer
     private void EntrerAvecLaSessionGardee()
     {

@@ -342,31 +342,28 @@ public partial class MainWindow : Window
 	    {
 	        var formateur    = anglais ? "Formative Candy" : "Bonbon du Formateur";
 	        var prospecteur  = anglais ? "Prospector Candy" : "Bonbon du Prospecteur";
-	        var ramure       = new ObjetDeCadeau { ModeleId = 34400, SpriteId = 16811,
-	            Nom = anglais ? "Stag God Antler Replica" : "Réplique de la Ramure du Dieu Cerf", Quantite = 1 };
-	        var parure       = new ObjetDeCadeau { ModeleId = 34401, SpriteId = 17616,
-	            Nom = anglais ? "Stag God Finery Replica" : "Réplique de la Parure du Dieu Cerf", Quantite = 1 };
+	        var ramure       = Objet(34400, 16811, anglais ? "Stag God Antler Replica" : "Réplique de la Ramure du Dieu Cerf", 1);
+	        var parure       = Objet(34401, 17616, anglais ? "Stag God Finery Replica" : "Réplique de la Parure du Dieu Cerf", 1);
 	        var nataObjets   = new[]
 	        {
-	            new ObjetDeCadeau { ModeleId = 34396, SpriteId = 16453, Nom = anglais ? "Atanip Helmet Replica" : "Réplique de la Coiffe Nata", Quantite = 1 },
-	            new ObjetDeCadeau { ModeleId = 34397, SpriteId = 17335, Nom = anglais ? "Atanip Cloak Replica" : "Réplique de la Cape Nata", Quantite = 1 },
-	            new ObjetDeCadeau { ModeleId = 34398, SpriteId = 82115,  Nom = anglais ? "Atanip Shield Replica" : "Réplique du Bouclier Nata", Quantite = 1 },
-	            new ObjetDeCadeau { ModeleId = 34399, SpriteId = 4123,   Nom = anglais ? "Atanip Wand Replica" : "Réplique de la Baguette Nata", Quantite = 1 },
+	            Objet(34396, 16453, anglais ? "Atanip Helmet Replica" : "Réplique de la Coiffe Nata", 1),
+	            Objet(34397, 17335, anglais ? "Atanip Cloak Replica" : "Réplique de la Cape Nata", 1),
+	            Objet(34398, 82115, anglais ? "Atanip Shield Replica" : "Réplique du Bouclier Nata", 1),
+	            Objet(34399, 4123, anglais ? "Atanip Wand Replica" : "Réplique de la Baguette Nata", 1),
 	            ramure, parure
 	        };
 	        var cadeauxPar = new Dictionary<int, CadeauDePack>
 	        {
-	            [3] = new() { BonbonsOfferts = 1, Titre = anglais ? "+ 2 free candies" : "+ 2 bonbons offerts" },
-	            [4] = new() { BonbonsOfferts = 5, Titre = anglais ? "+ 10 candies, Antler and Finery" : "+ 10 bonbons, Ramure et Parure", Objets = new List<ObjetDeCadeau> { ramure, parure } },
-	            [5] = new() { BonbonsOfferts = 5, Titre = anglais ? "+ 10 candies, Atanip and Stag God" : "+ 10 bonbons, Nata et Dieu Cerf", Objets = new List<ObjetDeCadeau>(nataObjets) },
+	            [3] = CadeauDuPack(1, anglais ? "+ 2 free candies" : "+ 2 bonbons offerts", formateur, prospecteur),
+	            [4] = CadeauDuPack(5, anglais ? "+ 10 candies, Antler and Finery" : "+ 10 bonbons, Ramure et Parure", formateur, prospecteur, ramure, parure),
+	            [5] = CadeauDuPack(5, anglais ? "+ 10 candies, Atanip and Stag God" : "+ 10 bonbons, Nata et Dieu Cerf", formateur, prospecteur, nataObjets),
 	        };
 	        foreach (var pack in etat.Packs)
 	        {
 	            pack.Cadeau = cadeauxPar.GetValueOrDefault(pack.Id);
 	            var cadeau = pack.Cadeau;
 	            if (App.PreviewFlash && cadeau is not null && pack.Id >= 4)
-	                cadeau.Piece = new ObjetDeCadeau { ModeleId = 34402, SpriteId = 82484,
-	                    Nom = anglais ? "Stag God Aegis Replica" : "Réplique de l'Égide du Dieu Cerf", Quantite = 1 };
+	                cadeau.Piece = Objet(34402, 82484, anglais ? "Stag God Aegis Replica" : "Réplique de l'Égide du Dieu Cerf", 1);
 	        }
 	        etat.CadeauDes = "19,99 €";
 	    }

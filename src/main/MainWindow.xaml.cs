@@ -433,15 +433,7 @@ public partial class MainWindow : Window
         void choisir(ServeurCadeau serveur)
         {
             choisi = serveur;
-            foreach (var (pastille, _) in pastilles)
-            {
-                var actif = ReferenceEquals(pastille, pastilles.First(p => ReferenceEquals(p.Item2, choisi)).Item1);
-                pastille.Background = (System.Windows.Media.Brush)FindResource(actif ? "GlassFill" : "BgPanelHover");
-                pastille.BorderBrush = (System.Windows.Media.Brush)FindResource(actif ? "AccentColor" : "Stroke");
-                var texte = (TextBlock)((Border)pastille).Child;
-                texte.Foreground = (System.Windows.Media.Brush)FindResource(actif ? "TextStrong" : "TextMain");
-                texte.FontWeight = actif ? FontWeights.SemiBold : FontWeights.Normal;
-            }
+            AppliquerLesPastillesServeur(pastilles, choisi);
         }
         foreach (var (pastille, serveur) in pastilles)
         {
@@ -468,29 +460,29 @@ public partial class MainWindow : Window
             envoyer.IsEnabled = false;
             erreur.Text = "";
 
-            EnvoiResultat resultat = await _earnService.EnvoyerCadeauAsync(cadeau.CadeauId, choisi.Id, Localisation.Langue);
+            var envoi = await EnvoyerLeCadeauAsync(cadeau, choisi);
             _envoiEnCours = false;
             envoyer.IsEnabled = true;
 
-            switch (resultat.Code)
+            switch (Enum.TryParse(envoi?.Resultat, out OrigineDuCadeau code) ? code : (OrigineDuCadeau?)null)
             {
-                case EnvoiCode.Offert:
+                case OrigineDuCadeau.Envoye:
                     // Je retire la ligne tout de suite : le serveur se met à jour dans la foulée.
-                    _cadeaux.Cadeaux.Remove(cadeau);
-                    CadeauxChangele = DateTime.UtcNow;
+                    _cadeaux?.Cadeaux.Remove(cadeau);
                     AfficherLIconeDesCadeaux();
                     RemplirLesCadeaux();
-                    MarquerLesCadeauxVus(cadeau.CadeauId);
-                    PoserNouveautes(avecClic: false);
                     break;
-                case EnvoiCode.DejaEnvoye:
+                case OrigineDuCadeau.DejaEnvoye:
                     erreur.Text = Loc.T("cadeaux.dejaenvoye");
                     break;
-                case EnvoiCode.HorsJeu:
+                case OrigineDuCadeau.HorsJeu:
                     erreur.Text = Loc.T("cadeaux.horsjeu");
                     break;
-                case EnvoiCode.Indisponible:
+                case OrigineDuCadeau.Indisponible:
                     erreur.Text = Loc.T("cadeaux.indisponible");
+                    break;
+                case OrigineDuCadeau.Refuse:
+                    erreur.Text = envoi!.Message ?? Loc.T("cadeaux.tirage.refuse");
                     break;
                 default:
                     erreur.Text = Loc.T("cadeaux.erreur");
@@ -498,5 +490,19 @@ public partial class MainWindow : Window
             }
         };
         return ligne;
+    }
+
+    /// <summary>Les pastilles des serveurs d'un cadeau : celle du serveur choisi s'allume, les autres s'éteignent.</summary>
+    void AppliquerLesPastillesServeur(List<(Border Pastille, ServeurCadeau Serveur)> pastilles, ServeurCadeau choisi)
+    {
+        foreach (var (pastille, serveur) in pastilles)
+        {
+            var actif = ReferenceEquals(serveur, choisi);
+            pastille.Background = (System.Windows.Media.Brush)FindResource(actif ? "GlassFill" : "BgPanelHover");
+            pastille.BorderBrush = (System.Windows.Media.Brush)FindResource(actif ? "Accent" : "Stroke");
+            var texte = (TextBlock)pastille.Child;
+            texte.Foreground = (System.Windows.Media.Brush)FindResource(actif ? "TextStrong" : "TextMain");
+            texte.FontWeight = actif ? FontWeights.SemiBold : FontWeights.Normal;
+        }
     }
 }

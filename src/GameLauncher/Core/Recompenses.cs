@@ -92,6 +92,10 @@ public enum OrigineDuCadeau
     Remis,
     DejaEnvoye,
     Refuse,
+    /// <summary>Aucun personnage du compte sur ce serveur.</summary>
+    HorsJeu,
+    /// <summary>Les envois sont fermés pour le moment.</summary>
+    Indisponible,
 }
 
 public static class OriginesDuCadeau
@@ -109,7 +113,8 @@ public static class OriginesDuCadeau
     };
 }
 
-/// <summary>L'état du compte connecté (GET <c>account</c>). Aucun appelant n'en lit encore le contenu.</summary>
+/// <summary>L'état du compte connecté (GET <c>account</c>) : son solde.</summary>
 public sealed class EtatCompte
 {
+    [JsonPropertyName("solde")] public long? Solde { get; set; }
 }

@@ -28,7 +28,7 @@ public partial class MainWindow : Window
         {
             ecran.Ouvrir = (packId, moyen, _) =>
             {
-                var facture = PaiementMaquette.Pour("attente", packId, packId, moyen).Item1;
+                var facture = PaiementMaquette.Pour(App.PreviewPaiement ?? "attente", packId, packId, moyen).Item1;
 
                 return Task.FromResult(new Reponse<ReponseFacture>(IssueBoutique.Ok, facture));
             };
@@ -192,12 +192,12 @@ public partial class MainWindow : Window
         {
             Euros = euros,
             Lien = lien,
-            Zaldato = Arrondi(zaldatoBase + promoZaldato + fidelite),
-            ZaldatoBase = Arrondi((long)decimal.Floor(recu * socle / prixPack)),
+            Origs = Arrondi(zaldatoBase + promoZaldato + fidelite),
+            OrigsBase = Arrondi((long)decimal.Floor(recu * socle / prixPack)),
             BonusPackPourcent = (int)Math.Round((decimal)bonusPack * 100 / socle),
             PourcentPremierAchat = premierAchat,
             PourcentCampagne = campagne,
-            FideliteZaldato = Arrondi(fidelite),
+            FideliteOrigs = Arrondi(fidelite),
         };
     }
 
@@ -265,7 +265,8 @@ public partial class MainWindow : Window
         void Jouer()
         {
             DemarrerLePassage(pack, credites, avant, apres);
-            Celebration.Jouer(pack.Icone());
+            Celebration.Montrer(pack.Nom, string.IsNullOrWhiteSpace(pack.PrixAffiche) ? Formats.Euros(pack.PrixEuros) : pack.PrixAffiche,
+                credites, CibleDuSolde(), avant, apres, EcrireLeSolde, RefreshAccountBar);
         }
 
         // Une célébration sous l'écran n'a pas de public : elle attend le retour
@@ -412,4 +413,153 @@ public partial class MainWindow : Window
             RelireLesCadeauxApresAchatAsync();
         }
     }
+
+    /// <summary>
+    /// La boutique : son service et ses mesures, le panneau dans sa page, les deux confirmations dans leur
+    /// hôte, et ce que chacun demande (confirmer, payer, acheter, revenir aux packs).
+    /// </summary>
+    private void ConfigurerLaBoutique()
+    {
+        _boutique = new BoutiqueService(_config, _http);
+        _mesuresBoutique = new MesuresBoutique(_config, _http, () => Ui.Loc.Code) { Connecte = () => _session.IsSignedIn };
+        _boutiquePanel.Configurer(_boutique);
+        _boutiquePanel.Mesures = _mesuresBoutique;
+        _boutiquePanel.PackChoisi += (_, pack) => OuvrirLaConfirmationDuPack(pack);
+        _boutiquePanel.BonDemande += async (_, bon) => await OuvrirLeBonAsync(bon);
+        _boutiquePanel.ArticleChoisi += (_, article) => OuvrirLaConfirmation(article);
+        _boutiquePanel.EtatRecu += (_, etat) => PoserLaPastilleBoutique(etat);
+        PageBoutique.Children.Add(_boutiquePanel);
+
+        _confirmation.Acheteur = AcheterAsync;
+        _confirmation.Achete += (_, reponse) => ArticleAchete(reponse);
+        _confirmation.OgrinesDemandees += (_, _) =>
+        {
+            _confirmation.Fermer();
+            _boutiquePanel.ChoisirSousOnglet(SousOngletBoutique.Ogrines);
+        };
+        _confirmation.ArticleRetire += (_, _) =>
+        {
+            _boutiquePanel.OublierLeCatalogue();
+            _ = _boutiquePanel.ShowAsync();
+        };
+        _confirmation.Fermee += (_, article) =>
+        {
+            ConfirmationHost.Visibility = Visibility.Collapsed;
+            if (article is not null)
+                _mesuresBoutique.ConfirmationAnnulee(article.Id);
+        };
+        _confirmationPack.PaiementDemande += async (_, choix) => await OuvrirLePaiementAsync(choix.Pack, choix.Moyen);
+        _confirmationPack.Annulee += (_, _) => ConfirmationHost.Visibility = Visibility.Collapsed;
+        _confirmation.Visibility = Visibility.Hidden;
+        _confirmationPack.Visibility = Visibility.Hidden;
+        ConfirmationHost.Children.Add(_confirmation);
+        ConfirmationHost.Children.Add(_confirmationPack);
+
+        // Tant que la boutique est à l'écran, une présence par minute.
+        _presenceBoutique.Tick += (_, _) =>
+        {
+            if (_onglet == Onglet.Boutique && LauncherAuPremierPlan())
+                _mesuresBoutique.Presence();
+        };
+        _presenceBoutique.Start();
+    }
+
+    /// <summary>Le paiement d'un pack : l'écran de paiement prend la place des packs.</summary>
+    private async Task OuvrirLePaiementAsync(PackOgrines pack, string moyen)
+    {
+        ConfirmationHost.Visibility = Visibility.Collapsed;
+        _avisPaiement = null;
+        var ecran = _ecranPaiement ??= ConstruireLEcranDePaiement();
+        _boutiquePanel.Visibility = Visibility.Hidden;
+        ecran.Visibility = Visibility.Visible;
+        await ecran.OuvrirAsync(pack, moyen, _boutiquePanel.Etat?.Packs ?? [pack], AccountName.Text);
+    }
+
+    /// <summary>
+    /// Relit l'état de la boutique quand il date de plus de FraicheurBoutique, ou tout de suite avec
+    /// <paramref name="rafraichir"/> ; la rubrique du jeu ouverte relit aussi son catalogue.
+    /// </summary>
+    private async Task RafraichirLaBoutiqueAsync(bool rafraichir = false)
+    {
+        if (App.IsPreview || !_session.IsSignedIn)
+            return;
+
+        var relire = rafraichir || DateTime.UtcNow - _boutiqueLe >= FraicheurBoutique;
+        if (relire)
+        {
+            _boutiqueLe = DateTime.UtcNow;
+            await _boutiquePanel.RafraichirEtatAsync();
+            // Un avis de paiement que la relecture vient d'effacer se repose une fois.
+            if (_avisPaiement is { } avis)
+            {
+                _avisPaiement = null;
+                _boutiquePanel.Avertir(avis);
+            }
+        }
+        if (_boutiquePanel.SousOnglet == SousOngletBoutique.Jeu && (relire || _boutiquePanel.Catalogue is null))
+            await _boutiquePanel.ShowAsync();
+    }
+
+    /// <summary>
+    /// Un nouvel état de la boutique : son solde passe à la session, et l'onglet porte la pastille de la
+    /// campagne en cours.
+    /// </summary>
+    private void PoserLaPastilleBoutique(EtatBoutique etat)
+    {
+        if (etat.Solde is { } solde && !App.IsPreview)
+            _session.MettreAJourSolde(solde);
+
+        var campagne = etat.Campagne;
+        var enCours = campagne is not null && BoutiquePanel.ResteDeLaCampagne(etat) > TimeSpan.Zero;
+        OngletBoutiquePastille.Visibility = enCours ? Visibility.Visible : Visibility.Collapsed;
+        if (!enCours)
+            return;
+        OngletBoutiquePastilleTexte.Text = Ui.Loc.F("boutique.campagne.pourcent", campagne!.Pourcent);
+        OngletBoutiquePastille.ToolTip = Ui.Loc.F("boutique.evenement.notif.texte", campagne.Pourcent,
+            HeureServeur.VersZone(campagne.Fin).ToString("d MMMM, HH:mm", Formats.Culture));
+    }
+
+    /// <summary>La porte se ferme : plus rien de la boutique du compte ne reste à l'écran.</summary>
+    private void OublierLaBoutique()
+    {
+        FermerLePaiementCrypto(rafraichir: false);
+        FermerLeBon(rafraichir: false);
+        _confirmation.Fermer();
+        _confirmationPack.Fermer();
+        ConfirmationHost.Visibility = Visibility.Collapsed;
+        Celebration.Fermer();
+        _celebrationEnAttente = null;
+        _avisPaiement = null;
+        _boutiqueLe = DateTime.MinValue;
+        _boutiquePanel.OublierLeCatalogue();
+        OngletBoutiquePastille.Visibility = Visibility.Collapsed;
+        if (_onglet == Onglet.Boutique)
+            _mesuresBoutique?.Sortie();
+    }
+
+    /// <summary>À la fermeture : un paiement en cours est quitté, la présence se clôt (les mesures partent ensuite).</summary>
+    private Task QuitterLaBoutiqueALaFermeture()
+    {
+        _mesuresBoutique?.Sortie(envoyer: false);
+        return App.IsPreview || _boutique is null ? Task.CompletedTask : _boutique.QuitterLePaiementAsync();
+    }
+
+    /// <summary>Après un achat, les cadeaux se relisent ; l'achat garde sa marque « Nouveau ».</summary>
+    private Task RelireLesCadeauxApresAchatAsync() => RafraichirLesCadeauxAsync();
+
+    /// <summary>Le passage des pièces commence : la carte du compte repart de l'ancien solde.</summary>
+    private void DemarrerLePassage(PackOgrines pack, long credites, long? avant, long? apres)
+    {
+        Log.Info($"Boutique : pack {pack.Id} paye, {credites} credites.");
+        ConfirmationHost.Visibility = Visibility.Collapsed;
+        if (avant is { } ancien && apres is not null)
+            EcrireLeSolde(ancien);
+    }
+
+    private void EcrireLeSolde(long solde) => AccountSolde.Text = Marque.Actuelle.Montant(solde, Formats.Culture);
+
+    /// <summary>Où les pièces de la célébration rejoignent le solde ; rien si la carte du compte est cachée.</summary>
+    private Point? CibleDuSolde() => AccountSolde.IsVisible
+        ? AccountSolde.TranslatePoint(new Point(AccountSolde.ActualWidth / 2, AccountSolde.ActualHeight / 2), Celebration)
+        : null;
 }

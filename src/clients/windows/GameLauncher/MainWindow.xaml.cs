@@ -129,9 +129,9 @@ public partial class MainWindow : Window
                 EnvoiCadeau? envoi = App.IsPreview
                     ? await SimulerLEnvoiAsync(choisi)
                     : await _earnService.EnvoyerGainAsync(gain.Id, choisi.Id);
-                message = envoi?.Resultat == OrigineDuCadeau.Refuse.Envoi()
-                    ? envoi.Message ?? Loc.T("cadeaux.tirage.refuse")
-                    : OrigineDuCadeau.Remis.MessageDApres();
+                message = envoi is null ? Loc.T("cadeaux.tirage.erreur")
+                    : envoi.Resultat == OrigineDuCadeau.Refuse.Envoi() ? envoi.Message ?? Loc.T("cadeaux.tirage.refuse")
+                    : OrigineDuCadeau.Remis.MessageDApres(envoi.Serveur ?? choisi.Nom);
             }
             catch
             {
