@@ -79,4 +79,19 @@ public class RecompensesTests
         Assert.Null(await service.EnvoyerGainAsync(9, 200));
         Assert.Equal("https://site.test/api/launcher/gains/9/serveur/200", serveur.Requetes[1].Adresse);
     }
+
+    [Fact]
+    public async Task LeSoldeDuCompteSeLitSurLeSite()
+    {
+        var reponse = FauxServeur.Json("""{"solde":12480}""");
+        var serveur = new FauxServeur(_ => reponse);
+        var service = Service(serveur);
+
+        Assert.Equal(12480L, (await service.GetCompteAsync())!.Solde);
+        Assert.Equal("https://site.test/api/launcher/account", serveur.Requetes[0].Adresse);
+
+        // Un site qui refuse ne donne pas de solde : la carte du compte garde le sien.
+        reponse = FauxServeur.Statut(HttpStatusCode.Unauthorized);
+        Assert.Null(await service.GetCompteAsync());
+    }
 }
