@@ -332,6 +332,8 @@ public partial class MainWindow : Window
 
         InstallerZoneDeNotification();
         AnnoncerLesReglagesDeSession();
+        // Le navigateur de l'atelier se prépare en fond : la première apparence ne l'attend pas.
+        if (!App.IsPreview) WebViewEnvironment.PrechaufferSansAttendre();
         // Le lancement avec Windows repose sur le même fichier qu'updater ; s'il a été caché ou
         // supprimé depuis, on refait foi pour que le réglage garde ce qu'on lit dessus.
         StartupShortcut.Appliquer(_config.StartWithWindows, demandeExplicite: false);

@@ -231,7 +231,11 @@ public partial class MainWindow
 
                 var restants = resultat.Failed.Count;
                 Log.Warn($"Mise a jour : {restants} fichier(s) en echec apres la passe {tentative}.");
-                if (tentative >= TentativesDeMiseAJour)
+                // Un fichier que le jeu (ou un autre programme) tient ouvert échouerait à chaque passe.
+                var bloque = _config.ClientTsActif ? null : UpdateService.FindLockedFile(Manifest.Load(Paths.LocalManifest).Entries);
+                if (bloque is not null)
+                    Log.Warn($"Mise a jour : {bloque} est verrouille par un autre programme.");
+                if (tentative >= TentativesDeMiseAJour || bloque is not null)
                 {
                     echec = true;
                     SetStatus(() => (Loc.F("statut.incomplet", restants), Loc.T("statut.incomplet.sous")));
@@ -377,6 +381,8 @@ public partial class MainWindow
     /// </summary>
     private void LaisserLaPlace(RelanceImminente relance) => Dispatcher.Invoke(() =>
     {
+        // Les votes déjà annoncés ne le seront pas une seconde fois par le launcher qui prend le relais.
+        MemoireDesVotes.Enregistrer(Paths.VotesAnnonces, _votePanel.VotablesVus ?? [], DateTime.UtcNow);
         _tray?.Dispose();
         _tray = null;
         ShowInTaskbar = false;

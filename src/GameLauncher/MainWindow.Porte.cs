@@ -188,6 +188,9 @@ public partial class MainWindow
             case Onglet.Accueil:
                 _ = PortailsAccueil.AfficherAsync();
                 break;
+            case Onglet.Vote when !_session.IsSignedIn:
+                _votePanel.MontrerAttenteDeSession();
+                break;
             case Onglet.Vote when DateTime.UtcNow - _votesLe > FraicheurDesPanneaux:
                 _votesLe = DateTime.UtcNow;
                 _ = _votePanel.ShowAsync();
@@ -246,7 +249,12 @@ public partial class MainWindow
         _amisEnSession = _session.IsSignedIn;
         _voletAmis!.Brancher(_amisEnSession ? _amis : null);
         if (!_amisEnSession)
+        {
+            // Un autre compte peut entrer : ses votes vus et ses votes en cours ne sont pas ceux-ci.
+            _votePanel.ArreterVotes();
+            _votePanel.OublierLesVotesVus();
             return;
+        }
         _ = _bouclierService.ArmerAsync();
         if (!_deverrouille)
             return;
@@ -264,7 +272,7 @@ public partial class MainWindow
         if (App.IsPreview || !_session.IsSignedIn || DateTime.UtcNow - _votesLe < FraicheurDesPanneaux)
             return;
         _votesLe = DateTime.UtcNow;
-        await _votePanel.ShowAsync();
+        _votePanel.ActualiserDepuis(await _earnService.LireEtatAsync());
     }
 
     /// <summary>Le coup de pouce de l'onglet Voter : combien de votes sont prêts, et l'opération en cours.</summary>
