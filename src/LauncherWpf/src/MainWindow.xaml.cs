@@ -531,7 +531,6 @@ public partial class MainWindow : Window
         _celebrationEnAttente = null;
         _avisPaiement = null;
         _boutiqueLe = DateTime.MinValue;
-        _boutiquePanel.OublierLeCatalogue();
         OngletBoutiquePastille.Visibility = Visibility.Collapsed;
         if (_onglet == Onglet.Boutique)
             _mesuresBoutique?.Sortie();
