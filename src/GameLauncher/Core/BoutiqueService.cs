@@ -73,10 +73,14 @@ public sealed class BoutiqueService
         lock (Vignettes.Connues) return Vignettes.Connues.GetValueOrDefault(chemin);
     }
 
+    /// <summary>En maquette, les images viennent de là plutôt que du site.</summary>
+    public Func<string, ImageSource?>? ImagesLocales { get; set; }
+
     /// <summary>Une image du site (chemin relatif, <c>/media/...</c>), gardée pour la suite ; null si elle ne se lit pas.</summary>
     public async Task<ImageSource?> VignetteAsync(string chemin, CancellationToken ct = default)
     {
         if (string.IsNullOrWhiteSpace(chemin)) return null;
+        if (ImagesLocales is { } locales) return locales(chemin);
         if (VignetteDuCache(chemin) is { } connue) return connue;
         try
         {

@@ -420,7 +420,7 @@ public partial class MainWindow : Window
     /// </summary>
     private void ConfigurerLaBoutique()
     {
-        _boutique = new BoutiqueService(_config, _http);
+        _boutique = new BoutiqueService(_config, _http) { ImagesLocales = App.IsPreview ? ImageDeMaquette : null };
         _mesuresBoutique = new MesuresBoutique(_config, _http, () => Ui.Loc.Code) { Connecte = () => _session.IsSignedIn };
         _boutiquePanel.Configurer(_boutique);
         _boutiquePanel.Mesures = _mesuresBoutique;
