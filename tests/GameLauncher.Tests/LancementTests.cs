@@ -6,8 +6,8 @@ using Xunit;
 
 namespace GameLauncher.Tests;
 
-/// <summary>Le lancement du jeu et la mise à jour du launcher (classes qui attendent App).</summary>
-public class ClientEnAttenteTests
+/// <summary>Le lancement du jeu et la mise à jour du launcher.</summary>
+public class LancementTests
 {
     [Fact]
     public async Task LeJeuQuiDemandeUnRedemarrageEstRelanceApresReparation()
