@@ -16,7 +16,7 @@ public static class InscriptionWindows
     {
         if (string.IsNullOrWhiteSpace(exe)) return;
 
-        var commande = "\"" + exe + "\" --desinstaller";
+        var commande = "\"" + exe + "\" " + Desinstallation.Argument;
         try
         {
             using var cle = Registry.CurrentUser.CreateSubKey(Cle);
@@ -29,7 +29,7 @@ public static class InscriptionWindows
             cle.SetValue("URLInfoAbout", Marque.Actuelle.UrlSite);
             cle.SetValue("InstallLocation", Paths.Root);
             cle.SetValue("UninstallString", commande);
-            cle.SetValue("QuietUninstallString", commande + " --silencieux");
+            cle.SetValue("QuietUninstallString", commande + " " + Desinstallation.ArgumentSilencieux);
             cle.SetValue("NoModify", 1, RegistryValueKind.DWord);
             cle.SetValue("NoRepair", 1, RegistryValueKind.DWord);
             if (nouvelle)
