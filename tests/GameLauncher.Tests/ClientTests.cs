@@ -279,7 +279,7 @@ public class ClientTests
         Assert.Throws<ErreurDeMiseAJour>(() => FormatClientTs.LireManifeste(texte.Replace("\"format\":1", "\"format\":2")));
     }
 
-    // --- Langue et config du client -----------------------------------------------------------------------
+    // --- Langue du client ---------------------------------------------------------------------------------
 
     /// <summary>Un fichier de langue .d2i réduit à sa table : un seul texte, d'identifiant <paramref name="id"/>.</summary>
     static byte[] FichierDeLangue(int id) =>
@@ -302,25 +302,6 @@ public class ClientTests
 
         ClientLanguage.Appliquer(app, "es");
         Assert.Equal("fr", ClientLanguage.LangueActuelle(app));
-    }
-
-    [Fact]
-    public void LaConfigDuClientEffaceeEstRestaureeDepuisLaSauvegarde()
-    {
-        var app = Directory.CreateTempSubdirectory("app-").FullName;
-        foreach (var nom in new[] { "config.xml", "config.meta", "config-lang-fr.xml" })
-            File.WriteAllText(Path.Combine(app, nom), nom);
-        ConfigGuard.Backup(app);
-        File.Delete(Path.Combine(app, "config.meta"));
-        File.SetAttributes(Path.Combine(app, "config.xml"), FileAttributes.ReadOnly);
-
-        Assert.True(ConfigGuard.AnyMissing(app));
-        Assert.Equal(1, ConfigGuard.RestoreMissing(app));
-        ConfigGuard.Unprotect(app);
-
-        Assert.False(ConfigGuard.AnyMissing(app));
-        Assert.Equal("config.meta", File.ReadAllText(Path.Combine(app, "config.meta")));
-        Assert.False(File.GetAttributes(Path.Combine(app, "config.xml")).HasFlag(FileAttributes.ReadOnly));
     }
 
     // --- Launcher -----------------------------------------------------------------------------------------

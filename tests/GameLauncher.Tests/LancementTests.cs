@@ -14,7 +14,12 @@ public class LancementTests
     {
         var app = Directory.CreateTempSubdirectory("jeu-").FullName;
         foreach (var nom in new[] { "config.xml", "config.meta", "config-lang-fr.xml" })
-            File.WriteAllText(Path.Combine(app, nom), "");
+            File.WriteAllText(Path.Combine(app, nom), nom);
+        // Comme LancerLeJeuAsync : la config est sauvegardée avant le lancement ; effacée ou en lecture seule,
+        // elle est rendue au jeu avant qu'il parte.
+        ConfigGuard.Backup(app);
+        File.Delete(Path.Combine(app, "config.meta"));
+        File.SetAttributes(Path.Combine(app, "config.xml"), FileAttributes.ReadOnly);
         // Le premier lancement sort avec le code 42 (redémarrage), le second avec 7.
         var exe = Path.Combine(app, "jeu.sh");
         File.WriteAllText(exe, "#!/bin/sh\nn=$(cat compte 2>/dev/null || echo 0); n=$((n+1)); echo $n > compte\n[ $n -eq 1 ] && exit 42\nexit 7\n");
@@ -28,6 +33,8 @@ public class LancementTests
 
         Assert.Equal([(42, true), (7, false)], sorties.Select(s => (s.Execution.CodeDeSortie, s.Relance)));
         Assert.Equal(1, reparations);
+        Assert.Equal("config.meta", File.ReadAllText(Path.Combine(app, "config.meta")));
+        Assert.False(File.GetAttributes(Path.Combine(app, "config.xml")).HasFlag(FileAttributes.ReadOnly));
     }
 
     /// <summary>Un nouveau launcher : l'exe courant et quelques octets de plus, publié en différentiel, comprimé et entier.</summary>
