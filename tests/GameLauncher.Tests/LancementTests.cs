@@ -71,13 +71,18 @@ public class LancementTests
         var serveur = Serveur(objets);
         var config = new LauncherConfig { LauncherManifestUrl = "http://maj.test/launcher/launcher.json" };
         var manifeste = await new ManifestService(config, serveur.Client()).GetAsync();
-        var cible = Path.Combine(Paths.UpdateDir, "pret.exe");
+        var miseAJour = new SelfUpdateService(serveur.Client());
 
+        // Comme PreparerLeLauncherAsync, sans bride de débit.
         Assert.True(SelfUpdateService.NeedsUpdate(manifeste!));
-        await new SelfUpdateService(serveur.Client()).DownloadAndVerifyAsync(manifeste!, cible, new Progress<UpdateProgress>());
+        await miseAJour.PreparerAsync(manifeste!, () => 0);
 
-        Assert.Equal(nouveau, File.ReadAllBytes(cible));
+        Assert.Equal(nouveau, File.ReadAllBytes(Path.Combine(Paths.UpdateDir, "GameLauncher.pending.exe")));
         Assert.DoesNotContain(serveur.Requetes, q => q.Adresse.EndsWith("Jeu.exe") || q.Adresse.EndsWith("Jeu.exe.zst"));
+        // Déjà préparé et conforme : la passe suivante ne retélécharge rien.
+        var requetes = serveur.Requetes.Count;
+        await miseAJour.PreparerAsync(manifeste!, () => 0);
+        Assert.Equal(requetes, serveur.Requetes.Count);
     }
 
     [Fact]
