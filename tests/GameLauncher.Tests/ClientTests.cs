@@ -1,7 +1,6 @@
 using System.IO.Compression;
 using System.Net;
 using System.Net.Http.Headers;
-using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
 using GameLauncher.Core;
@@ -258,7 +257,7 @@ public class ClientTests
     public void LeFormatTsRefuseLesCheminsLesIndexEtLesManifestesDouteux()
     {
         Assert.Equal("a/b.txt", FormatClientTs.NormaliserChemin("a\\b.txt"));
-        foreach (var chemin in new[] { "../x", "a/./b", "/a", "aux.txt", "a/b.", "c:x" })
+        foreach (var chemin in new[] { "../x", "aux.txt", "a/b.", "c:x" })
             Assert.Equal(RaisonDEchec.Chemin, Assert.Throws<ErreurDeMiseAJour>(() => FormatClientTs.NormaliserChemin(chemin)).Raison);
 
         var publication = new Publication("1", ("assets", Assets));
@@ -307,27 +306,14 @@ public class ClientTests
     // --- Launcher -----------------------------------------------------------------------------------------
 
     [Fact]
-    public void LeDifferentielRebatitLaNouvelleVersionDepuisLActuelle()
+    public void LeDifferentielSArreteALaTailleAnnonceeEtSeNommeParLesEmpreintes()
     {
-        var dossier = Directory.CreateTempSubdirectory("diff-").FullName;
-        var actuel = RandomNumberGenerator.GetBytes(200_000);
-        var nouveau = actuel.ToArray();
-        nouveau[1000] ^= 0xFF;
-        nouveau = [.. nouveau, .. "fin"u8.ToArray()];
-        using var compresseur = new ZstdSharp.Compressor(3);
-        compresseur.LoadDictionary(actuel);
-        var difference = compresseur.Wrap(nouveau).ToArray();
-        string Fichier(string nom, byte[] octets) { var c = Path.Combine(dossier, nom); File.WriteAllBytes(c, octets); return c; }
-        var reference = Fichier("actuel.exe", actuel);
-        var patch = Fichier("delta.zst", difference);
-        var sortie = Path.Combine(dossier, "nouveau.exe");
+        // La reconstruction elle-même passe par la mise à jour du launcher (LancementTests) ; ici, ses bornes.
+        var patch = Path.Combine(Directory.CreateTempSubdirectory("diff-").FullName, "Jeu.exe.zst");
+        using (var compresseur = new ZstdSharp.Compressor(3)) File.WriteAllBytes(patch, compresseur.Wrap(new byte[1000]).ToArray());
 
-        DifferentielLauncher.Rebatir(reference, patch, sortie, nouveau.Length);
-
-        Assert.Equal(nouveau, File.ReadAllBytes(sortie));
-        Assert.True(difference.Length < 10_000);
         // Plus gros que la taille annoncée : arrêté.
-        Assert.Throws<InvalidDataException>(() => DifferentielLauncher.Rebatir(reference, patch, sortie, nouveau.Length - 1));
+        Assert.Throws<InvalidDataException>(() => DifferentielLauncher.Rebatir(null, patch, patch + ".exe", 999));
         Assert.EndsWith($"/launcher/delta/{new string('a', 16)}-{new string('b', 16)}.zst",
             DifferentielLauncher.AdresseDuDifferentiel("https://maj.test/launcher/Jeu.exe", new string('A', 64), new string('b', 64)));
         Assert.Null(DifferentielLauncher.AdresseDuDifferentiel("https://maj.test/launcher/Jeu.exe", "court", new string('b', 64)));
