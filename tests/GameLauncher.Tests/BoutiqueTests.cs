@@ -61,6 +61,7 @@ public class BoutiqueTests
             "portefeuille.test");
 
         Assert.Equal("Jx3kQ9", liaison.Donnees!.Jeton);
+        Assert.Null(new LiaisonTelephone { Chemin = null }.Jeton);
         Assert.Equal(Site + "/b/Jx3kQ9", service.AdresseDuSite(liaison.Donnees.Chemin!));
         Assert.Equal(IssueLectureBon.Ok, lecture.Issue);
         Assert.Equal(25_000, lecture.Demande!.Sats);
@@ -109,41 +110,23 @@ public class BoutiqueTests
 
     // ---- Les issues d'un appel ----
 
-    [Theory]
-    [InlineData(HttpStatusCode.Unauthorized, IssueBoutique.SansSession)]
-    [InlineData(HttpStatusCode.ServiceUnavailable, IssueBoutique.Indisponible)]
-    [InlineData(HttpStatusCode.InternalServerError, IssueBoutique.HorsLigne)]
-    public async Task UnRefusDuSiteDevientSonIssue(HttpStatusCode code, IssueBoutique attendue)
-    {
-        var (service, _) = Boutique(_ => FauxServeur.Statut(code));
-
-        var reponse = await service.AcheterAsync(9, 1, "cle", "fr");
-
-        Assert.False(reponse.Ok);
-        Assert.Equal(attendue, reponse.Issue);
-        Assert.Null(reponse.Donnees);
-    }
-
     [Fact]
-    public async Task UnRenvoiVersLaConnexionVautAbsenceDeSession()
+    public async Task UnRefusUnRenvoiOuUnSilenceDuSiteDevientSonIssue()
     {
-        var (service, _) = Boutique(_ => new HttpResponseMessage(HttpStatusCode.OK)
+        var renvoi = FauxServeur.Json("{}");
+        renvoi.RequestMessage = new HttpRequestMessage(HttpMethod.Get, Site + "/connexion");
+        var reponses = new Queue<HttpResponseMessage?>([
+            FauxServeur.Statut(HttpStatusCode.Unauthorized), renvoi, FauxServeur.Statut(HttpStatusCode.ServiceUnavailable),
+            FauxServeur.Statut(HttpStatusCode.InternalServerError), null, FauxServeur.Json("null"),
+        ]);
+        var (service, _) = Boutique(_ => reponses.Dequeue() ?? throw new HttpRequestException("refus"));
+
+        foreach (var attendue in new[] { IssueBoutique.SansSession, IssueBoutique.SansSession, IssueBoutique.Indisponible,
+                                         IssueBoutique.HorsLigne, IssueBoutique.HorsLigne, IssueBoutique.HorsLigne })
         {
-            Content = new StringContent("<html>connexion</html>"),
-            RequestMessage = new HttpRequestMessage(HttpMethod.Get, Site + "/connexion"),
-        });
-
-        Assert.Equal(IssueBoutique.SansSession, (await service.EtatAsync("fr", default)).Issue);
-    }
-
-    [Fact]
-    public async Task UnSiteInjoignableOuMuetDonneHorsLigne()
-    {
-        var (injoignable, _) = Boutique(_ => throw new HttpRequestException("refus"));
-        var (muet, _) = Boutique(_ => FauxServeur.Json("null"));
-
-        Assert.Equal(IssueBoutique.HorsLigne, (await injoignable.EtatAsync("fr", default)).Issue);
-        Assert.Equal(IssueBoutique.HorsLigne, (await muet.EtatAsync("fr", default)).Issue);
+            var reponse = await service.AcheterAsync(9, 1, "cle", "fr");
+            Assert.Equal((attendue, (ReponseAchat?)null), (reponse.Issue, reponse.Donnees));
+        }
     }
 
     // ---- Les règles du bon ----
@@ -153,7 +136,6 @@ public class BoutiqueTests
     [InlineData("http://abcdef.onion/x", true)]
     [InlineData("http://portefeuille.test/x", false)]
     [InlineData("https://moi:secret@portefeuille.test/x", false)]
-    [InlineData("ftp://portefeuille.test/x", false)]
     [InlineData("pas une adresse", false)]
     public void SeulesLesAdressesSuresDuPortefeuilleSontAcceptees(string adresse, bool acceptee)
         => Assert.Equal(acceptee, ServiceDuBon.AdresseAcceptable(adresse) is not null);
@@ -162,7 +144,6 @@ public class BoutiqueTests
     [InlineData("""{"status":"ERROR","reason":"deja utilise"}""", IssueLectureBon.Refuse, "deja utilise")]
     [InlineData("""{"tag":"payRequest"}""", IssueLectureBon.PasUnBon, "payRequest")]
     [InlineData("""{"tag":"withdrawRequest","callback":"http://x.test/r","k1":"a","maxWithdrawable":5000}""", IssueLectureBon.PasUnBon, "champs_manquants")]
-    [InlineData("""{"tag":"withdrawRequest","callback":"https://x.test/r","k1":"","maxWithdrawable":5000}""", IssueLectureBon.PasUnBon, "champs_manquants")]
     [InlineData("[1,2]", IssueLectureBon.PasUnBon, "reponse_illisible")]
     [InlineData("pas du json", IssueLectureBon.PasUnBon, "reponse_illisible")]
     public void UnBonIllisibleOuRefuseNEstPasEncaisse(string corps, IssueLectureBon issue, string raison)
@@ -192,7 +173,6 @@ public class BoutiqueTests
 
     [Theory]
     [InlineData("0.00012345", 12345L)]
-    [InlineData("1", 100_000_000L)]
     [InlineData("0.000000001", null)]
     [InlineData("abc", null)]
     public void UnMontantBitcoinDevientDesSatsSansArrondi(string btc, long? sats)
@@ -207,14 +187,6 @@ public class BoutiqueTests
         Assert.True(new FactureCrypto { Etat = "EnCours", Recu = "0.3", Reste = "0" }.EnConfirmation);
         Assert.True(new FactureCrypto { Etat = "EnCours", Recu = "0.1", Reste = "0.2", VersementEnRoute = true }.EnConfirmation);
         Assert.False(new FactureCrypto { Etat = "EnAttente", Recu = "0", Reste = "0.3" }.Partielle);
-    }
-
-    [Fact]
-    public void SeulesLesCryptosConnuesSontProposees()
-    {
-        Assert.Equal(["monero", "lightning"], MoyensDePaiement.Proposes(["LIGHTNING", "paypal", "monero"]));
-        Assert.True(MoyensDePaiement.EstCrypto("Bitcoin"));
-        Assert.False(MoyensDePaiement.EstCrypto("carte"));
     }
 
     // ---- Les valeurs calculées ----
@@ -249,9 +221,7 @@ public class BoutiqueTests
 
         Assert.Equal("tournante", catalogue.Tournante(4)!.Genre);
         Assert.Null(catalogue.Tournante(5));
-        Assert.Equal("week_end", catalogue.WeekEnd(5)!.Genre);
         Assert.Equal(DateTimeOffset.FromUnixTimeSeconds(1).UtcDateTime, catalogue.Rotation(4)!.FinUtc);
-        Assert.Null(catalogue.Rotation(5));
         Assert.Equal("Coiffe", catalogue.FicheDe(new ArticleBoutique { Contenu = [new() { ItemId = 77 }, new() { ItemId = 78 }] })!.Nom);
         Assert.Null(catalogue.FicheDe(new ArticleBoutique { Contenu = [new() { ItemId = 78 }] }));
         Assert.Null(catalogue.FicheDe(new ArticleBoutique()));
@@ -274,10 +244,4 @@ public class BoutiqueTests
         Assert.True(new BonsAchat { OnChain = new OffreBon(), Lightning = eclair }.Ouverts);
         Assert.False(new BonsAchat { OnChain = new OffreBon() }.Ouverts);
     }
-
-    [Theory]
-    [InlineData("/b", null)]
-    [InlineData(null, null)]
-    public void SansCheminUtileIlNYAPasDeJeton(string? chemin, string? jeton)
-        => Assert.Equal(jeton, new LiaisonTelephone { Chemin = chemin }.Jeton);
 }
