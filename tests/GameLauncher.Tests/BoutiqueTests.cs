@@ -108,6 +108,24 @@ public class BoutiqueTests
         Assert.Equal(2, json.RootElement.GetProperty("quantite").GetInt32());
     }
 
+    [Fact]
+    public async Task UnCodeCadeauSeDonneAuSitePourLeServeurChoisi()
+    {
+        var reponse = FauxServeur.Json("""{"statut":"Success","recompense":{"nom":"Dofawa","quantite":2}}""");
+        var serveur = new FauxServeur(_ => reponse);
+        var earn = new EarnService(new LauncherConfig { WebsiteUrl = Site }, serveur.Client());
+
+        var resultat = await earn.UtiliserCodeCadeauAsync("KAMA-2026", 200, "fr");
+
+        Assert.Equal(("Success", 2L), (resultat!.Statut, resultat.Recompense!.Quantite));
+        Assert.Equal((HttpMethod.Post, Site + "/api/launcher/code-cadeau?code=KAMA-2026&langue=fr&serveur=200"),
+            (serveur.Requetes[0].Methode, serveur.Requetes[0].Adresse));
+        // Sans session : un refus que la fenêtre traduit, pas une panne.
+        reponse = FauxServeur.Statut(HttpStatusCode.Unauthorized);
+        Assert.Equal("codecadeau.err.session", (await earn.UtiliserCodeCadeauAsync("KAMA", null, "fr"))!.Message);
+        Assert.EndsWith("code-cadeau?code=KAMA&langue=fr", serveur.Requetes[1].Adresse);
+    }
+
     // ---- Les issues d'un appel ----
 
     [Fact]
