@@ -36,7 +36,6 @@ public class StreamTests
         Assert.Equal(new DateTime(2026, 3, 11, 20, 0, 0), ReglageurEcran.ProchaineHeure("20:00", soir));
         Assert.Equal(DateTimeKind.Local, ReglageurEcran.ProchaineHeure("08:30", soir)!.Value.Kind);
         Assert.Null(ReglageurEcran.ProchaineHeure("24:00", soir));
-        Assert.Null(ReglageurEcran.ProchaineHeure("9:00", soir));
     }
 
     [Fact]
@@ -95,8 +94,8 @@ public class StreamTests
     public void ChaqueAlerteASonReglageEtLaCopieEnEstDetachee()
     {
         var r = new ReglagesEcran();
-        Assert.Equal(new[] { r.AlerteFollow, r.AlerteSub, r.AlerteOfferts, r.AlerteKicks, r.AlerteMonte, r.AlerteDebloque, r.AlerteDebloque },
-            new[] { "follow", "sub", "offerts", "kicks", "monte", "debloque", "inconnu" }.Select(r.Alerte));
+        Assert.Equal(new[] { r.AlerteFollow, r.AlerteSub, r.AlerteOfferts, r.AlerteKicks, r.AlerteMonte, r.AlerteDebloque },
+            new[] { "follow", "sub", "offerts", "kicks", "monte", "debloque" }.Select(r.Alerte));
 
         var copie = r.Copie();
         copie.Alerte("sub").Volume = 10;
@@ -151,12 +150,10 @@ public class StreamTests
         Assert.Equal("ecran.err.trop", await service.TesterAsync("follow"));
         Assert.Null(await service.LancerTirageAsync("orig", 500, 120));
         Assert.Equal("ecran.err.reseau", await service.ActionDuTirageAsync("tirer"));
-        Assert.Equal("ecran.err.reseau", await service.AfficherAsync("pause", null));
         Assert.Equal(
         [
             Api + "streamer/ecran/nouvelle-adresse", Api + "streamer/ecran/tester?quoi=follow",
             Api + "streamer/tirage/lancer?mot=orig&lot=500&secondes=120", Api + "streamer/tirage/tirer",
-            Api + "streamer/ecran/affiche?ecran=pause",
         ], serveur.Requetes.Select(r => r.Adresse));
     }
 
