@@ -107,6 +107,21 @@ public class StreamTests
     // ------------------------------------------------------------------ services du site
 
     [Fact]
+    public async Task LEspaceStreamerSeLitEtUnCodeNeSeCreeQueSurLaParoleDuSite()
+    {
+        var serveur = new FauxServeur(req => FauxServeur.Json(req.Method == HttpMethod.Get
+            ? """{"streamer":{"chaine":"marlowin","semaine":{"budget":500,"reste":200},"codes":[{"id":5,"code":"K7Q2M9"}]}}"""
+            : """{"ok":false,"message":"streamer.creer.err.budget"}"""));
+        var earn = new EarnService(Config(), serveur.Client());
+
+        var espace = (await earn.GetEspaceStreamerAsync())!.Streamer;
+
+        Assert.Equal(("marlowin", 200, "K7Q2M9"), (espace.Chaine, espace.Semaine!.Reste, espace.Codes[0].Code));
+        Assert.Equal("streamer.creer.err.budget", await earn.CreerCodeMonnaieAsync(300));
+        Assert.Equal([Api + "streamer", Api + "streamer/codes/monnaie?montant=300"], serveur.Requetes.Select(r => r.Adresse));
+    }
+
+    [Fact]
     public async Task LEcranEtLeTirageNeSeLisentQueDepuisLApi()
     {
         var redirige = FauxServeur.Json("{}");
