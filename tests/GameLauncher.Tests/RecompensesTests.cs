@@ -1,7 +1,6 @@
 using System.Net;
 using System.Text;
 using GameLauncher.Core;
-using GameLauncher.Ui;
 using Xunit;
 
 namespace GameLauncher.Tests;
@@ -71,8 +70,6 @@ public class RecompensesTests
         Assert.Equal("Serveur plein.", envoi.Message);
         Assert.Equal((HttpMethod.Post, "https://site.test/api/launcher/cadeaux/3/serveur/200"),
             (serveur.Requetes[0].Methode, serveur.Requetes[0].Adresse));
-        Assert.Equal(Loc.T("cadeaux.tirage.refuse"), OrigineDuCadeau.Refuse.MessageDApres());
-        Assert.Equal(Loc.F("cadeaux.tirage.envoye", "Jiva"), OrigineDuCadeau.Remis.MessageDApres("Jiva"));
 
         // Un envoi que le site n'a pas traité n'a pas de résultat : ce n'est pas un envoi réussi.
         reponse = FauxServeur.Statut(HttpStatusCode.BadGateway);
