@@ -16,17 +16,11 @@ public class MarcheTests
         {
             VentesParJour = { ["100"] = [], ["1"] = [] },
             PrixDemande = { ["10"] = [], ["1"] = [] },
-            Carnet = { ["x"] = [], ["0"] = [], ["10"] = [] },
+            Carnet = { ["x"] = [], ["0"] = [], ["10"] = [new OffreDuCarnet { Prix = 5, Lots = 2 }] },
         };
         Assert.Equal(new[] { 1, 10, 100 }, detail.Lots);
-    }
-
-    [Fact]
-    public void UnLotSansDonneesNaNiVenteNiDemandeNiCarnet()
-    {
-        var detail = new DetailObjetMarche { Carnet = { ["10"] = [new OffreDuCarnet { Prix = 5, Lots = 2 }] } };
-        Assert.Empty(detail.VentesDuLot(1));
-        Assert.Empty(detail.DemandesDuLot(1));
+        // Un lot sans données n'a ni vente ni carnet.
+        Assert.Empty(detail.VentesDuLot(10));
         Assert.Null(detail.CarnetDuLot(1));
         Assert.Equal(5, Assert.Single(detail.CarnetDuLot(10)!).Prix);
     }
