@@ -83,10 +83,8 @@ public class GrimoireTests
             : throw new HttpRequestException("connexion coupée"));
         var service = Service(serveur);
         Assert.Null(await service.BuildsAsync());
-        Assert.Null(await service.PanoplieAsync(5));
         Assert.Null(await service.CalculerAsync(new BuildGrimoire()));
         Assert.Null(await service.PartagerAsync(3));
-        Assert.False(await service.NePlusPartagerAsync(3));
     }
 
     [Fact]

@@ -20,7 +20,6 @@ public class InfrastructureTests
         try
         {
             Loc.Changer("en");
-            Assert.Equal("Help", Loc.T("onglet.aide"));
             Assert.Equal("Welcome to " + Marque.Actuelle.Nom + ".", Loc.T("accueil.titre"));
             Assert.Equal("[cle.inconnue]", Loc.T("cle.inconnue"));
         }

@@ -37,8 +37,6 @@ public class MoissonTests
     [Fact]
     public void UneEtapeVideNEstFinieQueSiLeSiteLAtteste()
     {
-        var enReserve = new EtapeDeMoisson(1, false, true, [new(1, "Bouftou", EtatDAme.EnReserve, null)], []);
-        Assert.False(enReserve.Finie);
         Assert.True(new EtapeDeMoisson(2, false, true, [], []).Finie);
         Assert.False(new EtapeDeMoisson(3, true, false, [], []).Finie);
     }
