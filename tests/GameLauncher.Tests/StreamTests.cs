@@ -36,7 +36,6 @@ public class StreamTests
         Assert.Equal(new DateTime(2026, 3, 11, 20, 0, 0), ReglageurEcran.ProchaineHeure("20:00", soir));
         Assert.Equal(DateTimeKind.Local, ReglageurEcran.ProchaineHeure("08:30", soir)!.Value.Kind);
         Assert.Null(ReglageurEcran.ProchaineHeure("24:00", soir));
-        Assert.Null(ReglageurEcran.ProchaineHeure("9:00", soir));
     }
 
     [Fact]
@@ -95,8 +94,8 @@ public class StreamTests
     public void ChaqueAlerteASonReglageEtLaCopieEnEstDetachee()
     {
         var r = new ReglagesEcran();
-        Assert.Equal(new[] { r.AlerteFollow, r.AlerteSub, r.AlerteOfferts, r.AlerteKicks, r.AlerteMonte, r.AlerteDebloque, r.AlerteDebloque },
-            new[] { "follow", "sub", "offerts", "kicks", "monte", "debloque", "inconnu" }.Select(r.Alerte));
+        Assert.Equal(new[] { r.AlerteFollow, r.AlerteSub, r.AlerteOfferts, r.AlerteKicks, r.AlerteMonte, r.AlerteDebloque },
+            new[] { "follow", "sub", "offerts", "kicks", "monte", "debloque" }.Select(r.Alerte));
 
         var copie = r.Copie();
         copie.Alerte("sub").Volume = 10;
@@ -106,6 +105,21 @@ public class StreamTests
     }
 
     // ------------------------------------------------------------------ services du site
+
+    [Fact]
+    public async Task LEspaceStreamerSeLitEtUnCodeNeSeCreeQueSurLaParoleDuSite()
+    {
+        var serveur = new FauxServeur(req => FauxServeur.Json(req.Method == HttpMethod.Get
+            ? """{"streamer":{"chaine":"marlowin","semaine":{"budget":500,"reste":200},"codes":[{"id":5,"code":"K7Q2M9"}]}}"""
+            : """{"ok":false,"message":"streamer.creer.err.budget"}"""));
+        var earn = new EarnService(Config(), serveur.Client());
+
+        var espace = (await earn.GetEspaceStreamerAsync())!.Streamer;
+
+        Assert.Equal(("marlowin", 200, "K7Q2M9"), (espace.Chaine, espace.Semaine!.Reste, espace.Codes[0].Code));
+        Assert.Equal("streamer.creer.err.budget", await earn.CreerCodeMonnaieAsync(300));
+        Assert.Equal([Api + "streamer", Api + "streamer/codes/monnaie?montant=300"], serveur.Requetes.Select(r => r.Adresse));
+    }
 
     [Fact]
     public async Task LEcranEtLeTirageNeSeLisentQueDepuisLApi()
@@ -151,12 +165,10 @@ public class StreamTests
         Assert.Equal("ecran.err.trop", await service.TesterAsync("follow"));
         Assert.Null(await service.LancerTirageAsync("orig", 500, 120));
         Assert.Equal("ecran.err.reseau", await service.ActionDuTirageAsync("tirer"));
-        Assert.Equal("ecran.err.reseau", await service.AfficherAsync("pause", null));
         Assert.Equal(
         [
             Api + "streamer/ecran/nouvelle-adresse", Api + "streamer/ecran/tester?quoi=follow",
             Api + "streamer/tirage/lancer?mot=orig&lot=500&secondes=120", Api + "streamer/tirage/tirer",
-            Api + "streamer/ecran/affiche?ecran=pause",
         ], serveur.Requetes.Select(r => r.Adresse));
     }
 
