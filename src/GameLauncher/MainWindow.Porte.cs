@@ -178,6 +178,9 @@ public partial class MainWindow
         {
             if (onglet == Onglet.Classements && _previewRankings is { } classements)
                 MontrerLesClassements(classements);
+            // L'encyclopédie pose elle-même sa maquette (--icones-objets, --onglet-fiche, --fiche-objet).
+            else if (onglet == Onglet.Encyclopedie)
+                _ = _encyclopediePanel.AfficherAsync();
             return;
         }
         if (!_deverrouille)
