@@ -359,7 +359,8 @@ public partial class MainWindow
     {
         _serveurActif = serveur;
         _rankingsPanel.PoserLesServeurs(_serveurs, serveur);
-        MontrerLesClassements(await _rankings.GetAsync(serveur));
+        // La maquette garde ses classements d'un serveur à l'autre, sans réseau.
+        MontrerLesClassements(App.IsPreview ? _previewRankings : await _rankings.GetAsync(serveur));
         if (_onglet == Onglet.Accueil)
             _ = PortailsAccueil.AfficherAsync();
     }
