@@ -148,8 +148,7 @@ public partial class MainWindow : Window
         _streamerPanel.Configurer(_earnService, () => _websiteUrl);
         _espaceOnglets.Accueillir(_streamerPanel, new EcranStreamService(_config, _http),
             _earnService, () => _espaceStreamer ?? _espaceSimule, () => _ = ChargerLeParrainageAsync(),
-            new CompteursStreamService(_config, _http),
-            (chemin, ct) => App.IsPreview ? Task.FromResult<ImageSource?>(ImageDeMaquette(chemin)) : _boutique!.VignetteAsync(chemin, ct),
+            new CompteursStreamService(_config, _http), (chemin, ct) => _boutique!.VignetteAsync(chemin, ct),
             () => _websiteUrl);
         _espaceOnglets.Visibility = Visibility.Collapsed;
         PageParrainage.Children.Add(_espaceOnglets);
