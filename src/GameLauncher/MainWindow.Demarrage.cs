@@ -317,7 +317,7 @@ public partial class MainWindow
     /// <summary>Lance le jeu et reste là tant qu'il tourne ; un redémarrage demandé par le jeu revérifie les fichiers.</summary>
     private async Task LancerLeJeuAsync()
     {
-        var sonPret = _sound.Started || _sound.Start();
+        var sonPret = _sound.Start();
         if (!sonPret)
             Log.Warn("Moteur son indisponible : le jeu se lance sans.");
         SetStatus(() => (Loc.T("statut.lancement"), sonPret ? "" : Loc.T("statut.sonindispo")));
