@@ -178,6 +178,9 @@ public partial class MainWindow
         {
             if (onglet == Onglet.Classements && _previewRankings is { } classements)
                 MontrerLesClassements(classements);
+            // L'encyclopédie pose elle-même sa maquette (--icones-objets, --onglet-fiche, --fiche-objet).
+            else if (onglet == Onglet.Encyclopedie)
+                _ = _encyclopediePanel.AfficherAsync();
             return;
         }
         if (!_deverrouille)
@@ -356,7 +359,8 @@ public partial class MainWindow
     {
         _serveurActif = serveur;
         _rankingsPanel.PoserLesServeurs(_serveurs, serveur);
-        MontrerLesClassements(await _rankings.GetAsync(serveur));
+        // La maquette garde ses classements d'un serveur à l'autre, sans réseau.
+        MontrerLesClassements(App.IsPreview ? _previewRankings : await _rankings.GetAsync(serveur));
         if (_onglet == Onglet.Accueil)
             _ = PortailsAccueil.AfficherAsync();
     }
