@@ -207,9 +207,6 @@ public partial class MainWindow
             case Onglet.Encyclopedie:
                 _ = _encyclopediePanel.AfficherAsync();
                 break;
-            case Onglet.Streams:
-                _ = RelireLesDirectsAsync();
-                break;
             case Onglet.Moisson:
                 _ = _moissonPanel.AfficherAsync();
                 break;

@@ -31,9 +31,9 @@ public partial class MainWindow : Window
     readonly SelfUpdateService _selfUpdate;
     readonly LauncherSession _session;
     readonly EarnService _earnService;
-    CadeauxState? _cadeaux;
+    CadeauxState? _cadeaux = CadeauxState.Vide;
     bool _cadeauxInjoignables;
-    DiscordState? _discord;
+    DiscordState? _discord = DiscordState.Inconnu;
     bool _envoiEnCours;
     VoteToast? _voteToast;
     VoteToast? _majToast;
