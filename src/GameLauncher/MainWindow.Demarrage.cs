@@ -131,6 +131,7 @@ public partial class MainWindow
         finally
         {
             SetBusy(false);
+            await AppliquerLeLauncherObligatoireAsync();
         }
     }
 
@@ -140,8 +141,7 @@ public partial class MainWindow
         if (manifeste is null)
             return;
 
-        if (manifeste.News.Count > 0)
-            AfficherLesActualites(manifeste.News);
+        AfficherLesActualites(manifeste.News);
         if (!string.IsNullOrWhiteSpace(manifeste.Discord))
         {
             _discordUrl = manifeste.Discord;
@@ -186,12 +186,17 @@ public partial class MainWindow
             _preparationEnCours = false;
         }
 
-        if (manifeste.Mandatory && !_busy && !_game.IsRunning)
-        {
-            if (await _selfUpdate.AppliquerPrepareAsync(manifeste, PlaceDeLaRelance))
-                return;
-            _launcherPrepare = null;
-        }
+        RetraduireLeStatut();
+        await AppliquerLeLauncherObligatoireAsync();
+    }
+
+    /// <summary>Un launcher obligatoire déjà préparé s'installe et relance dès que rien n'occupe le launcher ni ne joue.</summary>
+    private async Task AppliquerLeLauncherObligatoireAsync()
+    {
+        if (_launcherPrepare is not { Mandatory: true } manifeste || _busy || _game.IsRunning
+            || await _selfUpdate.AppliquerPrepareAsync(manifeste, PlaceDeLaRelance))
+            return;
+        _launcherPrepare = null;
         RetraduireLeStatut();
     }
 
@@ -232,7 +237,7 @@ public partial class MainWindow
                 var restants = resultat.Failed.Count;
                 Log.Warn($"Mise a jour : {restants} fichier(s) en echec apres la passe {tentative}.");
                 // Un fichier que le jeu (ou un autre programme) tient ouvert échouerait à chaque passe.
-                var bloque = _config.ClientTsActif ? null : UpdateService.FindLockedFile(Manifest.Load(Paths.LocalManifest).Entries);
+                var bloque = _config.ClientTsActif ? null : UpdateService.FindLockedFile(resultat.Failed.Select(f => new ManifestEntry(f, "", 0)));
                 if (bloque is not null)
                     Log.Warn($"Mise a jour : {bloque} est verrouille par un autre programme.");
                 if (tentative >= TentativesDeMiseAJour || bloque is not null)
@@ -250,7 +255,7 @@ public partial class MainWindow
         {
             echec = true;
             Log.Error("Verification des fichiers du jeu impossible", ex);
-            if (ex is HttpRequestException or TaskCanceledException)
+            if (ex is HttpRequestException or TaskCanceledException or ErreurDeMiseAJour { Raison: RaisonDEchec.Reseau })
                 SetStatus(() => installeAvant
                     ? (Loc.T("statut.serveurinjoignable"), Loc.T("statut.serveurinjoignable.sous"))
                     : (Loc.T("statut.telechargementimpossible"), Loc.T("statut.telechargementimpossible.sous")));
@@ -342,7 +347,7 @@ public partial class MainWindow
     private void OnGameClosed()
     {
         _clientReady = IsClientInstalled();
-        if (_clientReady)
+        if (_clientReady && _lastCheckUtc != DateTime.MinValue)
             PoserLEtatPret(Loc.T("statut.ajour"));
         SetBusy(false);
     }
@@ -353,11 +358,11 @@ public partial class MainWindow
     /// </summary>
     private async void OnBackgroundCheck(object? sender, EventArgs e)
     {
-        if (App.IsPreview || (App.IsTestSite && App.PublicationTs is null) || _busy || !_verificationFaite)
+        if (App.IsPreview || (App.IsTestSite && App.PublicationTs is null) || (_busy && !_game.IsRunning) || !_verificationFaite)
             return;
 
         var distante = await _updates.TryFetchRemoteVersionAsync();
-        if (distante is null || distante == _updates.LireVersionLocale() || _busy)
+        if (distante is null || distante == _updates.LireVersionLocale() || (_busy && !_game.IsRunning))
             return;
 
         Log.Info($"Nouvelle version du jeu publiee : {distante}.");

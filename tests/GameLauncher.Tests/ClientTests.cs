@@ -84,6 +84,36 @@ public class ClientTests
     }
 
     [Fact]
+    public async Task LeVerificateurDeFondCompareLaVersionPublieeALaVersionLocale()
+    {
+        File.WriteAllText(Path.Combine(RacineVide(), "ver.local"), "1\n");
+        var publiee = "2";
+        var serveur = new FauxServeur(r => publiee is null ? throw new HttpRequestException("site injoignable")
+            : r.RequestUri!.AbsolutePath == "/patchfiles/ver" ? FauxServeur.Json(publiee + "\n") : FauxServeur.Statut(HttpStatusCode.NotFound));
+        var service = new UpdateService(new LauncherConfig { UpdateBaseUrl = "http://maj.test/patchfiles/" }, serveur.Client());
+
+        Assert.Equal(("2", "1"), (await service.TryFetchRemoteVersionAsync(), service.LireVersionLocale()));
+        publiee = "1";
+        Assert.Equal(service.LireVersionLocale(), await service.TryFetchRemoteVersionAsync());
+        publiee = null;
+        Assert.Null(await service.TryFetchRemoteVersionAsync());
+    }
+
+    [Fact]
+    public async Task LesActualitesSeLisentDansLaLangueChoisieEtRetombentEnFrancais()
+    {
+        var serveur = new FauxServeur(_ => FauxServeur.Json(
+            """{"news":[{"date":"1 mai","title":"Mise à jour","body":"Texte","traductions":{"en":{"title":"Update","body":" "}}}]}"""));
+        var config = new LauncherConfig { LauncherManifestUrl = "http://maj.test/launcher/launcher.json" };
+
+        var actualite = Assert.Single((await new ManifestService(config, serveur.Client()).GetAsync())!.News);
+        actualite.Langue = "en";
+        Assert.Equal(("1 mai", "Update", "Texte"), (actualite.DateAffichee, actualite.TitreAffiche, actualite.CorpsAffiche));
+        actualite.Langue = "es";
+        Assert.Equal("Mise à jour", actualite.TitreAffiche);
+    }
+
+    [Fact]
     public void LeManifesteIgnoreLesLignesInexploitablesEtLesCheminsHorsDuJeu()
     {
         var manifeste = Manifest.Parse(

@@ -405,6 +405,7 @@ public sealed class UpdateService
                 using (File.Open(path, FileMode.Open, FileAccess.Write, FileShare.None)) { }
             }
             catch (IOException) { return entry.TargetPath; }
+            catch (UnauthorizedAccessException) when (File.GetAttributes(path).HasFlag(FileAttributes.ReadOnly)) { }
             catch (UnauthorizedAccessException) { return entry.TargetPath; }
         }
         return null;
