@@ -101,7 +101,7 @@ public partial class MainWindow : Window
         _supportPanel = new SupportPanel(_support);
         // Quand l'adhérence apparaît ou disparaît (rafraîchissement discret, liaison qui aboutit...), la pastille suit.
         _supportPanel.PastilleChangee += (_, _) => RafraichirLaPastilleDAide();
-        _supportPanel.LiaisonDiscordDemandee += (_, _) => _comptePanel.Ouvrir(AccountName.Text, _discord);
+        _supportPanel.LiaisonDiscordDemandee += (_, _) => OuvrirMonCompte();
         PageAide.Children.Add(_supportPanel);
         _amis = new AmisService(_config, _http);
         _voletAmis = new VoletAmis();

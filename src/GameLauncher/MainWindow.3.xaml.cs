@@ -381,6 +381,8 @@ public partial class MainWindow : Window
     /// </summary>
     private static System.Windows.Media.ImageSource? ImageDeMaquette(string chemin)
     {
+        if (string.IsNullOrWhiteSpace(chemin))
+            return null;
         var nom = SysPath.GetFileName(chemin.Split('?')[0]);
         var fichier = File.Exists(chemin) ? chemin
             : chemin.Contains("/compteurs/icone/") ? Dans(App.PreviewIconesCompteurs, nom + ".png")

@@ -110,9 +110,9 @@ public partial class MainWindow
                 ActiverOnglet(Onglet.Parrainage);
                 break;
             case PageDemandee.Abonnement or PageDemandee.Boutique:
-                ActiverOnglet(Onglet.Boutique);
                 if (ProtocoleLauncher.SousOngletDe(page) is { } sousOnglet)
                     _boutiquePanel.ChoisirSousOnglet(sousOnglet);
+                ActiverOnglet(Onglet.Boutique);
                 break;
             case PageDemandee.Encyclopedie:
                 ActiverOnglet(Onglet.Encyclopedie);

@@ -70,6 +70,7 @@ public sealed class BoutiqueService
     /// <summary>Une image du site déjà chargée, sans appel.</summary>
     public ImageSource? VignetteDuCache(string chemin)
     {
+        if (string.IsNullOrWhiteSpace(chemin)) return null;
         lock (Vignettes.Connues) return Vignettes.Connues.GetValueOrDefault(chemin);
     }
 

@@ -440,7 +440,6 @@ public partial class MainWindow : Window
         _confirmation.ArticleRetire += (_, _) =>
         {
             _boutiquePanel.OublierLeCatalogue();
-            _ = _boutiquePanel.ShowAsync();
         };
         _confirmation.Fermee += (_, article) =>
         {
