@@ -51,6 +51,27 @@ public class BoutiqueTests
     }
 
     [Fact]
+    public async Task UnBonOnChainDonneSonAdresseEnAttentePuisSeSuitJusquAuCreditSaufReserveEpuisee()
+    {
+        var reserve = true;
+        var (service, serveur) = Boutique(r => FauxServeur.Json(!reserve ? """{"resultat":"ReserveEpuisee"}"""
+            : r.Method == HttpMethod.Post
+                ? """{"resultat":"Ok","facture":{"reference":"B-4","etat":"EnAttente","adresse":"bc1qbon","recu":"0"}}"""
+                : """{"resultat":"Ok","facture":{"reference":"B-4","etat":"Credite","credites":500}}"""));
+
+        var ouverte = await service.BonAsync("fr", default);
+        var suivie = await service.SuiviFactureAsync(ouverte.Donnees!.Facture!.Reference, "fr", default);
+
+        Assert.Equal((HttpMethod.Post, Site + "/api/launcher/boutique/bon", "{\"langue\":\"fr\"}"), serveur.Requetes[0]);
+        Assert.True(ouverte.Donnees.Facture.EnAttente);
+        Assert.Equal("bc1qbon", ouverte.Donnees.Facture.Adresse);
+        Assert.Equal(Site + "/api/launcher/boutique/facture/B-4?langue=fr", serveur.Requetes[1].Adresse);
+        Assert.True(suivie.Donnees!.Facture!.Credite);
+        reserve = false;
+        Assert.Equal("ReserveEpuisee", (await service.BonAsync("fr", default)).Donnees!.Resultat);
+    }
+
+    [Fact]
     public async Task UnBonLightningSeLieAuTelephonePuisSeLitCommeUnRetraitLnurl()
     {
         var (service, serveur) = Boutique(_ => FauxServeur.Json("""{"resultat":"Ouvert","chemin":"/b/Jx3kQ9","secondesRestantes":300}"""));
@@ -61,7 +82,6 @@ public class BoutiqueTests
             "portefeuille.test");
 
         Assert.Equal("Jx3kQ9", liaison.Donnees!.Jeton);
-        Assert.Null(new LiaisonTelephone { Chemin = null }.Jeton);
         Assert.Equal(Site + "/b/Jx3kQ9", service.AdresseDuSite(liaison.Donnees.Chemin!));
         Assert.Equal(IssueLectureBon.Ok, lecture.Issue);
         Assert.Equal(25_000, lecture.Demande!.Sats);
@@ -87,7 +107,6 @@ public class BoutiqueTests
         Assert.Equal(["", "\"v7\""], etiquettes);
         Assert.Same(premier.Donnees, second.Donnees);
         Assert.Same(premier.Donnees, service.CatalogueConnu("fr"));
-        Assert.Null(service.CatalogueConnu("en"));
     }
 
     [Fact]

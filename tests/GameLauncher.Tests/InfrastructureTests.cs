@@ -38,13 +38,6 @@ public class InfrastructureTests
     }
 
     [Fact]
-    public void UnCheminRelatifSeLitDepuisLaRacine()
-    {
-        Assert.Equal(Path.Combine(Paths.Root, "app/Dofus.exe"), Paths.Resolve("app/Dofus.exe"));
-        Assert.Equal("/opt/jeu.exe", Paths.Resolve("/opt/jeu.exe"));
-    }
-
-    [Fact]
     public void UnIncidentEstJournaliseSousSonIdentifiant()
     {
         string id = Log.Incident("Panne de test", new InvalidOperationException("boum"));

@@ -5,7 +5,7 @@ using Xunit;
 
 namespace GameLauncher.Tests;
 
-/// <summary>Le parrainage et les cadeaux, vus par <see cref="EarnService"/> à travers un faux site.</summary>
+/// <summary>Le parrainage, les cadeaux et les votes, vus par <see cref="EarnService"/> à travers un faux site.</summary>
 public class RecompensesTests
 {
     private static EarnService Service(FauxServeur serveur)
@@ -75,6 +75,25 @@ public class RecompensesTests
         reponse = FauxServeur.Statut(HttpStatusCode.BadGateway);
         Assert.Null(await service.EnvoyerGainAsync(9, 200));
         Assert.Equal("https://site.test/api/launcher/gains/9/serveur/200", serveur.Requetes[1].Adresse);
+    }
+
+    [Fact]
+    public async Task UnVoteDonneLAdresseDuSiteDeVotePuisCrediteSesOgrines()
+    {
+        var serveur = new FauxServeur(r => r.RequestUri!.AbsolutePath switch
+        {
+            "/api/launcher/vote/rpg/start" => FauxServeur.Json("""{"url":"https://vote.test/rpg?id=7"}"""),
+            "/api/launcher/vote/rpg/claim" => FauxServeur.Json("""{"resultat":"Credite","ogrines":40}"""),
+            _ => FauxServeur.Statut(HttpStatusCode.Unauthorized),
+        });
+        var service = Service(serveur);
+
+        Assert.Equal("https://vote.test/rpg?id=7", await service.StartVoteAsync("rpg"));
+        var validation = await service.ClaimVoteAsync("rpg");
+        Assert.Equal(("Credite", 40), (validation!.Resultat, validation.Ogrines));
+        Assert.All(serveur.Requetes, q => Assert.Equal(HttpMethod.Post, q.Methode));
+        // Hors session, le site refuse d'ouvrir le vote : aucune adresse, le panneau dit « indisponible ».
+        Assert.Null(await service.StartVoteAsync("top"));
     }
 
     [Fact]

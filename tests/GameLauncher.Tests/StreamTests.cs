@@ -246,6 +246,27 @@ public class StreamTests
     }
 
     [Fact]
+    public async Task LeChatDUnLiveSeLitApresSonCurseurEtUnMessageRefuseRendLaCleDuSite()
+    {
+        var refuse = false;
+        var serveur = new FauxServeur(r => r.Method == HttpMethod.Get
+            ? FauxServeur.Json("""{"messages":[{"auteur":"Kraz","texte":"salut"}],"dernier":12}""")
+            : FauxServeur.Json(refuse ? """{"ok":false,"message":"streams.chat.err.kick"}""" : """{"ok":true}"""));
+        var service = new EarnService(Config(), serveur.Client());
+
+        var chat = await service.LireChatAsync("kraz", 0);
+        await service.LireChatAsync("kraz", chat.Dernier);
+        Assert.Equal(("Kraz", "salut", 12L), (chat.Messages[0].Auteur, chat.Messages[0].Texte, chat.Dernier));
+        Assert.Equal([Api + "streams/kraz/chat?apres=0", Api + "streams/kraz/chat?apres=12"],
+            serveur.Requetes.Select(q => q.Adresse));
+
+        Assert.Null(await service.EcrireChatAsync("kraz", "bonjour"));
+        Assert.Equal("{\"message\":\"bonjour\"}", serveur.Requetes[2].Corps);
+        refuse = true;
+        Assert.Equal("streams.chat.err.kick", await service.EcrireChatAsync("kraz", "bonjour"));
+    }
+
+    [Fact]
     public async Task SeulsLesStreamsKickNommesSontGardesEtRecomptes()
     {
         var serveur = new FauxServeur(_ => FauxServeur.Json("""
