@@ -231,6 +231,7 @@ public partial class RegieStreamPanel : System.Windows.Controls.UserControl
         HeureBientot.Visibility = Visibility.Visible;
         if (HeureBientot.Text.Length == 0)
             HeureBientot.Text = DateTime.Now.AddMinutes(15 - DateTime.Now.Minute % 15).ToString("HH:mm");
+        HeureBientot_TextChanged(HeureBientot, null!);
         HeureBientot.Focus();
         HeureBientot.SelectAll();
         Poser();
