@@ -24,6 +24,9 @@ public class RecompensesTests
         reponse = FauxServeur.Json("{}");
         reponse.RequestMessage = new HttpRequestMessage(HttpMethod.Get, "https://site.test/connexion");
         Assert.Equal(RaisonLecture.PasConnecte, (await service.LireEtatAsync()).Raison);
+        reponse = FauxServeur.Json("{}");
+        reponse.RequestMessage = new HttpRequestMessage(HttpMethod.Get, "https://site.test/connexion");
+        Assert.False(await service.DelierDiscordAsync());
         reponse = FauxServeur.Statut(HttpStatusCode.InternalServerError);
         Assert.Equal(RaisonLecture.Injoignable, (await service.LireEtatAsync()).Raison);
         reponse = FauxServeur.Json("""{"vote":{"disponible":true,"listings":[{"cle":"rpg","doubl":true}]}}""");

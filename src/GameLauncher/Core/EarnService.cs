@@ -319,7 +319,7 @@ public sealed class EarnService
         {
             using HttpResponseMessage reponse = await bfr.PostAsJsonAsync(Url("discord/delier"),
                 new { fingerprints = EmpreintesMachine.Lire() }, ct);
-            if (!reponse.IsSuccessStatusCode)
+            if (!reponse.IsSuccessStatusCode || EstUneDemandeDeConnexion(reponse))
             {
                 Log.Warn($"Déliaison Discord refusée : HTTP {(int)reponse.StatusCode}");
                 return false;
