@@ -27,6 +27,7 @@ public partial class MaChainePanel : UserControl
     private CancellationTokenSource? _relecture;
     private byte[]? _image;
     private string? _imageDe;
+    private string? _demandeDe;
     private string? _plagesAffichees;
     private bool _pose;
     private string _lien = string.Empty;
@@ -398,8 +399,13 @@ public partial class MaChainePanel : UserControl
         }
         var reglages = etatEcran.Reglages.Copie();
         var choix = $"{reglages.ImageCode}|{reglages.ImageHoraires}|{reglages.JoursDeLive}|{reglages.PlagesDeLive}";
-        if (!tout && choix == _imageDe && _image != null) return;
+        if (!tout && choix == _imageDe && _image != null)
+        {
+            if (_demandeDe != choix) _relecture?.Cancel();
+            return;
+        }
         _relecture?.Cancel();
+        _demandeDe = choix;
         var annulation = _relecture = new CancellationTokenSource();
         _ = RelireAsync(reglages, choix, annulation.Token);
     }
