@@ -56,7 +56,8 @@ public sealed class RangeeCoupee : Panel
 
             double largeur = Math.Min(naturelle, reste);
             _largeurs.Add(largeur);
-            occupee += largeur + Ecart;
+            if (largeur > 0)
+                occupee += largeur + Ecart;
         }
 
         double hauteur = Math.Max(0, occupee - Ecart);
