@@ -370,7 +370,7 @@ public partial class SupportPanel : UserControl
                 foreach (var fichier in choix.FileNames)
                 {
                     try { images.Add(new ImageJointe(Path.GetFileName(fichier), File.ReadAllBytes(fichier))); }
-                    catch (IOException ex) { Log.Warn("Capture non lue : " + ex.Message); }
+                    catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { Log.Warn("Capture non lue : " + ex.Message); }
                 }
                 Redessiner();
             };
