@@ -71,6 +71,12 @@ public partial class VoletAmis : UserControl
         _sondage.Tick += async (_, _) => await SonderAsync();
         _frappe.Interval = ReposFrappe;
         _frappe.Tick += async (_, _) => await ChercherAsync();
+        // Revenu à l'écran sur une conversation : les messages arrivés pendant qu'il était caché s'y affichent.
+        IsVisibleChanged += async (_, _) =>
+        {
+            if (IsVisible && VueConversation.Visibility == Visibility.Visible)
+                await OuvrirConversationAsync(_filCompteId, _filPseudo);
+        };
     }
 
     // ----------------------------------------------------------------- Cycle de vie
@@ -173,7 +179,7 @@ public partial class VoletAmis : UserControl
     /// Ses propres messages ne déclenchent pas d'événement.</summary>
     private void Accueillir(MessageAmi message)
     {
-        if (VueConversation.Visibility == Visibility.Visible && message.CompteId == _filCompteId)
+        if (IsVisible && VueConversation.Visibility == Visibility.Visible && message.CompteId == _filCompteId)
         {
             // Déjà affiché (par exemple posté à l'instant depuis ce volet) : on ne l'ajoute pas deux fois.
             if (_messages.Any(x => x.Id == message.Id)) return;
@@ -356,8 +362,9 @@ public partial class VoletAmis : UserControl
     {
         if (_service == null || _trouve is not { Trouve: true }) return;
         BoutonAjouter.IsEnabled = false;
-        var reponse = await _service.AjouterAsync(_trouve.Pseudo, Jeton());
-        var pseudo = reponse.Pseudo ?? _trouve.Pseudo;
+        var demande = _trouve.Pseudo;
+        var reponse = await _service.AjouterAsync(demande, Jeton());
+        var pseudo = reponse.Pseudo ?? demande;
 
         switch (reponse.Refus)
         {
@@ -441,7 +448,7 @@ public partial class VoletAmis : UserControl
 
     private async void Message_Touche(object sender, KeyEventArgs e)
     {
-        if (e.Key == Key.Enter) await EnvoyerAsync();
+        if (e.Key == Key.Enter && BoutonEnvoyer.IsEnabled) await EnvoyerAsync();
     }
 
     private async void Envoyer_Clic(object sender, RoutedEventArgs e) => await EnvoyerAsync();
@@ -463,7 +470,7 @@ public partial class VoletAmis : UserControl
             {
                 _messages.Add(new LigneMessage(ecrit));
                 FilVide.Visibility = Visibility.Collapsed;
-                _curseur = Math.Max(_curseur, ecrit.Id);
+                _filDernierId = Math.Max(_filDernierId, ecrit.Id);
                 Dispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.Background,
                     (Action)DefilementFil.ScrollToEnd);
             }
