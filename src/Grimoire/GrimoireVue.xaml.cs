@@ -139,7 +139,11 @@ public partial class GrimoireVue : UserControl
             ArmeDegats.ItemsSource = arme.Lignes.Select(Degats).ToList();
             ArmeIcone.Source = _iconesDuCache?.Invoke(CheminDeMaquette(arme.Icone));
             if (ArmeIcone.Source == null && _icones != null && CheminDeMaquette(arme.Icone) is string chemin)
-                ArmeIcone.Source = await _icones(chemin, CancellationToken.None);
+            {
+                var icone = await _icones(chemin, CancellationToken.None);
+                if (jeton.IsCancellationRequested) return;
+                ArmeIcone.Source = icone;
+            }
         }
         else
         {
