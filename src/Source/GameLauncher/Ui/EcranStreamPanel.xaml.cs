@@ -60,6 +60,9 @@ public partial class EcranStreamPanel : UserControl
 
     private string? _adresseAffichee;
 
+    /// <summary>La création du navigateur de l'aperçu en cours, partagée par tous les appels.</summary>
+    private Task<bool>? _preparation;
+
     /// <summary>
     /// Vrai pendant que <c>Poser</c> écrit l'état dans les contrôles : leurs évènements ne
     /// renvoient alors rien au réglageur.
@@ -763,7 +766,14 @@ public partial class EcranStreamPanel : UserControl
             return;
         }
 
-        if (!await PreparerLApercuAsync() || _apercu?.CoreWebView2 is null)
+        var preparation = _preparation ??= PreparerLApercuAsync();
+        var pret = await preparation;
+        if (!pret && _preparation == preparation)
+        {
+            _preparation = null;
+        }
+
+        if (!pret || _apercu?.CoreWebView2 is null)
         {
             ApercuMessage.Text = Loc.T("ecran.apercu.indispo");
             return;
