@@ -105,7 +105,7 @@ public partial class CompteursStreamPanel : UserControl
     {
         if (_service == null || _maquette) return;
         // On ne repose pas la liste sous le curseur d'un champ — un chiffre tapé ne s'arracherait plus.
-        if (Lignes.IsKeyboardFocusWithin) return;
+        if (Lignes.IsKeyboardFocusWithin && Keyboard.FocusedElement is TextBox) return;
         var lus = await _service.LireAsync();
         if (lus == null) return;                // le serveur ne répond plus — on garde ce qu'on a
         _compteurs = lus;
