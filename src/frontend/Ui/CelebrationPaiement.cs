@@ -29,6 +29,7 @@ public sealed class CelebrationPaiement : Grid {
     private readonly TextBlock _detail;
     private readonly List<Etincelle> _etincelles = [];
     private DispatcherTimer? _compteur;
+    private Action? _achever;
 
     public CelebrationPaiement() {
         Visibility = Visibility.Collapsed;
@@ -158,7 +159,10 @@ public sealed class CelebrationPaiement : Grid {
 
     public void Fermer() {
         if (Visibility != Visibility.Visible) return;
-        _compteur?.Stop();
+        if (_compteur is { IsEnabled: true }) {
+            _compteur.Stop();
+            _achever?.Invoke();
+        }
         Visibility = Visibility.Collapsed;
         _calque.Children.Clear();
         foreach (var e in _etincelles) _tas.Children.Remove(e);
@@ -341,6 +345,7 @@ public sealed class CelebrationPaiement : Grid {
         }
 
         ecrireSolde(de);
+        _achever = () => { ecrireSolde(a); finir(); };
         var depart = DateTime.UtcNow.AddMilliseconds(1560);
         var duree = TimeSpan.FromMilliseconds(1400);
         _compteur = new DispatcherTimer(DispatcherPriority.Render) { Interval = TimeSpan.FromMilliseconds(33) };
