@@ -288,8 +288,9 @@ public partial class MainWindow : Window
                 Foreground   = (Brush)FindResource("TextStrong"),
                 TextWrapping = TextWrapping.NoWrap
             };
-            option.Click += (_, _) =>
+            option.Click += (_, e) =>
             {
+                e.Handled = true;
                 popup.IsOpen = false;
                 libelle.Text = texte;
                 bouton.ToolTip = texte;
