@@ -48,7 +48,7 @@ public partial class MarcheVue : UserControl
         RemplirLesFiltres();
         RendreTout();
         if (App.PreviewMarcheObjet is { } id) Choisir(id, int.TryParse(Reglage("lot"), out var lot) ? lot : null);
-        Dispatcher.BeginInvoke(() => eb.f496(this), DispatcherPriority.ContextIdle);
+        Dispatcher.BeginInvoke(() => ApercuDuMarche.MontrerLeDernierJour(this), DispatcherPriority.ContextIdle);
     }
 }
 
@@ -75,7 +75,7 @@ public partial class MarcheVue
             () => Loc.T("marche.m.objetsEnVente.titre"), () => Loc.T("marche.m.objetsEnVente.legende"), FormeDeCourbe.Aire,
             true, j => j.ObjetsEnVente)];
 
-    internal static FrameworkElement ayy(string gras, string detail, FrameworkElement? tag = null)
+    internal static FrameworkElement LigneDeSource(string gras, string detail, FrameworkElement? tag = null)
     {
         var bloc = new StackPanel();
         var titre = Briques.Texte(gras, 13, FontWeights.SemiBold, Briques.Strong);
@@ -100,7 +100,7 @@ public partial class MarcheVue
         return bloc;
     }
 
-    internal static FrameworkElement ayx(string? icone, string titre, IEnumerable<FrameworkElement> lignes)
+    internal static FrameworkElement CarteDeSource(string? icone, string titre, IEnumerable<FrameworkElement> lignes)
     {
         var contenu = new StackPanel();
         var entete = new StackPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(0, 0, 0, 9) };

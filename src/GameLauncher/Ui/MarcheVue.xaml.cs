@@ -831,9 +831,9 @@ public partial class MarcheVue : UserControl
 
 /// <summary>
 /// Le crochet de l'aperçu du marché (<c>--preview --marche</c>), appelé une fois l'écran de maquette posé : le
-/// dernier jour du graphique se montre avec sa bulle, comme sous le pointeur. Son nom est celui de l'appel.
+/// dernier jour du graphique se montre avec sa bulle, comme sous le pointeur.
 /// </summary>
-internal static class eb
+internal static class ApercuDuMarche
 {
-    public static void f496(MarcheVue vue) => vue.Graphique.MontrerLeJour(int.MaxValue);
+    public static void MontrerLeDernierJour(MarcheVue vue) => vue.Graphique.MontrerLeJour(int.MaxValue);
 }

@@ -148,10 +148,10 @@ public partial class RegieStreamPanel : System.Windows.Controls.UserControl
             : Loc.F("regie.raccourcis.pris", string.Join(", ", occupes));
         RaccourcisPris.Visibility = refuses.Count == 0 ? Visibility.Collapsed : Visibility.Visible;
         // Les touches sous les boutons d'écran
-        ToucheBientot.Text = bau("bientot");
-        ToucheJeu.Text = bau("jeu");
-        TouchePause.Text = bau("pause");
-        ToucheFin.Text = bau("fin");
+        ToucheBientot.Text = TouchesParDefaut("bientot");
+        ToucheJeu.Text = TouchesParDefaut("jeu");
+        TouchePause.Text = TouchesParDefaut("pause");
+        ToucheFin.Text = TouchesParDefaut("fin");
     }
 
     private static string Libelle(string ecran) => ecran switch
@@ -482,6 +482,6 @@ public partial class RegieStreamPanel : System.Windows.Controls.UserControl
     }
 
     /// <summary>Les touches du raccourci par défaut d'un écran, jointes par « + ».</summary>
-    internal static string bau(string action) =>
-        string.Join(" + ", RaccourcisGlobaux.Touches(RaccourcisGlobaux.ParDefaut.First(r => r.Ecran == action).Raccourci));
+    internal static string TouchesParDefaut(string ecran) =>
+        string.Join(" + ", RaccourcisGlobaux.Touches(RaccourcisGlobaux.ParDefaut.First(r => r.Ecran == ecran).Raccourci));
 }

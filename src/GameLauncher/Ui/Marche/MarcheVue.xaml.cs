@@ -182,18 +182,18 @@ public partial class MarcheVue : UserControl
         {
             var marchands = pnj.Marchands >= 2 ? Loc.F("marche.chez.marchands", Briques.Nb(pnj.Marchands)) : Loc.T("marche.chez.marchand");
             var devises = !pnj.Jeton ? "" : pnj.PrixKamas is null ? Loc.T("marche.jetons") : Loc.T("marche.kamas.ou.jetons");
-            liste.Add(ayx("pnj", Loc.T("marche.src.pnj"), [ayy(char.ToUpperInvariant(marchands[0]) + marchands[1..], devises)]));
+            liste.Add(CarteDeSource("pnj", Loc.T("marche.src.pnj"), [LigneDeSource(char.ToUpperInvariant(marchands[0]) + marchands[1..], devises)]));
         }
 
         if (src.Fabrication is { Count: > 0 } fab)
         {
-            liste.Add(ayx("fab", Loc.T("marche.src.fab"),
-                fab.Select(f => (FrameworkElement)ayy(f.Metier, Loc.F("marche.niveau", f.Niveau)))));
+            liste.Add(CarteDeSource("fab", Loc.T("marche.src.fab"),
+                fab.Select(f => LigneDeSource(f.Metier, Loc.F("marche.niveau", f.Niveau)))));
         }
         if (src.Recolte is { Count: > 0 } recolte)
         {
-            liste.Add(ayx("recolte", Loc.T("marche.src.recolte"),
-                recolte.Select(r => (FrameworkElement)ayy(r.MetierId == 1 ? Loc.T("marche.metier.base") : r.Metier, Loc.F("marche.niveau", r.Niveau)))));
+            liste.Add(CarteDeSource("recolte", Loc.T("marche.src.recolte"),
+                recolte.Select(r => LigneDeSource(r.MetierId == 1 ? Loc.T("marche.metier.base") : r.Metier, Loc.F("marche.niveau", r.Niveau)))));
         }
         if (src.Butin is { } butin)
         {
@@ -205,15 +205,15 @@ public partial class MarcheVue : UserControl
                     var rang = monstre.Rang switch { "boss" => Loc.T("marche.rang.boss"), "archimonstre" => Loc.T("marche.rang.archi"), _ => null };
                     var niv = monstre.NiveauMin == monstre.NiveauMax ? Loc.F("marche.niveau", monstre.NiveauMin) : Loc.F("marche.niveau.a", monstre.NiveauMin, monstre.NiveauMax);
                     var ou = string.Join(", ", (monstre.Donjons.Count > 0 ? monstre.Donjons : monstre.Zones).Take(2));
-                    m.Add(ayy(monstre.Nom, niv + (ou.Length > 0 ? Point + ou : ""), rang is null ? null : TagDeRang(rang)));
+                    m.Add(LigneDeSource(monstre.Nom, niv + (ou.Length > 0 ? Point + ou : ""), rang is null ? null : TagDeRang(rang)));
                 }
             }
             if (butin.AutresPorteurs > 0) m.Add(Briques.Texte(Loc.F("marche.et", Briques.Pl(butin.AutresPorteurs, Loc.T("marche.monstre.autre.un"), Loc.T("marche.monstre.autre.plus"))), 12, null, Briques.Muted));
-            liste.Add(ayx("butin", Loc.T("marche.src.butin"), m));
+            liste.Add(CarteDeSource("butin", Loc.T("marche.src.butin"), m));
         }
         
-        if (src.Boutique) liste.Add(ayx("boutique", Loc.T("marche.src.boutique"), [ayy(Loc.T("marche.src.boutique.b"), Loc.T("marche.src.boutique.txt"))]));
-        if (liste.Count == 0) liste.Add(ayx(null, Loc.T("marche.src.source"), [ayy(Loc.T("marche.src.inconnue.b"), Loc.T("marche.src.inconnue.txt"))]));
+        if (src.Boutique) liste.Add(CarteDeSource("boutique", Loc.T("marche.src.boutique"), [LigneDeSource(Loc.T("marche.src.boutique.b"), Loc.T("marche.src.boutique.txt"))]));
+        if (liste.Count == 0) liste.Add(CarteDeSource(null, Loc.T("marche.src.source"), [LigneDeSource(Loc.T("marche.src.inconnue.b"), Loc.T("marche.src.inconnue.txt"))]));
 
         var width = Math.Min(3, liste.Count);
         var host = new Grid();
