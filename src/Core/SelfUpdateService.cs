@@ -372,7 +372,7 @@ public sealed class SelfUpdateService
         var info = new ProcessStartInfo(exe) { UseShellExecute = true };
         info.ArgumentList.Add(ArgumentRelais);
         var place = placeALaRelance();
-        if (place == PlaceALaRelance.Zone) info.ArgumentList.Add("--tray");
+        if (place == PlaceALaRelance.Zone) info.ArgumentList.Add(StartupShortcut.ArgumentDemarrage);
         else if (place == PlaceALaRelance.Reduite) info.ArgumentList.Add(ArgumentReduit);
 
         // Fenêtre visible : on attend que le nouveau launcher signale la sienne avant de

@@ -301,9 +301,9 @@ public partial class App : Application
             string.Equals(a, "--banc-confirmer", StringComparison.OrdinalIgnoreCase));
         PageAuDemarrage = ProtocoleLauncher.Lire(e.Args);
         CodeAuDemarrage = PageAuDemarrage == PageDemandee.Grimoire ? ProtocoleLauncher.LireCode(e.Args) : null;
-        StartHidden = e.Args.Any(a => string.Equals(a, "--tray", StringComparison.OrdinalIgnoreCase));
-        StartReduit = !StartHidden && e.Args.Any(a => string.Equals(a, "--reduit", StringComparison.OrdinalIgnoreCase));
-        EstRelaisDeMiseAJour = e.Args.Any(a => string.Equals(a, "--relais", StringComparison.OrdinalIgnoreCase));
+        StartHidden = e.Args.Any(a => string.Equals(a, StartupShortcut.ArgumentDemarrage, StringComparison.OrdinalIgnoreCase));
+        StartReduit = !StartHidden && e.Args.Any(a => string.Equals(a, SelfUpdateService.ArgumentReduit, StringComparison.OrdinalIgnoreCase));
+        EstRelaisDeMiseAJour = e.Args.Any(a => string.Equals(a, SelfUpdateService.ArgumentRelais, StringComparison.OrdinalIgnoreCase));
         DispatcherUnhandledException += OnUnhandledException;
         AppDomain.CurrentDomain.UnhandledException += (_, args) => Log.Error($"Exception fatale : {args.ExceptionObject}");
         TaskScheduler.UnobservedTaskException += (_, args) =>
@@ -312,7 +312,7 @@ public partial class App : Application
             args.SetObserved();
         };
 
-        if (!IsPreview && e.Args.Any(a => string.Equals(a, "--desinstaller", StringComparison.OrdinalIgnoreCase)))
+        if (!IsPreview && e.Args.Any(a => string.Equals(a, Desinstallation.Argument, StringComparison.OrdinalIgnoreCase)))
         {
             // Désinstallation à la place du lancement. Avec un site de test,
             // les données visées sont celles de l'installation de test, jamais
@@ -320,7 +320,7 @@ public partial class App : Application
             if (IsTestSite)
                 Paths.SurchargerRoot(Paths.DataDir + "-client");
             Desinstallation.Demarrer(this, e.Args.Any(a =>
-                string.Equals(a, "--silencieux", StringComparison.OrdinalIgnoreCase)));
+                string.Equals(a, Desinstallation.ArgumentSilencieux, StringComparison.OrdinalIgnoreCase)));
             return;
         }
 

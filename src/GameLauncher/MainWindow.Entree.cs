@@ -296,12 +296,12 @@ public partial class MainWindow
                 }
             }
 
-            _v = EntreeEtSortie(P(tv, 0, 900));
+            _avancementDuVol = EntreeEtSortie(P(tv, 0, 900));
             if (_nom is not null)
             {
-                _glisseNom.X = _deplacementNom.X * _v;
-                _glisseNom.Y = _deplacementNom.Y * _v;
-                _echelleNom.ScaleX = _echelleNom.ScaleY = Lerp(1, _rapportNom, _v);
+                _glisseNom.X = _deplacementNom.X * _avancementDuVol;
+                _glisseNom.Y = _deplacementNom.Y * _avancementDuVol;
+                _echelleNom.ScaleX = _echelleNom.ScaleY = Lerp(1, _rapportNom, _avancementDuVol);
                 _nom.Opacity = 1 - P(tv, 750, 950);
             }
             var reste = 1 - Sortie(P(tv, 0, 300));
@@ -326,8 +326,8 @@ public partial class MainWindow
 
             _f.SignInHost.Opacity = 1 - P(tv, 0, 500);
             _glisseFondu.Y = 30 * Sortie(P(tv, 0, 500));
-            _echelleNuit.ScaleY = Lerp(1, _rapportNuit, _v);
-            _glisseNuit.Y = _decalageNuit.Y * _v;
+            _echelleNuit.ScaleY = Lerp(1, _rapportNuit, _avancementDuVol);
+            _glisseNuit.Y = _decalageNuit.Y * _avancementDuVol;
             if (_dessous is not null)
                 _dessous.Opacity = 1 - P(tv, 700, 1000);
             if (_filet is not null)

@@ -153,7 +153,7 @@ public partial class MainWindow
         private bool _cliquable;
         private bool _fini;
         private bool _panneau;
-        private double _v;
+        private double _avancementDuVol;
         private TimeSpan _derniereImage;
         private Grid? _dessus;
         private Canvas? _dessous;

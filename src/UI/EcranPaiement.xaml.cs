@@ -353,7 +353,7 @@ public sealed partial class EcranPaiement : UserControl
                 return boutiques;
 
             case BlocTuto.Montant:
-                var conseil = (int)facture.AchatConseilleEuros;
+                var conseil = facture.AchatConseilleEuros;
                 var chiffres = conseil.ToString("C0", Formats.Culture).Replace(' ', ' ');
                 var carte = new StackPanel { HorizontalAlignment = centre == false ? HorizontalAlignment.Left : HorizontalAlignment.Center };
                 carte.Children.Add(new TextBlock { Text = chiffres, FontFamily = (FontFamily)FindResource("FontDisplay"), FontSize = 30,
@@ -403,36 +403,36 @@ public sealed partial class EcranPaiement : UserControl
             PanneauTuto.Reseau => ("\uE909", Loc.T("paiement.tuto.btc.reseau.titre")),
             _ => ("\uE8C7", Loc.T("paiement.tuto.btc.appli.titre")),
         };
-        var panneau2 = new StackPanel();
-        panneau2.Children.Add(new Border
+        var contenu = new StackPanel();
+        contenu.Children.Add(new Border
         {
             Width = 56, Height = 56, CornerRadius = new CornerRadius(28), Background = (Brush)FindResource("BgActive"), HorizontalAlignment = HorizontalAlignment.Center,
             Child = new TextBlock { Text = icone, FontFamily = new FontFamily("Segoe MDL2 Assets"), FontSize = 22, Foreground = (Brush)FindResource("AccentLight"),
                 HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center },
         });
-        panneau2.Children.Add(new TextBlock { Text = titre, FontSize = 17, FontWeight = FontWeights.Bold, Foreground = (Brush)FindResource("TextStrong"),
+        contenu.Children.Add(new TextBlock { Text = titre, FontSize = 17, FontWeight = FontWeights.Bold, Foreground = (Brush)FindResource("TextStrong"),
             TextAlignment = TextAlignment.Center, TextWrapping = TextWrapping.NoWrap, TextTrimming = TextTrimming.CharacterEllipsis, Margin = new Thickness(0, 14, 0, 0) });
 
         switch (panneau)
         {
             case PanneauTuto.SansAppli:
-                panneau2.Children.Add(Note(Loc.T("paiement.tuto.btc.appli.texte"), 6));
+                contenu.Children.Add(Note(Loc.T("paiement.tuto.btc.appli.texte"), 6));
                 var coinbase = new Button { Content = "Coinbase", Style = (Style)FindResource("BoutonSecondaire"), Height = 40, Margin = new Thickness(0, 20, 0, 0) };
                 coinbase.Click += (_, _) => OuvrirLien?.Invoke(Coinbase);
-                panneau2.Children.Add(coinbase);
+                contenu.Children.Add(coinbase);
                 break;
 
             case PanneauTuto.Solde:
-                panneau2.Children.Add(new TextBlock { Text = EnMonnaie(facture.RecevoirAuMoins), FontFamily = new FontFamily("Consolas"), FontSize = 24, FontWeight = FontWeights.Bold,
+                contenu.Children.Add(new TextBlock { Text = EnMonnaie(facture.RecevoirAuMoins), FontFamily = new FontFamily("Consolas"), FontSize = 24, FontWeight = FontWeights.Bold,
                     Foreground = (Brush)FindResource("Ogrine"), TextAlignment = TextAlignment.Center, TextWrapping = TextWrapping.NoWrap, Margin = new Thickness(0, 16, 0, 0) });
-                panneau2.Children.Add(Note(Loc.T("paiement.tuto.btc.solde.texte"), 4));
+                contenu.Children.Add(Note(Loc.T("paiement.tuto.btc.solde.texte"), 4));
                 break;
 
             case PanneauTuto.Reseau:
                 var premiere = true;
                 foreach (var (reseau, bon) in new[] { ("Bitcoin", true), ("Lightning", false), ("BEP20", false), ("ERC20", false) })
                 {
-                    panneau2.Children.Add(LigneDeReseau(reseau, bon, premiere ? 16 : 8));
+                    contenu.Children.Add(LigneDeReseau(reseau, bon, premiere ? 16 : 8));
                     premiere = false;
                 }
                 break;
@@ -441,7 +441,7 @@ public sealed partial class EcranPaiement : UserControl
         return new Border
         {
             Width = 360, Background = (Brush)FindResource("BgDeep"), BorderBrush = (Brush)FindResource("Stroke"), BorderThickness = new Thickness(1),
-            CornerRadius = new CornerRadius(14), Padding = new Thickness(24), VerticalAlignment = VerticalAlignment.Center, Child = panneau2,
+            CornerRadius = new CornerRadius(14), Padding = new Thickness(24), VerticalAlignment = VerticalAlignment.Center, Child = contenu,
         };
     }
 
@@ -474,10 +474,10 @@ public sealed partial class EcranPaiement : UserControl
         if (Bravo) return;
         if (etape.Panneau != PanneauTuto.Aucun) { VisuelTuto.Children.Add(Panneau(etape.Panneau, facture)); return; }
         var captures = etape.Captures ?? Array.Empty<int>();
-        var legendes = captures.Length > 1 ? 30 : 0;
+        var hauteurLegendes = captures.Length > 1 ? 30 : 0;
         CorpsTuto.UpdateLayout();
 
-        var disponible = CorpsTuto.ActualHeight > 0 ? CorpsTuto.ActualHeight - 50 - legendes : 400;
+        var disponible = CorpsTuto.ActualHeight > 0 ? CorpsTuto.ActualHeight - 50 - hauteurLegendes : 400;
         var borne = Math.Clamp(disponible, 240, 470);
 
         // à l'étape du scan, le QR code de la facture précède les captures
@@ -502,7 +502,7 @@ public sealed partial class EcranPaiement : UserControl
         {
             if (i > 0 || VisuelTuto.Children.Count > 0)
                 VisuelTuto.Children.Add(new TextBlock { Text = "\uE72A", FontFamily = new FontFamily("Segoe MDL2 Assets"), FontSize = 14,
-                    Foreground = (Brush)FindResource("TextFaint"), VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(14, 0, 14, legendes) });
+                    Foreground = (Brush)FindResource("TextFaint"), VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(14, 0, 14, hauteurLegendes) });
 
             var image = Capture(captures[i]);
             if (image is null) continue;

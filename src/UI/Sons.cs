@@ -10,7 +10,7 @@ internal static class Sons
 {
     private static System.Media.SoundPlayer? _paiementRecu;
 
-    public static void PaiementRecu() => Jouer(ref _paiementRecu!, "paiement-recu.wav");
+    public static void PaiementRecu() => Jouer(ref _paiementRecu, "paiement-recu.wav");
 
     private static void Jouer(ref System.Media.SoundPlayer? lecteur, string fichier)
     {

@@ -108,27 +108,27 @@ public static class DossiersTemporaires
                 : aLepargner.Select(dossier => Path.GetFileName(Path.GetDirectoryName(dossier))).Distinct().ToArray();
             foreach (string instance in instances)
             {
-                string noms = Path.Combine(racine, instance);
-                if (!Directory.Exists(noms))
+                string dossierInstance = Path.Combine(racine, instance);
+                if (!Directory.Exists(dossierInstance))
                 {
                     continue;
                 }
-                foreach (string soi in Directory.EnumerateDirectories(noms))
+                foreach (string dossierVersion in Directory.EnumerateDirectories(dossierInstance))
                 {
-                    if (aLepargner.Contains(Path.GetFullPath(soi)))
+                    if (aLepargner.Contains(Path.GetFullPath(dossierVersion)))
                     {
                         continue;
                     }
                     // Une session toute récente peut encore utiliser son extraction : hors
                     // désinstallation, seuls les dossiers vieux d'une heure sont supprimés.
-                    if (!toutes && Directory.GetLastWriteTimeUtc(soi) > DateTime.UtcNow.AddHours(-1))
+                    if (!toutes && Directory.GetLastWriteTimeUtc(dossierVersion) > DateTime.UtcNow.AddHours(-1))
                     {
                         continue;
                     }
-                    long taille = Taille(soi);
+                    long taille = Taille(dossierVersion);
                     try
                     {
-                        Directory.Delete(soi, recursive: true);
+                        Directory.Delete(dossierVersion, recursive: true);
                         rendu += taille;
                     }
                     catch
@@ -136,9 +136,9 @@ public static class DossiersTemporaires
                         // Encore utilisé par une autre session : il partira une autre fois.
                     }
                 }
-                if (toutes && !Directory.EnumerateFileSystemEntries(noms).Any())
+                if (toutes && !Directory.EnumerateFileSystemEntries(dossierInstance).Any())
                 {
-                    Directory.Delete(noms);
+                    Directory.Delete(dossierInstance);
                 }
             }
         }

@@ -36,7 +36,7 @@ namespace GameLauncher.Ui
         private int _generation;
         private bool _sondageEnCours;
         private bool _crediteAnnonce;
-        private bool _copie_faite;
+        private bool _copieFaite;
 
         /// <summary>Ouvre la facture aupres de la boutique ; Suivre en demande l'etat.</summary>
         public Func<CancellationToken, Task<Reponse<ReponseFacture>>>? Ouvrir { get; set; }
@@ -69,7 +69,7 @@ namespace GameLauncher.Ui
             _copie.Tick += (_, _) =>
             {
                 _copie.Stop();
-                _copie_faite = false;
+                _copieFaite = false;
                 PoserLeBoutonCopier();
             };
 
@@ -143,7 +143,7 @@ namespace GameLauncher.Ui
             _vie = null;
             _sondage.Stop();
             _copie.Stop();
-            _copie_faite = false;
+            _copieFaite = false;
             _facture = null;
             _crediteAnnonce = false;
             _repeindre = null;
@@ -440,7 +440,7 @@ namespace GameLauncher.Ui
         }
 
         private void PoserLeBoutonCopier() =>
-            BoutonCopier.Content = Loc.T(_copie_faite ? "paiement.copie" : "paiement.copier.adresse");
+            BoutonCopier.Content = Loc.T(_copieFaite ? "paiement.copie" : "paiement.copier.adresse");
 
         /// <summary>
         /// Six caracteres de chaque bord en couleur d'accent, sur des lignes d'au plus 24 caracteres :
@@ -470,9 +470,9 @@ namespace GameLauncher.Ui
                 for (var i = 0; i < ligne.Length; i++)
                 {
                     var index = debut + i;
-                    var vert = index < 6 || index >= adresse.Length - 6;
+                    var repere = index < 6 || index >= adresse.Length - 6;
                     var lettre = new Run(ligne[i].ToString());
-                    if (vert)
+                    if (repere)
                     {
                         lettre.Foreground = (Brush)FindResource("AccentLight");
                         lettre.FontWeight = FontWeights.Bold;
@@ -531,7 +531,7 @@ namespace GameLauncher.Ui
             try
             {
                 Clipboard.SetText(facture.Adresse);
-                _copie_faite = true;
+                _copieFaite = true;
                 _copie.Stop();
                 _copie.Start();
                 PoserLeBoutonCopier();
@@ -598,7 +598,7 @@ namespace GameLauncher.Ui
 
                 case "onchain-copie":
                     MontrerAttente(facture);
-                    _copie_faite = true;
+                    _copieFaite = true;
                     PoserLeBoutonCopier();
                     break;
 

@@ -48,10 +48,10 @@ public sealed class GraphiqueMarche : FrameworkElement
         if (_serie is not { } s || indice < 0 || indice >= s.Jours)
             return new Point(x, _yBas);
         var y = _yBas;
-        var jour = s.Forme == FormeDeCourbe.Prix;
-        var p = jour ? s.Prix[indice] : null;
-        var d = jour ? s.Demandes[indice] : null;
-        if (jour)
+        var enPrix = s.Forme == FormeDeCourbe.Prix;
+        var p = enPrix ? s.Prix[indice] : null;
+        var d = enPrix ? s.Demandes[indice] : null;
+        if (enPrix)
         {
             if (p != null) y = Math.Min(y, _y(p.Max));
             if (d != null) y = Math.Min(y, _y(d.Min));
@@ -107,9 +107,9 @@ public sealed class GraphiqueMarche : FrameworkElement
         {
             case Key.Left or Key.Right:
                 e.Handled = true;
-                var arriere = e.Key == Key.Right;
-                var depart = _survol < 0 ? (arriere ? -1 : s.Jours) : _survol;
-                MontrerLeJour(Math.Clamp(depart + (arriere ? 1 : -1), 0, s.Jours - 1));
+                var versLaDroite = e.Key == Key.Right;
+                var depart = _survol < 0 ? (versLaDroite ? -1 : s.Jours) : _survol;
+                MontrerLeJour(Math.Clamp(depart + (versLaDroite ? 1 : -1), 0, s.Jours - 1));
                 break;
             case Key.Escape when _survol >= 0:   // Échap : le repère se défait
                 e.Handled = true;

@@ -12,7 +12,7 @@ public static class MoyensDePaiement
 
     public const string Lightning = "lightning";
 
-    public static readonly string[] Cryptos = ["monero", "bitcoin", "lightning"];
+    public static readonly string[] Cryptos = [Monero, Bitcoin, Lightning];
 
     /// <summary>Les cryptos de notre liste que le site a ouvertes, dans notre ordre.</summary>
     public static IReadOnlyList<string> Proposes(IReadOnlyCollection<string> ouverts) =>
