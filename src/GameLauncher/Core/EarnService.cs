@@ -12,9 +12,9 @@ namespace GameLauncher.Core;
 /// </summary>
 public sealed class EarnService
 {
-    private LauncherConfig bfq;
+    private LauncherConfig _config;
 
-    private HttpClient bfr;
+    private HttpClient _http;
 
     private static readonly JsonSerializerOptions JsonOpts = new JsonSerializerOptions
     {
@@ -23,8 +23,8 @@ public sealed class EarnService
 
     public EarnService(LauncherConfig config, HttpClient http)
     {
-        bfq = config;
-        bfr = http;
+        _config = config;
+        _http = http;
     }
 
     public async Task<EarnState?> GetAsync(CancellationToken ct = default(CancellationToken))
@@ -67,7 +67,7 @@ public sealed class EarnService
     {
         try
         {
-            using HttpResponseMessage reponse = await bfr.PostAsync(Url("diffusion/kick/connexion"), null, ct);
+            using HttpResponseMessage reponse = await _http.PostAsync(Url("diffusion/kick/connexion"), null, ct);
             if (!reponse.IsSuccessStatusCode || EstUneDemandeDeConnexion(reponse))
             {
                 return new DemandeConnexionKick { Message = "streams.chat.err.reseau" };
@@ -86,8 +86,8 @@ public sealed class EarnService
     {
         try
         {
-            using HttpResponseMessage repOk = await bfr.PostAsync(Url("diffusion/kick/deconnexion"), null, ct);
-            return repOk.IsSuccessStatusCode && !EstUneDemandeDeConnexion(repOk);
+            using HttpResponseMessage reponse = await _http.PostAsync(Url("diffusion/kick/deconnexion"), null, ct);
+            return reponse.IsSuccessStatusCode && !EstUneDemandeDeConnexion(reponse);
         }
         catch (Exception e)
         {
@@ -113,7 +113,7 @@ public sealed class EarnService
     {
         try
         {
-            using HttpResponseMessage reponse = await bfr.PostAsJsonAsync(Url("streams/" + Uri.EscapeDataString(chaine) + "/chat"), new { message }, ct);
+            using HttpResponseMessage reponse = await _http.PostAsJsonAsync(Url("streams/" + Uri.EscapeDataString(chaine) + "/chat"), new { message }, ct);
             if (!reponse.IsSuccessStatusCode || EstUneDemandeDeConnexion(reponse))
             {
                 return "streams.chat.err.reseau";
@@ -134,7 +134,7 @@ public sealed class EarnService
         try
         {
             string chemin = "code-cadeau?code=" + Uri.EscapeDataString(code) + "&langue=" + Uri.EscapeDataString(langue) + ((serveur.HasValue && serveur.Value > 0) ? $"&serveur={serveur}" : string.Empty);
-            using HttpResponseMessage reponse = await bfr.PostAsync(Url(chemin), null, ct);
+            using HttpResponseMessage reponse = await _http.PostAsync(Url(chemin), null, ct);
             if (EstUneDemandeDeConnexion(reponse))
             {
                 return new CodeCadeauResultat { Statut = "Invalid", Message = "codecadeau.err.session" };
@@ -154,7 +154,7 @@ public sealed class EarnService
     {
         try
         {
-            using HttpResponseMessage reponse = await bfr.PostAsync(Url($"streamer/codes/monnaie?montant={montant}"), null, ct);
+            using HttpResponseMessage reponse = await _http.PostAsync(Url($"streamer/codes/monnaie?montant={montant}"), null, ct);
             if (!reponse.IsSuccessStatusCode || EstUneDemandeDeConnexion(reponse))
             {
                 return "streamer.creer.err.reseau";
@@ -174,7 +174,7 @@ public sealed class EarnService
     {
         try
         {
-            using HttpResponseMessage reponse = await bfr.PostAsync(Url($"streamer/codes/{codeId}/supprimer"), null, ct);
+            using HttpResponseMessage reponse = await _http.PostAsync(Url($"streamer/codes/{codeId}/supprimer"), null, ct);
             if (!reponse.IsSuccessStatusCode || EstUneDemandeDeConnexion(reponse))
             {
                 return "streamer.creer.err.reseau";
@@ -196,7 +196,7 @@ public sealed class EarnService
         {
             using ByteArrayContent contenu = new ByteArrayContent(octets);
             contenu.Headers.ContentType = new System.Net.Http.Headers.MediaTypeHeaderValue(type);
-            using HttpResponseMessage reponse = await bfr.PostAsync(Url("streamer/logo"), contenu, ct);
+            using HttpResponseMessage reponse = await _http.PostAsync(Url("streamer/logo"), contenu, ct);
             if (!reponse.IsSuccessStatusCode || EstUneDemandeDeConnexion(reponse))
             {
                 return "streamer.logo.err.reseau";
@@ -216,7 +216,7 @@ public sealed class EarnService
     {
         try
         {
-            using HttpResponseMessage reponse = await bfr.PostAsync(Url($"streamer/codes/{codeId}/donne?donne={(donne ? "true" : "false")}"), null, ct);
+            using HttpResponseMessage reponse = await _http.PostAsync(Url($"streamer/codes/{codeId}/donne?donne={(donne ? "true" : "false")}"), null, ct);
             return reponse.IsSuccessStatusCode && !EstUneDemandeDeConnexion(reponse);
         }
         catch (Exception e)
@@ -228,13 +228,13 @@ public sealed class EarnService
 
     private async Task<LectureResultat<T>> LireAsync<T>(string chemin, string quoi, CancellationToken ct)
     {
-        if (string.IsNullOrWhiteSpace(bfq.WebsiteUrl))
+        if (string.IsNullOrWhiteSpace(_config.WebsiteUrl))
         {
             return new LectureResultat<T>(default(T), RaisonLecture.Injoignable);
         }
         try
         {
-            using HttpResponseMessage reponse = await bfr.GetAsync(Url(chemin), ct);
+            using HttpResponseMessage reponse = await _http.GetAsync(Url(chemin), ct);
             // Pas encore connecté : le site renvoie vers sa page de connexion.
             if (EstUneDemandeDeConnexion(reponse))
             {
@@ -264,7 +264,7 @@ public sealed class EarnService
     {
         try
         {
-            using HttpResponseMessage reponse = await bfr.PostAsync(Url($"cadeaux/{palier}/serveur/{serveurId}"), null, ct);
+            using HttpResponseMessage reponse = await _http.PostAsync(Url($"cadeaux/{palier}/serveur/{serveurId}"), null, ct);
             if (!reponse.IsSuccessStatusCode)
             {
                 Log.Warn($"Envoi du cadeau {palier} refusé : HTTP {(int)reponse.StatusCode}");
@@ -281,10 +281,10 @@ public sealed class EarnService
 
     public async Task<DiscordState?> GetDiscordAsync(CancellationToken ct = default(CancellationToken))
     {
-        if (string.IsNullOrWhiteSpace(bfq.WebsiteUrl)) return null;
+        if (string.IsNullOrWhiteSpace(_config.WebsiteUrl)) return null;
         try
         {
-            return await bfr.GetFromJsonAsync<DiscordState>(Url("discord"), JsonOpts, ct);
+            return await _http.GetFromJsonAsync<DiscordState>(Url("discord"), JsonOpts, ct);
         }
         catch (Exception e)
         {
@@ -297,7 +297,7 @@ public sealed class EarnService
     {
         try
         {
-            using HttpResponseMessage reponse = await bfr.PostAsync(Url("discord/lier"), null, ct);
+            using HttpResponseMessage reponse = await _http.PostAsync(Url("discord/lier"), null, ct);
             if (!reponse.IsSuccessStatusCode)
             {
                 Log.Warn($"Lien Discord refusé : HTTP {(int)reponse.StatusCode}");
@@ -317,7 +317,7 @@ public sealed class EarnService
     {
         try
         {
-            using HttpResponseMessage reponse = await bfr.PostAsJsonAsync(Url("discord/delier"),
+            using HttpResponseMessage reponse = await _http.PostAsJsonAsync(Url("discord/delier"),
                 new { fingerprints = EmpreintesMachine.Lire() }, ct);
             if (!reponse.IsSuccessStatusCode || EstUneDemandeDeConnexion(reponse))
             {
@@ -338,7 +338,7 @@ public sealed class EarnService
     {
         try
         {
-            using HttpResponseMessage reponse = await bfr.PostAsync(Url($"gains/{gainId}/serveur/{serveurId}"), null, ct);
+            using HttpResponseMessage reponse = await _http.PostAsync(Url($"gains/{gainId}/serveur/{serveurId}"), null, ct);
             if (!reponse.IsSuccessStatusCode)
             {
                 Log.Warn($"Envoi du gain {gainId} refusé : HTTP {(int)reponse.StatusCode}");
@@ -361,7 +361,7 @@ public sealed class EarnService
     {
         try
         {
-            using HttpResponseMessage reponse = await bfr.PostAsync(Url("vote/" + Uri.EscapeDataString(cle) + "/start"), null, ct);
+            using HttpResponseMessage reponse = await _http.PostAsync(Url("vote/" + Uri.EscapeDataString(cle) + "/start"), null, ct);
             if (!reponse.IsSuccessStatusCode) { Log.Warn($"Vote ({cle}) : le site repond {(int)reponse.StatusCode}."); return null; }
             JsonElement resultat = await reponse.Content.ReadFromJsonAsync<JsonElement>(ct);
             return resultat.TryGetProperty("url", out JsonElement adresse) ? adresse.GetString() : null;
@@ -376,7 +376,7 @@ public sealed class EarnService
     {
         try
         {
-            using HttpResponseMessage reponse = await bfr.GetAsync(Url("account"), ct);
+            using HttpResponseMessage reponse = await _http.GetAsync(Url("account"), ct);
             return reponse.IsSuccessStatusCode ? await reponse.Content.ReadFromJsonAsync<EtatCompte>(ct) : null;
         }
         catch { return null; }
@@ -393,7 +393,7 @@ public sealed class EarnService
         try
         {
             string defi = AnnonceDuRelais.NouveauDefi();
-            using HttpResponseMessage reponse = await bfr.GetAsync(Url("relais?defi=" + defi), ct);
+            using HttpResponseMessage reponse = await _http.GetAsync(Url("relais?defi=" + defi), ct);
             if (reponse.StatusCode != HttpStatusCode.OK) return null;
             return AnnonceDuRelais.Verifier(cleServeur, defi, await reponse.Content.ReadFromJsonAsync<ReponseRelais>(ct));
         }
@@ -407,7 +407,7 @@ public sealed class EarnService
     {
         try
         {
-            using HttpResponseMessage reponse = await bfr.PostAsync(Url("vote/" + Uri.EscapeDataString(cle) + "/claim"), null, ct);
+            using HttpResponseMessage reponse = await _http.PostAsync(Url("vote/" + Uri.EscapeDataString(cle) + "/claim"), null, ct);
             return reponse.IsSuccessStatusCode ? await reponse.Content.ReadFromJsonAsync<VoteClaimResult>(JsonOpts, ct) : null;
         }
         catch (OperationCanceledException) when (ct.IsCancellationRequested) { return null; }
@@ -420,7 +420,7 @@ public sealed class EarnService
 
     private string Url(string chemin)
     {
-        return bfq.WebsiteUrl.TrimEnd('/') + "/api/launcher/" + chemin;
+        return _config.WebsiteUrl.TrimEnd('/') + "/api/launcher/" + chemin;
     }
 
     private sealed class CreationCodeResultat

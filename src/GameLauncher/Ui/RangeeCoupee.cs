@@ -60,8 +60,8 @@ public sealed class RangeeCoupee : Panel
                 occupee += largeur + Ecart;
         }
 
-        double hauteur = Math.Max(0, occupee - Ecart);
-        return new Size(double.IsInfinity(disponible.Width) ? hauteur : Math.Min(hauteur, disponible.Width), hauteurMax);
+        double largeurTotale = Math.Max(0, occupee - Ecart);
+        return new Size(double.IsInfinity(disponible.Width) ? largeurTotale : Math.Min(largeurTotale, disponible.Width), hauteurMax);
     }
 
     protected override Size ArrangeOverride(Size finale)

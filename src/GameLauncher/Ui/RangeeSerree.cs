@@ -51,10 +51,10 @@ public sealed class RangeeSerree : Panel
     protected override Size ArrangeOverride(Size finale)
     {
         int nEnfants = InternalChildren.Count;
-        double natural = InternalChildren.Cast<UIElement>().Sum(e => e.DesiredSize.Width);
+        double largeurNaturelle = InternalChildren.Cast<UIElement>().Sum(e => e.DesiredSize.Width);
 
         // Ecart reparti entre items, borne entre EcartMinimum et Ecart.
-        double ecartReplique = nEnfants < 2 ? 0 : Math.Clamp((finale.Width - natural) / (nEnfants - 1), EcartMinimum, Ecart);
+        double ecartReparti = nEnfants < 2 ? 0 : Math.Clamp((finale.Width - largeurNaturelle) / (nEnfants - 1), EcartMinimum, Ecart);
 
         // Largeurs finales rognees au bord du viewport.
         double curseurX = 0;
@@ -63,7 +63,7 @@ public sealed class RangeeSerree : Panel
         {
             double largeurFinale = Math.Max(0, Math.Min(enfant.DesiredSize.Width, finale.Width - curseurX));
             enfant.Arrange(new Rect(curseurX, 0, largeurFinale, finale.Height));
-            curseurX += enfant.DesiredSize.Width + ecartReplique;
+            curseurX += enfant.DesiredSize.Width + ecartReparti;
         }
 
         return finale;

@@ -25,18 +25,18 @@ public sealed class RangeeSouple : Panel
 
     protected override Size MeasureOverride(Size disponible)
     {
-        double hauteurMax = 0, largeurNaturelEcart = 0;
+        double hauteurMax = 0, largeurTotale = 0;
         foreach (UIElement enfant in InternalChildren)
         {
             // Largeur infinie : mesure naturelle. Le partage se fait a l'arrange.
             enfant.Measure(new Size(double.PositiveInfinity, disponible.Height));
-            largeurNaturelEcart += enfant.DesiredSize.Width;
+            largeurTotale += enfant.DesiredSize.Width;
             hauteurMax = Math.Max(hauteurMax, enfant.DesiredSize.Height);
         }
-        largeurNaturelEcart += Ecart * Math.Max(0, InternalChildren.Count - 1);
+        largeurTotale += Ecart * Math.Max(0, InternalChildren.Count - 1);
 
         // Infini : largeur naturelle complete. Reel : largeur du viewport.
-        double largeurCalculee = double.IsInfinity(disponible.Width) ? largeurNaturelEcart : disponible.Width;
+        double largeurCalculee = double.IsInfinity(disponible.Width) ? largeurTotale : disponible.Width;
         return new Size(largeurCalculee, hauteurMax);
     }
 
@@ -47,20 +47,20 @@ public sealed class RangeeSouple : Panel
         {
             return finale;
         }
-        List<double> largeurNaturelle = [.. enfants.Select(e => e.DesiredSize.Width)];
-        double totalEcarts = finale.Width - Ecart * (enfants.Count - 1);
-        double naturelleNaturelleSum = largeurNaturelle.Sum();
+        List<double> largeursNaturelles = [.. enfants.Select(e => e.DesiredSize.Width)];
+        double largeurUtile = finale.Width - Ecart * (enfants.Count - 1);
+        double sommeNaturelle = largeursNaturelles.Sum();
 
         double curseur = 0;
         for (int i = 0; i < enfants.Count; i++)
         {
             // Cas large : zone = largeur naturelle + part egale du surplus.
             // Cas etroit (naturel > viewport) : zone = part pro rata du viewport.
-            double largeurZone = naturelleNaturelleSum <= 0
-                ? totalEcarts / enfants.Count
-                : totalEcarts >= naturelleNaturelleSum
-                    ? largeurNaturelle[i] + (totalEcarts - naturelleNaturelleSum) / enfants.Count
-                    : largeurNaturelle[i] * totalEcarts / naturelleNaturelleSum;
+            double largeurZone = sommeNaturelle <= 0
+                ? largeurUtile / enfants.Count
+                : largeurUtile >= sommeNaturelle
+                    ? largeursNaturelles[i] + (largeurUtile - sommeNaturelle) / enfants.Count
+                    : largeursNaturelles[i] * largeurUtile / sommeNaturelle;
 
             // Une zone negative est ramenee a 0 : Arrange refuse une largeur negative.
             enfants[i].Arrange(new Rect(curseur, 0, Math.Max(0, largeurZone), finale.Height));

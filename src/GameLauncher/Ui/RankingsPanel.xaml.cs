@@ -229,23 +229,23 @@ namespace GameLauncher.Ui
             rangees.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
 
             // Trois colonnes, la centrale un peu plus large pour le vainqueur.
-            var Plateforme = new Grid();
-            var Legendes = new Grid();
-            foreach (var column in new Grid[] { Plateforme, Legendes })
+            var plateforme = new Grid();
+            var legendes = new Grid();
+            foreach (var grille in new Grid[] { plateforme, legendes })
             {
-                column.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
-                column.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1.14, GridUnitType.Star) });
-                column.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
+                grille.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
+                grille.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1.14, GridUnitType.Star) });
+                grille.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
             }
-            Grid.SetRow(Plateforme, 0);
-            Grid.SetRow(Legendes, 1);
-            rangees.Children.Add(Plateforme);
-            rangees.Children.Add(Legendes);
+            Grid.SetRow(plateforme, 0);
+            Grid.SetRow(legendes, 1);
+            rangees.Children.Add(plateforme);
+            rangees.Children.Add(legendes);
 
             // L'horizon traverse la plateforme (les marches passent par-dessus).
             var horizon = ConstruireLHorizon();
             Grid.SetColumnSpan(horizon, 3);
-            Plateforme.Children.Add(horizon);
+            plateforme.Children.Add(horizon);
 
             for (int colonne = 0; colonne < OrdreVisuel.Length; colonne++)
             {
@@ -254,10 +254,10 @@ namespace GameLauncher.Ui
                 var row = board.Rows[rang];
                 var carte = ConstruireLaPlace(rang, row);
                 Grid.SetColumn(carte, colonne);
-                Plateforme.Children.Add(carte);
+                plateforme.Children.Add(carte);
                 var legende = ConstruireLaLegende(rang, row, board);
                 Grid.SetColumn(legende, colonne);
-                Legendes.Children.Add(legende);
+                legendes.Children.Add(legende);
             }
             return rangees;
         }
@@ -269,16 +269,16 @@ namespace GameLauncher.Ui
             personnage.RowDefinitions.Add(new RowDefinition { Height = new GridLength(1, GridUnitType.Star) });
             personnage.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
 
-            var Vignette = new Image { Stretch = Stretch.None, HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Bottom, SnapsToDevicePixels = true };
-            RenderOptions.SetBitmapScalingMode(Vignette, BitmapScalingMode.HighQuality);
+            var vignette = new Image { Stretch = Stretch.None, HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Bottom, SnapsToDevicePixels = true };
+            RenderOptions.SetBitmapScalingMode(vignette, BitmapScalingMode.HighQuality);
             var flaque = new Border { Height = 18, Margin = new Thickness(8, 0, 8, 0), VerticalAlignment = VerticalAlignment.Bottom, Background = FlaqueDePied(), Visibility = Visibility.Collapsed, IsHitTestVisible = false };
             // Cadre de l'image, rogné à ses bords.
-            var image = new Border { ClipToBounds = true, Child = new Grid { Children = { flaque, Vignette } } };
-            Grid.SetRow(image, 0);
-            personnage.Children.Add(image);
+            var cadre = new Border { ClipToBounds = true, Child = new Grid { Children = { flaque, vignette } } };
+            Grid.SetRow(cadre, 0);
+            personnage.Children.Add(cadre);
             if (!string.IsNullOrWhiteSpace(row.Look))
             {
-                var place = new PlacePodium(image, Vignette, flaque, row.Look);
+                var place = new PlacePodium(cadre, vignette, flaque, row.Look);
                 if (_atelier?.DepuisLeCache(row.Look) is { } prete) Poser(place, prete);
                 _places.Add(place);
             }
@@ -286,11 +286,11 @@ namespace GameLauncher.Ui
             var (clair, fonce, encre) = Metaux[Math.Min(rang, Metaux.Length - 1)];
             var plat = new LinearGradientBrush(clair, fonce, 90);
             plat.Freeze();
-            var Lueur = new SolidColorBrush(System.Windows.Media.Color.FromArgb(153, 255, 255, 255));
-            Lueur.Freeze();
-            var Texte = new SolidColorBrush(encre);
-            Texte.Freeze();
-            var marche = new Border { Height = HauteurMarche[rang], Background = plat, BorderBrush = Lueur, BorderThickness = new Thickness(0, 1, 0, 0), CornerRadius = new CornerRadius(10, 10, 0, 0), SnapsToDevicePixels = true, Child = new TextBlock { Text = row.Place.ToString(CultureInfo.InvariantCulture), Foreground = Texte, FontFamily = Police("FontTitre"), FontSize = TailleDuRang[rang], HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center } };
+            var bordClair = new SolidColorBrush(System.Windows.Media.Color.FromArgb(153, 255, 255, 255));
+            bordClair.Freeze();
+            var encreRang = new SolidColorBrush(encre);
+            encreRang.Freeze();
+            var marche = new Border { Height = HauteurMarche[rang], Background = plat, BorderBrush = bordClair, BorderThickness = new Thickness(0, 1, 0, 0), CornerRadius = new CornerRadius(10, 10, 0, 0), SnapsToDevicePixels = true, Child = new TextBlock { Text = row.Place.ToString(CultureInfo.InvariantCulture), Foreground = encreRang, FontFamily = Police("FontTitre"), FontSize = TailleDuRang[rang], HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center } };
             Grid.SetRow(marche, 1);
             personnage.Children.Add(marche);
 
@@ -511,12 +511,12 @@ namespace GameLauncher.Ui
                 double largeur = place.Hote.ActualWidth;
                 double hauteur = place.Hote.ActualHeight;
                 if (largeur < 4 || hauteur < 4 || source.Width < 1 || source.Height < 1) continue;
-                double densité = DensiteDe(place);
+                double densite = DensiteDe(place);
                 taillee = true;
-                echelle = Math.Min(echelle, largeur * densité / source.Width);
-                echelle = Math.Min(echelle, hauteur * densité / source.Height);
+                echelle = Math.Min(echelle, largeur * densite / source.Width);
+                echelle = Math.Min(echelle, hauteur * densite / source.Height);
                 // Jamais au-dessus du dessin d'origine.
-                echelle = Math.Min(echelle, densité);
+                echelle = Math.Min(echelle, densite);
             }
             if (!taillee || echelle <= 0 || double.IsNaN(echelle) || double.IsInfinity(echelle)) return;
             foreach (var place in _places)

@@ -336,7 +336,7 @@ public partial class VoletAmis : UserControl
         var resultat = await _service.ChercherAsync(saisi, Jeton());
         if (resultat == null)
         {
-            Dire(MotRecherche, Loc.T("amis.injoignable"), subtle: true);
+            Dire(MotRecherche, Loc.T("amis.injoignable"), erreur: true);
             return;
         }
         _trouve = resultat;
@@ -344,12 +344,12 @@ public partial class VoletAmis : UserControl
         if (!resultat.Trouve)
         {
             Dire(MotRecherche, Loc.T("amis.chercher.introuvable") + " " + Loc.T("amis.chercher.exact"),
-                subtle: true);
+                erreur: true);
             return;
         }
         if (resultat.DejaAmi)
         {
-            Dire(MotRecherche, Loc.F("amis.deja", resultat.Pseudo), subtle: false);
+            Dire(MotRecherche, Loc.F("amis.deja", resultat.Pseudo), erreur: false);
             return;
         }
         BoutonAjouter.IsEnabled = true;
@@ -369,22 +369,22 @@ public partial class VoletAmis : UserControl
         switch (reponse.Refus)
         {
             case RefusAmis.Aucun:
-                Dire(MotRecherche, Loc.F("amis.ajoute", pseudo), subtle: false);
+                Dire(MotRecherche, Loc.F("amis.ajoute", pseudo), erreur: false);
                 ChampRecherche.Text = string.Empty;
                 _trouve = null;
                 await SonderAsync();
                 return;
             case RefusAmis.DejaPresente:
-                Dire(MotRecherche, Loc.F("amis.deja", pseudo), subtle: false);
+                Dire(MotRecherche, Loc.F("amis.deja", pseudo), erreur: false);
                 return;
             case RefusAmis.CarnetPlein:
-                Dire(MotRecherche, Loc.F("amis.plein", 200), subtle: true);
+                Dire(MotRecherche, Loc.F("amis.plein", 200), erreur: true);
                 return;
             case RefusAmis.PseudoInconnu:
-                Dire(MotRecherche, Loc.T("amis.chercher.introuvable"), subtle: true);
+                Dire(MotRecherche, Loc.T("amis.chercher.introuvable"), erreur: true);
                 return;
             default:
-                Dire(MotRecherche, Loc.T("amis.injoignable"), subtle: true);
+                Dire(MotRecherche, Loc.T("amis.injoignable"), erreur: true);
                 return;
         }
     }
@@ -400,12 +400,12 @@ public partial class VoletAmis : UserControl
         {
             Dire(MotRecherche, reponse.ARemplaceUneAmitie
                 ? Loc.F("amis.bloque.remplace", ligne.Pseudo)
-                : Loc.F("amis.bloque", ligne.Pseudo), subtle: false);
+                : Loc.F("amis.bloque", ligne.Pseudo), erreur: false);
             // La conversation avec le bloqué était ouverte : on revient à la liste.
             if (VueConversation.Visibility == Visibility.Visible && _filCompteId == ligne.CompteId)
                 MontrerLaListe();
         }
-        else Dire(MotRecherche, Loc.T("amis.injoignable"), subtle: true);
+        else Dire(MotRecherche, Loc.T("amis.injoignable"), erreur: true);
 
         await SonderAsync();
     }
@@ -418,8 +418,8 @@ public partial class VoletAmis : UserControl
     {
         if (_service == null || Cible(sender) is not { } ligne) return;
         var ok = await _service.RetirerAsync(ligne.CompteId, Jeton());
-        if (ok) Dire(MotRecherche, Loc.F("amis.retire", ligne.Pseudo), subtle: false);
-        else Dire(MotRecherche, Loc.T("amis.injoignable"), subtle: true);
+        if (ok) Dire(MotRecherche, Loc.F("amis.retire", ligne.Pseudo), erreur: false);
+        else Dire(MotRecherche, Loc.T("amis.injoignable"), erreur: true);
 
         await SonderAsync();
     }
@@ -477,7 +477,7 @@ public partial class VoletAmis : UserControl
             return;
         }
 
-        Dire(MotFil, Refuser(reponse.Refus, _filPseudo), subtle: true);
+        Dire(MotFil, Refuser(reponse.Refus, _filPseudo), erreur: true);
         BoutonEnvoyer.IsEnabled = true;
     }
 
@@ -529,15 +529,15 @@ public partial class VoletAmis : UserControl
         PeindreLeReglage();
 
         if (_service is not null && !await _service.DefinirOuvertureAsync(reglage, Jeton()))
-            Dire(MotRecherche, Loc.T("amis.injoignable"), subtle: true);
+            Dire(MotRecherche, Loc.T("amis.injoignable"), erreur: true);
     }
 
     // ------------------------------------------------------------------------------- Détail
 
-    private void Dire(TextBlock ou, string quoi, bool subtle)
+    private void Dire(TextBlock ou, string quoi, bool erreur)
     {
         ou.Text = quoi;
-        ou.Foreground = subtle ? (Brush)FindResource("Danger") : (Brush)FindResource("TextMuted");
+        ou.Foreground = erreur ? (Brush)FindResource("Danger") : (Brush)FindResource("TextMuted");
         ou.Visibility = Visibility.Visible;
     }
 

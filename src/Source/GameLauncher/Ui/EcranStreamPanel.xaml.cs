@@ -899,16 +899,16 @@ public partial class EcranStreamPanel : UserControl
     /// </summary>
     internal static void AjusterLApercu(Grid racine, FrameworkElement zone, Border cadre, FrameworkElement hote, double reglagesMin)
     {
-        double spotter = cadre.Padding.Left + cadre.Padding.Right + cadre.BorderThickness.Left + cadre.BorderThickness.Right;
-        double details = cadre.Padding.Top + cadre.Padding.Bottom + cadre.BorderThickness.Top + cadre.BorderThickness.Bottom;
+        double epaisseurLargeur = cadre.Padding.Left + cadre.Padding.Right + cadre.BorderThickness.Left + cadre.BorderThickness.Right;
+        double epaisseurHauteur = cadre.Padding.Top + cadre.Padding.Bottom + cadre.BorderThickness.Top + cadre.BorderThickness.Bottom;
 
         // Les colonnes de largeur fixe après celle de l'aperçu.
-        double hauteur = racine.ColumnDefinitions.Skip(1).Sum(c => c.Width.IsAbsolute ? c.Width.Value : 0);
+        double largeurColonnesFixes = racine.ColumnDefinitions.Skip(1).Sum(c => c.Width.IsAbsolute ? c.Width.Value : 0);
         double largeur = Math.Floor(Math.Min(
-            (zone.ActualHeight - details) * 16.0 / 9,
+            (zone.ActualHeight - epaisseurHauteur) * 16.0 / 9,
 
             // Pas plus large que ce que laissent la vue et les réglages.
-            racine.ActualWidth - hauteur - reglagesMin - spotter));
+            racine.ActualWidth - largeurColonnesFixes - reglagesMin - epaisseurLargeur));
         if (largeur <= 0)
         {
             return;
@@ -918,7 +918,7 @@ public partial class EcranStreamPanel : UserControl
         hote.Height = Math.Floor(largeur * 9 / 16);
 
         // La colonne de l'aperçu prend sa largeur, cadre compris.
-        var cible = new GridLength(largeur + spotter);
+        var cible = new GridLength(largeur + epaisseurLargeur);
         if (racine.ColumnDefinitions[0].Width != cible)
         {
             racine.ColumnDefinitions[0].Width = cible;

@@ -93,9 +93,9 @@ internal static class IdentiteDuServeur
     {
         try
         {
-            using var délai = new CancellationTokenSource(TimeSpan.FromSeconds(15));
+            using var delai = new CancellationTokenSource(TimeSpan.FromSeconds(15));
             string uri = site.TrimEnd('/') + "/api/launcher/identite";
-            byte[] octets = await http.GetByteArrayAsync(uri, délai.Token);
+            byte[] octets = await http.GetByteArrayAsync(uri, delai.Token);
             var reponse = System.Text.Json.JsonSerializer.Deserialize<IdentiteRecue>(octets, Json);
             if (reponse == null || reponse.Empreinte == null || reponse.Empreinte == EmpreinteGardee())
                 return;
@@ -103,7 +103,7 @@ internal static class IdentiteDuServeur
             string? logo = reponse.Logo;
             if (logo != null && logo.StartsWith('/'))
             {
-                byte[] image = await http.GetByteArrayAsync(site.TrimEnd('/') + logo, délai.Token);
+                byte[] image = await http.GetByteArrayAsync(site.TrimEnd('/') + logo, delai.Token);
                 if (image.Length > PoidsMaximalDuLogo || !EstUnPng(image))
                     return;
                 EcrireDUnCoup(LogoCache, image);
@@ -125,9 +125,9 @@ internal static class IdentiteDuServeur
     private static void Appliquer(IdentiteRecue recue)
     {
         _fabriquee ??= Marque.Actuelle;
-        Marque a = recue.PoseeSur(_fabriquee);
-        if (a != Marque.Actuelle)
-            Marque.Definir(a);
+        Marque marque = recue.PoseeSur(_fabriquee);
+        if (marque != Marque.Actuelle)
+            Marque.Definir(marque);
     }
 
     private static string? EmpreinteGardee()
