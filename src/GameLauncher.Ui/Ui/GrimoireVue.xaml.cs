@@ -11,7 +11,7 @@ namespace GameLauncher.Ui;
 
 public partial class GrimoireVue
 {
-    // --- Le code d'un build (ADR 81) ---
+    // --- Le code d'un build ---
 
     private void OuvrirUnCode_Click(object sender, RoutedEventArgs e)
     {
@@ -192,7 +192,7 @@ public partial class GrimoireVue
     // ============================================================
 
     /// <summary>Lit <c>nom</c>.json dans le dossier des échantillons s'il y en a un. <c>null</c> sans
-    /// dossier, si le fichier manque ou s'il est illisible. (ADR 76)</summary>
+    /// dossier, si le fichier manque ou s'il est illisible.</summary>
     private static T? Maquette<T>(string nom) where T : class
     {
         var dossier = App.PreviewGrimoireEchantillons;
@@ -204,7 +204,7 @@ public partial class GrimoireVue
     }
 
     /// <summary>Le build de la maquette : classe 8, niveau 70, des points, des parchemins et des
-    /// objets tirés de l'échantillon. (ADR 76)</summary>
+    /// objets tirés de l'échantillon.</summary>
     private static BuildGrimoire BuildDeMaquette() => new()
     {
         Classe = 8,

@@ -80,7 +80,7 @@ public partial class MarcheVue : UserControl
     /// Le produit vivement à la courbe, niveau absolu : l'oeil se promène dans le tableau des niveaux
     /// (la roue en bas de la carte) sans qu'un clic remette tout à plat. <c>null</c>, rien n'est
     /// vivement. Seul le placement des tables de craft (le cache des opportunités) l'efface à la
-    /// source (MarcheVue.xaml.cs:2239), car là vous demandez par produit ouverts, donc on le recherche.
+    /// source, car là vous demandez par produit ouverts, donc on le recherche.
     private int? _choisi;
 
     /// Ce que montrent les listes et le graphique : l'onglet, la recherche, les filtres (vides : tout),

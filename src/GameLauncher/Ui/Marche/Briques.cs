@@ -47,7 +47,7 @@ internal static class Briques
                                                      : Loc.F("marche.lot.de", Nb(lot));
 
     /// <summary>Le texte sans accents ni casse, pour comparer — « Velours écarlate » retrouvé
-    ///          en tapant « velours » (§4, §11).</summary>
+    ///          en tapant « velours ».</summary>
     public static string Plat(string texte)
     {
         var sansAccent = texte.Normalize(NormalizationForm.FormD);
@@ -133,7 +133,7 @@ internal static class Briques
         return pinceau;
     }
 
-    // --- teintes (marche.md §3) ---
+    // --- teintes ---
     public static readonly Brush Strong = Geler("#FFF7F3E3"), Main = Geler("#FFCBD3EA"),
                                  Muted = Geler("#FF8E9CC4"), Faint = Geler("#FF55638F"),
                                  Accent = Geler("#FF0182F9"), AccentLight = Geler("#FF6FD8FF"),
@@ -148,7 +148,7 @@ internal static class Briques
                                  Inconnu = Geler("#FF172E66"), Volume = Geler("#FF3D5A9E"),
                                  BandeActive = Geler("#6B0182F9"), Masque = Geler("#0BFFFFFF");
 
-    /// <summary>Fond de case d'objet (marche.md §5) : dégradé radial, rayon 70 %.</summary>
+    /// <summary>Fond de case d'objet : dégradé radial, rayon 70 %.</summary>
     public static readonly Brush FondCase = Degrade("#FF132A60", "#FF0B1B42", 0.7),
                                  FondCaseHd = Degrade("#FF1A3170", "#FF0B1B42", 0.72),
                                  BordCase = Geler("#12FFFFFF");
@@ -240,7 +240,7 @@ internal static class Briques
                         haut ? Teintes.HausseFond : Teintes.BaisseFond, haut, bulle);
     }
 
-    /// <summary>La puce de comparaison au prix du marché (§5) : l'écart en pourcentage, le
+    /// <summary>La puce de comparaison au prix du marché : l'écart en pourcentage, le
     ///          sens sur l'infobulle.</summary>
     public static FrameworkElement PuceEcart(double ecart)
     {
@@ -256,7 +256,7 @@ internal static class Briques
         if (fleche is { } haut)
             contenu.Children.Add(new Path
             {
-                // Haut : la pointe en haut ; bas : l'inverse (§5).
+                // Haut : la pointe en haut ; bas : l'inverse.
                 Data = Geometry.Parse(haut ? "M0,5 L3,0 L6,5 Z" : "M0,0 L6,0 L3,5 Z"),
                 Fill = encre, Width = 6, Height = 5, VerticalAlignment = VerticalAlignment.Center,
                 Margin = new Thickness(0, 0, 3, 0),
@@ -316,7 +316,7 @@ internal static class Briques
     }
 
     /// <summary>La case d'un objet : une image de 26 px sur le fond radial des cases
-    ///          (marche.md §5), rendue à l'appelant pour qu'il y pose la source.</summary>
+    ///          rendue à l'appelant pour qu'il y pose la source.</summary>
     public static (Border Case, Image Image) CaseMini()
     {
         var image = new Image { Width = 26, Height = 26, Stretch = Stretch.Uniform };
@@ -380,7 +380,7 @@ internal static class Briques
             { RoutedEvent = UIElement.MouseWheelEvent, Source = liste });
         };
 
-    /// <summary>Un commutateur à bascules (§6.2) : une <see cref="ToggleButton"/> par option,
+    /// <summary>Un commutateur à bascules : une <see cref="ToggleButton"/> par option,
     ///          celle qui vaut <paramref name="choisie"/> cochée ; <paramref name="actif"/>
     ///          grise les options indisponibles, sans lui toutes restent cliquables.</summary>
     public static Border Commutateur<T>(IEnumerable<(T valeur, string libelle)> options, T choisie,
