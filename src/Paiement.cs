@@ -277,7 +277,7 @@ public sealed partial class EcranPaiement : UserControl
 
     private void Peindre(FactureCrypto facture)
     {
-        var Nouvelle = _facture;
+        var precedente = _facture;
         _facture = facture;
         var pack = PackDe(facture.PackId) ?? _pack!;
 
@@ -301,7 +301,7 @@ public sealed partial class EcranPaiement : UserControl
             return;
         }
 
-        var changeeComptee = facture.Recotee && Nouvelle != null && Nouvelle.Reference != facture.Reference;
+        var changeeComptee = facture.Recotee && precedente != null && precedente.Reference != facture.Reference;
         if (facture.EnConfirmation) MontrerConfirmation(facture, pack);
         else MontrerCode(facture, pack, changeeComptee);
 
@@ -481,8 +481,8 @@ public sealed partial class EcranPaiement : UserControl
     private void PoserLAdresse(string adresse)
     {
         Adresse.Inlines.Clear();
-        var colonnes = Math.Max(1, (int)Math.Ceiling(adresse.Length / 24.0));
-        var gabarit = (int)Math.Ceiling(adresse.Length / (double)colonnes);
+        var lignes = Math.Max(1, (int)Math.Ceiling(adresse.Length / 24.0));
+        var gabarit = (int)Math.Ceiling(adresse.Length / (double)lignes);
         for (var i = 0; i < adresse.Length;)
         {
             if (i > 0) Adresse.Inlines.Add(new LineBreak());

@@ -61,7 +61,7 @@ public partial class MainWindow : Window
         InitializeComponent();
         PoserLaMarque();
         Marque.Changee += _ => Dispatcher.BeginInvoke(PoserLaMarque);
-        AjusterLaLargeurAuBureau();
+        AjusterLaTailleAuBureau();
 
         _config = LauncherConfig.Load();
 

@@ -465,7 +465,7 @@ public partial class MainWindow
     private bool LauncherAuPremierPlan() => IsVisible && IsActive && WindowState != WindowState.Minimized;
 
     /// <summary>Sur un petit écran, la fenêtre tient dans la zone de travail.</summary>
-    private void AjusterLaLargeurAuBureau()
+    private void AjusterLaTailleAuBureau()
     {
         var zone = SystemParameters.WorkArea;
         if (Width > zone.Width)

@@ -15,13 +15,6 @@ using System.Windows.Media.Imaging;
 using System.Windows.Shapes;
 using System.Windows.Threading;
 using GameLauncher.Core;
-using WpfBrush = System.Windows.Media.Brush;
-using WpfBrushes = System.Windows.Media.Brushes;
-using WpfButton = System.Windows.Controls.Button;
-using WpfImage = System.Windows.Controls.Image;
-using WpfOrientation = System.Windows.Controls.Orientation;
-using WpfPanel = System.Windows.Controls.Panel;
-using WpfSize = System.Windows.Size;
 
 namespace GameLauncher.Ui;
 
@@ -54,7 +47,7 @@ public partial class BoutiquePanel : UserControl
         var visuelFond = new Grid { ClipToBounds = true };
         if (!string.IsNullOrWhiteSpace(diapo.Fond))
         {
-            WpfImage imageFond = ImageDistante(diapo.Fond)!;
+            Image imageFond = ImageDistante(diapo.Fond)!;
             imageFond.Stretch = Stretch.UniformToFill; // rognée, jamais étirée
             // Le bord droit (les textes) tombe progressivement.
             imageFond.OpacityMask = new LinearGradientBrush(
@@ -76,7 +69,7 @@ public partial class BoutiquePanel : UserControl
         }
         if (offre is not null)
         {
-            WpfImage banniere = ImageDistante(offre.Vignette, 214)!;
+            Image banniere = ImageDistante(offre.Vignette, 214)!;
             banniere.Effect = new DropShadowEffect
             {
                 BlurRadius = 16,
@@ -96,7 +89,7 @@ public partial class BoutiquePanel : UserControl
         {
             var packs = new StackPanel
             {
-                Orientation = WpfOrientation.Horizontal,
+                Orientation = Orientation.Horizontal,
                 HorizontalAlignment = System.Windows.HorizontalAlignment.Center,
                 VerticalAlignment = VerticalAlignment.Center,
             };
@@ -180,7 +173,7 @@ public partial class BoutiquePanel : UserControl
             {
                 ligneInfo.Inlines.Add(new Run(" · " + effets)
                 {
-                    Foreground = (WpfBrush)FindResource("Success"),
+                    Foreground = (Brush)FindResource("Success"),
                 });
             }
         }
@@ -226,7 +219,7 @@ public partial class BoutiquePanel : UserControl
             actionBas.Children.Add(decompte);
         }
 
-        var bouton = new WpfButton
+        var bouton = new Button
         {
             Style = (Style)FindResource(diapo.Genre == "tournante"
                 ? "BoutonSecondaire" : "BoutonPrincipal"),
@@ -359,7 +352,7 @@ public partial class BoutiquePanel : UserControl
 
         void Poser(ArticleBoutique article, double taille, double x, double y)
         {
-            WpfImage image = ImageDistante(article.Vignette, taille)!;
+            Image image = ImageDistante(article.Vignette, taille)!;
             image.Effect = new DropShadowEffect
             {
                 BlurRadius = 10,

@@ -142,20 +142,20 @@ public partial class BoutiquePanel : UserControl
             txtFrais.VerticalAlignment = VerticalAlignment.Center;
             contenu.Children.Add(txtFrais);
             // L'onglet actif est tenu : il nourrit les packs en dessous.
-            var c = new ToggleButton
+            var onglet = new ToggleButton
             {
                 Style = (Style)FindResource("SousOnglet"),
                 Height = 36,
                 Content = contenu,
                 IsChecked = moyen == _ongletMoyen,
             };
-            c.Click += (_, _) =>
+            onglet.Click += (_, _) =>
             {
                 _ongletMoyen = moyen;
                 PoserBarreMoyens();
                 PoserPacks();
             };
-            OngletsMoyens.Children.Add(c);
+            OngletsMoyens.Children.Add(onglet);
         }
     }
 
@@ -203,21 +203,21 @@ public partial class BoutiquePanel : UserControl
         var vedette = PacksVeillee.IndexVedette(etiquettes);
 
         List<FrameworkElement> visibles;
-        if (barreVisible && AvecUnBon && _etat.BonAchat is { } moyen)
+        if (barreVisible && AvecUnBon && _etat.BonAchat is { } bons)
         {
-            if (moyen.OnChain is { Bareme: { Count: > 0 } } offre)
+            if (bons.OnChain is { Bareme: { Count: > 0 } } offre)
             {
                 visibles = new List<FrameworkElement> { PanneauBons(offre, cote) };
             }
             else
             {
-                visibles = moyen.Tous().Select(bon => (FrameworkElement)CarteBon(bon, cote)).ToList();
+                visibles = bons.Tous().Select(bon => CarteBon(bon, cote)).ToList();
             }
         }
         else
         {
             visibles = _etat.Packs
-                .Select((pack, i) => (FrameworkElement)CartePack(pack, i, cote, i == vedette))
+                .Select((pack, i) => CartePack(pack, i, cote, i == vedette))
                 .ToList();
         }
 
@@ -249,7 +249,7 @@ public partial class BoutiquePanel : UserControl
     private FrameworkElement CartePack(PackOgrines pack, int rang, int cote, bool enVedette)
     {
         var etat = _etat!;
-        var est2000 = pack.Etiquette == "meilleure_valeur";
+        var meilleureValeur = pack.Etiquette == PacksVeillee.MeilleureValeur;
 
         var dedans = GrilleDeCarte(cote, 16);
         var cadre = new Border
@@ -260,7 +260,7 @@ public partial class BoutiquePanel : UserControl
             Child = dedans,
         };
         cadre.Background = FondDeCarte(enVedette);
-        dedans.Children.Add(LueurDeCarte(enVedette ? (byte)46 : est2000 ? (byte)34 : (byte)26));
+        dedans.Children.Add(LueurDeCarte(enVedette ? (byte)46 : meilleureValeur ? (byte)34 : (byte)26));
 
         var scene = new Grid
         {
@@ -286,7 +286,7 @@ public partial class BoutiquePanel : UserControl
         scene.Children.Add(visuel);
         // Étincelles autour du visuel : trois pour l'offre vedette, une pour la
         // meilleure valeur.
-        if (enVedette || est2000)
+        if (enVedette || meilleureValeur)
         {
             var marques = enVedette
                 ? new (HorizontalAlignment, Thickness, double, double, double)[]
@@ -439,7 +439,7 @@ public partial class BoutiquePanel : UserControl
         var carte = CarteSurvolable(cadre,
             enVedette
                 ? Color.FromArgb(0x99, 0x01, 0x82, 0xF9)
-                : est2000
+                : meilleureValeur
                     ? Color.FromArgb(0x38, 0x6F, 0xD8, 0xFF)
                     : Color.FromArgb(0x17, 0xFF, 0xFF, 0xFF),
             16,
@@ -450,10 +450,10 @@ public partial class BoutiquePanel : UserControl
                 : null,
             8,
             Color.FromArgb(0xE6, 0x6F, 0xD8, 0xFF),
-            () => EffetsBoutique.ArrètReflet(choisir));
+            () => EffetsBoutique.ArreterLeReflet(choisir));
         carte.Children.Add(calqueMagique);
 
-        if (Ruban(pack, enVedette, est2000) is { } ruban)
+        if (Ruban(pack, enVedette, meilleureValeur) is { } ruban)
         {
             carte.Children.Add(ruban);
         }

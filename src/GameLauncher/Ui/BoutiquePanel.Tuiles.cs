@@ -259,7 +259,7 @@ public partial class BoutiquePanel
         texte.TextTrimming = TextTrimming.None;
         texte.HorizontalAlignment = HorizontalAlignment.Center;
         texte.VerticalAlignment = VerticalAlignment.Center;
-        var pastille = new Border
+        return new Border
         {
             Background = s_promo,
             CornerRadius = new CornerRadius(grand ? 7 : 6),
@@ -269,7 +269,6 @@ public partial class BoutiquePanel
             IsHitTestVisible = false,
             Child = texte,
         };
-        return pastille;
     }
 
     /// <summary>{@code prix} en Ogrines, précédé de l'ancien prix {@code barre} barré s'il est plus

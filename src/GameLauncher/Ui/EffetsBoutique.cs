@@ -30,18 +30,18 @@ namespace GameLauncher.Ui
             Canvas.SetLeft(anneau, origine.X - 30);
             Canvas.SetTop(anneau, origine.Y - 30);
             calque.Children.Add(anneau);
-            TimeSpan dureeonde = TimeSpan.FromMilliseconds(700);
+            TimeSpan dureeOnde = TimeSpan.FromMilliseconds(700);
             var echelle = (ScaleTransform)anneau.RenderTransform;
-            echelle.BeginAnimation(ScaleTransform.ScaleXProperty, new DoubleAnimation(0.2, 2.6, dureeonde) { EasingFunction = new CubicEase { EasingMode = EasingMode.EaseOut } });
-            echelle.BeginAnimation(ScaleTransform.ScaleYProperty, new DoubleAnimation(0.2, 2.6, dureeonde) { EasingFunction = new CubicEase { EasingMode = EasingMode.EaseOut } });
-            var disparition = new DoubleAnimation(0.9, 0, dureeonde);
+            echelle.BeginAnimation(ScaleTransform.ScaleXProperty, new DoubleAnimation(0.2, 2.6, dureeOnde) { EasingFunction = new CubicEase { EasingMode = EasingMode.EaseOut } });
+            echelle.BeginAnimation(ScaleTransform.ScaleYProperty, new DoubleAnimation(0.2, 2.6, dureeOnde) { EasingFunction = new CubicEase { EasingMode = EasingMode.EaseOut } });
+            var disparition = new DoubleAnimation(0.9, 0, dureeOnde);
             disparition.Completed += (_, _) => calque.Children.Remove(anneau);
             anneau.BeginAnimation(UIElement.OpacityProperty, disparition);
 
             foreach ((double dx, double dy, double taille) in plein)
             {
-                var edu = Icones.Piece(taille);
-                edu.IsHitTestVisible = false;
+                var piece = Icones.Piece(taille);
+                piece.IsHitTestVisible = false;
                 var t = new TranslateTransform();
                 TimeSpan total = TimeSpan.FromMilliseconds(950);
                 var monte = new CubicEase { EasingMode = EasingMode.EaseOut };
@@ -56,20 +56,20 @@ namespace GameLauncher.Ui
                 t.BeginAnimation(TranslateTransform.XProperty, Monte(dx, dx * 1.18));
                 t.BeginAnimation(TranslateTransform.YProperty, Monte(dy, dy * 0.82));
                 var pousse = new ScaleTransform(0.4, 0.4);
-                edu.RenderTransformOrigin = new Point(0.5, 0.5);
-                edu.RenderTransform = new TransformGroup { Children = { pousse, t } };
+                piece.RenderTransformOrigin = new Point(0.5, 0.5);
+                piece.RenderTransform = new TransformGroup { Children = { pousse, t } };
                 pousse.BeginAnimation(ScaleTransform.ScaleXProperty, new DoubleAnimation(0.4, 1, TimeSpan.FromMilliseconds(400)));
                 pousse.BeginAnimation(ScaleTransform.ScaleYProperty, new DoubleAnimation(0.4, 1, TimeSpan.FromMilliseconds(400)));
-                Canvas.SetLeft(edu, origine.X - taille / 2);
-                Canvas.SetTop(edu, origine.Y - taille / 2);
-                calque.Children.Add(edu);
+                Canvas.SetLeft(piece, origine.X - taille / 2);
+                Canvas.SetTop(piece, origine.Y - taille / 2);
+                calque.Children.Add(piece);
 
-                var eff = new DoubleAnimationUsingKeyFrames { Duration = total };
-                eff.KeyFrames.Add(new LinearDoubleKeyFrame(1, KeyTime.FromPercent(0)));
-                eff.KeyFrames.Add(new LinearDoubleKeyFrame(1, KeyTime.FromPercent(0.65)));
-                eff.KeyFrames.Add(new LinearDoubleKeyFrame(0, KeyTime.FromPercent(1)));
-                eff.Completed += (_, _) => calque.Children.Remove(edu);
-                edu.BeginAnimation(UIElement.OpacityProperty, eff);
+                var effacement = new DoubleAnimationUsingKeyFrames { Duration = total };
+                effacement.KeyFrames.Add(new LinearDoubleKeyFrame(1, KeyTime.FromPercent(0)));
+                effacement.KeyFrames.Add(new LinearDoubleKeyFrame(1, KeyTime.FromPercent(0.65)));
+                effacement.KeyFrames.Add(new LinearDoubleKeyFrame(0, KeyTime.FromPercent(1)));
+                effacement.Completed += (_, _) => calque.Children.Remove(piece);
+                piece.BeginAnimation(UIElement.OpacityProperty, effacement);
             }
         }
 
@@ -92,7 +92,7 @@ namespace GameLauncher.Ui
         }
 
         /// <summary>Coupe le reflet en cours sur le bouton.</summary>
-        public static void ArrètReflet(Button bouton)
+        public static void ArreterLeReflet(Button bouton)
         {
             if (bouton.Effect is System.Windows.Media.Effects.DropShadowEffect lueur)
             {

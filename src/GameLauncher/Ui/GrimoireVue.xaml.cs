@@ -158,8 +158,8 @@ public partial class GrimoireVue : UserControl
     private static string Nombre(int n) => n.ToString("N0", Formats.Culture);
 
     /// <summary>Une limite du sort : un nombre mis en forme, sinon le texte tel quel.</summary>
-    private static string TexteDeLimite(string? limite) => int.TryParse(limite, NumberStyles.Integer, CultureInfo.InvariantCulture, out var te)
-        ? te > 0 ? Loc.F("grimoire.sorts.limite", te) : ""
+    private static string TexteDeLimite(string? limite) => int.TryParse(limite, NumberStyles.Integer, CultureInfo.InvariantCulture, out var nombre)
+        ? nombre > 0 ? Loc.F("grimoire.sorts.limite", nombre) : ""
         : limite ?? "";
 
     /// <summary>La portée, en une valeur ou en deux.</summary>
@@ -169,7 +169,7 @@ public partial class GrimoireVue : UserControl
     /// <summary>Une ligne de dégâts : de vrais chiffres, avec la teinte et l'icône de son élément.</summary>
     private static DegatsVue Degats(LigneDegats ligne)
     {
-        var (base_, cle, infobulle) = TeintesGrimoire.Element(ligne.Element);
+        var (teinte, icone, infobulle) = TeintesGrimoire.Element(ligne.Element);
         var etendue = ligne.Min == ligne.Max ? Nombre(ligne.Max) : $"{Nombre(ligne.Min)} – {Nombre(ligne.Max)}";
 
         if (ligne.Nature == "soin")
@@ -189,7 +189,7 @@ public partial class GrimoireVue : UserControl
         };
         return new()
         {
-            Image = Icones.Caracteristique(cle), Texte = etendue, Couleur = base_,
+            Image = Icones.Caracteristique(icone), Texte = etendue, Couleur = teinte,
             Infobulle = suite is null ? Loc.T(infobulle) : Loc.T(infobulle) + " · " + suite,
         };
     }
@@ -328,7 +328,7 @@ public partial class GrimoireVue : UserControl
     /// <summary>On copie le code dans le presse-papier.</summary>
     private void CopierLeCode_Click(object sender, RoutedEventArgs e)
     {
-        if (_code is { } des && Copier(des))
+        if (_code is { } code && Copier(code))
         { PopupPartage.IsOpen = false; Annoncer(Loc.T("grimoire.partager.copie")); }
     }
 

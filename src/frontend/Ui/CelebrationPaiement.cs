@@ -6,11 +6,6 @@ using System.Windows.Media.Animation;
 using System.Windows.Media.Effects;
 using System.Windows.Shapes;
 using System.Windows.Threading;
-using MediaBrush = System.Windows.Media.Brush;
-using MediaBrushes = System.Windows.Media.Brushes;
-using MediaColor = System.Windows.Media.Color;
-using MediaColors = System.Windows.Media.Colors;
-using MediaFontFamily = System.Windows.Media.FontFamily;
 
 namespace GameLauncher.Ui;
 
@@ -90,8 +85,8 @@ public sealed class CelebrationPaiement : Grid {
 
         // Le halo n'est pas un effet posé après coup : il appartient à la boîte elle-même.
         var halo = new LinearGradientBrush { StartPoint = new Point(0, 0), EndPoint = new Point(0, 1) };
-        halo.GradientStops.Add(new GradientStop(MediaColor.FromArgb(46, 1, 130, 249), 0));
-        halo.GradientStops.Add(new GradientStop(MediaColors.Transparent, 0.46));
+        halo.GradientStops.Add(new GradientStop(Color.FromArgb(46, 1, 130, 249), 0));
+        halo.GradientStops.Add(new GradientStop(Colors.Transparent, 0.46));
         halo.Freeze();
 
         _boite = new Border {
@@ -100,7 +95,7 @@ public sealed class CelebrationPaiement : Grid {
             VerticalAlignment = VerticalAlignment.Center,
             CornerRadius = new CornerRadius(22),
             BorderThickness = new Thickness(1),
-            BorderBrush = new SolidColorBrush(MediaColor.FromArgb(128, 1, 130, 249)),
+            BorderBrush = new SolidColorBrush(Color.FromArgb(128, 1, 130, 249)),
             Background = halo,
             Padding = new Thickness(32, 0, 32, 28),
             Child = centre,
@@ -184,7 +179,7 @@ public sealed class CelebrationPaiement : Grid {
         if (animer) {
             var rond = new Ellipse {
                 Width = 80, Height = 80,
-                Stroke = new SolidColorBrush(MediaColor.FromArgb(204, 240, 190, 110)),
+                Stroke = new SolidColorBrush(Color.FromArgb(204, 240, 190, 110)),
                 StrokeThickness = 2,
                 HorizontalAlignment = HorizontalAlignment.Center,
                 VerticalAlignment = VerticalAlignment.Top,
@@ -210,7 +205,7 @@ public sealed class CelebrationPaiement : Grid {
             piece.VerticalAlignment = VerticalAlignment.Top;
             piece.Margin = new Thickness(dx * 2, dy, 0, 0);
             piece.Effect = new DropShadowEffect {
-                Color = MediaColors.Black, BlurRadius = 10, ShadowDepth = 6,
+                Color = Colors.Black, BlurRadius = 10, ShadowDepth = 6,
                 Direction = 270, Opacity = 0.6,
             };
             piece.RenderTransformOrigin = new Point(0.5, 0.5);
@@ -233,10 +228,10 @@ public sealed class CelebrationPaiement : Grid {
             tr.BeginAnimation(ScaleTransform.ScaleYProperty, rebond);
         }
 
-        foreach (var (dx, dy, taille, delai, durP) in new[] {
+        foreach (var (dx, dy, taille, periode, retard) in new[] {
             (120d, 26d, 16d, 2.4, 0.4), (-120d, 40d, 12d, 2.9, 0.9), (110d, 112d, 13d, 2.6, 1.3),
         }) {
-            var etincelle = new Etincelle(taille, delai, durP) {
+            var etincelle = new Etincelle(taille, periode, retard) {
                 HorizontalAlignment = HorizontalAlignment.Center,
                 VerticalAlignment = VerticalAlignment.Top,
                 Margin = new Thickness(dx * 2, dy, 0, 0),
@@ -295,8 +290,8 @@ public sealed class CelebrationPaiement : Grid {
         var rond = new Border {
             Width = 94, Height = 38, CornerRadius = new CornerRadius(19),
             BorderThickness = new Thickness(2),
-            BorderBrush = new SolidColorBrush(MediaColor.FromArgb(230, 240, 190, 110)),
-            Background = new SolidColorBrush(MediaColor.FromArgb(31, 240, 190, 110)),
+            BorderBrush = new SolidColorBrush(Color.FromArgb(230, 240, 190, 110)),
+            Background = new SolidColorBrush(Color.FromArgb(31, 240, 190, 110)),
             Opacity = 0,
         };
         Canvas.SetLeft(rond, arrivee.X - 18);

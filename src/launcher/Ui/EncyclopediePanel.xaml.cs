@@ -247,8 +247,7 @@ public partial class EncyclopediePanel : UserControl
         }
 
         Etat.Text = Loc.T("encyclopedie.chargement");
-        var filtres = await _service!.FiltresAsync();
-        _filtres = filtres;
+        _filtres = await _service!.FiltresAsync();
         if (_filtres == null)
         {
             // Le service n'a pas répondu : on pourra retenter.
@@ -695,14 +694,14 @@ public partial class EncyclopediePanel : UserControl
             return;
         }
         // Le reste vient d'internet : seules les lignes encore sans icône attendent le réseau.
-        var peuplees = liste.Where(ligne => ligne.Icone == null && !string.IsNullOrWhiteSpace(ligne.CheminIcone)).ToList();
-        if (peuplees.Count == 0)
+        var aPeupler = liste.Where(ligne => ligne.Icone == null && !string.IsNullOrWhiteSpace(ligne.CheminIcone)).ToList();
+        if (aPeupler.Count == 0)
         {
             return;
         }
         try
         {
-            await Task.WhenAll(peuplees.Select(async ligne =>
+            await Task.WhenAll(aPeupler.Select(async ligne =>
             {
                 var icone = await _icones!(ligne.CheminIcone!, ct);
                 if (!ct.IsCancellationRequested)
@@ -866,9 +865,9 @@ public partial class EncyclopediePanel : UserControl
         // que la fiche est toujours celle affichée.
         if (_icones != null && fiche.Id == _objetChoisi)
         {
-            var incarnation = await _icones(fiche.IconeHd ?? fiche.Icone, CancellationToken.None)
+            var iconeReseau = await _icones(fiche.IconeHd ?? fiche.Icone, CancellationToken.None)
                 ?? (fiche.IconeHd == null ? null : await _icones(fiche.Icone, CancellationToken.None));
-            if (fiche.Id == _objetChoisi && incarnation is { } vraie)
+            if (fiche.Id == _objetChoisi && iconeReseau is { } vraie)
             {
                 FicheIcone.Source = vraie;
             }
@@ -943,9 +942,9 @@ public partial class EncyclopediePanel : UserControl
         VueMarche.IsChecked = vue == VueDeLEncyclopedie.Marche;
         VueWiki.IsChecked = vue == VueDeLEncyclopedie.Wiki;
         // Le wiki prend toute la largeur, la barre prend sa largeur d'onglets.
-        bool letaire = vue == VueDeLEncyclopedie.Wiki;
-        BarreDesVues.HorizontalAlignment = letaire ? HorizontalAlignment.Stretch : HorizontalAlignment.Left;
-        BarreDesVues.Width = letaire ? double.NaN : 560;
+        bool pleineLargeur = vue == VueDeLEncyclopedie.Wiki;
+        BarreDesVues.HorizontalAlignment = pleineLargeur ? HorizontalAlignment.Stretch : HorizontalAlignment.Left;
+        BarreDesVues.Width = pleineLargeur ? double.NaN : 560;
         PageObjets.Visibility = vue == VueDeLEncyclopedie.Objets ? Visibility.Visible : Visibility.Collapsed;
         PageGrimoire.Visibility = vue == VueDeLEncyclopedie.Grimoire ? Visibility.Visible : Visibility.Collapsed;
         PageAtelier.Visibility = vue == VueDeLEncyclopedie.Atelier ? Visibility.Visible : Visibility.Collapsed;
@@ -1963,10 +1962,10 @@ public partial class EncyclopediePanel : UserControl
         }
         CodeMessage.Visibility = Visibility.Collapsed;
         ApercuNom.Text = LigneListeVue.NomAffiche(apercu.Nom);
-        string lede = string.IsNullOrWhiteSpace(apercu.De) ? string.Empty
+        string partagePar = string.IsNullOrWhiteSpace(apercu.De) ? string.Empty
             : Loc.F("atelier.code.de", apercu.De);
         string groupe = apercu.Membres > 1 ? Loc.F("atelier.membres.n", apercu.Membres) : string.Empty;
-        ApercuDe.Text = string.Join("  ·  ", new[] { lede, groupe }.Where(x => x.Length > 0));
+        ApercuDe.Text = string.Join("  ·  ", new[] { partagePar, groupe }.Where(x => x.Length > 0));
         ApercuDe.Visibility = ApercuDe.Text.Length > 0 ? Visibility.Visible : Visibility.Collapsed;
         _apercuObjets.Clear();
         foreach (var objet in apercu.Objets)

@@ -191,7 +191,7 @@ internal static class Briques
     {
         var grand = sorte.Contains("grand"); var alerte = sorte.Contains("alerte");
         int taille = grand ? 24 : sorte.Contains("texte") ? 15 : 18;
-        var encre = alerte ? (Brush)AccentLight : (Brush)Strong;
+        var encre = alerte ? AccentLight : Strong;
         var ligne = new TextBlock { TextWrapping = TextWrapping.NoWrap, LineHeight = 23,
                                     LineStackingStrategy = LineStackingStrategy.BlockLineHeight };
         Typography.SetNumeralAlignment(ligne, FontNumeralAlignment.Tabular);
@@ -368,9 +368,9 @@ internal static class Briques
     public static void EnchainerLaMolette(ScrollViewer liste) =>
         liste.PreviewMouseWheel += (_, e) =>
         {
-            var HautAToujours = liste.VerticalOffset <= 0;
-            var BasAToujours = liste.VerticalOffset >= liste.ScrollableHeight - 0.5;
-            if (liste.ScrollableHeight > 0 && !(e.Delta > 0 && HautAToujours) && !(e.Delta < 0 && BasAToujours))
+            var dejaEnHaut = liste.VerticalOffset <= 0;
+            var dejaEnBas = liste.VerticalOffset >= liste.ScrollableHeight - 0.5;
+            if (liste.ScrollableHeight > 0 && !(e.Delta > 0 && dejaEnHaut) && !(e.Delta < 0 && dejaEnBas))
                 return;
             e.Handled = true;
             var pere = VisualTreeHelper.GetParent(liste) as UIElement;

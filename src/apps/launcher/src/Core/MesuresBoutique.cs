@@ -90,7 +90,7 @@ public sealed class MesuresBoutique
             return;
         }
 
-        var premierLot = false;
+        var lotPlein = false;
         lock (_verrou)
         {
             if (_file.Count >= FileMax)
@@ -99,10 +99,10 @@ public sealed class MesuresBoutique
             }
 
             _file.Add(evenement);
-            premierLot = _file.Count >= TailleLot;
+            lotPlein = _file.Count >= TailleLot;
         }
 
-        if (premierLot)
+        if (lotPlein)
         {
             _ = EnvoyerAsync();
         }
