@@ -111,8 +111,8 @@ public sealed class SoundProxy : IDisposable
                 if (count == 0)
                     break; // client déconnecté proprement
 
-                var reg = SendToReg(buffer, count);
-                if (!reg)
+                var envoye = SendToReg(buffer, count);
+                if (!envoye)
                 {
                     // Moteur son indisponible : plus de raison de garder ce client.
                     Log.Warn("Proxy son : moteur son indisponible, client deconnecte.");
@@ -153,7 +153,7 @@ public sealed class SoundProxy : IDisposable
             return;
         }
 
-        var text = Encoding.UTF8.GetString(CollectionsMarshalSpan(connection.Pending));
+        var text = Encoding.UTF8.GetString(CollectionsMarshal.AsSpan(connection.Pending));
         var cut = text.LastIndexOf('|');
         if (cut < 0)
             return;
@@ -176,9 +176,6 @@ public sealed class SoundProxy : IDisposable
         }
         connection.Pending.Clear();
     }
-
-    private static ReadOnlySpan<byte> CollectionsMarshalSpan(List<byte> list) =>
-        CollectionsMarshal.AsSpan(list);
 
     private bool SendToReg(byte[] buffer, int count)
     {
@@ -297,7 +294,7 @@ public sealed class SoundProxy : IDisposable
             return;
         }
 
-        var text = Encoding.UTF8.GetString(CollectionsMarshalSpan(pending));
+        var text = Encoding.UTF8.GetString(CollectionsMarshal.AsSpan(pending));
         var cut = text.LastIndexOf('|');
         if (cut < 0)
             return;

@@ -17,9 +17,9 @@ public static class PaiementMaquette
     private static string Inventer(string alphabet, string debut, int longueur, int graine)
     {
         var r = new Random(graine);
-        var sb = new char[longueur - debut.Length];
-        for (var i = 0; i < sb.Length; i++) sb[i] = alphabet[r.Next(alphabet.Length)];
-        return debut + new string(sb);
+        var caracteres = new char[longueur - debut.Length];
+        for (var i = 0; i < caracteres.Length; i++) caracteres[i] = alphabet[r.Next(alphabet.Length)];
+        return debut + new string(caracteres);
     }
 
     // État simulé du paiement + montants cohérents + adresse.

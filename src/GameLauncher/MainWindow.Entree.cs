@@ -21,7 +21,7 @@ public partial class MainWindow
 
         public Entree(MainWindow f)
         {
-            _f = f;
+            _fenetre = f;
             _porte = f._signInPanel;
             _horloge = new Stopwatch();
             // Le flou ne se paie qu'avec le rendu matériel.
@@ -65,7 +65,7 @@ public partial class MainWindow
             if (_fini || _lance)
                 return;
             _lance = true;
-            _panneau = avecPanneau;
+            _avecPanneau = avecPanneau;
             foreach (var (panneau, _) in _clics)
                 panneau.IsHitTestVisible = false;
             Construire(pseudo);
@@ -75,15 +75,15 @@ public partial class MainWindow
 
         private void Construire(string? pseudo)
         {
-            var racine = (Panel)_f.SignInHost.Parent;
+            var racine = (Panel)_fenetre.SignInHost.Parent;
 
             // Le ciel, sous l'encadré de la porte.
             var nuit = new SceneDeNuit { RenderTransform = new TransformGroup { Children = { _echelleNuit, _glisseNuit } } };
-            _dessous = new Canvas { IsHitTestVisible = false, Clip = _decoupe, Opacity = _panneau ? 0 : 1 };
+            _dessous = new Canvas { IsHitTestVisible = false, Clip = _decoupe, Opacity = _avecPanneau ? 0 : 1 };
             _dessous.Children.Add(nuit);
             Grid.SetRow(_dessous, 1);
             Grid.SetRowSpan(_dessous, 2);
-            racine.Children.Insert(racine.Children.IndexOf(_f.SignInHost), _dessous);
+            racine.Children.Insert(racine.Children.IndexOf(_fenetre.SignInHost), _dessous);
 
             // Le logo et le salut, au-dessus de tout.
             _dessus = new Grid { IsHitTestVisible = false };
@@ -113,7 +113,7 @@ public partial class MainWindow
             _dessus.Children.Add(colonne);
 
             // L'éclat où le pseudo se pose, la lueur autour de JOUER.
-            var accent = (Brush)_f.FindResource("AccentLight");
+            var accent = (Brush)_fenetre.FindResource("AccentLight");
             _eclat = new Ellipse
             {
                 Width = 60, Height = 60, Fill = accent, Opacity = 0,
@@ -131,14 +131,14 @@ public partial class MainWindow
             racine.Children.Add(_dessus);
 
             // Le filet sous la barre de titre naît du ciel replié.
-            _filet = new SolidColorBrush(((SolidColorBrush)_f.FindResource("Accent")).Color) { Opacity = 0 };
-            Retenir(_f.BarreDeTitre, Border.BorderBrushProperty);
-            _f.BarreDeTitre.BorderBrush = _filet;
+            _filet = new SolidColorBrush(((SolidColorBrush)_fenetre.FindResource("Accent")).Color) { Opacity = 0 };
+            Retenir(_fenetre.BarreDeTitre, Border.BorderBrushProperty);
+            _fenetre.BarreDeTitre.BorderBrush = _filet;
 
             // La porte glisse et s'efface pendant le vol.
-            Retenir(_f.SignInHost, UIElement.OpacityProperty);
-            Retenir(_f.SignInHost, UIElement.RenderTransformProperty);
-            _f.SignInHost.RenderTransform = _glisseFondu;
+            Retenir(_fenetre.SignInHost, UIElement.OpacityProperty);
+            Retenir(_fenetre.SignInHost, UIElement.RenderTransformProperty);
+            _fenetre.SignInHost.RenderTransform = _glisseFondu;
         }
 
         private static Border Mot(string texte, Transform glisse)
@@ -152,8 +152,8 @@ public partial class MainWindow
         /// <summary>Le pseudo est peint d'un reflet qui le traverse.</summary>
         private Brush Reflet()
         {
-            var texte = ((SolidColorBrush)_f.FindResource("TextStrong")).Color;
-            var lumiere = ((SolidColorBrush)_f.FindResource("AccentLight")).Color;
+            var texte = ((SolidColorBrush)_fenetre.FindResource("TextStrong")).Color;
+            var lumiere = ((SolidColorBrush)_fenetre.FindResource("AccentLight")).Color;
             return new LinearGradientBrush
             {
                 StartPoint = new Point(0, 0.5),
@@ -169,7 +169,7 @@ public partial class MainWindow
             if (_dessous is null || _cadreLogo is null || _dessous.ActualWidth <= 0 || _cadreLogo.ActualHeight <= 0)
                 return false;
 
-            var racine = (Visual)_f.SignInHost.Parent;
+            var racine = (Visual)_fenetre.SignInHost.Parent;
             _largeurScene = _dessous.ActualWidth;
             _hauteurScene = _dessous.ActualHeight;
             _decoupe.Rect = new Rect(0, 0, _largeurScene, _hauteurScene);
@@ -184,26 +184,26 @@ public partial class MainWindow
             _rapportNuit = (_basDuBandeau - _hautDuBandeau) / _hauteurScene;
             _decalageNuit = new Vector(0, _hautDuBandeau);
 
-            _volDuLogo = _f.TitreMarque.ActualHeight > 0;
+            _volDuLogo = _fenetre.TitreMarque.ActualHeight > 0;
             if (_volDuLogo)
             {
-                _deplacementLogo = Centre(_f.TitreMarque, racine) - Centre(_cadreLogo, racine);
-                _rapportLogo = Math.Clamp(_f.TitreMarque.ActualHeight / _cadreLogo.ActualHeight, 0.05, 1);
+                _deplacementLogo = Centre(_fenetre.TitreMarque, racine) - Centre(_cadreLogo, racine);
+                _rapportLogo = Math.Clamp(_fenetre.TitreMarque.ActualHeight / _cadreLogo.ActualHeight, 0.05, 1);
             }
-            var arrivee = Centre(_f.AccountName, racine);
+            var arrivee = Centre(_fenetre.AccountName, racine);
             if (_nom is not null && _nom.ActualHeight > 0)
             {
                 _deplacementNom = arrivee - Centre(_nom, racine);
-                _rapportNom = Math.Clamp(Math.Max(_f.AccountName.ActualHeight, 12) / _nom.ActualHeight, 0.1, 1);
+                _rapportNom = Math.Clamp(Math.Max(_fenetre.AccountName.ActualHeight, 12) / _nom.ActualHeight, 0.1, 1);
             }
             if (_eclat is not null)
                 _eclat.Margin = new Thickness(arrivee.X - _eclat.Width / 2, arrivee.Y - _eclat.Height / 2, 0, 0);
-            if (_lueurJouer is not null && _f.PlayButton.ActualWidth > 0)
+            if (_lueurJouer is not null && _fenetre.PlayButton.ActualWidth > 0)
             {
-                var jouer = PositionDeMiseEnPage(_f.PlayButton, racine);
+                var jouer = PositionDeMiseEnPage(_fenetre.PlayButton, racine);
                 _lueurJouer.Margin = new Thickness(jouer.X - 6, jouer.Y - 6, 0, 0);
-                _lueurJouer.Width = _f.PlayButton.ActualWidth + 12;
-                _lueurJouer.Height = _f.PlayButton.ActualHeight + 12;
+                _lueurJouer.Width = _fenetre.PlayButton.ActualWidth + 12;
+                _lueurJouer.Height = _fenetre.PlayButton.ActualHeight + 12;
             }
             _mesure = true;
             return true;
@@ -261,7 +261,7 @@ public partial class MainWindow
                 _excl.Opacity = c;
                 _glisseExcl.X = 12 * (1 - c);
             }
-            if (_panneau && !_porteRepliee && _porte is not null && _dessous is not null)
+            if (_avecPanneau && !_porteRepliee && _porte is not null && _dessous is not null)
             {
                 // L'encadré de connexion se replie et laisse voir le ciel.
                 if (!_repli)
@@ -324,7 +324,7 @@ public partial class MainWindow
                 _logo.Opacity = 1 - P(tv, 0, 400);
             }
 
-            _f.SignInHost.Opacity = 1 - P(tv, 0, 500);
+            _fenetre.SignInHost.Opacity = 1 - P(tv, 0, 500);
             _glisseFondu.Y = 30 * Sortie(P(tv, 0, 500));
             _echelleNuit.ScaleY = Lerp(1, _rapportNuit, _avancementDuVol);
             _glisseNuit.Y = _decalageNuit.Y * _avancementDuVol;
@@ -352,7 +352,7 @@ public partial class MainWindow
         /// <summary>Réduite, la fenêtre n'a plus de spectateur : l'entrée se termine d'un coup.</summary>
         private void FenetreChange(object? sender, EventArgs e)
         {
-            if (_f.WindowState == WindowState.Minimized)
+            if (_fenetre.WindowState == WindowState.Minimized)
                 Terminer();
         }
 

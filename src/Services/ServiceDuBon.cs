@@ -263,9 +263,9 @@ public static class ServiceDuBon
         {
             return entier;
         }
-        if (valeur.ValueKind == JsonValueKind.Number && valeur.TryGetDecimal(out decimal dizaine))
+        if (valeur.ValueKind == JsonValueKind.Number && valeur.TryGetDecimal(out decimal nombreDecimal))
         {
-            return (long)decimal.Floor(dizaine);
+            return (long)decimal.Floor(nombreDecimal);
         }
         return valeur.ValueKind == JsonValueKind.String && long.TryParse(valeur.GetString(), CultureInfo.InvariantCulture, out long chaine)
             ? chaine

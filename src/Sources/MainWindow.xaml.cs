@@ -105,7 +105,7 @@ public partial class MainWindow : Window
     private void ChoisirLangue_Click(object sender, RoutedEventArgs e)
     {
         LanguePopup.IsOpen = false;
-        if (sender is Button am && am.Tag as string is { } code)
+        if (sender is Button bouton && bouton.Tag as string is { } code)
             PoserLaLangue(code);
     }
 
@@ -137,7 +137,7 @@ public partial class MainWindow
     {
         private const double DureeDuSalut = 1850, DureeSansSalut = 250, DureeApresLeVol = 2450;
         private const double Cliquable = 1590;
-        private readonly MainWindow _f;
+        private readonly MainWindow _fenetre;
         private readonly SignInPanel? _porte;
         private readonly Stopwatch _horloge;
         private readonly bool _flou;
@@ -152,7 +152,7 @@ public partial class MainWindow
         private bool _porteRepliee;
         private bool _cliquable;
         private bool _fini;
-        private bool _panneau;
+        private bool _avecPanneau;
         private double _avancementDuVol;
         private TimeSpan _derniereImage;
         private Grid? _dessus;

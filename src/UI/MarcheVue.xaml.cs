@@ -18,11 +18,11 @@ public partial class MarcheVue
             .ThenBy(o => o.Nom, rangeur)
             .ToList();
 
-        var nbPremiers = res.Count > 0
+        var trouves = res.Count > 0
             ? Briques.Pl(res.Count, Loc.T("marche.trouves.un"), Loc.T("marche.trouves.plus"))
             : Loc.T("marche.aucun.trouve");
             
-        var compte = nbPremiers + (res.Count > 80 ? Point + Loc.F("marche.premiers", 80) : "");
+        var compte = trouves + (res.Count > 80 ? Point + Loc.F("marche.premiers", 80) : "");
 
         var effacer = new Button
         {
@@ -77,22 +77,22 @@ public partial class MarcheVue
 
     private static Grid Tete(double[] forme, params (string, bool, string?)[] titres)
     {
-        var g = Briques.Colonnes(9, forme);
+        var g = Briques.Colonnes(EcartDesColonnes, forme);
         for (var ind = 0; ind < titres.Length && ind < forme.Length; ind++)
         {
-            var (titre, guide, info) = titres[ind];
+            var (titre, aDroite, info) = titres[ind];
             if (titre.Length == 0)
                 continue;
                 
             var t = Briques.Texte(titre, 11, FontWeights.SemiBold, Briques.Muted);
-            t.TextAlignment = guide ? TextAlignment.Right : TextAlignment.Left;
+            t.TextAlignment = aDroite ? TextAlignment.Right : TextAlignment.Left;
             t.TextTrimming = TextTrimming.None;
             t.VerticalAlignment = VerticalAlignment.Center;
             
             if (info != null)
                 t.ToolTip = info;
                 
-            t.HorizontalAlignment = guide ? HorizontalAlignment.Right : HorizontalAlignment.Left;
+            t.HorizontalAlignment = aDroite ? HorizontalAlignment.Right : HorizontalAlignment.Left;
             
             t.ClipToBounds = false;
             Briques.Dans(g, t, ind);
@@ -105,7 +105,7 @@ public partial class MarcheVue
         string? titreSous = null, int? lot = null, FrameworkElement[]? droite = null)
     {
         var o = _objets.GetValueOrDefault(id);
-        var g = Briques.Colonnes(9, forme);
+        var g = Briques.Colonnes(EcartDesColonnes, forme);
         int col = 0;
 
         if (rang.HasValue)
@@ -117,9 +117,9 @@ public partial class MarcheVue
             Briques.Dans(g, r, col++);
         }
 
-        var (mini_case, image) = Briques.CaseMini();
+        var (caseMini, image) = Briques.CaseMini();
         PoserLIcone(image, id, false);
-        Briques.Dans(g, mini_case, col++);
+        Briques.Dans(g, caseMini, col++);
 
         var nom = new TextBlock
         {
@@ -221,9 +221,9 @@ public partial class MarcheVue
         int etendue = Math.Max(1, _fin.DayNumber - _ouverture.DayNumber);
         
         var points = serie
-            .Select(x => (jour: DateOnly.TryParseExact(x.Jour, "yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.None, out DateOnly d) ? (DateOnly?)d : null, Moy: x.PrixUnitaireMedian))
-            .Where(t => t.jour is not null && t.Moy > 0)
-            .Select(t => ((double)(t.jour!.Value.DayNumber - _ouverture.DayNumber) / etendue, t.Moy))
+            .Select(x => (jour: DateOnly.TryParseExact(x.Jour, "yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.None, out DateOnly d) ? (DateOnly?)d : null, Median: x.PrixUnitaireMedian))
+            .Where(t => t.jour is not null && t.Median > 0)
+            .Select(t => ((double)(t.jour!.Value.DayNumber - _ouverture.DayNumber) / etendue, t.Median))
             .ToList();
 
         return new CourbeDeLigne { Points = points, HorizontalAlignment = HorizontalAlignment.Right };

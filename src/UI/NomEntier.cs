@@ -204,7 +204,7 @@ public sealed class NomEntier : FrameworkElement
         {
             _cle = cle;
             var groupes = CoupeDesNoms.Groupes(_prefixe == null ? _texte : _prefixe + " " + _texte, _prefixe);
-            bool debordement = double.IsInfinity(largeur) || groupes.Count == 0;
+            bool sansMesure = double.IsInfinity(largeur) || groupes.Count == 0;
             bool hauteurFixe = LignesReservees > 0;
             double tailleBase = TextElement.GetFontSize(this);
             // Un TailleMinSurUneLigne supérieur à la taille de base ne monte pas la taille.
@@ -215,7 +215,7 @@ public sealed class NomEntier : FrameworkElement
             _piedCede = false;
 
             CoupeDesNoms.Disposition disposition;
-            if (debordement)
+            if (sansMesure)
                 // Pas de mesure : pas de largeur utile, ou rien à couper.
                 disposition = new CoupeDesNoms.Disposition(tailleBase, [string.Join(" ", groupes)]);
             else
@@ -251,8 +251,7 @@ public sealed class NomEntier : FrameworkElement
         if (_hauteurReservee > 0)
         {
             double dispo = _piedCede ? taille.Height : System.Math.Max(0, taille.Height - piedHauteur);
-            double haut0 = System.Math.Max(0, System.Math.Round((dispo - _bloc.DesiredSize.Height) / 2));
-            haut = haut0;
+            haut = System.Math.Max(0, System.Math.Round((dispo - _bloc.DesiredSize.Height) / 2));
         }
 
         _bloc.Arrange(new Rect(0, haut, taille.Width, _bloc.DesiredSize.Height));

@@ -126,7 +126,7 @@ public partial class PortailsPanel : UserControl
     {
         // Pas d'état possible (première lecture ratée, channel en panne) :
         // les cartes d'avant restent où elles sont.
-        if (etat is null || !etat.Disponible || etat.Portails is not { Count: > 0 } reçus)
+        if (etat is null || !etat.Disponible || etat.Portails is not { Count: > 0 } portails)
         {
             if (!_dejaAffiche && ++_echecs >= EchecsAvantDeLeDire)
             {
@@ -138,8 +138,6 @@ public partial class PortailsPanel : UserControl
 
         // Disponible est le signal du port d'état du Chemin, pas de l'intérieur :
         // une réponse sans aucun portail n'est pas une image, c'est rien à montrer.
-        var portails = reçus;
-
         _derniereLecture = DateTime.UtcNow;
         _echecs = 0;
         // Un état valable ramène le rythme de croisière, où qu'il ait été pris.

@@ -173,9 +173,9 @@ namespace GameLauncher.Ui
             {
                 var image = await Task.Run(() => LogoDuStreamer.Preparer(octets));
                 if (image is null) { MontrerLErreurDuLogo("streamer.logo.err.format"); return; }
-                var (donnees, content) = image.Value;
+                var (donnees, type) = image.Value;
 
-                var erreur = await _service.EnvoyerLogoStreamerAsync(donnees, content);
+                var erreur = await _service.EnvoyerLogoStreamerAsync(donnees, type);
                 MontrerLErreurDuLogo(erreur);
                 if (erreur is null) await ShowAsync();
             }
@@ -233,13 +233,13 @@ namespace GameLauncher.Ui
             SemaineBarre.ColumnDefinitions[0].Width = new GridLength(Math.Max(0, semaine.Reste), GridUnitType.Star);
             SemaineBarre.ColumnDefinitions[1].Width = new GridLength(Math.Max(0, semaine.Budget - semaine.Reste), GridUnitType.Star);
 
-            var encoreDuTemps = semaine.Reste >= semaine.Minimum;
-            SemaineCreation.Visibility = encoreDuTemps ? Visibility.Visible : Visibility.Collapsed;
-            SemaineFini.Visibility = encoreDuTemps ? Visibility.Collapsed : Visibility.Visible;
-            SemainePiece.Opacity = encoreDuTemps ? 1 : 0.45;
+            var budgetSuffisant = semaine.Reste >= semaine.Minimum;
+            SemaineCreation.Visibility = budgetSuffisant ? Visibility.Visible : Visibility.Collapsed;
+            SemaineFini.Visibility = budgetSuffisant ? Visibility.Collapsed : Visibility.Visible;
+            SemainePiece.Opacity = budgetSuffisant ? 1 : 0.45;
 
             Erreur(null);
-            if (encoreDuTemps) PoserLeMontant(Math.Min(500, semaine.Reste));
+            if (budgetSuffisant) PoserLeMontant(Math.Min(500, semaine.Reste));
         }
 
         /// <summary>Pose un montant ramené au pas, entre le minimum et ce qui reste.</summary>
@@ -394,7 +394,7 @@ namespace GameLauncher.Ui
             {
                 carte.SetResourceReference(Border.BackgroundProperty, "BgSubtle");
                 carte.SetResourceReference(Border.BorderBrushProperty, "Stroke");
-                ((UIElement)coffre.Children[0]).Opacity = 0.45;     // Le coffre, pas le compteur en dessous : il doit rester lisible.
+                coffre.Children[0].Opacity = 0.45;     // Le coffre, pas le compteur en dessous : il doit rester lisible.
             }
             return carte;
         }
@@ -541,7 +541,7 @@ namespace GameLauncher.Ui
         {
             var bouton = BoutonIcone("\uE74D", Loc.T("streamer.supprimer"));
             bouton.Margin = new Thickness(5, 0, 0, 0);
-            var icone = bouton.FontFamily;
+            var policeIcone = bouton.FontFamily;
             var delai = new DispatcherTimer { Interval = TimeSpan.FromSeconds(4) };
 
             void Reposer()
@@ -549,7 +549,7 @@ namespace GameLauncher.Ui
                 delai.Stop();
                 bouton.Tag = null;
                 bouton.Content = "\uE74D";
-                bouton.FontFamily = icone;
+                bouton.FontFamily = policeIcone;
                 bouton.Width = 32;
                 bouton.Padding = new Thickness(0);
                 bouton.ClearValue(Control.ForegroundProperty);
@@ -643,8 +643,8 @@ namespace GameLauncher.Ui
         /// <summary>Le code ne s'affiche pas en clair : on n'en montre que le préfixe, assez pour le reconnaître.</summary>
         private static string Masquer(string code)
         {
-            var prefixe = code.IndexOf('-');
-            var tete = prefixe > 0 ? code[..(prefixe + 1)] : string.Empty;
+            var tiret = code.IndexOf('-');
+            var tete = tiret > 0 ? code[..(tiret + 1)] : string.Empty;
             return tete + new string(code[tete.Length..].Select(c => c == '-' ? '-' : '●').ToArray());
         }
 
@@ -668,9 +668,9 @@ namespace GameLauncher.Ui
         /// <summary>Les codes de la semaine du streamer, sur leur bloc.</summary>
         private void PoserLesCodesMonnaie()
         {
-            var semaine = _etat?.Semaine is not null;
-            CodesRcEntete.Visibility = semaine ? Visibility.Visible : Visibility.Collapsed;
-            CodesRcCadre.Visibility = semaine ? Visibility.Visible : Visibility.Collapsed;
+            var avecSemaine = _etat?.Semaine is not null;
+            CodesRcEntete.Visibility = avecSemaine ? Visibility.Visible : Visibility.Collapsed;
+            CodesRcCadre.Visibility = avecSemaine ? Visibility.Visible : Visibility.Collapsed;
             CodesRc.Children.Clear();
             if (_etat?.Semaine is null) return;
 

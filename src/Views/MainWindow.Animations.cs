@@ -19,7 +19,7 @@ public partial class MainWindow
             if (_fini) return;
             _fini = true;
             CompositionTarget.Rendering -= Image;
-            _f.StateChanged -= FenetreChange;
+            _fenetre.StateChanged -= FenetreChange;
             _horloge.Stop();
             if (!_cliquable) RendreLesClics();
             for (int i = _retenues.Count - 1; i >= 0; i--)
@@ -33,12 +33,12 @@ public partial class MainWindow
                 if (calque?.Parent is Panel parent) parent.Children.Remove(calque);
             }
             _porte.RemettreEnPlace();
-            if (_f._deverrouille)
+            if (_fenetre._deverrouille)
             {
-                _f.SignInHost.Visibility = Visibility.Collapsed;
-                _f.LangueButton.Visibility = Visibility.Collapsed;
+                _fenetre.SignInHost.Visibility = Visibility.Collapsed;
+                _fenetre.LangueButton.Visibility = Visibility.Collapsed;
             }
-            if (_f._entree == this) _f._entree = null;
+            if (_fenetre._entree == this) _fenetre._entree = null;
         }
 
         private void Retenir(DependencyObject objet, DependencyProperty propriete) =>

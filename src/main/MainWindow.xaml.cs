@@ -239,12 +239,12 @@ public partial class MainWindow : Window
             _cadeaux = tires;
         }
         // La liaison Discord : l'onglet Support la suit aussi.
-        var lie = await _earnService.GetDiscordAsync();
-        if (lie is not null)
+        var etatDiscord = await _earnService.GetDiscordAsync();
+        if (etatDiscord is not null)
         {
-            _discord = lie;
+            _discord = etatDiscord;
         }
-        _supportPanel?.PoserLaLiaisonDiscord(lie?.Lie);
+        _supportPanel?.PoserLaLiaisonDiscord(etatDiscord?.Lie);
         AfficherLIconeDesCadeaux();
     }
 

@@ -302,9 +302,9 @@ public class ClientTests
             FormatClientTs.LireIndex(index, lot with { Famille = "autre" })).Raison);
 
         var texte = Encoding.UTF8.GetString(publication.Objets["manifeste.json"]);
-        var double_ = texte.Replace("\"lots\":[", "\"lots\":[" + JsonSerializer.Serialize(new
+        var manifesteAvecDoublon = texte.Replace("\"lots\":[", "\"lots\":[" + JsonSerializer.Serialize(new
             { id = lot.Id, famille = "x", fichiers = 1, taille = 1, index = new { cle = lot.Index.Cle, octets = 1 }, donnees = new { cle = lot.Donnees.Cle, octets = 1 } }) + ",");
-        Assert.Throws<ErreurDeMiseAJour>(() => FormatClientTs.LireManifeste(double_));
+        Assert.Throws<ErreurDeMiseAJour>(() => FormatClientTs.LireManifeste(manifesteAvecDoublon));
         Assert.Throws<ErreurDeMiseAJour>(() => FormatClientTs.LireManifeste(texte.Replace("\"format\":1", "\"format\":2")));
     }
 

@@ -98,14 +98,14 @@ public static class ConnexionRapide
     {
         if (adresses.Length == 0) return [];
         var premiere = adresses[0].AddressFamily;
-        var autres = adresses.Where(x => x.AddressFamily == premiere).ToList();
-        var miroir = adresses.Where(x => x.AddressFamily != premiere).ToList();
+        var memeFamille = adresses.Where(x => x.AddressFamily == premiere).ToList();
+        var autreFamille = adresses.Where(x => x.AddressFamily != premiere).ToList();
 
         var alternees = new List<IPAddress>(adresses.Length);
-        for (var i = 0; i < Math.Max(autres.Count, miroir.Count); i++)
+        for (var i = 0; i < Math.Max(memeFamille.Count, autreFamille.Count); i++)
         {
-            if (i < autres.Count) alternees.Add(autres[i]);
-            if (i < miroir.Count) alternees.Add(miroir[i]);
+            if (i < memeFamille.Count) alternees.Add(memeFamille[i]);
+            if (i < autreFamille.Count) alternees.Add(autreFamille[i]);
         }
         return alternees;
     }

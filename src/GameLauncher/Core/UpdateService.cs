@@ -151,10 +151,10 @@ public sealed class UpdateService
                 Interlocked.Exchange(ref dernierRapport, maintenant);
 
             var descendus = Interlocked.Read(ref doneBytes);
-            var pris = Volatile.Read(ref termines);
+            var finis = Volatile.Read(ref termines);
             progress.Report(new UpdateProgress(
-                Loc.F("statut.maj.fichier", Math.Min(pris + 1, aTelecharger.Count), aTelecharger.Count, fichier),
-                totalBytes > 0 ? descendus * 100.0 / totalBytes : pris * 100.0 / Math.Max(1, aTelecharger.Count),
+                Loc.F("statut.maj.fichier", Math.Min(finis + 1, aTelecharger.Count), aTelecharger.Count, fichier),
+                totalBytes > 0 ? descendus * 100.0 / totalBytes : finis * 100.0 / Math.Max(1, aTelecharger.Count),
                 false, fichier, descendus, totalBytes, true));
         }
 
@@ -255,7 +255,7 @@ public sealed class UpdateService
                 Log.Warn("Relais du jeu : trop d'échecs d'affilée, le reste passe par le chemin habituel.");
         }
 
-        return await TirerAsync(http, config.UpdateBaseUrl + entry.Path, entry, target, essais: 3, ct, surOctets).ConfigureAwait(false);
+        return await TirerAsync(http, config.UpdateBaseUrl + entry.Path, entry, target, essais: MaxAttempts, ct, surOctets).ConfigureAwait(false);
     }
 
     /// <summary>
@@ -434,7 +434,7 @@ public sealed class UpdateService
         {
             if (config.ClientTsActif)
             {
-                using var requete = new HttpRequestMessage(HttpMethod.Get, config.ClientTsUrl + "manifeste.json");
+                using var requete = new HttpRequestMessage(HttpMethod.Get, config.ClientTsUrl + FormatClientTs.CheminDuManifeste);
                 MiseAJourClientTs.JoindreLAcces(requete, config.JetonClientTs);
                 using var reponse = await HttpClientTs.Value.SendAsync(requete, ct).ConfigureAwait(false);
                 reponse.EnsureSuccessStatusCode();
@@ -495,8 +495,8 @@ public sealed class UpdateService
         }
 
         // Le préfixe "assets/" n'est pas affiché.
-        var fichier = p.Famille?.StartsWith("assets/", StringComparison.Ordinal) == true ? p.Famille["assets/".Length..]
-                                                                                        : p.Famille ?? "";
+        var fichier = p.Famille?.StartsWith(FormatClientTs.DossierDesAssets, StringComparison.Ordinal) == true ? p.Famille[FormatClientTs.DossierDesAssets.Length..]
+                                                                                                              : p.Famille ?? "";
         var pourcent = p.OctetsPrevus > 0
             ? p.Octets * 100.0 / p.OctetsPrevus
             : p.LotsFaits * 100.0 / Math.Max(1, p.LotsPrevus);

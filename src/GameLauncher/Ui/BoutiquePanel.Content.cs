@@ -27,10 +27,10 @@ public partial class BoutiquePanel : UserControl
         Grid.SetRow(visuel, 1);
         contenu.Children.Add(visuel);
 
-        var litres = Texte(Loc.F("bon.ligne", bon.Ligne.Euros), "TextStrong", 16, FontWeights.Normal, "FontTitre", true);
-        litres.Margin = new Thickness(10, 2, 10, 0);
-        Grid.SetRow(litres, 2);
-        contenu.Children.Add(litres);
+        var nom = Texte(Loc.F("bon.ligne", bon.Ligne.Euros), "TextStrong", 16, FontWeights.Normal, "FontTitre", true);
+        nom.Margin = new Thickness(10, 2, 10, 0);
+        Grid.SetRow(nom, 2);
+        contenu.Children.Add(nom);
 
         var pilier = new StackPanel { Margin = new Thickness(0, 6, 0, 0) };
         var reserve = Texte(" ", "TextFaint", 12.5, FontWeights.Medium, "FontBody", true);
@@ -126,23 +126,23 @@ public partial class BoutiquePanel : UserControl
 
             if (ligne.PourcentCampagne > 0)
             {
-                var flag = Etiquette(Loc.F("boutique.pack.evenement", ligne.PourcentCampagne));
-                flag.HorizontalAlignment = HorizontalAlignment.Right;
-                bandeau.Children.Add(flag);
+                var campagne = Etiquette(Loc.F("boutique.pack.evenement", ligne.PourcentCampagne));
+                campagne.HorizontalAlignment = HorizontalAlignment.Right;
+                bandeau.Children.Add(campagne);
             }
             if (ligne.PourcentPremierAchat > 0)
             {
                 var multiplicateur = _etat?.PremierAchat is { Eligible: true } pa && !string.IsNullOrEmpty(pa.Multiplicateur) && _etat.PremierAchat.Pourcent == ligne.PourcentPremierAchat
                     ? pa.Multiplicateur : Loc.F("boutique.campagne.pourcent", ligne.PourcentPremierAchat);
-                var flag = Etiquette(Loc.F("boutique.pack.premierachat", multiplicateur));
-                flag.HorizontalAlignment = HorizontalAlignment.Left;
-                bandeau.Children.Add(flag);
+                var premierAchat = Etiquette(Loc.F("boutique.pack.premierachat", multiplicateur));
+                premierAchat.HorizontalAlignment = HorizontalAlignment.Left;
+                bandeau.Children.Add(premierAchat);
             }
 
-            var litres = Texte(Loc.F("bon.ligne", ligne.Euros), "TextStrong", 16, FontWeights.Normal, "FontTitre", true);
-            litres.Margin = new Thickness(10, 2, 10, 0);
-            Grid.SetRow(litres, 1);
-            bandeau.Children.Add(litres);
+            var nom = Texte(Loc.F("bon.ligne", ligne.Euros), "TextStrong", 16, FontWeights.Normal, "FontTitre", true);
+            nom.Margin = new Thickness(10, 2, 10, 0);
+            Grid.SetRow(nom, 1);
+            bandeau.Children.Add(nom);
 
             var pilier = new StackPanel { Margin = new Thickness(0, 6, 0, 0) };
             var avant = Texte(Formats.Nombre(ligne.OrigsBase), "TextFaint", 12.5, FontWeights.Medium, "FontBody", true);

@@ -65,18 +65,18 @@ public partial class BoutiquePanel : UserControl
 
         // Objets et pièce ensemble, sur une seule ligne.
         StackPanel objets = new() { Orientation = Orientation.Horizontal, HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center };
-        foreach (ObjetDeCadeau objet0 in cadeau.Objets)
+        foreach (ObjetDeCadeau objetOffert in cadeau.Objets)
         {
-            FrameworkElement objet = Vignette(objet0.Nom, objet0.Icone, MargeDiapo);
-            if (objet0.Quantite > 1)
+            FrameworkElement objet = Vignette(objetOffert.Nom, objetOffert.Icone, MargeDiapo);
+            if (objetOffert.Quantite > 1)
             {
-                Grid sablier = new() { HorizontalAlignment = HorizontalAlignment.Center };
-                sablier.Children.Add(objet);
-                sablier.Children.Add(PastilleLot(objet0.Quantite, 9));
-                objet = sablier;
+                Grid pile = new() { HorizontalAlignment = HorizontalAlignment.Center };
+                pile.Children.Add(objet);
+                pile.Children.Add(PastilleLot(objetOffert.Quantite, 9));
+                objet = pile;
             }
-            objet.Margin = new Thickness(objets.Children.Count == 0 ? 0 : 4, 0, objet0.Quantite > 1 ? 7 : 0, 0);
-            objet.ToolTip = objet0.Quantite > 1 ? $"{objet0.Nom} ×{Formats.Nombre(objet0.Quantite)}" : objet0.Nom;
+            objet.Margin = new Thickness(objets.Children.Count == 0 ? 0 : 4, 0, objetOffert.Quantite > 1 ? 7 : 0, 0);
+            objet.ToolTip = objetOffert.Quantite > 1 ? $"{objetOffert.Nom} ×{Formats.Nombre(objetOffert.Quantite)}" : objetOffert.Nom;
             objets.Children.Add(objet);
         }
 
@@ -128,11 +128,11 @@ public partial class BoutiquePanel : UserControl
 
         StackPanel droite = new() { Orientation = Orientation.Horizontal };
         DockPanel.SetDock(droite, Dock.Right);
-        TextBlock mantisse = Texte(valeur, "TextStrong", EcartPacks, FontWeights.SemiBold, "FontBody");
-        mantisse.VerticalAlignment = VerticalAlignment.Center;
+        TextBlock chiffre = Texte(valeur, "TextStrong", EcartPacks, FontWeights.SemiBold, "FontBody");
+        chiffre.VerticalAlignment = VerticalAlignment.Center;
         // Tabulaire, pour que l'alignement à droite des chiffres tienne à l'œil.
-        Typography.SetNumeralAlignment(mantisse, FontNumeralAlignment.Tabular);
-        droite.Children.Add(mantisse);
+        Typography.SetNumeralAlignment(chiffre, FontNumeralAlignment.Tabular);
+        droite.Children.Add(chiffre);
         if (piece)
         {
             Image pastille = Icones.Piece(13);

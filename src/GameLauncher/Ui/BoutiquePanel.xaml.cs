@@ -21,25 +21,25 @@ public partial class BoutiquePanel : UserControl
         _catalogue = catalogue;
         MessageJeu.Visibility = Visibility.Collapsed;
         // Catégorie devenue fausse (catalogue refait) → l’accueil ; bancs : les rubriques choisies à la main.
-        if (_categorie != -1 && catalogue.Categories.All(c => c.Id != _categorie))
-            _categorie = -1;
-        if (_categorie == -1 && CasesDeLAccueil().Count == 0 && Diapos().Count == 0)
-            _categorie = catalogue.Categories.OrderBy(c => c.Ordre).FirstOrDefault()?.Id ?? -1;
+        if (_categorie != CategorieALaUne && catalogue.Categories.All(c => c.Id != _categorie))
+            _categorie = CategorieALaUne;
+        if (_categorie == CategorieALaUne && CasesDeLAccueil().Count == 0 && Diapos().Count == 0)
+            _categorie = catalogue.Categories.OrderBy(c => c.Ordre).FirstOrDefault()?.Id ?? CategorieALaUne;
         if (App.BancArticle is int bancId &&
             catalogue.Articles.FirstOrDefault(a => a.Id == bancId) is ArticleBoutique banc)
             _categorie = banc.Categorie;
-        if (App.IsPreview && App.PreviewRubrique is int banc2 &&
-            catalogue.Categories.Any(c => c.Id == banc2))
-            _categorie = banc2;
-        if (App.IsPreview && App.PreviewDiapo is int banc3)
-            _diapo = Math.Clamp(banc3, 0, Math.Max(0, Diapos().Count - 1));
+        if (App.IsPreview && App.PreviewRubrique is int rubriqueDuBanc &&
+            catalogue.Categories.Any(c => c.Id == rubriqueDuBanc))
+            _categorie = rubriqueDuBanc;
+        if (App.IsPreview && App.PreviewDiapo is int diapoDuBanc)
+            _diapo = Math.Clamp(diapoDuBanc, 0, Math.Max(0, Diapos().Count - 1));
         if (_diapo >= Diapos().Count)
             _diapo = 0;
         PoserLaVitrine();
         if (catalogue.Articles.Count == 0)
             Message(MessageJeu, Loc.T("boutique.jeu.vide"));
-        if (App.BancArticle is int benc)
-            Dispatcher.BeginInvoke(DispatcherPriority.ApplicationIdle, () => MontrerInfobulleDeBanc(benc));
+        if (App.BancArticle is int articleDuBanc)
+            Dispatcher.BeginInvoke(DispatcherPriority.ApplicationIdle, () => MontrerInfobulleDeBanc(articleDuBanc));
     }
 
     private void MontrerInfobulleDeBanc(int articleId)
@@ -90,7 +90,7 @@ public partial class BoutiquePanel : UserControl
         var ids = (a != null
             ? a.Cases.Concat(a.CasesEnPlus)
             : cat.Articles.Where(x => x.Vedette).Select(x => x.Id)).ToList();
-        return ids.Distinct().Select(i => ArticleDe(i)).OfType<ArticleBoutique>().Take(8).ToList();
+        return ids.Distinct().Select(i => ArticleDe(i)).OfType<ArticleBoutique>().Take(CasesMax).ToList();
     }
 
     private DiapoAccueil? WeekEnd() => Diapos().FirstOrDefault(d => d.Genre == "week_end");
@@ -100,7 +100,7 @@ public partial class BoutiquePanel : UserControl
         Categories.Children.Clear();
         if (_catalogue is null)
             return;
-        Categories.Children.Add(BoutonCategorie(-1, Loc.T("boutique.jeu.accueil"), null, TraceAccueil));
+        Categories.Children.Add(BoutonCategorie(CategorieALaUne, Loc.T("boutique.jeu.accueil"), null, TraceAccueil));
         var week = WeekEnd();
         foreach (var categorie in _catalogue.Categories.OrderBy(c => c.Ordre))
         {
@@ -152,7 +152,7 @@ public partial class BoutiquePanel : UserControl
         {
             Style = (Style)FindResource("CategorieBouton"),
             Content = contenu,
-            IsChecked = id == _categorie || (id == -1 && _categorie is null),
+            IsChecked = id == _categorie || (id == CategorieALaUne && _categorie is null),
             ToolTip = nom,
         };
         bouton.Click += (_, _) => Ouvrir(id);
@@ -164,7 +164,7 @@ public partial class BoutiquePanel : UserControl
     {
         _categorie = id;
         PoserLaVitrine();
-        if (id != -1)
+        if (id != CategorieALaUne)
             DefilementArticles.ScrollToTop();
         Mesures?.Categorie(id);
     }

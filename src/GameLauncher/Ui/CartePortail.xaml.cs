@@ -44,11 +44,11 @@ public partial class CartePortail : UserControl
     {
         _ouvert = portail.Ouvert;
         NomDimension.Text = portail.Nom; // la dimension qui donne son nom au portail
-        var teinte = Teintes.TryGetValue(portail.Dimension, out var t);
-        Teinter(portail.Ouvert && teinte ? t : Eteint, teinte ? t.Coeur : Eteint.Coeur);
+        var connue = Teintes.TryGetValue(portail.Dimension, out var t);
+        Teinter(portail.Ouvert && connue ? t : Eteint, connue ? t.Coeur : Eteint.Coeur);
 
         // Le fond occupe toute la tuile. L'image donne sa lumière de dimension.
-        Fond.Source = teinte ? ImagesVeillee.Charger($"dimension-{portail.Dimension}{(portail.Ouvert ? "" : "-ferme")}.jpg") : null;
+        Fond.Source = connue ? ImagesVeillee.Charger($"dimension-{portail.Dimension}{(portail.Ouvert ? "" : "-ferme")}.jpg") : null;
         _ = PoserLeSpriteAsync(portail.SpriteHd ?? portail.Sprite);
         Sprite.Opacity = portail.Ouvert ? 1 : OpaciteFermee;
         // Fermé, le point de lumière s'estompe et la lueur ne brille plus.
@@ -177,10 +177,10 @@ public partial class CartePortail : UserControl
     {
         LueurCoeur.Color = teinte.Lueur;
         LueurBord.Color = Color.FromArgb(0, teinte.Lueur.R, teinte.Lueur.G, teinte.Lueur.B);
-        ReplitCoeur.Color = clair;
-        ReplitBord.Color = Color.FromArgb(255, 2, 10, 34);
+        RepliCoeur.Color = clair;
+        RepliBord.Color = Color.FromArgb(255, 2, 10, 34);
         var anneau = new SolidColorBrush(clair);
         anneau.Freeze();
-        ReplitAnneau.Stroke = anneau;
+        RepliAnneau.Stroke = anneau;
     }
 }

@@ -29,11 +29,11 @@ public sealed class JaugeMarche : FrameworkElement
 
     protected override void OnRender(DrawingContext dc)
     {
-        double top = ActualHeight;
-        double cornerRadius = top / 2;
+        double hauteur = ActualHeight;
+        double cornerRadius = hauteur / 2;
 
         // Fond : pleine largeur. Rayon = moitié hauteur = capsule parfaite.
-        dc.DrawRoundedRectangle(Fond, null, new Rect(0, 0, ActualWidth, top), cornerRadius, cornerRadius);
+        dc.DrawRoundedRectangle(Fond, null, new Rect(0, 0, ActualWidth, hauteur), cornerRadius, cornerRadius);
 
         if (_part <= 0 && MinLargeur <= 0)
         {
@@ -42,6 +42,6 @@ public sealed class JaugeMarche : FrameworkElement
 
         // Remplissage : Part de la largeur, au moins MinLargeur, jamais plus que la largeur.
         double fillWidth = Math.Min(ActualWidth, Math.Max(MinLargeur, _part * ActualWidth));
-        dc.DrawRoundedRectangle(Remplissage, null, new Rect(0, 0, fillWidth, top), cornerRadius, cornerRadius);
+        dc.DrawRoundedRectangle(Remplissage, null, new Rect(0, 0, fillWidth, hauteur), cornerRadius, cornerRadius);
     }
 }

@@ -381,7 +381,7 @@ public partial class MaChainePanel : UserControl
     }
 
     private void ZoneImage_SizeChanged(object sender, SizeChangedEventArgs e) =>
-        EcranStreamPanel.AjusterLApercu(Racine, ZoneImage, CadreImage, HoteImage, 330);
+        EcranStreamPanel.AjusterLApercu(Racine, ZoneImage, CadreImage, HoteImage, EcranStreamPanel.ReglagesMin);
 
     // ---- L'image, la même qui est postée -------------------------------------------
 

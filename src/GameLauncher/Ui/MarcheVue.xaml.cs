@@ -550,7 +550,7 @@ public partial class MarcheVue : UserControl
     private FrameworkElement Famille(FamilleChiffres f)
     {
         var part = f.J30.PartDesKamasPct ?? 0;
-        var g = Briques.Colonnes(9, 150, double.NaN, 52, 110, 80, 96);
+        var g = Briques.Colonnes(EcartDesColonnes, 150, double.NaN, 52, 110, 80, 96);
         var nom = Briques.Texte(LibelleFamille(f.Famille, f.Libelle), 13, FontWeights.SemiBold, Briques.Strong);
         nom.VerticalAlignment = VerticalAlignment.Center;
         Briques.Dans(g, nom, 0);

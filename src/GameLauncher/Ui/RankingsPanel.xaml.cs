@@ -306,10 +306,10 @@ namespace GameLauncher.Ui
             var legende = new StackPanel { Margin = new Thickness(3, 8, 3, 0) };
             legende.Children.Add(new TextBlock { Text = row.Name, Foreground = Pinceau("TextStrong"), FontFamily = Police("FontDisplay"), FontSize = vainqueur ? 14 : 12.5, FontWeight = FontWeights.Bold, TextAlignment = TextAlignment.Center, TextTrimming = TextTrimming.CharacterEllipsis });
             legende.Children.Add(new TextBlock { Text = FormatValue(row.Value, board.Unit), Foreground = Pinceau("TextMain"), FontSize = 11, TextAlignment = TextAlignment.Center, TextTrimming = TextTrimming.CharacterEllipsis, Margin = new Thickness(0, 2, 0, 0) });
-            if (Complement(row) is { } exp && !string.IsNullOrWhiteSpace(exp))
+            if (Complement(row) is { } complement && !string.IsNullOrWhiteSpace(complement))
             {
                 // Le détail numérique garde ses chiffres de même largeur : en chiffres d'un texte, ils sautent sinon d'une légende à l'autre.
-                var detail = new TextBlock { Text = exp, Foreground = Pinceau("TextFaint"), FontSize = 10, TextAlignment = TextAlignment.Center, TextTrimming = TextTrimming.CharacterEllipsis, Margin = new Thickness(0, 2, 0, 0) };
+                var detail = new TextBlock { Text = complement, Foreground = Pinceau("TextFaint"), FontSize = 10, TextAlignment = TextAlignment.Center, TextTrimming = TextTrimming.CharacterEllipsis, Margin = new Thickness(0, 2, 0, 0) };
                 Typography.SetNumeralAlignment(detail, FontNumeralAlignment.Tabular);
                 legende.Children.Add(detail);
             }
@@ -573,8 +573,7 @@ namespace GameLauncher.Ui
             trait.GradientStops.Add(new GradientStop(Teinte("AccentLight", 0), 1.0));
             trait.Freeze();
             // Un trait d'un pixel, aligné sur les pixels de l'écran pour rester net.
-            var ligne = new Border { Height = 1, VerticalAlignment = VerticalAlignment.Bottom, Background = trait, IsHitTestVisible = false, SnapsToDevicePixels = true };
-            return ligne;
+            return new Border { Height = 1, VerticalAlignment = VerticalAlignment.Bottom, Background = trait, IsHitTestVisible = false, SnapsToDevicePixels = true };
         }
 
         /// <summary>La flaque de lumière sous les pieds du personnage.</summary>

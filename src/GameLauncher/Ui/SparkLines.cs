@@ -50,9 +50,9 @@ public sealed class CourbeDeLaSemaine : FrameworkElement
         Tracer(debut, n - 1, EncresGraphique.MiniSemaine);
 
         // le dernier point marqué
-        var i2 = n - 1;
-        while (i2 >= 0 && vs[i2] is null) i2--;
-        if (i2 >= 0) dc.DrawEllipse(EncresGraphique.Accent, null, new Point(X(i2), Y(vs[i2]!.Value)), 2.2, 2.2);
+        var dernier = n - 1;
+        while (dernier >= 0 && vs[dernier] is null) dernier--;
+        if (dernier >= 0) dc.DrawEllipse(EncresGraphique.Accent, null, new Point(X(dernier), Y(vs[dernier]!.Value)), 2.2, 2.2);
     }
 }
 

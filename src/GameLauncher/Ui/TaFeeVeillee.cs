@@ -331,7 +331,7 @@ public sealed class Neige : Canvas
             graine = graine * 16807 % 2147483647;
             return (graine - 1) / 2147483646.0;
         }
-        double Entre(double a, double i) => a + Hasard() * (i - a);
+        double Entre(double min, double max) => min + Hasard() * (max - min);
 
         var halo = new RadialGradientBrush();
         halo.GradientStops.Add(new GradientStop(Color.FromArgb(0xFF, 0xFF, 0xFF, 0xFF), 0.0));
@@ -342,21 +342,21 @@ public sealed class Neige : Canvas
 
         for (var i = 0; i < Nombre; i++)
         {
-            var pp = Math.Pow(Hasard(), 1.6);
-            var diametre = Taille * (0.45 + 0.55 * pp);
+            var proximite = Math.Pow(Hasard(), 1.6);
+            var diametre = Taille * (0.45 + 0.55 * proximite);
             var pas = new TranslateTransform();
             var point = new System.Windows.Shapes.Ellipse
             {
-                Width = diametre, Height = diametre, Fill = halo, Opacity = 0.45 + 0.5 * pp,
+                Width = diametre, Height = diametre, Fill = halo, Opacity = 0.45 + 0.5 * proximite,
                 RenderTransform = pas
             };
             Children.Add(point);
             _flocons.Add(new Flocon(
                 point, pas,
                 X: Entre(0, 1), Y: Entre(0, 1),
-                Chute: Duree * (2 - pp) * Entre(0.9, 1.15),
+                Chute: Duree * (2 - proximite) * Entre(0.9, 1.15),
                 Retard: Entre(0, 1),
-                Amplitude: Entre(8, 22) * (0.6 + 0.4 * pp),
+                Amplitude: Entre(8, 22) * (0.6 + 0.4 * proximite),
                 Balance: Entre(3.5, 6.5),
                 RetardBalance: Entre(0, 6)));
         }

@@ -493,12 +493,12 @@ public partial class VotePanel : UserControl
         attente.SetResourceReference(TextBlock.ForegroundProperty, "TextFaint");
         // Les deux lignes d'une tuile sont toujours choisies l'une contre l'autre : dans la
         // même place, l'alignement qui s'y pose suffit.
-        var ligneAttente = new Grid { Height = 18, Margin = new Thickness(0, 5, 0, 0) };
-        ligneAttente.Children.Add(lignePrete);
-        ligneAttente.Children.Add(attente);
+        var lignesEtat = new Grid { Height = 18, Margin = new Thickness(0, 5, 0, 0) };
+        lignesEtat.Children.Add(lignePrete);
+        lignesEtat.Children.Add(attente);
         var colonneTexte = new StackPanel { VerticalAlignment = VerticalAlignment.Center };
         colonneTexte.Children.Add(entete);
-        colonneTexte.Children.Add(ligneAttente);
+        colonneTexte.Children.Add(lignesEtat);
 
         var bouton = new Button { Tag = cle, Visibility = Visibility.Collapsed };
         bouton.SetResourceReference(FrameworkElement.StyleProperty, "BoutonTuile");
@@ -755,8 +755,7 @@ public partial class VotePanel : UserControl
                     FermerFenetreDe(verification);
                     if (refus.Resultat == "TropTot")
                     {
-                        var mesure = await _earn.LireEtatAsync();
-                        AccepterEtat(mesure);
+                        AccepterEtat(await _earn.LireEtatAsync());
                     }
                     return;
                 }
@@ -822,18 +821,17 @@ public partial class VotePanel : UserControl
 
         if (!AnimationsPermises) { VoteSuccess.BeginAnimation(OpacityProperty, null); VoteSuccess.Opacity = 1; return; }
         // Silhouette : apparition rapide, palier plein, puis retrait.
-        var a = DureeSucces;
         VoteSuccess.BeginAnimation(OpacityProperty,
             new DoubleAnimationUsingKeyFrames
             {
-                Duration = a,
+                Duration = DureeSucces,
                 KeyFrames =
                 {
                     new DiscreteDoubleKeyFrame(0, KeyTime.FromTimeSpan(Ms(0))),
                     new EasingDoubleKeyFrame(1, KeyTime.FromTimeSpan(Ms(220)),
                         new CubicEase { EasingMode = EasingMode.EaseOut }),
-                    new LinearDoubleKeyFrame(1, KeyTime.FromTimeSpan(a - Ms(300))),
-                    new EasingDoubleKeyFrame(0, KeyTime.FromTimeSpan(a),
+                    new LinearDoubleKeyFrame(1, KeyTime.FromTimeSpan(DureeSucces - Ms(300))),
+                    new EasingDoubleKeyFrame(0, KeyTime.FromTimeSpan(DureeSucces),
                         new QuadraticEase { EasingMode = EasingMode.EaseIn })
                 }
             });

@@ -585,9 +585,9 @@ public partial class GrimoireVue : UserControl
 
     private CandidatVue? CandidatSous(MouseEventArgs e)
     {
-        if (e.OriginalSource is not DependencyObject position)
+        if (e.OriginalSource is not DependencyObject source)
             return null;
-        return ItemsControl.ContainerFromElement(ListeChoix, position) is ListBoxItem element
+        return ItemsControl.ContainerFromElement(ListeChoix, source) is ListBoxItem element
             ? element.DataContext as CandidatVue
             : null;
     }

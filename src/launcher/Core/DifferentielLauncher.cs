@@ -83,7 +83,7 @@ public static class DifferentielLauncher
         handle.AcquirePointer(ref debut);
         try
         {
-            Decompresser((byte*)debut + (nint)vue.PointerOffset, source.Length,
+            Decompresser(debut + (nint)vue.PointerOffset, source.Length,
                 compresse, sortie, tailleMax);
         }
         finally

@@ -30,12 +30,12 @@ public partial class CharacterShowcase
 
         try
         {
-            var pour_page = JsonSerializer.Serialize(_premierLook);
+            var lookEnJson = JsonSerializer.Serialize(_premierLook);
             var code = "(async () => {\n" +
                        "  const dire = (m) => chrome.webview.postMessage(JSON.stringify({ journal: m }));\n" +
                        "  try {\n" +
                        "    const m = await import('/js/tiphon-rendu.js');\n" +
-                       "    const r = await m.dessiner('perso0', " + pour_page + ", { direction: 2 });\n" +
+                       "    const r = await m.dessiner('perso0', " + lookEnJson + ", { direction: 2 });\n" +
                        "    dire('diagnostic dessiner -> ' + JSON.stringify(r));\n" +
                        "\n" +
                        "    const c = document.getElementById('perso0');\n" +

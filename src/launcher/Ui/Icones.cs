@@ -92,10 +92,10 @@ public static class Icones
 
     private static System.Windows.Media.Imaging.BitmapImage Ressource(string nom)
     {
-        var assembly = typeof(Icones).Assembly.GetName().Name;
+        var nomAssembly = typeof(Icones).Assembly.GetName().Name;
         var image = new System.Windows.Media.Imaging.BitmapImage();
         image.BeginInit();
-        image.UriSource = new System.Uri($"pack://application:,,,/{assembly};component/Ui/Assets/{nom}", System.UriKind.Absolute);
+        image.UriSource = new System.Uri($"pack://application:,,,/{nomAssembly};component/Ui/Assets/{nom}", System.UriKind.Absolute);
         image.CacheOption = System.Windows.Media.Imaging.BitmapCacheOption.OnLoad;
         image.EndInit();
         image.Freeze();

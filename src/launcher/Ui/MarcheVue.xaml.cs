@@ -24,7 +24,7 @@ public partial class MarcheVue : UserControl
             Margin = new Thickness(0, 3, 0, 0),
         };
 
-        FrameworkElement culture = cle switch
+        FrameworkElement puce = cle switch
         {
             "tirets" => new Path
             {
@@ -70,22 +70,22 @@ public partial class MarcheVue : UserControl
             "vide" => new Rectangle { Width = 12, Height = 2 },
             _ => new Rectangle { Width = 12, Height = 2, Fill = Briques.Accent },
         };
-        culture.Width = 12;
-        culture.VerticalAlignment = VerticalAlignment.Center;
-        culture.Margin = new Thickness(0, 0, 7, 0);
-        ligne.Children.Add(culture);
+        puce.Width = 12;
+        puce.VerticalAlignment = VerticalAlignment.Center;
+        puce.Margin = new Thickness(0, 0, 7, 0);
+        ligne.Children.Add(puce);
 
-        var texte1 = new TextBlock
+        var enonce = new TextBlock
         {
             FontSize = 12,
             LineHeight = 17,
             Foreground = Briques.Muted,
             TextWrapping = TextWrapping.NoWrap,
         };
-        Typography.SetNumeralAlignment(texte1, FontNumeralAlignment.Tabular);
-        texte1.Inlines.Add(Briques.Morceau(gras, 12, FontWeights.SemiBold, Briques.Strong));
-        texte1.Inlines.Add(new Run("  " + texte));
-        ligne.Children.Add(texte1);
+        Typography.SetNumeralAlignment(enonce, FontNumeralAlignment.Tabular);
+        enonce.Inlines.Add(Briques.Morceau(gras, 12, FontWeights.SemiBold, Briques.Strong));
+        enonce.Inlines.Add(new Run("  " + texte));
+        ligne.Children.Add(enonce);
 
         ContenuBulle.Children.Add(ligne);
     }
@@ -97,8 +97,8 @@ public partial class MarcheVue : UserControl
 
         if (p != null)
         {
-            var lettre = p.Ventes >= 2 ? Loc.T("marche.b.mediane") : Loc.T("marche.b.prix");
-            var detail = lettre + (p.Unite ? Loc.T("marche.b.alunite") : "") + Point + Briques.Pl(p.Ventes, Loc.T("marche.m.ventes.un"), Loc.T("marche.m.ventes.plus"));
+            var libelle = p.Ventes >= 2 ? Loc.T("marche.b.mediane") : Loc.T("marche.b.prix");
+            var detail = libelle + (p.Unite ? Loc.T("marche.b.alunite") : "") + Point + Briques.Pl(p.Ventes, Loc.T("marche.m.ventes.un"), Loc.T("marche.m.ventes.plus"));
             LigneDeBulle("", Briques.Kamas(p.Mediane), detail);
             if (p.Ventes >= 2 && p.Max > p.Min)
             {

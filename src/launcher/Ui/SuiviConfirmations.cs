@@ -27,7 +27,7 @@ public sealed class SuiviConfirmations : UserControl
     private const double Cote = 96;
     private const double Epaisseur = 6;
     private const double LargeurEtape = 124;
-    private const double Point = 18;
+    private const double DiametrePoint = 18;
 
     private readonly Path _arc;
     private readonly RotateTransform _rotation;
@@ -147,9 +147,9 @@ public sealed class SuiviConfirmations : UserControl
         else if (faites == 0) _delai.Text = Loc.T("paiement.confirmation.premier.bloc");
         else
         {
-            var bloc = dureeBloc * (requises - faites.Value);
-            _delai.Text = bloc > TimeSpan.Zero
-                ? Loc.F("paiement.confirmation.delai", (int)Math.Ceiling(bloc.TotalMinutes))
+            var restant = dureeBloc * (requises - faites.Value);
+            _delai.Text = restant > TimeSpan.Zero
+                ? Loc.F("paiement.confirmation.delai", (int)Math.Ceiling(restant.TotalMinutes))
                 : Loc.T("paiement.confirmation.bientot");
         }
         _libelles[0].Text = Loc.T("suivi.etape.vu");
@@ -197,7 +197,7 @@ public sealed class SuiviConfirmations : UserControl
     {
         var frise = new Grid { Width = LargeurEtape * 3, HorizontalAlignment = HorizontalAlignment.Center, Margin = new Thickness(0, 22, 0, 0) };
         for (int i = 0; i < 3; i++) frise.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(LargeurEtape) });
-        frise.RowDefinitions.Add(new RowDefinition { Height = new GridLength(Point) });
+        frise.RowDefinitions.Add(new RowDefinition { Height = new GridLength(DiametrePoint) });
         frise.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
 
         var rail = new Grid { Height = Epaisseur - 2, VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(LargeurEtape / 2, 0, LargeurEtape / 2, 0) };
@@ -223,12 +223,12 @@ public sealed class SuiviConfirmations : UserControl
 
         for (int i = 0; i < 3; i++)
         {
-            var onde = new Ellipse { Width = Point, Height = Point, Fill = Vert, Opacity = 0, RenderTransformOrigin = new Point(.5, .5), RenderTransform = new ScaleTransform(1, 1), HorizontalAlignment = HorizontalAlignment.Center, IsHitTestVisible = false };
+            var onde = new Ellipse { Width = DiametrePoint, Height = DiametrePoint, Fill = Vert, Opacity = 0, RenderTransformOrigin = new Point(.5, .5), RenderTransform = new ScaleTransform(1, 1), HorizontalAlignment = HorizontalAlignment.Center, IsHitTestVisible = false };
             Grid.SetColumn(onde, i);
             frise.Children.Add(onde);
             _halos[i] = onde;
 
-            var point = new Border { Width = Point, Height = Point, CornerRadius = new CornerRadius(Point / 2), BorderThickness = new Thickness(2), HorizontalAlignment = HorizontalAlignment.Center };
+            var point = new Border { Width = DiametrePoint, Height = DiametrePoint, CornerRadius = new CornerRadius(DiametrePoint / 2), BorderThickness = new Thickness(2), HorizontalAlignment = HorizontalAlignment.Center };
             Grid.SetColumn(point, i);
             frise.Children.Add(point);
             _points[i] = point;
@@ -262,7 +262,7 @@ public sealed class SuiviConfirmations : UserControl
             {
                 point.SetResourceReference(Border.BackgroundProperty, "BgPanel");
                 point.BorderBrush = Vert;
-                point.Child = new Ellipse { Width = Point / 3, Height = Point / 3, Fill = Vert, HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center };
+                point.Child = new Ellipse { Width = DiametrePoint / 3, Height = DiametrePoint / 3, Fill = Vert, HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center };
             }
             else
             {
@@ -374,14 +374,14 @@ public sealed class SuiviConfirmations : UserControl
         var face = new Typeface(famille, FontStyles.Normal, FontWeights.Bold, FontStretches.Normal);
         double ppp = VisualTreeHelper.GetDpi(this).PixelsPerDip;
         FormattedText Mesure(string t) => new(t, CultureInfo.InvariantCulture, FlowDirection.LeftToRight, face, 26, Brushes.White, ppp);
-        var fts = Mesure(texte);
-        var ligne = Mesure("H").BuildGeometry(new Point(0, 0)).Bounds;
-        var geo = fts.BuildGeometry(new Point(0, 0));
+        var texteMesure = Mesure(texte);
+        var capitale = Mesure("H").BuildGeometry(new Point(0, 0)).Bounds;
+        var geo = texteMesure.BuildGeometry(new Point(0, 0));
         var bb = geo.Bounds;
-        geo.Transform = new TranslateTransform(-bb.X, -ligne.Top);
+        geo.Transform = new TranslateTransform(-bb.X, -capitale.Top);
         _compte.Data = geo;
         _compte.Width = bb.Width;
-        _compte.Height = fts.Baseline - ligne.Top;
+        _compte.Height = texteMesure.Baseline - capitale.Top;
     }
 
     private static TextBlock Texte(double taille, string couleur, Thickness marge)

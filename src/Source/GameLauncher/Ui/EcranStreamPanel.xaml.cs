@@ -601,9 +601,9 @@ public partial class EcranStreamPanel : UserControl
         }
 
         // Le début, pas la fin : c'est le lien publié que le streamer reconnaît.
-        var reseau = adresse.Replace("https://", "", StringComparison.OrdinalIgnoreCase);
-        var coupure = reseau.LastIndexOf('/');
-        return coupure >= 0 ? reseau[..(coupure + 1)] + new string('●', 12) : new string('●', 12);
+        var sansSchema = adresse.Replace("https://", "", StringComparison.OrdinalIgnoreCase);
+        var coupure = sansSchema.LastIndexOf('/');
+        return coupure >= 0 ? sansSchema[..(coupure + 1)] + new string('●', 12) : new string('●', 12);
     }
 
     // ------------------------------------------------------------------ boutons

@@ -248,14 +248,14 @@ public partial class CompteursStreamPanel : UserControl
             };
             portees.Children.Add(bouton);
         }
-        var a = new Border
+        var gouttiere = new Border
         {
             Style = Style("EcranGouttiere"),
             Child = portees,
             HorizontalAlignment = HorizontalAlignment.Center,
             VerticalAlignment = VerticalAlignment.Center
         };
-        EcranStreamPanel.Aide(a, "compteurs.portee.aide");
+        EcranStreamPanel.Aide(gouttiere, "compteurs.portee.aide");
 
         var nombre = new TextBlock
         {
@@ -268,7 +268,7 @@ public partial class CompteursStreamPanel : UserControl
         };
         _valeurs[c.Id] = nombre;
         PoserLaValeur(c);
-        return (a, nombre);
+        return (gouttiere, nombre);
     }
 
     /// <summary>Un compteur ajouté à la main : ses touches au-dessus, sa valeur en boîte de saisie, − et + de part et d'autre.</summary>

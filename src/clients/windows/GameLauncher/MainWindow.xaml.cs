@@ -7,7 +7,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Documents;
 using System.Windows.Media;
-using Keys = System.Windows.Input.Key;
 using GameLauncher.Core;
 using GameLauncher.Ui;
 
@@ -75,9 +74,9 @@ public partial class MainWindow : Window
         WrapPanel choix = new();
         if (serveurs.Count == 1)
         {
-            TextBlock cle = TexteDeCadeau(Loc.T("cadeaux.serveur") + " ", "TextMuted", 12, null, new(0, 0, 0, 8));
-            cle.Inlines.Add(new Run(choisi.Nom) { Foreground = (Brush)FindResource("TextStrong"), FontWeight = FontWeights.SemiBold });
-            pile.Children.Add(cle);
+            TextBlock ligneServeur = TexteDeCadeau(Loc.T("cadeaux.serveur") + " ", "TextMuted", 12, null, new(0, 0, 0, 8));
+            ligneServeur.Inlines.Add(new Run(choisi.Nom) { Foreground = (Brush)FindResource("TextStrong"), FontWeight = FontWeights.SemiBold });
+            pile.Children.Add(ligneServeur);
         }
         else
         {
@@ -111,11 +110,11 @@ public partial class MainWindow : Window
         Button envoyer = new() { Content = Loc.T("cadeaux.envoyer"), Style = (Style)FindResource("PlayButton"), Height = 32, MinWidth = 104, FontSize = 13 };
         TextBlock erreur = TexteDeCadeau("", "Danger", 11, null, new(0, 0, 10, 0));
         erreur.VerticalAlignment = VerticalAlignment.Center;
-        DockPanel envoi = new() { Margin = new(0, 4, 0, 0), LastChildFill = true };
+        DockPanel barreDEnvoi = new() { Margin = new(0, 4, 0, 0), LastChildFill = true };
         DockPanel.SetDock(envoyer, Dock.Right);
-        envoi.Children.Add(envoyer);
-        envoi.Children.Add(erreur);
-        pile.Children.Add(envoi);
+        barreDEnvoi.Children.Add(envoyer);
+        barreDEnvoi.Children.Add(erreur);
+        pile.Children.Add(barreDEnvoi);
 
         envoyer.Click += async (_, _) =>
         {

@@ -169,7 +169,7 @@ public partial class ConfirmationAchat : UserControl
         montant.HorizontalAlignment = HorizontalAlignment.Center;
         montant.Margin = new Thickness(0, 2, 0, 0);
         contenu.Children.Add(montant);
-        var cse = new Border
+        var caseDeLot = new Border
         {
             Height = 60,
             CornerRadius = new CornerRadius(10),
@@ -181,19 +181,19 @@ public partial class ConfirmationAchat : UserControl
         };
         if (choisie)
         {
-            cse.SetResourceReference(Border.BorderBrushProperty, "AccentLight");
-            cse.Background = new SolidColorBrush(Color.FromArgb(31, 1, 130, 249));
+            caseDeLot.SetResourceReference(Border.BorderBrushProperty, "AccentLight");
+            caseDeLot.Background = new SolidColorBrush(Color.FromArgb(31, 1, 130, 249));
         }
         else
         {
-            cse.SetResourceReference(Border.BorderBrushProperty, "Stroke");
-            cse.SetResourceReference(Border.BackgroundProperty, "BgPanel");
+            caseDeLot.SetResourceReference(Border.BorderBrushProperty, "Stroke");
+            caseDeLot.SetResourceReference(Border.BackgroundProperty, "BgPanel");
         }
 
         // Le ruban « −N% » à cheval sur le coin, posé après la case pour passer devant elle.
         // Une case n'est cliquable que tant qu'on n'a pas tenté d'encaisser.
         var grille = new Grid();
-        grille.Children.Add(cse);
+        grille.Children.Add(caseDeLot);
         if (pourcent > 0)
         {
             grille.Children.Add(new Border
@@ -216,7 +216,7 @@ public partial class ConfirmationAchat : UserControl
         }
         if (!_tente)
         {
-            cse.MouseLeftButtonUp += (_, e) =>
+            caseDeLot.MouseLeftButtonUp += (_, e) =>
             {
                 e.Handled = true;
                 if (_quantite == quantite || _enCours) return;
@@ -254,10 +254,10 @@ public partial class ConfirmationAchat : UserControl
                 };
                 texte.SetResourceReference(TextBlock.ForegroundProperty,
                     ligne.Style switch { "bonus" => "Success", "malus" => "Danger", _ => "TextStrong" });
-                var cse = new Border { Height = 28, Padding = new Thickness(10, 0, 10, 0), CornerRadius = new CornerRadius(8), Child = texte };
+                var rangee = new Border { Height = 28, Padding = new Thickness(10, 0, 10, 0), CornerRadius = new CornerRadius(8), Child = texte };
                 if (i % 2 == 0)
-                    cse.Background = new SolidColorBrush(Color.FromArgb(8, 255, 255, 255));
-                Effets.Children.Add(cse);
+                    rangee.Background = new SolidColorBrush(Color.FromArgb(8, 255, 255, 255));
+                Effets.Children.Add(rangee);
             }
             Effets.Visibility = Visibility.Visible;
             return;

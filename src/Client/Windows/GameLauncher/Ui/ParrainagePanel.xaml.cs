@@ -423,16 +423,16 @@ public partial class ParrainagePanel : UserControl
     private void MajCarrousel()
     {
         var defile = Carrousel.Visibility == Visibility.Visible && Carrousel.ExtentWidth > Carrousel.ViewportWidth + 2;
-        var tout_a_gauche = Carrousel.HorizontalOffset <= 2;
-        var tout_a_droite = Carrousel.HorizontalOffset >= Carrousel.ScrollableWidth - 2;
+        var debut = Carrousel.HorizontalOffset <= 2;
+        var fin = Carrousel.HorizontalOffset >= Carrousel.ScrollableWidth - 2;
 
         FlechePrecedente.Visibility = defile ? Visibility.Visible : Visibility.Collapsed;
         FlecheSuivante.Visibility = defile ? Visibility.Visible : Visibility.Collapsed;
-        FlechePrecedente.IsEnabled = !tout_a_gauche;
-        FlecheSuivante.IsEnabled = !tout_a_droite;
+        FlechePrecedente.IsEnabled = !debut;
+        FlecheSuivante.IsEnabled = !fin;
 
-        FonduGauche.Visibility = defile && !tout_a_gauche ? Visibility.Visible : Visibility.Collapsed;
-        FonduDroite.Visibility = defile && !tout_a_droite ? Visibility.Visible : Visibility.Collapsed;
+        FonduGauche.Visibility = defile && !debut ? Visibility.Visible : Visibility.Collapsed;
+        FonduDroite.Visibility = defile && !fin ? Visibility.Visible : Visibility.Collapsed;
     }
 
     private static readonly DependencyProperty DefilementProperty = DependencyProperty.Register(
