@@ -247,7 +247,7 @@ public partial class MarcheVue
                 
         if (src.Butin is { } b)
         {
-            var noms = b.Porteurs.Select(p => _d!.Monstres.GetValueOrDefault(p.ToString(System.Globalization.CultureInfo.InvariantCulture))?.Nom)
+            var noms = b.Porteurs.Select(p => _donnees!.Monstres.GetValueOrDefault(p.ToString(System.Globalization.CultureInfo.InvariantCulture))?.Nom)
                 .Where(n => n is not null).Cast<string>().ToList();
             t.Add(("butin", string.Join(", ", noms.Take(2))
                 + (noms.Count > 2 || b.AutresPorteurs > 0 ? "…" : "")));
@@ -294,23 +294,23 @@ public partial class MarcheVue
 
     private void RemplirLesFiltres()
     {
-        if (_d is null) return;
+        if (_donnees is null) return;
         _enSourdine = true;
 
-        var avecQuelqueChose = _d.ParFamille
+        var avecQuelqueChose = _donnees.ParFamille
             .Where(x => x.LotsEnVente > 0 || x.J30.Ventes > 0 || x.Opportunites > 0)
             .Select(x => x.Famille).ToHashSet();
 
         ChoixFamille.Items.Clear();
         ChoixFamille.Items.Add(new ComboBoxItem { Content = Loc.T("marche.filtre.famille"), Tag = "" });
         
-        foreach (FamilleMarche f in _d.Familles.Where(f => avecQuelqueChose.Contains(f.Cle)))
+        foreach (FamilleMarche f in _donnees.Familles.Where(f => avecQuelqueChose.Contains(f.Cle)))
             ChoixFamille.Items.Add(new ComboBoxItem { Content = LibelleFamille(f.Cle, f.Libelle), Tag = f.Cle });
 
         ChoixNiveau.Items.Clear();
         ChoixNiveau.Items.Add(new ComboBoxItem { Content = Loc.T("marche.filtre.niveau"), Tag = "" });
         
-        foreach (TrancheMarche tr in _d.Tranches)
+        foreach (TrancheMarche tr in _donnees.Tranches)
             ChoixNiveau.Items.Add(new ComboBoxItem {
                 Content = Loc.F("marche.filtre.niv", tr.De, tr.A), Tag = tr.Cle,
             });

@@ -65,7 +65,7 @@ public partial class BoutiquePanel : UserControl
         _infobulle.Fermer();
         _generationArticles++;
         PoserCategories();
-        if (_categorie is null or -1)
+        if (_categorie is null or CategorieALaUne)
             PoserAccueil();
         else
             PoserRubrique(_categorie.Value);

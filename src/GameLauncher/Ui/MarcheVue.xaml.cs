@@ -43,9 +43,9 @@ public partial class MarcheVue : UserControl
 
     /// Les données vivement affichées (le cache, ou les chargées par celui-ci). <c>null</c> tant qu'on
     /// n'en a aucune : on montre alors un message au lieu d'un tableau vide.
-    private TableauMarche? _d;
+    private TableauMarche? _donnees;
 
-    /// Dans quelle langue sont rendus les libellés de <see cref="_d"/>. On reconstruit dès que ça change.
+    /// Dans quelle langue sont rendus les libellés de <see cref="_donnees"/>. On reconstruit dès que ça change.
     private string? _langueDesDonnees;
 
     /// Quand les données affichées ont été lues sur le disque. On ne le montre pas encore, mais les
@@ -106,7 +106,7 @@ public partial class MarcheVue : UserControl
     /// Les lignes d'objets posées (objet, bouton, zone) : on y marque l'objet choisi.
     private readonly List<(int, Button, string)> _lignes = [];
 
-    /// Les objets, les variations de la semaine et les opportunités de <see cref="_d"/>, par identifiant.
+    /// Les objets, les variations de la semaine et les opportunités de <see cref="_donnees"/>, par identifiant.
     private Dictionary<int, ObjetMarche> _objets = [];
     private Dictionary<int, VariationObjet> _tendances = [];
     private Dictionary<int, Opportunite> _opportunites = [];
@@ -130,7 +130,7 @@ public partial class MarcheVue : UserControl
     public event Action? FraicheurChangee;
 
     /// <summary>La semaine que montrent les chiffres ; vide sans données.</summary>
-    public string Fraicheur => _d is null ? ""
+    public string Fraicheur => _donnees is null ? ""
         : Loc.F("marche.fraicheur", Loc.F("marche.du.au", Briques.Dc(Iso(_fin.AddDays(-6))), Briques.Dc(Iso(_fin))));
 
     /// <summary>Pose la source des données et des icônes. Sans service, la vue ne charge rien (hors aperçu).</summary>
@@ -149,7 +149,7 @@ public partial class MarcheVue : UserControl
     public Task AfficherAsync()
     {
         if (_chargement is { IsCompleted: false }) return _chargement;
-        if (_d is not null && _langueDesDonnees == Loc.Code && DateTime.Now - _luLe < Fraicheur30Minutes)
+        if (_donnees is not null && _langueDesDonnees == Loc.Code && DateTime.Now - _luLe < Fraicheur30Minutes)
             return Task.CompletedTask;
         return _chargement = ChargerAsync();
     }
@@ -158,8 +158,8 @@ public partial class MarcheVue : UserControl
     public async Task ChoisirAsync(int id)
     {
         var chargement = AfficherAsync();
-        if (_d is null) await chargement;
-        if (_d is null) return;
+        if (_donnees is null) await chargement;
+        if (_donnees is null) return;
         Choisir(id, null);
         Remonter();
     }
@@ -177,18 +177,18 @@ public partial class MarcheVue : UserControl
             return;
         }
         if (_service is null) { MontrerLEtat(Loc.T("marche.injoignable"), false); return; }
-        if ((_d is null || _langueDesDonnees != Loc.Code) && _service.DernierConnu() is { } connu)
+        if ((_donnees is null || _langueDesDonnees != Loc.Code) && _service.DernierConnu() is { } connu)
             Demarrer(connu.Tableau, connu.RecuLe);
-        if (_d is null) MontrerLEtat(Loc.T("marche.chargement"), false);
+        if (_donnees is null) MontrerLEtat(Loc.T("marche.chargement"), false);
         var frais = await _service.RafraichirAsync();
         if (frais is not null) Demarrer(frais, DateTime.Now);
-        else if (_d is null) MontrerLEtat(Loc.T("marche.injoignable"), true);
+        else if (_donnees is null) MontrerLEtat(Loc.T("marche.injoignable"), true);
     }
 
     /// <summary>Pose des données : les index, la fenêtre de temps et les filtres, puis tout le rendu.</summary>
     private void Demarrer(TableauMarche d, DateTime luLe)
     {
-        _d = d;
+        _donnees = d;
         _luLe = luLe;
         _langueDesDonnees = Loc.Code;
         _objets = [];
@@ -221,7 +221,7 @@ public partial class MarcheVue : UserControl
 
     private void RendreTout()
     {
-        if (_d is null) return;
+        if (_donnees is null) return;
         EtatVue.Visibility = Visibility.Collapsed;
         Corps.Visibility = Visibility.Visible;
         RendreLeGraphe();
@@ -243,7 +243,7 @@ public partial class MarcheVue : UserControl
     /// <summary>Le graphique : la fiche de l'objet choisi, sinon tout le marché jour par jour.</summary>
     private void RendreLeGraphe()
     {
-        if (_d is null) return;
+        if (_donnees is null) return;
         TeteGraphe.Children.Clear();
         Releve.Children.Clear();
         BarreGraphe.Children.Clear();
@@ -257,7 +257,7 @@ public partial class MarcheVue : UserControl
         }
 
         var mesure = MesureDe(_metrique);
-        var maintenant = _d.VueEnsemble.Maintenant;
+        var maintenant = _donnees.VueEnsemble.Maintenant;
         PoserLaTete(CaseMoyenne(BoutonHdv, 36, 36, out _), Loc.T("marche.tout"),
             Briques.Texte(Loc.T("marche.tout.sous"), 12.5, null, Briques.Muted), null);
         var ceSoir = Loc.T("marche.encemoment");
@@ -272,7 +272,7 @@ public partial class MarcheVue : UserControl
         PoserLaBarre(mesure.Titre(), Point + NoteDeFenetre(), metriques, CommutateurPeriode());
 
         var parJour = new Dictionary<string, JourMarche>();
-        foreach (var j in _d.VueEnsemble.Jours) parJour.TryAdd(j.Jour, j);
+        foreach (var j in _donnees.VueEnsemble.Jours) parJour.TryAdd(j.Jour, j);
         var jours = JoursDeLaFenetre();
         var releves = jours.Select(j => parJour.GetValueOrDefault(Iso(j))).ToArray();
         var valeurs = releves.Select(j => j is null ? null : mesure.Valeur(j)).ToArray();
@@ -403,7 +403,7 @@ public partial class MarcheVue : UserControl
 
     /// <summary>Une tranche de niveau en clair : « 51 à 100 ».</summary>
     private string TrancheTxt(string cle) =>
-        _d?.Tranches.FirstOrDefault(t => t.Cle == cle) is { } t ? Loc.F("marche.a", t.De, t.A) : cle;
+        _donnees?.Tranches.FirstOrDefault(t => t.Cle == cle) is { } t ? Loc.F("marche.a", t.De, t.A) : cle;
 
     // — Les objets ——————————————————————————————————————————————————————————
 
@@ -425,11 +425,11 @@ public partial class MarcheVue : UserControl
             : Statut.Jamais;
     }
 
-    private DetailObjetMarche? DetailDe(int id) => _d?.Vedettes?.FirstOrDefault(v => v.Id == id);
+    private DetailObjetMarche? DetailDe(int id) => _donnees?.Vedettes?.FirstOrDefault(v => v.Id == id);
 
     /// <summary>Où se procurer l'objet : sa rupture, sinon son opportunité.</summary>
     private SourceObjet? SourceDe(int id) =>
-        _d?.CeQuiManque.Ruptures.Liste.FirstOrDefault(r => r.Id == id)?.Source ?? _opportunites.GetValueOrDefault(id)?.Source;
+        _donnees?.CeQuiManque.Ruptures.Liste.FirstOrDefault(r => r.Id == id)?.Source ?? _opportunites.GetValueOrDefault(id)?.Source;
 
     /// <summary>Montre la fiche d'un objet au lot donné, sinon au lot déjà demandé s'il en a, sinon à son lot principal.</summary>
     private void Choisir(int id, int? lot)
@@ -461,8 +461,8 @@ public partial class MarcheVue : UserControl
     /// <summary>Ce que deviennent les mises en vente des 30 jours : la barre des issues, puis le délai de vente.</summary>
     private FrameworkElement CarteDeLIssue()
     {
-        var issue = _d!.VueEnsemble.IssueDesMisesEnVente30j;
-        var delai = _d.VueEnsemble.DelaiDeVente30j;
+        var issue = _donnees!.VueEnsemble.IssueDesMisesEnVente30j;
+        var delai = _donnees.VueEnsemble.DelaiDeVente30j;
         var parts = new (int N, Brush Teinte, string Libelle)[]
         {
             (issue.Vendues, Briques.Accent, Loc.T("marche.issue.vendues")),
@@ -513,7 +513,7 @@ public partial class MarcheVue : UserControl
     /// <summary>Les objets proposés pour la première fois cette semaine, face à la semaine d'avant.</summary>
     private FrameworkElement CarteDesNouveaux()
     {
-        var nouveaux = _d!.CeQuiSeVend.NouveauxSurLeMarche7j;
+        var nouveaux = _donnees!.CeQuiSeVend.NouveauxSurLeMarche7j;
         _lignes.RemoveAll(l => l.Item3 == "nouveaux");
         var chiffres = Briques.Colonnes(16, double.NaN, double.NaN);
         Briques.Dans(chiffres, Briques.ChiffreL(nouveaux.Objets, Loc.T("marche.objet.un"), Loc.T("marche.objet.plus"),
@@ -530,13 +530,13 @@ public partial class MarcheVue : UserControl
     /// <summary>Ce qui est en vente maintenant : les objets aux plus de lots, ou aux plus gros montants demandés.</summary>
     private void RendreLaCarteEnVente()
     {
-        if (_d is null) return;
+        if (_donnees is null) return;
         _lignes.RemoveAll(l => l.Item3 == "envente");
         var parValeur = _enVenteVue == "valeur";
         var commutateur = Briques.Commutateur([("lots", Loc.T("marche.ev.c.lots")), ("valeur", Loc.T("marche.ev.c.valeur"))],
             _enVenteVue, v => { _enVenteVue = v; RendreLaCarteEnVente(); }, null, StyleCommutateur);
         var lignes = new StackPanel();
-        var liste = parValeur ? _d.CeQuiSeVend.EnVente.PlusGrosseValeur : _d.CeQuiSeVend.EnVente.PlusDeLots;
+        var liste = parValeur ? _donnees.CeQuiSeVend.EnVente.PlusGrosseValeur : _donnees.CeQuiSeVend.EnVente.PlusDeLots;
         foreach (var x in liste.Where(x => _objets.ContainsKey(x.Id)).Take(5))
             lignes.Children.Add(Ligne(x.Id, FormeSimple, "envente", droite: [parValeur
                 ? Val(Briques.Kamas(x.Valeur), Loc.T("marche.en.tout"))
@@ -576,7 +576,7 @@ public partial class MarcheVue : UserControl
 
     private void RendreLesCartes()
     {
-        if (_d is null) return;
+        if (_donnees is null) return;
         CarteNiveaux.Child = CarteDesNiveaux();
         CarteTrous.Child = CarteDesTrous();
         CarteIssue.Child = CarteDeLIssue();
@@ -662,7 +662,7 @@ public partial class MarcheVue : UserControl
 
     private FrameworkElement CarteDesNiveaux()
     {
-        var ranges = _d!.ParTranche;
+        var ranges = _donnees!.ParTranche;
         double maxActifs = Math.Max(1e-9, ranges.Select(t => t.LotsParPersoActif).DefaultIfEmpty(0).Max());
         double[] largeurs = { 62, double.NaN, 40, 52, 44 };
         var tete = Briques.Colonnes(10, largeurs);
@@ -727,7 +727,7 @@ public partial class MarcheVue : UserControl
 
     private FrameworkElement CarteDesTrous()
     {
-        var o = _d!.CeQuiManque.Opportunites;
+        var o = _donnees!.CeQuiManque.Opportunites;
         var cellules = o.Grille.GroupBy(c => (c.Tranche, c.Famille)).ToDictionary(g => g.Key, g => g.First());
         // L'intensité se mesure sur les seules familles de la grille.
         var visibles = o.Grille.Where(c => FamillesDeLaGrille.Contains(c.Famille)).Select(c => c.Objets).ToList();
@@ -765,7 +765,7 @@ public partial class MarcheVue : UserControl
             Dans(nom, 0, 2 + i * 2);
         }
         int rangee = 0;
-        foreach (TrancheMarche ti in _d.Tranches)
+        foreach (TrancheMarche ti in _donnees.Tranches)
         {
             grille.RowDefinitions.Add(new RowDefinition { Height = new GridLength(encart) });
             grille.RowDefinitions.Add(new RowDefinition { Height = new GridLength(23) });

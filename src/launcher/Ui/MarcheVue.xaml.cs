@@ -126,7 +126,7 @@ public partial class MarcheVue : UserControl
 
     private void RendreLeSuivi()
     {
-        if (_d == null)
+        if (_donnees == null)
         {
             return;
         }
@@ -192,7 +192,7 @@ public partial class MarcheVue : UserControl
     // Ce qui se vend, sur 7 ou 30 jours.
     private VueDeListe VueVend()
     {
-        var obtenus = _vendFenetre == "7" ? _d!.CeQuiSeVend.PlusVendus7j : _d!.CeQuiSeVend.PlusVendus30j;
+        var obtenus = _vendFenetre == "7" ? _donnees!.CeQuiSeVend.PlusVendus7j : _donnees!.CeQuiSeVend.PlusVendus30j;
         var lignes = obtenus.Where(e => Passe(e.Id))
             .Select(e => Ligne(e.Id, FormeVend, "suivi", e.Rang, null, null, null, e.LotPrincipal,
                 [Courbe(e.Id), Num(Briques.Nb(e.Ventes)), Val(Briques.Nb(e.PrixMedianDuLot), Briques.LotTxt(e.LotPrincipal))]))
@@ -206,7 +206,7 @@ public partial class MarcheVue : UserControl
     private VueDeListe VueVariations()
     {
         var e = new List<FrameworkElement>();
-        foreach (var (titre, liste) in new[] { (Loc.T("marche.g.hausse"), _d!.CeQuiSeVend.Hausses), (Loc.T("marche.g.baisse"), _d.CeQuiSeVend.Baisses), (Loc.T("marche.g.stable"), _d.CeQuiSeVend.Stables) })
+        foreach (var (titre, liste) in new[] { (Loc.T("marche.g.hausse"), _donnees!.CeQuiSeVend.Hausses), (Loc.T("marche.g.baisse"), _donnees.CeQuiSeVend.Baisses), (Loc.T("marche.g.stable"), _donnees.CeQuiSeVend.Stables) })
         {
             var lignes = liste.Where(x => Passe(x.Id)).ToList();
             if (lignes.Count == 0)
@@ -229,7 +229,7 @@ public partial class MarcheVue : UserControl
     private VueDeListe VueAffaires()
     {
         var e = new List<FrameworkElement>();
-        var ecarts = _d!.CeQuiSeVend.EcartsOffreVente;
+        var ecarts = _donnees!.CeQuiSeVend.EcartsOffreVente;
         foreach (var (titre, liste) in new[]
         {
             (Loc.T("marche.g.sous"), ecarts.Where(x => x.EcartPct < 0)),
@@ -262,14 +262,14 @@ public partial class MarcheVue : UserControl
 
     private VueDeListe VueFamilles()
     {
-        var rubriques = _d!.ParFamille.Where(x => (x.J30.Ventes ?? 0) > 0 || x.LotsEnVente > 0)
+        var rubriques = _donnees!.ParFamille.Where(x => (x.J30.Ventes ?? 0) > 0 || x.LotsEnVente > 0)
             .OrderByDescending(x => x.J30.PartDesKamasPct ?? 0).ThenByDescending(x => x.LotsEnVente);
         return new(IntroDe(null, Loc.T("marche.fam.intro")), null, rubriques.Select(Famille).ToList(), Loc.T("marche.vide"));
     }
 
     private VueDeListe VueRuptures()
     {
-        var obtenus = _d!.CeQuiManque.Ruptures.Liste.Where(r => Passe(r.Id));
+        var obtenus = _donnees!.CeQuiManque.Ruptures.Liste.Where(r => Passe(r.Id));
         return new(IntroDe(null, Loc.T("marche.rupt.intro")),
             Tete(FormeRupture, ("", false, null), (Loc.T("marche.col.obtenir"), false, null), (Loc.T("marche.col.ventes"), true, null), (Loc.T("marche.col.dernier"), true, null)),
             obtenus.Select(r => Ligne(r.Id, FormeRupture, "suivi", null, null,
@@ -282,14 +282,14 @@ public partial class MarcheVue : UserControl
 
     private VueDeListe VueOpportunites()
     {
-        var obtenus = _d!.CeQuiManque.Opportunites.Liste.Where(x => Passe(x.Id));
+        var obtenus = _donnees!.CeQuiManque.Opportunites.Liste.Where(x => Passe(x.Id));
 
         if (_oppVue == "fab") { obtenus = obtenus.Where(x => x.Fabricable); }
         else if (_oppVue == "drop") { obtenus = obtenus.Where(x => x.Droppable); }
 
         return new(IntroDe(Briques.Commutateur([("tout", Loc.T("marche.opp.tout")), ("fab", Loc.T("marche.opp.fab")), ("drop", Loc.T("marche.opp.drop"))], _oppVue,
                 v => { _oppVue = v; RendreLeSuivi(); }, null, StyleCommutateur),
-            Loc.F("marche.opp.intro", Briques.Nb(_d.CeQuiManque.Opportunites.Totaux.JamaisMisEnVente))),
+            Loc.F("marche.opp.intro", Briques.Nb(_donnees.CeQuiManque.Opportunites.Totaux.JamaisMisEnVente))),
             Tete(FormeOpp, ("", false, null), (Loc.T("marche.col.obtenir"), false, null), (Loc.T("marche.col.recettes"), true, Loc.T("marche.col.recettes.titre"))),
             obtenus.Select(x => Ligne(x.Id, FormeOpp, "suivi", null, null,
                 SourceCourte(x.Source), x.Source == null ? null : SourceTexte(x.Source), null,

@@ -200,7 +200,7 @@ public partial class MarcheVue : UserControl
             var m = new List<FrameworkElement>();
             foreach (var id in butin.Porteurs)
             {
-                if (_d!.Monstres.GetValueOrDefault(id.ToString(System.Globalization.CultureInfo.InvariantCulture)) is { } monstre)
+                if (_donnees!.Monstres.GetValueOrDefault(id.ToString(System.Globalization.CultureInfo.InvariantCulture)) is { } monstre)
                 {
                     var rang = monstre.Rang switch { "boss" => Loc.T("marche.rang.boss"), "archimonstre" => Loc.T("marche.rang.archi"), _ => null };
                     var niv = monstre.NiveauMin == monstre.NiveauMax ? Loc.F("marche.niveau", monstre.NiveauMin) : Loc.F("marche.niveau.a", monstre.NiveauMin, monstre.NiveauMax);
@@ -215,23 +215,23 @@ public partial class MarcheVue : UserControl
         if (src.Boutique) liste.Add(CarteDeSource("boutique", Loc.T("marche.src.boutique"), [LigneDeSource(Loc.T("marche.src.boutique.b"), Loc.T("marche.src.boutique.txt"))]));
         if (liste.Count == 0) liste.Add(CarteDeSource(null, Loc.T("marche.src.source"), [LigneDeSource(Loc.T("marche.src.inconnue.b"), Loc.T("marche.src.inconnue.txt"))]));
 
-        var width = Math.Min(3, liste.Count);
+        var colonnes = Math.Min(3, liste.Count);
         var host = new Grid();
-        for (var k = 0; k < width; k++)
+        for (var k = 0; k < colonnes; k++)
         {
             if (k > 0) host.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(12) });
             host.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
         }
         for (var k = 0; k < liste.Count; k++)
         {
-            var r = k / width;
+            var r = k / colonnes;
             while (host.RowDefinitions.Count <= r * 2)
             {
                 if (host.RowDefinitions.Count > 0) host.RowDefinitions.Add(new RowDefinition { Height = new GridLength(12) });
                 host.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
             }
             Grid.SetRow(liste[k], r * 2);
-            Grid.SetColumn(liste[k], k % width * 2);
+            Grid.SetColumn(liste[k], k % colonnes * 2);
             host.Children.Add(liste[k]);
         }
         return host;
@@ -254,7 +254,7 @@ public partial class MarcheVue : UserControl
         if (src.Recolte is { Count: > 0 } recolte) d.Add(Loc.F("marche.st.recolte", string.Join(", ", recolte.Select(r => r.MetierId == 1 ? Loc.T("marche.metier.base.min") : Loc.F("marche.metier.niveau", r.Metier, r.Niveau)))));
         if (src.Butin is { } butin)
         {
-            var noms = butin.Porteurs.Select(p => _d!.Monstres.GetValueOrDefault(p.ToString(System.Globalization.CultureInfo.InvariantCulture))?.Nom).Where(nom => nom is not null);
+            var noms = butin.Porteurs.Select(p => _donnees!.Monstres.GetValueOrDefault(p.ToString(System.Globalization.CultureInfo.InvariantCulture))?.Nom).Where(nom => nom is not null);
             var s = string.Join(", ", noms);
             if (butin.AutresPorteurs > 0) s += " " + Loc.F("marche.et", Briques.Pl(butin.AutresPorteurs, Loc.T("marche.autre.un"), Loc.T("marche.autre.plus")));
             d.Add(Loc.F("marche.st.butin", s));
@@ -354,9 +354,9 @@ public partial class MarcheVue : UserControl
     /// La date en tête de la bulle.
     private void DateDeBulle(string date)
     {
-        var ttt = Briques.Texte(date, 12, FontWeights.SemiBold, Briques.Strong);
-        ttt.Margin = new Thickness(0, 0, 0, 2);
-        ttt.LineHeight = 17;
-        ContenuBulle.Children.Add(ttt);
+        var entete = Briques.Texte(date, 12, FontWeights.SemiBold, Briques.Strong);
+        entete.Margin = new Thickness(0, 0, 0, 2);
+        entete.LineHeight = 17;
+        ContenuBulle.Children.Add(entete);
     }
 }
