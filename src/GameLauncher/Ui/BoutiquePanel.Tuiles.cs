@@ -209,7 +209,7 @@ public partial class BoutiquePanel
         return socle;
     }
 
-    /// <summary>Une image dont la source arrive du service en arrière-plan ; {@code repli} est masqué
+    /// <summary>Une image dont la source arrive du service en arrière-plan ; <c>repli</c> est masqué
     /// quand elle est posée.</summary>
     private Image ImageDistante(string relatif, double? taille = null, UIElement? repli = null)
     {
@@ -250,8 +250,8 @@ public partial class BoutiquePanel
         }
     }
 
-    /// <summary>Une pastille de remise {@code -12%} ({@code .badge} sur le site), en taille normale,
-    /// grande ({@code grand}) ou petite ({@code petit}).</summary>
+    /// <summary>Une pastille de remise <c>-12%</c> (<c>.badge</c> sur le site), en taille normale,
+    /// grande (<c>grand</c>) ou petite (<c>petit</c>).</summary>
     private Border Badge(int pourcent, bool grand = false, bool petit = false)
     {
         var texte = Texte(Loc.F("boutique.jeu.remise", pourcent), "TextStrong", grand ? 15 : petit ? 10.5 : 11.5, FontWeights.ExtraBold, "FontDisplay", false);
@@ -271,8 +271,8 @@ public partial class BoutiquePanel
         };
     }
 
-    /// <summary>{@code prix} en Ogrines, précédé de l'ancien prix {@code barre} barré s'il est plus
-    /// élevé, et d'une pastille {@code badge} en pourcent s'il y a un ancien prix. Un badge à 0 n'est
+    /// <summary><c>prix</c> en Ogrines, précédé de l'ancien prix <c>barre</c> barré s'il est plus
+    /// élevé, et d'une pastille <c>badge</c> en pourcent s'il y a un ancien prix. Un badge à 0 n'est
     /// pas affiché.
     /// </summary>
     public StackPanel PrixArticle(long prix, long? barre, double taille, int badge, bool centre = false)
@@ -301,7 +301,7 @@ public partial class BoutiquePanel
     }
 
     /// <summary>
-    /// Le chrono d'une promo : {@code 08:42:09} sous un jour, {@code 2j 08:42:09} au-delà. Une fin
+    /// Le chrono d'une promo : <c>08:42:09</c> sous un jour, <c>2j 08:42:09</c> au-delà. Une fin
     /// passée s'affiche à zéro.
     /// </summary>
     internal static string TexteDecompte(DateTime finUtc)
@@ -318,7 +318,7 @@ public partial class BoutiquePanel
 
     /// <summary>
     /// Un décompte en trois cases (heures, minutes, secondes), plus grand en vitrine
-    /// ({@code enHero}) ; le cadre des cases prend la couleur de la promo si {@code promo}.
+    /// (<c>enHero</c>) ; le cadre des cases prend la couleur de la promo si <c>promo</c>.
     /// </summary>
     private StackPanel Decompte(DateTime finUtc, bool promo, bool enHero = false)
     {
