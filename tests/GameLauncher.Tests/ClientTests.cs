@@ -263,6 +263,15 @@ public class ClientTests
         var erreur = await Assert.ThrowsAsync<ErreurDeMiseAJour>(() => MettreAJourTsAsync(seule, new FauxServeur(abimee.Repondre)));
         Assert.Equal(RaisonDEchec.Empreinte, erreur.Raison);
         Assert.False(File.Exists(Path.Combine(seule, "assets/b.txt")));
+        // Reçu en entier, un lot dont seul un fichier déjà en place est abîmé n'a pas sa clé : il est refusé aussi.
+        var enPartie = DossierTs();
+        Directory.CreateDirectory(Path.Combine(enPartie, "assets"));
+        File.WriteAllText(Path.Combine(enPartie, "assets/c.txt"), "cccc");
+        // Le lot range b.txt, c.txt puis carte.json : l'octet 7 est le dernier de c.txt.
+        abimee.Objets[lot] = [.. publication.Objets[lot]];
+        abimee.Objets[lot][7] ^= 1;
+        erreur = await Assert.ThrowsAsync<ErreurDeMiseAJour>(() => MettreAJourTsAsync(enPartie, new FauxServeur(abimee.Repondre)));
+        Assert.Equal(RaisonDEchec.Empreinte, erreur.Raison);
     }
 
     [Fact]
